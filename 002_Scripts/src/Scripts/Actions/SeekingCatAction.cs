@@ -1,0 +1,7 @@
+using CylaLor.UtilityAI.Actions;
+using CylaLor.WiseFeline.InfluenceMaps;
+using UnityEngine;
+
+public class SeekingCatAction : MoveToTargetWithTag
+{
+}

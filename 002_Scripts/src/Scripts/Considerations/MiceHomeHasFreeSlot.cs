@@ -1,0 +1,6 @@
+using UnityEngine;
+using UnityEngine.Serialization;
+
+public class MiceHomeHasFreeSlot : MonoBehaviour
+{
+}

@@ -1,0 +1,7 @@
+using CylaLor.WiseFeline.SmartObjects;
+using UnityEngine;
+using SteeringBehavior = CylaLor.WiseFeline.SmartObjects.SteeringBehavior;
+
+public class CarBehavior : SteeringBehavior
+{
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.Serialization;
+
+
+public class GameSpeedButton : MonoBehaviour
+{
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+public class UIMenu : MonoBehaviour
+{
+}

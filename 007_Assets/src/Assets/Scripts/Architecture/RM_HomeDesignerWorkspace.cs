@@ -1,0 +1,13 @@
+using System;
+using Cysharp.Threading.Tasks;
+using TriLibCore.SFB;
+using UnityEngine;
+using UnityEngine.UI;
+
+[Serializable]
+public sealed class RM_HomeDesignerProjectState
+{
+    public string floorMapFileName;
+    public string interiorFileName;
+    public RM_HomeDesignerEditMode lastMode = RM_HomeDesignerEditMode.FloorMap;
+}
