@@ -40,7 +40,7 @@ namespace CylaLor.WiseFeline.Remembrance {
             for (var i = memories.Count - 1; i >= 0; i--) {
                 var click = memories[i];
                 if (time - click.GetTime(useEndTime) < currentSmallestDiff) {
-                    currentSmallestDiff = time - click.StartTime;
+                    currentSmallestDiff = time - click.GetTime(useEndTime);
                     index = i;
                 }
             }
@@ -55,7 +55,7 @@ namespace CylaLor.WiseFeline.Remembrance {
             for (var i = memories.Count - 1; i >= 0; i--) {
                 var click = memories[i];
                 if (pred(click) && time - click.GetTime(useEndTime) < currentSmallestDiff) {
-                    currentSmallestDiff = time - click.StartTime;
+                    currentSmallestDiff = time - click.GetTime(useEndTime);
                     index = i;
                 }
             }
@@ -82,7 +82,7 @@ namespace CylaLor.WiseFeline.Remembrance {
             for (var i = memories.Count - 1; i >= 0; i--) {
                 var click = memories[i];
                 if (click.ActionType.IsAssignableFrom(type) && time - click.GetTime(useEndTime) < currentSmallestDiff) {
-                    currentSmallestDiff = time - click.StartTime;
+                    currentSmallestDiff = time - click.GetTime(useEndTime);
                     index = i;
                 }
             }
@@ -96,7 +96,7 @@ namespace CylaLor.WiseFeline.Remembrance {
             for (var i = memories.Count - 1; i >= 0; i--) {
                 var click = memories[i];
                 if (click.ActionType.IsAssignableFrom(type) && click.Target == target &&  time - click.GetTime(useEndTime) < currentSmallestDiff) {
-                    currentSmallestDiff = time - click.StartTime;
+                    currentSmallestDiff = time - click.GetTime(useEndTime);
                     index = i;
                 }
             }
@@ -110,7 +110,7 @@ namespace CylaLor.WiseFeline.Remembrance {
             for (var i = memories.Count - 1; i >= 0; i--) {
                 var click = memories[i];
                 if (click.ActionType.IsAssignableFrom(type) && click.Initiator == initiator && click.Target == target && time - click.GetTime(useEndTime) < currentSmallestDiff) {
-                    currentSmallestDiff = time - click.StartTime;
+                    currentSmallestDiff = time - click.GetTime(useEndTime);
                     index = i;
                 }
             }
@@ -124,7 +124,7 @@ namespace CylaLor.WiseFeline.Remembrance {
             for (var i = memories.Count - 1; i >= 0; i--) {
                 var click = memories[i];
                 if (click.Initiator == initiator && time - click.GetTime(useEndTime) < currentSmallestDiff) {
-                    currentSmallestDiff = time - click.StartTime;
+                    currentSmallestDiff = time - click.GetTime(useEndTime);
                     index = i;
                 }
             }
@@ -138,7 +138,7 @@ namespace CylaLor.WiseFeline.Remembrance {
             for (var i = memories.Count - 1; i >= 0; i--) {
                 var click = memories[i];
                 if (click.Initiator == initiator && click.Target == target && time - click.GetTime(useEndTime) < currentSmallestDiff) {
-                    currentSmallestDiff = time - click.StartTime;
+                    currentSmallestDiff = time - click.GetTime(useEndTime);
                     index = i;
                 }
             }
@@ -153,7 +153,7 @@ namespace CylaLor.WiseFeline.Remembrance {
             for (var i = memories.Count - 1; i >= 0; i--) {
                 var click = memories[i];
                 if (click.ActionId == actionId && time - click.GetTime(useEndTime) < currentSmallestDiff) {
-                    currentSmallestDiff = time - click.StartTime;
+                    currentSmallestDiff = time - click.GetTime(useEndTime);
                     index = i;
                 }
             }
@@ -168,7 +168,7 @@ namespace CylaLor.WiseFeline.Remembrance {
             for (var i = memories.Count - 1; i >= 0; i--) {
                 var click = memories[i];
                 if (click.ActionId == actionId && click.Target == target && time - click.GetTime(useEndTime) < currentSmallestDiff) {
-                    currentSmallestDiff = time - click.StartTime;
+                    currentSmallestDiff = time - click.GetTime(useEndTime);
                     index = i;
                 }
             }

@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using StandIn;
+using UnityEngine;
+
+namespace Player
+{
+    public static class Program
+    {
+        /// <summary>The program's assemblies, as the engine would load them.</summary>
+        public static readonly Assembly[] Parts =
+        {
+            typeof(TriLibCore.DAE.Schema.glsl_newparam).Assembly,
+            typeof(CylaLor.WiseFeline.Remembrance.MemoryData).Assembly,
+        };
+
+        public static int Main(string[] args)
+        {
+            RegisterScenes();
+            var scene = args.Length > 0 ? args[0] : Scenes.Names[0];
+            if (!Scenes.Names.Contains(scene))
+            {
+                System.Console.Error.WriteLine($"no scene '{scene}'; scenes in the build: {string.Join(", ", Scenes.Names)}");
+                return 2;
+            }
+            Start(scene);
+            System.Console.WriteLine($"scene {scene} loaded; commands: call, click, type, key, pick, wait, frames, tree, quit");
+            StandIn.Terminal.Run(System.Console.In, System.Console.Out);
+            return 0;
+        }
+
+        /// <summary>The scenes in the build, in build order; the first is the one the program starts with.</summary>
+        public static void RegisterScenes()
+        {
+            Scenes.Register("Boot", () => { });
+        }
+
+        /// <summary>Starts as the engine does: the initializers before the scene load, the scene, the initializers
+        /// after it, then the first frame.</summary>
+        public static void Start(string scene)
+        {
+            RunInitializers(RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
+                RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad);
+            Engine.LoadSceneNow(scene);
+            RunInitializers(RuntimeInitializeLoadType.AfterSceneLoad);
+            Engine.RunFrame();
+        }
+
+        private static void RunInitializers(params RuntimeInitializeLoadType[] phases)
+        {
+            var methods = Parts.SelectMany(a => a.GetTypes())
+                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                .Select(m => (method: m, attribute: m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()))
+                .Where(x => x.attribute != null)
+                .ToList();
+            foreach (var phase in phases)
+            {
+                foreach (var (method, _) in methods.Where(x => x.attribute.loadType == phase)) method.Invoke(null, null);
+            }
+        }
+    }
+}

@@ -1,0 +1,44 @@
+// Stand-in for UnityEngine.Input and KeyCode (Unity engine): keys pressed by the console's `key` command.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum KeyCode
+    {
+        None = 0,
+        Tab = 9,
+        Escape = 27,
+        Space = 32,
+        Alpha1 = 49,
+        Alpha2 = 50,
+        Alpha3 = 51,
+        A = 97,
+        G = 103,
+        V = 118,
+        Insert = 277,
+        F1 = 282,
+        RightShift = 303,
+        LeftShift = 304,
+        RightControl = 305,
+        LeftControl = 306,
+        RightAlt = 307,
+        LeftAlt = 308,
+        RightCommand = 309,
+        RightMeta = 309,
+        LeftCommand = 310,
+        LeftMeta = 310,
+    }
+
+    public static class Input
+    {
+        private static readonly HashSet<KeyCode> pressedThisFrame = new HashSet<KeyCode>();
+
+        public static bool GetKeyDown(KeyCode key) => pressedThisFrame.Contains(key);
+        public static bool GetKey(KeyCode key) => pressedThisFrame.Contains(key);
+
+        /// <summary>Holds the keys down for the next frame (console `key`).</summary>
+        internal static void Press(IEnumerable<KeyCode> keys) => pressedThisFrame.UnionWith(keys);
+        internal static void EndFrame() => pressedThisFrame.Clear();
+        internal static void Clear() => pressedThisFrame.Clear();
+    }
+}
