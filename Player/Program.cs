@@ -14,6 +14,7 @@ namespace Player
         {
             typeof(TriLibCore.DAE.Schema.glsl_newparam).Assembly,
             typeof(CylaLor.WiseFeline.Remembrance.MemoryData).Assembly,
+            typeof(BTL_BattleController).Assembly,
         };
 
         public static int Main(string[] args)
@@ -35,6 +36,8 @@ namespace Player
         public static void RegisterScenes()
         {
             Scenes.Register("Boot", () => { });
+            Scenes.Register("BattleSandbox", BattleSandboxScene.Build);
+            Scenes.Register("Dungeon", DungeonScene.Build);
         }
 
         /// <summary>Starts as the engine does: the initializers before the scene load, the scene, the initializers

@@ -228,6 +228,7 @@ namespace StandIn
                 output.WriteLine($"scene {scene.name}");
                 foreach (var root in roots) Print(root, 1, output);
             }
+            GUI.WriteLastFrame(output);
         }
 
         private static void Print(GameObject go, int depth, TextWriter output)

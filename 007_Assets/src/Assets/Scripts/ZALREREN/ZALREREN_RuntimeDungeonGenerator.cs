@@ -239,7 +239,7 @@ namespace ZALREREN
             dist[from.x, from.y] = 0;
 
             Vector2Int best = from;
-            int bestDist = -1;
+            int bestDist = 0; // 入口自身（距離0）は出口にしない
 
             Vector2Int[] dirs = { new Vector2Int(1, 0), new Vector2Int(-1, 0), new Vector2Int(0, 1), new Vector2Int(0, -1) };
 

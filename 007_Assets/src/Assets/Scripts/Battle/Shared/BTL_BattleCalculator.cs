@@ -136,8 +136,8 @@ public static class BTL_BattleCalculator
             if (targetGuarding) critDmg = Mathf.FloorToInt(critDmg * 0.5f);
 
             // Defender buff: physical damage cut (status) — crit also honors status
-            float physCut = Mathf.Clamp01(GetStatusRateSum(def, BTL_StatusType.DamageCut));
-            critDmg = Mathf.FloorToInt(critDmg * (1f - physCut));
+            float critCut = Mathf.Clamp01(GetStatusRateSum(def, BTL_StatusType.DamageCut));
+            critDmg = Mathf.FloorToInt(critDmg * (1f - critCut));
 
             return Mathf.Max(1, critDmg);
         }

@@ -1,4 +1,3 @@
-using ProceduralToolkit;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

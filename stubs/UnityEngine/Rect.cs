@@ -1,0 +1,43 @@
+// Stand-in for UnityEngine.Rect and RectInt (Unity engine): float and integer rectangles.
+using System;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct Rect
+    {
+        public float x;
+        public float y;
+        public float width;
+        public float height;
+
+        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+
+        public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
+    }
+
+    [Serializable]
+    public struct RectInt
+    {
+        public int x;
+        public int y;
+        public int width;
+        public int height;
+
+        public RectInt(int xMin, int yMin, int width, int height) { x = xMin; y = yMin; this.width = width; this.height = height; }
+
+        public int xMin => Math.Min(x, x + width);
+        public int yMin => Math.Min(y, y + height);
+        public int xMax => Math.Max(x, x + width);
+        public int yMax => Math.Max(y, y + height);
+
+        /// <summary>True when the position lies inside, the max edges excluded.</summary>
+        public bool Contains(Vector2Int position) =>
+            position.x >= xMin && position.y >= yMin && position.x < xMax && position.y < yMax;
+
+        public bool Overlaps(RectInt other) =>
+            other.xMin < xMax && other.xMax > xMin && other.yMin < yMax && other.yMax > yMin;
+
+        public override string ToString() => $"(x:{x}, y:{y}, width:{width}, height:{height})";
+    }
+}
