@@ -40,8 +40,6 @@ namespace UnityEngine
 
     public class GUIContent
     {
-        public string text;
-
         public static GUIContent none => new GUIContent();
     }
 

@@ -12,8 +12,6 @@ namespace UnityEngine
         public float height;
 
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-
-        public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
     }
 
     [Serializable]
@@ -37,7 +35,5 @@ namespace UnityEngine
 
         public bool Overlaps(RectInt other) =>
             other.xMin < xMax && other.xMax > xMin && other.yMin < yMax && other.yMax > yMin;
-
-        public override string ToString() => $"(x:{x}, y:{y}, width:{width}, height:{height})";
     }
 }

@@ -7,7 +7,6 @@ namespace UnityEngine
 {
     public enum TextureFormat
     {
-        RGB24 = 3,
         RGBA32 = 4,
     }
 
@@ -20,8 +19,6 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         internal byte[] rgba;
-
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {

@@ -5,7 +5,7 @@ using UnityEngine;
 /// 敵ロスター（3Dパネル）：敵1体ごとに子パネルを並べ直す
 /// </summary>
 public class BTL_EnemyRosterUI : MonoBehaviour {
-	public float Spacing = 1.5f;
+	const float Spacing = 1.5f;
 
 	public void Rebuild(List<SHA_Character> enemies) {
 		for (int i = transform.childCount - 1; i >= 0; i--) Destroy(transform.GetChild(i).gameObject);
