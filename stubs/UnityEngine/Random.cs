@@ -3,7 +3,7 @@ namespace UnityEngine
 {
     public static class Random
     {
-        private static System.Random generator = new System.Random(12345);
+        private static System.Random generator = new System.Random();
 
         internal static void Seed(int seed) => generator = new System.Random(seed);
 
