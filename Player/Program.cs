@@ -14,6 +14,9 @@ namespace Player
         {
             typeof(TriLibCore.DAE.Schema.glsl_newparam).Assembly,
             typeof(CylaLor.WiseFeline.Remembrance.MemoryData).Assembly,
+            typeof(CylaLor.UtilityAI.Sample.LifeSimDemoManager).Assembly,
+            typeof(CylaLor.UtilityAI.Sample.PlayWithBlackboard).Assembly,
+            typeof(CylaLor.WiseFeline.Remembrance.Demo.NPCBehavior).Assembly,
         };
 
         public static int Main(string[] args)
@@ -35,6 +38,10 @@ namespace Player
         public static void RegisterScenes()
         {
             Scenes.Register("Boot", () => { });
+            Scenes.Register("LifeSim", LifeSimScene.Build);
+            Scenes.Register("LifeSimLight", LifeSimLightScene.Build);
+            Scenes.Register("BlackboardDemo", BlackboardDemoScene.Build);
+            Scenes.Register("MemoriesDemo", MemoriesDemoScene.Build);
         }
 
         /// <summary>Starts as the engine does: the initializers before the scene load, the scene, the initializers

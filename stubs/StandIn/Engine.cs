@@ -518,6 +518,7 @@ namespace StandIn
                 }
             }
             Broadcast("FixedUpdate");
+            Physics.Step();
             Broadcast("Update");
             context.Pump();
             RunCoroutines();

@@ -147,6 +147,13 @@ namespace StandIn
             if (go != null)
             {
                 var handlers = go.components.OfType<IPointerClickHandler>().Where(h => !(h is Behaviour b) || b.isActiveAndEnabled).ToList();
+                if (handlers.Count == 0 && go.GetComponent<Collider>() is Collider collider && Camera.main is Camera camera)
+                {
+                    // A world object: press the mouse over it, as a player would.
+                    Input.ClickAt(camera.WorldToScreenPoint(collider.WorldCenter));
+                    Engine.RunFrame();
+                    return;
+                }
                 if (handlers.Count == 0) output.WriteLine($"click: '{target}' has nothing to click");
                 var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, clickCount = 1 };
                 foreach (var handler in handlers) handler.OnPointerClick(click);

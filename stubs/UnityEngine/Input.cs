@@ -36,9 +36,24 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => pressedThisFrame.Contains(key);
         public static bool GetKey(KeyCode key) => pressedThisFrame.Contains(key);
 
+        private static bool mouseClickedThisFrame;
+        public static Vector3 mousePosition { get; private set; }
+        public static bool GetMouseButtonDown(int button) => button == 0 && mouseClickedThisFrame;
+
+        /// <summary>Presses the left mouse button over that screen point for the next frame (console `click` on a world object).</summary>
+        internal static void ClickAt(Vector3 screenPoint)
+        {
+            mousePosition = screenPoint;
+            mouseClickedThisFrame = true;
+        }
+
         /// <summary>Holds the keys down for the next frame (console `key`).</summary>
         internal static void Press(IEnumerable<KeyCode> keys) => pressedThisFrame.UnionWith(keys);
-        internal static void EndFrame() => pressedThisFrame.Clear();
-        internal static void Clear() => pressedThisFrame.Clear();
+        internal static void EndFrame()
+        {
+            pressedThisFrame.Clear();
+            mouseClickedThisFrame = false;
+        }
+        internal static void Clear() => EndFrame();
     }
 }

@@ -91,6 +91,12 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
+        public void LookAt(Vector3 worldPosition)
+        {
+            var direction = worldPosition - position;
+            if (direction.sqrMagnitude > 1e-10f) rotation = Quaternion.LookRotation(direction);
+        }
+
         public Vector3 TransformPoint(Vector3 point)
         {
             var s = localScale;

@@ -1,6 +1,4 @@
 using System.Collections;
-using CylaLor.Core;
-using CylaLor.Utilities;
 using CylaLor.WiseFeline.BlackBoards;
 using CylaLor.WiseFeline.InfluenceMaps;
 using UnityEngine;

@@ -56,7 +56,7 @@ namespace CylaLor.WiseFeline.Remembrance {
             set;
         }
 
-        public MemoryData(int memoryType, float startTime, float forgetAfterSeconds, Vector3 position,  Type actionType, UnityEngine.Object initiator, UnityEngine.Object target, string actionId,  object additionalData, float endTime = 0f) {
+        public MemoryData(int memoryType, float startTime, float forgetAfterSeconds, Vector3 position,  Type actionType, UnityEngine.Object initiator, UnityEngine.Object target, string actionId = null,  object additionalData = null, float endTime = 0f) {
             MemoryType = memoryType;
             StartTime = startTime;
             EndTime = endTime;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using CylaLor.WiseFeline;
+using CylaLor.WiseFeline.LifeSimLight;
 
 namespace CylaLor.UtilityAI.Sample
 {

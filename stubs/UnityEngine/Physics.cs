@@ -1,0 +1,200 @@
+// Stand-in for UnityEngine's physics (Unity engine): colliders as spheres and axis-aligned boxes, raycasts against
+// them, and trigger events: each frame, a trigger overlapping another collider, where one of the two has a Rigidbody,
+// sends OnTriggerEnter / OnTriggerExit to both objects (and to their rigidbodies' objects). No forces, no collisions.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using StandIn;
+
+namespace UnityEngine
+{
+    public class Rigidbody : Component
+    {
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+    }
+
+    public abstract class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+        public Vector3 center { get; set; }
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+
+        internal Vector3 WorldCenter => transform.TransformPoint(center);
+        internal abstract Vector3 HalfExtents { get; }
+        internal abstract bool Raycast(Ray ray, out float distance);
+    }
+
+    public class SphereCollider : Collider
+    {
+        public float radius { get; set; } = 0.5f;
+
+        internal float WorldRadius
+        {
+            get
+            {
+                var s = transform.lossyScale;
+                return radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
+            }
+        }
+
+        internal override Vector3 HalfExtents => Vector3.one * WorldRadius;
+
+        internal override bool Raycast(Ray ray, out float distance)
+        {
+            var toCenter = WorldCenter - ray.origin;
+            var along = Vector3.Dot(toCenter, ray.direction);
+            var square = WorldRadius * WorldRadius - (toCenter.sqrMagnitude - along * along);
+            distance = along - Mathf.Sqrt(Mathf.Max(square, 0f));
+            if (distance < 0f) distance = along + Mathf.Sqrt(Mathf.Max(square, 0f));
+            return square >= 0f && distance >= 0f;
+        }
+    }
+
+    public class BoxCollider : Collider
+    {
+        public Vector3 size { get; set; } = Vector3.one;
+
+        internal override Vector3 HalfExtents
+        {
+            get
+            {
+                var s = transform.lossyScale;
+                return new Vector3(Mathf.Abs(size.x * s.x), Mathf.Abs(size.y * s.y), Mathf.Abs(size.z * s.z)) * 0.5f;
+            }
+        }
+
+        internal override bool Raycast(Ray ray, out float distance)
+        {
+            Vector3 min = WorldCenter - HalfExtents, max = WorldCenter + HalfExtents;
+            float near = 0f, far = float.MaxValue;
+            for (var axis = 0; axis < 3; axis++)
+            {
+                float o = Axis(ray.origin, axis), d = Axis(ray.direction, axis), lo = Axis(min, axis), hi = Axis(max, axis);
+                if (Mathf.Abs(d) < 1e-8f)
+                {
+                    if (o < lo || o > hi) return Miss(out distance);
+                    continue;
+                }
+                float t1 = (lo - o) / d, t2 = (hi - o) / d;
+                near = Mathf.Max(near, Mathf.Min(t1, t2));
+                far = Mathf.Min(far, Mathf.Max(t1, t2));
+                if (near > far) return Miss(out distance);
+            }
+            distance = near;
+            return true;
+        }
+
+        private static bool Miss(out float distance)
+        {
+            distance = 0f;
+            return false;
+        }
+
+        internal static float Axis(Vector3 v, int axis) => axis == 0 ? v.x : axis == 1 ? v.y : v.z;
+    }
+
+    public struct RaycastHit
+    {
+        public Collider collider { get; internal set; }
+        public Vector3 point { get; internal set; }
+        public float distance { get; internal set; }
+        public Transform transform => collider?.transform;
+    }
+
+    public static class Physics
+    {
+        private static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
+
+        private static List<Collider> LiveColliders =>
+            Engine.FindObjects(typeof(Collider), false).Cast<Collider>().Where(c => c.enabled).ToList();
+
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity)
+        {
+            hitInfo = default;
+            var found = false;
+            foreach (var collider in LiveColliders)
+            {
+                if (!collider.Raycast(ray, out var distance) || distance > maxDistance || found && distance >= hitInfo.distance) continue;
+                hitInfo = new RaycastHit { collider = collider, distance = distance, point = ray.GetPoint(distance) };
+                found = true;
+            }
+            return found;
+        }
+
+        /// <summary>Finds the trigger pairs that began or ended touching since the last frame and sends their messages.</summary>
+        internal static void Step()
+        {
+            var colliders = LiveColliders;
+            var now = new HashSet<(Collider, Collider)>();
+            for (var i = 0; i < colliders.Count; i++)
+            {
+                for (var j = i + 1; j < colliders.Count; j++)
+                {
+                    Collider a = colliders[i], b = colliders[j];
+                    Rigidbody bodyA = a.attachedRigidbody, bodyB = b.attachedRigidbody;
+                    if (!a.isTrigger && !b.isTrigger || bodyA == null && bodyB == null || bodyA != null && bodyA == bodyB) continue;
+                    if (Overlaps(a, b)) now.Add(a.GetInstanceID() < b.GetInstanceID() ? (a, b) : (b, a));
+                }
+            }
+            var entered = now.Where(p => !touching.Contains(p)).ToList();
+            var left = touching.Where(p => !now.Contains(p) && p.Item1 && p.Item2).ToList();
+            touching = now;
+            foreach (var (a, b) in entered) SendPair(a, b, "OnTriggerEnter");
+            foreach (var (a, b) in left) SendPair(a, b, "OnTriggerExit");
+        }
+
+        private static bool Overlaps(Collider a, Collider b)
+        {
+            if (a is SphereCollider sa && b is SphereCollider sb)
+            {
+                var reach = sa.WorldRadius + sb.WorldRadius;
+                return (sa.WorldCenter - sb.WorldCenter).sqrMagnitude <= reach * reach;
+            }
+            if (a is SphereCollider sphere || b is SphereCollider)
+            {
+                sphere = a as SphereCollider ?? (SphereCollider)b;
+                var box = sphere == a ? b : a;
+                var c = sphere.WorldCenter;
+                Vector3 min = box.WorldCenter - box.HalfExtents, max = box.WorldCenter + box.HalfExtents;
+                var closest = new Vector3(Mathf.Clamp(c.x, min.x, max.x), Mathf.Clamp(c.y, min.y, max.y), Mathf.Clamp(c.z, min.z, max.z));
+                return (closest - c).sqrMagnitude <= sphere.WorldRadius * sphere.WorldRadius;
+            }
+            var gap = a.WorldCenter - b.WorldCenter;
+            var reachBox = a.HalfExtents + b.HalfExtents;
+            return Mathf.Abs(gap.x) <= reachBox.x && Mathf.Abs(gap.y) <= reachBox.y && Mathf.Abs(gap.z) <= reachBox.z;
+        }
+
+        private static void SendPair(Collider a, Collider b, string message)
+        {
+            Send(a, b, message);
+            Send(b, a, message);
+        }
+
+        private static void Send(Collider self, Collider other, string message)
+        {
+            if (!self || !other) return;
+            var receivers = new[] { self.gameObject, self.attachedRigidbody?.gameObject }.Where(g => g != null).Distinct();
+            foreach (var mb in receivers.SelectMany(g => g.GetComponents<MonoBehaviour>()).ToList())
+            {
+                for (var type = mb.GetType(); type != null && type != typeof(MonoBehaviour); type = type.BaseType)
+                {
+                    var method = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
+                        null, new[] { typeof(Collider) }, null);
+                    if (method == null) continue;
+                    try
+                    {
+                        method.Invoke(mb, new object[] { other });
+                    }
+                    catch (TargetInvocationException e)
+                    {
+                        Debug.LogException(e.InnerException ?? e);
+                    }
+                    break;
+                }
+            }
+        }
+    }
+}
