@@ -26,6 +26,7 @@ public class UIMenu : MonoBehaviour
     {
         selectedAgent = agent;
         selectedAgentType = agentType;
+        Update();
     }
 
     // The selected agent's needs and what it is doing, kept up to date.
