@@ -175,14 +175,15 @@ namespace StandIn
             }
         }
 
-        /// <summary>Calls a Unity message (Awake, Update...) declared anywhere in the behaviour's class chain.</summary>
-        internal static object SendMessage(MonoBehaviour mb, string message)
+        /// <summary>Calls a Unity message (Awake, Update, OnTriggerEnter(Collider)...) declared anywhere in the behaviour's
+        /// class chain; a message that takes an argument is given it with the parameter type it is declared with.</summary>
+        internal static object SendMessage(MonoBehaviour mb, string message, Type parameterType = null, object argument = null)
         {
-            var method = FindMessage(mb.GetType(), message);
+            var method = FindMessage(mb.GetType(), message, parameterType);
             if (method == null) return null;
             try
             {
-                var result = method.Invoke(mb, null);
+                var result = method.Invoke(mb, parameterType == null ? null : new[] { argument });
                 if (result is IEnumerator routine) return StartCoroutine(mb, routine);
                 return result;
             }
@@ -193,12 +194,13 @@ namespace StandIn
             }
         }
 
-        private static MethodInfo FindMessage(Type type, string message)
+        private static MethodInfo FindMessage(Type type, string message, Type parameterType)
         {
             if (messageCache.TryGetValue((type, message), out var method)) return method;
+            var parameters = parameterType == null ? Type.EmptyTypes : new[] { parameterType };
             for (var t = type; t != null && t != typeof(MonoBehaviour) && method == null; t = t.BaseType)
             {
-                method = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                method = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, parameters, null);
             }
             return messageCache[(type, message)] = method;
         }

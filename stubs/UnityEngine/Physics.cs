@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using StandIn;
 
 namespace UnityEngine
@@ -177,24 +176,7 @@ namespace UnityEngine
         {
             if (!self || !other) return;
             var receivers = new[] { self.gameObject, self.attachedRigidbody?.gameObject }.Where(g => g != null).Distinct();
-            foreach (var mb in receivers.SelectMany(g => g.GetComponents<MonoBehaviour>()).ToList())
-            {
-                for (var type = mb.GetType(); type != null && type != typeof(MonoBehaviour); type = type.BaseType)
-                {
-                    var method = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
-                        null, new[] { typeof(Collider) }, null);
-                    if (method == null) continue;
-                    try
-                    {
-                        method.Invoke(mb, new object[] { other });
-                    }
-                    catch (TargetInvocationException e)
-                    {
-                        Debug.LogException(e.InnerException ?? e);
-                    }
-                    break;
-                }
-            }
+            foreach (var mb in receivers.SelectMany(g => g.GetComponents<MonoBehaviour>()).ToList()) Engine.SendMessage(mb, message, typeof(Collider), other);
         }
     }
 }
