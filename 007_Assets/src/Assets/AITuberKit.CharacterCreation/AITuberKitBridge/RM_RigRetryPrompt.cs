@@ -39,18 +39,18 @@ public static class RM_RigRetryPrompt
 
         return Co_ModularPopupPresenter.ShowTwoChoiceGlobal(
             title: title,
-            body: body,
-            pageLabel: RM_Loc.T("リギングの確認"),
-            primaryLabel: RM_Loc.T("はい"),
-            onPrimary: () => onYes?.Invoke(),
-            secondaryLabel: RM_Loc.T("いいえ（二度と表示しない）"),
-            onSecondary: () =>
+            message: body,
+            subtitle: RM_Loc.T("リギングの確認"),
+            firstLabel: RM_Loc.T("はい"),
+            onFirst: () => onYes?.Invoke(),
+            secondLabel: RM_Loc.T("いいえ（二度と表示しない）"),
+            onSecond: () =>
             {
                 PlayerPrefs.SetInt(NeverAskKey(aituberId), 1);
                 PlayerPrefs.Save();
             },
-            tertiaryLabel: RM_Loc.T("いいえ"),
-            onTertiary: null);
+            cancelLabel: RM_Loc.T("いいえ"),
+            onCancel: null);
     }
 
     private static string NeverAskKey(string aituberId)

@@ -1,0 +1,48 @@
+// The stand-in servers as one console program: `dotnet run --project stubs/Servers -- [--port N] [--notices file.json]
+// [--terms-version V]` serves the backend on 127.0.0.1 until it is stopped (Ctrl+C), printing each request it answers.
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Newtonsoft.Json.Linq;
+
+namespace Servers
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            int port = 0;
+            string noticesFile = null, termsVersion = null;
+            for (var i = 0; i + 1 < args.Length; i += 2)
+            {
+                switch (args[i])
+                {
+                    case "--port": port = int.Parse(args[i + 1]); break;
+                    case "--notices": noticesFile = args[i + 1]; break;
+                    case "--terms-version": termsVersion = args[i + 1]; break;
+                    default:
+                        Console.Error.WriteLine($"unknown option {args[i]}; options: --port N, --notices file.json, --terms-version V");
+                        return 2;
+                }
+            }
+            using var backend = new Backend(port > 0 ? port : FreePort());
+            if (termsVersion != null) backend.TermsVersion = termsVersion;
+            if (noticesFile != null) backend.AddNotices(JArray.Parse(File.ReadAllText(noticesFile)));
+            backend.Logged += line => Console.WriteLine(line);
+            Console.WriteLine($"backend on {backend.BaseUrl} (set ORIGIN_CLOUD_API_BASE_URL={backend.BaseUrl})");
+            System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+            return 0;
+        }
+
+        /// <summary>A loopback port no one listens on now.</summary>
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+    }
+}
