@@ -38,7 +38,9 @@ namespace Player
         /// <summary>The scenes in the build, in build order; the first is the one the program starts with.</summary>
         public static void RegisterScenes()
         {
-            Scenes.Register("Boot", () => { });
+            Scenes.Register("Boot", AppScenes.BuildBoot);
+            Scenes.Register("Share", AppScenes.BuildShare);
+            Scenes.Register("VTuberHome", AppScenes.BuildHome);
             Scenes.Register("LifeSim", LifeSimScene.Build);
             Scenes.Register("LifeSimLight", LifeSimLightScene.Build);
             Scenes.Register("BlackboardDemo", BlackboardDemoScene.Build);
@@ -56,6 +58,15 @@ namespace Player
             Engine.LoadSceneNow(scene);
             RunInitializers(RuntimeInitializeLoadType.AfterSceneLoad);
             Engine.RunFrame();
+            if (scene == "Boot") OpenHome();
+        }
+
+        /// <summary>Once the boot object has loaded Share, the app opens its home screen, changing scenes as it does.</summary>
+        private static void OpenHome()
+        {
+            Engine.RunUntil(() => Co_SceneManager.Instance != null && Co_SceneManager.Instance.IsShareLoaded(), 5f);
+            Co_SceneManager.Instance.ChangeScene(Co_SceneManager.SceneName.VTuberHome);
+            Engine.RunUntil(() => Co_SceneManager.Instance.IsLoaded(Co_SceneManager.SceneName.VTuberHome), 5f);
         }
 
         private static void RunInitializers(params RuntimeInitializeLoadType[] phases)
