@@ -28,6 +28,8 @@ namespace StandIn
         private static readonly List<(Object target, float at)> pendingDestroy = new List<(Object, float)>();
         private static readonly List<Action> pendingSceneOperations = new List<Action>();
         private static readonly List<MonoBehaviour> deferred = new List<MonoBehaviour>();
+        private static readonly List<(int frame, Func<bool> step)> frameSteps = new List<(int, Func<bool>)>();
+        private static readonly Dictionary<MonoBehaviour, CancellationTokenSource> destroyTokens = new Dictionary<MonoBehaviour, CancellationTokenSource>();
         private static readonly Dictionary<(Type, string), MethodInfo> messageCache = new Dictionary<(Type, string), MethodInfo>();
         private static readonly MainThreadContext context = new MainThreadContext();
         private static int loading;
@@ -81,6 +83,8 @@ namespace StandIn
             pendingDestroy.Clear();
             pendingSceneOperations.Clear();
             deferred.Clear();
+            lock (frameSteps) frameSteps.Clear();
+            destroyTokens.Clear();
             loadedScenes.Clear();
             loading = 0;
             activeScene = new SceneData { name = "Untitled", buildIndex = -1, isLoaded = true };
@@ -250,6 +254,27 @@ namespace StandIn
                 coroutines.RemoveAll(c => c.owner == mb);
             }
             component.destroyed = true;
+            if (component is MonoBehaviour behaviour && destroyTokens.Remove(behaviour, out var destroyToken)) CancelDestroyToken(destroyToken);
+        }
+
+        /// <summary>A token cancelled when the behaviour is destroyed, after its OnDestroy (UniTask's GetCancellationTokenOnDestroy).</summary>
+        internal static CancellationToken DestroyToken(MonoBehaviour mb)
+        {
+            if (mb.destroyed) return new CancellationToken(true);
+            if (!destroyTokens.TryGetValue(mb, out var source)) destroyTokens[mb] = source = new CancellationTokenSource();
+            return source.Token;
+        }
+
+        private static void CancelDestroyToken(CancellationTokenSource source)
+        {
+            try
+            {
+                source.Cancel();
+            }
+            catch (AggregateException e)
+            {
+                Debug.LogException(e.InnerException);
+            }
         }
 
         internal static void DontDestroyOnLoad(Object target)
@@ -493,6 +518,34 @@ namespace StandIn
             foreach (var mb in awaking) Activate(mb);
         }
 
+        // ---- frame steps (UniTask's player loop) ----------------------------------------------------------
+
+        /// <summary>Runs the step on the main thread once a frame, just before Update, from the frame after the one it
+        /// was added in, for as long as it returns true (UniTask's PlayerLoopTiming.Update). Any thread may add one.</summary>
+        internal static void AddFrameStep(Func<bool> step)
+        {
+            lock (frameSteps) frameSteps.Add((Time.frameCount, step));
+        }
+
+        private static void RunFrameSteps()
+        {
+            List<(int frame, Func<bool> step)> due;
+            lock (frameSteps)
+            {
+                due = frameSteps.Where(s => s.frame < Time.frameCount).ToList();
+                frameSteps.RemoveAll(s => s.frame < Time.frameCount);
+            }
+            var kept = new List<(int, Func<bool>)>();
+            foreach (var entry in due)
+            {
+                if (entry.step()) kept.Add(entry);
+            }
+            lock (frameSteps) frameSteps.InsertRange(0, kept);
+        }
+
+        /// <summary>Runs the action on the main thread in the frames (work that ended on another thread, e.g. a web request).</summary>
+        internal static void Post(Action action) => context.Post(_ => action(), null);
+
         // ---- the frame loop -------------------------------------------------------------------------------
 
         private static void InstallContext()
@@ -501,8 +554,8 @@ namespace StandIn
             SynchronizationContext.SetSynchronizationContext(context);
         }
 
-        /// <summary>Runs one frame: scene loads, Start, FixedUpdate, Update, posted continuations, coroutines,
-        /// LateUpdate, OnGUI, then the frame's destroys.</summary>
+        /// <summary>Runs one frame: scene loads, Start, FixedUpdate, the frame steps, Update, posted continuations,
+        /// coroutines, LateUpdate, OnGUI, then the frame's destroys.</summary>
         public static void RunFrame()
         {
             InstallContext();
@@ -521,6 +574,7 @@ namespace StandIn
             }
             Broadcast("FixedUpdate");
             Physics.Step();
+            RunFrameSteps();
             Broadcast("Update");
             context.Pump();
             RunCoroutines();

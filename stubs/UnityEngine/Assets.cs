@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.ScriptableObject, TextAsset and Resources (Unity engine): Resources.Load reads the files
-// of the shipped `Resources` folders (text -> TextAsset, `.json` -> a ScriptableObject filled by JsonUtility).
+// of the shipped `Resources` folders (text -> TextAsset, `.json` -> a ScriptableObject filled by JsonUtility);
+// UnloadUnusedAssets has nothing to free.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -51,6 +52,14 @@ namespace UnityEngine
                 }
             }
             return null;
+        }
+
+        /// <summary>The stand-in holds no unused assets to free: the operation is done at once.</summary>
+        public static AsyncOperation UnloadUnusedAssets()
+        {
+            var operation = new AsyncOperation();
+            operation.Complete();
+            return operation;
         }
 
         private static Object LoadFile(string file, Type type)
