@@ -28,8 +28,8 @@ namespace StandIn
 
         /// <summary>Adds a component as a scene would hold it: each serialized link still unset (a GameObject or a
         /// component, UI parts and RectTransforms among them) gets a plain object of that type, named after the field,
-        /// under the component's object. Awake runs once the links are set (at the end of the scene's build when called
-        /// from a builder).</summary>
+        /// under the component's object (on a RectTransform for a UI part, or under a UI object). Awake runs once the
+        /// links are set (at the end of the scene's build when called from a builder).</summary>
         public static T AddWithLinks<T>(GameObject go) where T : Component
         {
             Engine.BeginLoad();
@@ -58,7 +58,10 @@ namespace StandIn
         {
             var type = field.FieldType;
             if (type != typeof(GameObject) && (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract)) return null;
-            var child = typeof(Transform).IsAssignableFrom(type) ? new GameObject(field.Name, type) : new GameObject(field.Name);
+            // A UI part (uGUI, TextMeshPro), and any link under a UI object, sits on a RectTransform.
+            var ui = type.Namespace is "UnityEngine.UI" or "TMPro" || parent is RectTransform;
+            var child = typeof(Transform).IsAssignableFrom(type) ? new GameObject(field.Name, type)
+                : ui ? new GameObject(field.Name, typeof(RectTransform)) : new GameObject(field.Name);
             child.transform.SetParent(parent, false);
             if (type == typeof(GameObject)) return child;
             return typeof(Transform).IsAssignableFrom(type) ? child.transform : child.AddComponent(type);

@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Text;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 namespace StandIn
 {
@@ -146,16 +147,24 @@ namespace StandIn
             var go = Engine.FindGameObject(target, false);
             if (go != null)
             {
-                var handlers = go.components.OfType<IPointerClickHandler>().Where(h => !(h is Behaviour b) || b.isActiveAndEnabled).ToList();
-                if (handlers.Count == 0 && go.GetComponent<Collider>() is Collider collider && Camera.main is Camera camera)
+                var downHandlers = Active(go.components.OfType<IPointerDownHandler>());
+                var handlers = Active(go.components.OfType<IPointerClickHandler>());
+                if (handlers.Count + downHandlers.Count == 0 && go.GetComponent<Collider>() is Collider collider && Camera.main is Camera camera)
                 {
                     // A world object: press the mouse over it, as a player would.
                     Input.ClickAt(camera.WorldToScreenPoint(collider.WorldCenter));
                     Engine.RunFrame();
                     return;
                 }
-                if (handlers.Count == 0) output.WriteLine($"click: '{target}' has nothing to click");
+                if (handlers.Count + downHandlers.Count == 0) output.WriteLine($"click: '{target}' has nothing to click");
+                if (go.GetComponent<Selectable>() is Selectable selectable)
+                {
+                    if (!selectable.IsInteractable()) output.WriteLine($"click: '{target}' is not interactable");
+                    else if (EventSystem.current != null) EventSystem.current.currentSelectedGameObject = go;
+                }
+                // The pointer goes down, then up over the same object: a click.
                 var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, clickCount = 1 };
+                foreach (var handler in downHandlers) handler.OnPointerDown(click);
                 foreach (var handler in handlers) handler.OnPointerClick(click);
                 Engine.RunFrame();
                 return;
@@ -165,6 +174,8 @@ namespace StandIn
             Engine.RunFrame();
             if (!guiClickTaken) output.WriteLine($"click: no active object or button named '{target}'");
         }
+
+        private static List<T> Active<T>(IEnumerable<T> handlers) => handlers.Where(h => !(h is Behaviour b) || b.isActiveAndEnabled).ToList();
 
         private static void Type(string rest, TextWriter output)
         {
@@ -176,6 +187,11 @@ namespace StandIn
             if (field == null)
             {
                 output.WriteLine($"type: no active input field named '{target}'");
+                return;
+            }
+            if (field is Selectable selectable && !selectable.IsInteractable())
+            {
+                output.WriteLine($"type: '{target}' is not interactable");
                 return;
             }
             field.GetType().GetProperty("text").SetValue(field, text);
@@ -257,7 +273,10 @@ namespace StandIn
             if (type.GetProperty("isOn")?.GetValue(component) is bool on) line.Append(on ? " on" : " off");
             var value = type.GetProperty("value")?.GetValue(component);
             if (value is float || value is int) line.Append(" value=").Append(Convert.ToString(value, CultureInfo.InvariantCulture));
-            if (type.GetProperty("interactable")?.GetValue(component) is false) line.Append(" (not interactable)");
+            if (component is Selectable selectable ? !selectable.IsInteractable() : type.GetProperty("interactable")?.GetValue(component) is false)
+            {
+                line.Append(" (not interactable)");
+            }
         }
     }
 }

@@ -1,7 +1,18 @@
-// Stand-in for UnityEngine.EventSystems (Unity uGUI package): the pointer click that the console's `click` sends.
+// Stand-in for UnityEngine.EventSystems (Unity uGUI package): the pointer events that the console's `click` sends
+// (down, then click, with the left button) and the event system that keeps the selected object.
 namespace UnityEngine.EventSystems
 {
     public interface IEventSystemHandler { }
+
+    public interface IPointerEnterHandler : IEventSystemHandler
+    {
+        void OnPointerEnter(PointerEventData eventData);
+    }
+
+    public interface IPointerDownHandler : IEventSystemHandler
+    {
+        void OnPointerDown(PointerEventData eventData);
+    }
 
     public interface IPointerClickHandler : IEventSystemHandler
     {
@@ -10,7 +21,18 @@ namespace UnityEngine.EventSystems
 
     public class EventSystem : MonoBehaviour
     {
+        /// <summary>The event system last enabled.</summary>
         public static EventSystem current { get; set; }
+
+        /// <summary>The object the last click selected (console `click` on a UI control).</summary>
+        public GameObject currentSelectedGameObject { get; internal set; }
+
+        private void OnEnable() => current = this;
+
+        private void OnDisable()
+        {
+            if (current == this) current = null;
+        }
     }
 
     public class BaseEventData
@@ -26,5 +48,6 @@ namespace UnityEngine.EventSystems
 
         public InputButton button { get; set; }
         public int clickCount { get; set; }
+        public Vector2 position { get; set; }
     }
 }

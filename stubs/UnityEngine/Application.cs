@@ -1,19 +1,57 @@
-// Stand-in for UnityEngine.Application (Unity engine): paths under the stand-in's data folder, and OpenURL.
+// Stand-in for UnityEngine.Application, SystemLanguage and SystemInfo (Unity engine): paths under the stand-in's data
+// folder, OpenURL, the machine's language and a description of the machine (no graphics device).
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
 using StandIn;
 
 namespace UnityEngine
 {
+    public enum SystemLanguage { Chinese = 6, English = 10, Japanese = 22, ChineseSimplified = 40, ChineseTraditional = 41, Unknown = 42 }
+
     public static class Application
     {
+        private static CancellationTokenSource exitSource = new CancellationTokenSource();
+
         public static string persistentDataPath => Folder("Persistent");
         public static string dataPath => Folder("Data");
         public static string temporaryCachePath => Folder("Cache");
         public static string streamingAssetsPath => Engine.StreamingAssetsFolder;
         public static bool isPlaying => true;
         public static bool isEditor => false;
+
+        /// <summary>The project's bundle version (Unity's default: the repository has no ProjectSettings).</summary>
+        public static string version => "1.0";
+
+        /// <summary>The page URL of a WebGL build: empty in a desktop player.</summary>
+        public static string absoluteURL => string.Empty;
+
+        /// <summary>Cancelled when the program quits.</summary>
+        public static CancellationToken exitCancellationToken => exitSource.Token;
+
+        /// <summary>The language of the machine's user interface (CultureInfo.CurrentUICulture).</summary>
+        public static SystemLanguage systemLanguage
+        {
+            get
+            {
+                var culture = CultureInfo.CurrentUICulture;
+                switch (culture.TwoLetterISOLanguageName)
+                {
+                    case "ja": return SystemLanguage.Japanese;
+                    case "en": return SystemLanguage.English;
+                    case "zh":
+                        return culture.Name.StartsWith("zh-Hant") || culture.Name is "zh-TW" or "zh-HK" or "zh-MO"
+                            ? SystemLanguage.ChineseTraditional
+                            : SystemLanguage.ChineseSimplified;
+                    default: return SystemLanguage.Unknown;
+                }
+            }
+        }
 
         private static string Folder(string name)
         {
@@ -31,5 +69,25 @@ namespace UnityEngine
                 _ = new HttpClient().GetAsync(uri).ContinueWith(t => t.Exception, System.Threading.Tasks.TaskScheduler.Default);
             }
         }
+
+        /// <summary>Cancels exitCancellationToken; the next run of the engine gets a fresh one (Engine.Quit).</summary>
+        internal static void Exit()
+        {
+            var source = exitSource;
+            exitSource = new CancellationTokenSource();
+            source.Cancel();
+        }
+    }
+
+    public static class SystemInfo
+    {
+        /// <summary>A stable identifier of this machine and user (a SHA-1 of their names, in hex).</summary>
+        public static string deviceUniqueIdentifier =>
+            Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(Environment.MachineName + "/" + Environment.UserName))).ToLowerInvariant();
+
+        public static string operatingSystem => RuntimeInformation.OSDescription;
+
+        /// <summary>The name the engine gives when it runs without a graphics device.</summary>
+        public static string graphicsDeviceName => "Null Device";
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Color (Unity engine): an RGBA colour in floats.
+// Stand-in for UnityEngine.Color and Color32 (Unity engine): an RGBA colour in floats, and in bytes.
 using System;
 using System.Globalization;
 
@@ -72,5 +72,22 @@ namespace UnityEngine
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
         public override string ToString() =>
             string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
+    }
+
+    [Serializable]
+    public struct Color32
+    {
+        public byte r;
+        public byte g;
+        public byte b;
+        public byte a;
+
+        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+
+        public static implicit operator Color32(Color c) =>
+            new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
+        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
+
+        private static byte ToByte(float f) => (byte)Mathf.RoundToInt(Mathf.Clamp01(f) * 255f);
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Events (Unity engine): the delegate types.
 namespace UnityEngine.Events
 {
+    public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 }

@@ -45,7 +45,19 @@ namespace UnityEngine
         public bool CompareTag(string tag) => this.tag == tag;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-        public Component AddComponent(Type componentType) => Engine.AddComponent(this, componentType);
+        /// <summary>Adds a component; a RectTransform (asked for, or required by a UI part) takes the place of a plain
+        /// Transform, as in the engine.</summary>
+        public Component AddComponent(Type componentType)
+        {
+            var transformTypes = componentType.GetCustomAttributes(typeof(RequireComponent), true)
+                .SelectMany(r => ((RequireComponent)r).Types).Append(componentType)
+                .Where(t => typeof(Transform).IsAssignableFrom(t));
+            foreach (var type in transformTypes)
+            {
+                if (!type.IsInstanceOfType(transform)) transform.ReplaceWith((Transform)Activator.CreateInstance(type, true));
+            }
+            return Engine.AddComponent(this, componentType);
+        }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
         public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);

@@ -1,7 +1,8 @@
-// Stand-in for Unity's immediate-mode GUI (Unity engine: GUI, GUILayout, GUIStyle, GUIContent, GUISkin): nothing is
-// drawn; a button or toolbar tab is pressed in the frame the console clicked its label (Terminal.ConsumeGuiClick), a
-// toggle flips when its label is clicked, fields keep the text the code passes. What the last frame drew is kept as
-// text lines that the console's `tree` prints.
+// Stand-in for Unity's immediate-mode GUI (Unity engine: GUI, GUILayout, GUIStyle, GUIContent, GUISkin, GUIUtility,
+// Event): nothing is drawn; a button or toolbar tab is pressed in the frame the console clicked its label
+// (Terminal.ConsumeGuiClick), a toggle flips when its label is clicked, fields keep the text the code passes. What the
+// last frame drew is kept as text lines that the console's `tree` prints. The clipboard is a string of the process;
+// the only event OnGUI sees is a repaint (the console's keys reach the code through Input).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -180,5 +181,24 @@ namespace UnityEngine
         public static void EndArea() { }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
+    }
+
+    public static class GUIUtility
+    {
+        /// <summary>The system clipboard: a string kept by the process.</summary>
+        public static string systemCopyBuffer { get; set; } = string.Empty;
+    }
+
+    public enum EventType { Repaint = 7, Used = 12, ValidateCommand = 13, ExecuteCommand = 14 }
+
+    public class Event
+    {
+        /// <summary>The event being handled: a repaint.</summary>
+        public static Event current => new Event();
+
+        public EventType type { get; private set; } = EventType.Repaint;
+        public string commandName => string.Empty;
+
+        public void Use() => type = EventType.Used;
     }
 }

@@ -36,6 +36,9 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => pressedThisFrame.Contains(key);
         public static bool GetKey(KeyCode key) => pressedThisFrame.Contains(key);
 
+        /// <summary>The text an input method is composing: none (the console types whole texts).</summary>
+        public static string compositionString => string.Empty;
+
         private static bool mouseClickedThisFrame;
         public static Vector3 mousePosition { get; private set; }
         public static bool GetMouseButtonDown(int button) => button == 0 && mouseClickedThisFrame;

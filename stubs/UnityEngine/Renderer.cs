@@ -1,10 +1,13 @@
-// Stand-in for UnityEngine.Material and the renderers (Unity engine): they keep the state the code sets (enabled,
-// material colour, trail colours) and draw nothing.
+// Stand-in for UnityEngine.Material, the renderers, lights, the audio listener and the cursor (Unity engine): they keep
+// the state the code sets (enabled, material colour, trail colours) and draw or play nothing.
 namespace UnityEngine
 {
     public class Material : Object
     {
         public Color color { get; set; } = Color.white;
+
+        /// <summary>A shader property: nothing is drawn, so nothing reads it.</summary>
+        public void SetFloat(string name, float value) { }
     }
 
     public class Renderer : Component
@@ -35,6 +38,9 @@ namespace UnityEngine
     {
         public LightShadows shadows { get; set; } = LightShadows.Soft;
     }
+
+    /// <summary>The ears of the scene (audio output is not played).</summary>
+    public class AudioListener : Behaviour { }
 
     public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
 

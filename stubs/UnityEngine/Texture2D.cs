@@ -1,7 +1,10 @@
-// Stand-in for UnityEngine.Texture, Texture2D, TextureFormat, ImageConversion and Font (Unity engine): a texture holds
-// the RGBA pixels that LoadImage decodes (PNG/JPG, through StbImageSharp); a font is a plain asset.
+// Stand-in for UnityEngine.Texture, Texture2D, TextureFormat, ImageConversion, Sprite and Font (Unity engine): a texture
+// holds the RGBA pixels that LoadImage decodes (PNG/JPG, through StbImageSharp) and EncodeToPNG writes (through
+// StbImageWriteSharp); a sprite and a font are plain assets.
 using System;
+using System.IO;
 using StbImageSharp;
+using StbImageWriteSharp;
 
 namespace UnityEngine
 {
@@ -20,10 +23,32 @@ namespace UnityEngine
     {
         internal byte[] rgba;
 
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear = false)
         {
             Resize(width, height, new byte[width * height * 4]);
         }
+
+        /// <summary>The pixels, row by row from the bottom.</summary>
+        public Color32[] GetPixels32()
+        {
+            var pixels = new Color32[width * height];
+            for (var i = 0; i < pixels.Length; i++) pixels[i] = new Color32(rgba[i * 4], rgba[i * 4 + 1], rgba[i * 4 + 2], rgba[i * 4 + 3]);
+            return pixels;
+        }
+
+        public void SetPixels32(Color32[] colors)
+        {
+            for (var i = 0; i < colors.Length; i++)
+            {
+                rgba[i * 4] = colors[i].r;
+                rgba[i * 4 + 1] = colors[i].g;
+                rgba[i * 4 + 2] = colors[i].b;
+                rgba[i * 4 + 3] = colors[i].a;
+            }
+        }
+
+        /// <summary>Uploads to the GPU in the engine: nothing to do here.</summary>
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 
         internal void Resize(int w, int h, byte[] pixels)
         {
@@ -42,7 +67,7 @@ namespace UnityEngine
             try
             {
                 StbImage.stbi_set_flip_vertically_on_load(1);
-                var image = ImageResult.FromMemory(data, ColorComponents.RedGreenBlueAlpha);
+                var image = ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
                 tex.Resize(image.Width, image.Height, image.Data);
                 return true;
             }
@@ -51,6 +76,21 @@ namespace UnityEngine
                 return false;
             }
         }
+
+        /// <summary>Encodes the pixels as a PNG (top row first).</summary>
+        public static byte[] EncodeToPNG(this Texture2D tex)
+        {
+            var rowBytes = tex.width * 4;
+            var topDown = new byte[tex.rgba.Length];
+            for (var y = 0; y < tex.height; y++) Array.Copy(tex.rgba, y * rowBytes, topDown, (tex.height - 1 - y) * rowBytes, rowBytes);
+            using var stream = new MemoryStream();
+            new ImageWriter().WritePng(topDown, tex.width, tex.height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, stream);
+            return stream.ToArray();
+        }
+    }
+
+    public class Sprite : Object
+    {
     }
 
     public class Font : Object

@@ -25,6 +25,36 @@ namespace UnityEngine
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
+        /// <summary>The place among the parent's children (among the roots, 0).</summary>
+        public int GetSiblingIndex() => parentTransform?.children.IndexOf(this) ?? 0;
+
+        public void SetSiblingIndex(int index)
+        {
+            if (parentTransform is null) return;
+            var siblings = parentTransform.children;
+            siblings.Remove(this);
+            siblings.Insert(System.Math.Clamp(index, 0, siblings.Count), this);
+        }
+
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+
+        /// <summary>Takes this transform's place (hierarchy and local TRS) on its GameObject: a RectTransform replaces the
+        /// Transform when a UI part comes onto a plain object.</summary>
+        internal void ReplaceWith(Transform replacement)
+        {
+            replacement.gameObject = gameObject;
+            replacement.localPosition = localPosition;
+            replacement.localRotation = localRotation;
+            replacement.localScale = localScale;
+            replacement.parentTransform = parentTransform;
+            if (parentTransform is not null) parentTransform.children[parentTransform.children.IndexOf(this)] = replacement;
+            replacement.children.AddRange(children);
+            foreach (var child in children) child.parentTransform = replacement;
+            children.Clear();
+            gameObject.components[0] = replacement;
+        }
+
         public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
@@ -90,6 +120,8 @@ namespace UnityEngine
             this.position = position;
             this.rotation = rotation;
         }
+
+        public void Rotate(float xAngle, float yAngle, float zAngle) => localRotation *= Quaternion.Euler(xAngle, yAngle, zAngle);
 
         public void LookAt(Vector3 worldPosition)
         {

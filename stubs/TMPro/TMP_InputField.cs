@@ -1,0 +1,85 @@
+// Stand-in for TextMeshPro's input field (Unity package com.unity.textmeshpro): it holds its text (cut to the character
+// limit) and fires onValueChanged when the text changes, by code as by the console's `type`, which then fires
+// onEndEdit. A pointer press focuses it with the caret after the text; the caret and selection are string positions.
+using System;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace TMPro
+{
+    public class TMP_InputField : Selectable, IPointerDownHandler
+    {
+        public enum CharacterValidation { None = 0, Integer = 1, Decimal = 2 }
+
+        public delegate char OnValidateInput(string text, int charIndex, char addedChar);
+
+        [Serializable]
+        public class OnChangeEvent : UnityEvent<string> { }
+
+        [Serializable]
+        public class SubmitEvent : UnityEvent<string> { }
+
+        private string textValue = string.Empty;
+        private int anchor;
+        private int focus;
+
+        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
+        public OnValidateInput onValidateInput { get; set; }
+        public TMP_Text textComponent { get; set; }
+        public CharacterValidation characterValidation { get; set; }
+        public int characterLimit { get; set; }
+        public bool readOnly { get; set; }
+        public bool multiLine { get; set; }
+        public bool isFocused { get; private set; }
+
+        public string text
+        {
+            get => textValue;
+            set
+            {
+                value ??= string.Empty;
+                if (characterLimit > 0 && value.Length > characterLimit) value = value.Substring(0, characterLimit);
+                if (value == textValue) return;
+                textValue = value;
+                anchor = Math.Min(anchor, value.Length);
+                focus = Math.Min(focus, value.Length);
+                onValueChanged.Invoke(value);
+            }
+        }
+
+        /// <summary>Where the selection starts (the caret when nothing is selected).</summary>
+        public int selectionStringAnchorPosition
+        {
+            get => anchor;
+            set => anchor = Math.Clamp(value, 0, textValue.Length);
+        }
+
+        /// <summary>Where the selection ends.</summary>
+        public int selectionStringFocusPosition
+        {
+            get => focus;
+            set => focus = Math.Clamp(value, 0, textValue.Length);
+        }
+
+        /// <summary>The caret: setting it clears the selection.</summary>
+        public int stringPosition
+        {
+            get => focus;
+            set => selectionStringAnchorPosition = selectionStringFocusPosition = value;
+        }
+
+        public void ActivateInputField()
+        {
+            if (IsInteractable() && isActiveAndEnabled) isFocused = true;
+        }
+
+        public void OnPointerDown(PointerEventData eventData)
+        {
+            ActivateInputField();
+            if (isFocused) stringPosition = textValue.Length;
+        }
+    }
+}

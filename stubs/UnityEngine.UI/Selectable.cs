@@ -1,0 +1,72 @@
+// Stand-in for the uGUI controls (Unity UI package): Selectable and its settings, Button (the console's `click` fires
+// onClick) and Scrollbar. A control can be used when it is interactable and no CanvasGroup above it says otherwise.
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public struct ColorBlock
+    {
+        public Color normalColor { get; set; }
+        public Color highlightedColor { get; set; }
+        public Color pressedColor { get; set; }
+        public Color selectedColor { get; set; }
+        public Color disabledColor { get; set; }
+        public float colorMultiplier { get; set; }
+        public float fadeDuration { get; set; }
+    }
+
+    public struct Navigation
+    {
+        public enum Mode { None = 0 }
+
+        public Mode mode { get; set; }
+    }
+
+    public class Selectable : MonoBehaviour
+    {
+        public enum Transition { ColorTint = 1 }
+
+        public bool interactable { get; set; } = true;
+        public Graphic targetGraphic { get; set; }
+        public Transition transition { get; set; } = Transition.ColorTint;
+        public ColorBlock colors { get; set; }
+        public Navigation navigation { get; set; }
+
+        /// <summary>Interactable, and every enabled CanvasGroup on this object and above lets it be used.</summary>
+        public bool IsInteractable()
+        {
+            if (!interactable) return false;
+            for (var t = transform; t != null; t = t.parent)
+            {
+                foreach (var group in t.GetComponents<CanvasGroup>())
+                {
+                    if (group.enabled && !group.interactable) return false;
+                }
+            }
+            return true;
+        }
+    }
+
+    public class Button : Selectable, IPointerClickHandler
+    {
+        [System.Serializable]
+        public class ButtonClickedEvent : UnityEvent { }
+
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+
+        public void OnPointerClick(PointerEventData eventData)
+        {
+            if (IsInteractable() && isActiveAndEnabled) onClick.Invoke();
+        }
+    }
+
+    [RequireComponent(typeof(RectTransform))]
+    public class Scrollbar : Selectable
+    {
+        public enum Direction { BottomToTop = 2 }
+
+        public RectTransform handleRect { get; set; }
+        public Direction direction { get; set; }
+    }
+}
