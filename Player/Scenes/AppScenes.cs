@@ -35,7 +35,7 @@ namespace Player
             var presenter = UI("ModularPopupPresenter", canvas.transform).AddComponent<Co_ModularPopupPresenter>();
             Set(presenter, "targetCanvas", canvas);
             Set(presenter, "popupPrefab", PopupPrefab(presenter.transform));
-            Scenes.AddWithLinks<Co_GenerationOverlay>(UI("GenerationOverlay", canvas.transform));
+            Panel<Co_GenerationOverlay>("GenerationOverlay", canvas.transform, "overlayGroup");
         }
 
         internal static void BuildHome()
@@ -45,7 +45,7 @@ namespace Player
             var optionsRoot = options.transform.Find("root");
             Set(options, "resolutionButtons", RM_DisplaySettings.Presets.Select((p, i) => Button("resolution" + i, optionsRoot)).ToArray());
             Set(options, "resolutionButtonLabels", options.transform.GetComponentsInChildren<Button>(true)
-                .Where(b => b.name.StartsWith("resolution")).Select(b => Text("Label", b.transform, b.name)).ToArray());
+                .Where(b => b.name.StartsWith("resolution")).Select((b, i) => Text("Label", b.transform, RM_DisplaySettings.Presets[i].Label)).ToArray());
             var confirmation = optionsRoot.Find("displayConfirmationRoot");
             foreach (var name in new[] { "displayConfirmationMessageText", "displayConfirmButton", "displayCancelButton" })
                 optionsRoot.Find(name).SetParent(confirmation, false);
@@ -67,16 +67,16 @@ namespace Player
         }
 
         /// <summary>A panel as the scene holds it: the component on an object that stays active, its serialized links
-        /// made by the scene helper, all of them under the panel's `root` (closed at first); a "...Label" text sits on
-        /// its button, and each button shows its Image and plays the button sounds.</summary>
-        private static T Panel<T>(string name, Transform parent) where T : Component
+        /// made by the scene helper, all of them under the panel's `root` (closed at first) or other root link; a
+        /// "...Label" text sits on its button, and each button shows its Image and plays the button sounds.</summary>
+        private static T Panel<T>(string name, Transform parent, string rootField = "root") where T : Component
         {
             var panel = Scenes.AddWithLinks<T>(UI(name, parent));
-            var root = panel.transform.Find("root");
+            var root = panel.transform.Find(rootField);
             var links = panel.transform.Cast<Transform>().Where(t => t != root).ToList();
             foreach (var link in links) link.SetParent(links.FirstOrDefault(b => b.name + "Label" == link.name) ?? root, false);
             foreach (var button in panel.GetComponentsInChildren<Button>(true)) Dress(button);
-            root.gameObject.SetActive(false);
+            root.gameObject.SetActive(rootField != "root");
             return panel;
         }
 

@@ -94,6 +94,8 @@ namespace StandIn
             Input.Clear();
             PlayerPrefs.Reload();
             Terminal.Clear();
+            Screen.SetResolution(1920, 1080, FullScreenMode.Windowed);
+            GUIUtility.systemCopyBuffer = string.Empty;
             QuitRequested = false;
             context.Drain();
             InstallContext();
@@ -339,13 +341,14 @@ namespace StandIn
 
         private static GameObject CloneTree(GameObject source, Transform parent, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(source.name) { tag = source.tag, layer = source.layer };
+            var go = new GameObject(source.name, source.transform.GetType()) { tag = source.tag, layer = source.layer };
             go.activeSelfValue = source.activeSelf;
             var t = go.transform;
             if (parent != null) t.SetParent(parent, false);
             t.localPosition = source.transform.localPosition;
             t.localRotation = source.transform.localRotation;
             t.localScale = source.transform.localScale;
+            CopyFields(source.transform, t, map, true);
             map[source] = go;
             map[source.transform] = t;
             foreach (var component in source.components.Where(c => c is not Transform)) map[component] = AddComponentRaw(go, component.GetType());
@@ -626,6 +629,7 @@ namespace StandIn
         public static void Quit()
         {
             foreach (var mb in behaviours.ToList()) SendMessage(mb, "OnApplicationQuit");
+            Application.Exit();
             foreach (var go in gameObjects.Where(g => g.transform.parent is null).ToList()) DestroyNow(go);
             QuitRequested = true;
         }

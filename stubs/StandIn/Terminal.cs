@@ -144,7 +144,7 @@ namespace StandIn
 
         private static void Click(string target, TextWriter output)
         {
-            var go = Engine.FindGameObject(target, false);
+            var go = Engine.FindGameObject(target, false) ?? LabelledSelectable(target);
             if (go != null)
             {
                 var downHandlers = Active(go.components.OfType<IPointerDownHandler>());
@@ -176,6 +176,11 @@ namespace StandIn
         }
 
         private static List<T> Active<T>(IEnumerable<T> handlers) => handlers.Where(h => !(h is Behaviour b) || b.isActiveAndEnabled).ToList();
+
+        /// <summary>The active control whose label (a text on it or under it) reads that text; the newest, which is drawn on top.</summary>
+        private static GameObject LabelledSelectable(string label) =>
+            Engine.FindObjects(typeof(Selectable), false).Cast<Component>()
+                .LastOrDefault(c => c.GetComponentsInChildren<Component>().Any(t => t.GetType().GetProperty("text")?.GetValue(t) as string == label))?.gameObject;
 
         private static void Type(string rest, TextWriter output)
         {
@@ -256,7 +261,7 @@ namespace StandIn
 
         private static void Print(GameObject go, int depth, TextWriter output)
         {
-            if (!go.activeInHierarchy) return;
+            if (!go.activeInHierarchy || go.GetComponent<CanvasGroup>() is CanvasGroup group && group.alpha <= 0f) return;
             var line = new StringBuilder(new string(' ', depth * 2)).Append(go.name);
             var components = go.components.Where(c => !(c is Transform)).ToList();
             if (components.Count > 0) line.Append(" [").Append(string.Join(", ", components.Select(c => c.GetType().Name))).Append(']');
