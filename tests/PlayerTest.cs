@@ -26,7 +26,7 @@ namespace Tests
             return output.ToString();
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             Engine.Reset();
             Directory.Delete(DataFolder, true);

@@ -40,6 +40,7 @@ namespace Player
 
         internal static void BuildHome()
         {
+            MainCamera().gameObject.AddComponent<AudioListener>();
             var canvas = Canvas("HomeCanvas").transform;
             var options = Panel<RM_HomeOptionsPanel>("OptionsPanel", canvas);
             var optionsRoot = options.transform.Find("root");

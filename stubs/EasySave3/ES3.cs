@@ -16,6 +16,7 @@ public static class ES3
     {
         ContractResolver = new FieldContractResolver(),
         ObjectCreationHandling = ObjectCreationHandling.Replace,
+        DateParseHandling = DateParseHandling.None,
     });
 
     public static void Save<T>(string key, T value, string filePath)
@@ -52,7 +53,9 @@ public static class ES3
     private static JObject Read(string filePath)
     {
         var path = FullPath(filePath);
-        return File.Exists(path) ? JObject.Parse(File.ReadAllText(path)) : new JObject();
+        if (!File.Exists(path)) return new JObject();
+        using var reader = new JsonTextReader(new StringReader(File.ReadAllText(path))) { DateParseHandling = DateParseHandling.None };
+        return JObject.Load(reader);
     }
 
     /// <summary>Fields as Unity serializes them (public or [SerializeField], not static or [NonSerialized]); no properties.</summary>
