@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Text;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 namespace StandIn
 {
@@ -143,19 +144,27 @@ namespace StandIn
 
         private static void Click(string target, TextWriter output)
         {
-            var go = Engine.FindGameObject(target, false);
+            var go = Engine.FindGameObject(target, false) ?? LabelledSelectable(target);
             if (go != null)
             {
-                var handlers = go.components.OfType<IPointerClickHandler>().Where(h => !(h is Behaviour b) || b.isActiveAndEnabled).ToList();
-                if (handlers.Count == 0 && go.GetComponent<Collider>() is Collider collider && Camera.main is Camera camera)
+                var downHandlers = Active(go.components.OfType<IPointerDownHandler>());
+                var handlers = Active(go.components.OfType<IPointerClickHandler>());
+                if (handlers.Count + downHandlers.Count == 0 && go.GetComponent<Collider>() is Collider collider && Camera.main is Camera camera)
                 {
                     // A world object: press the mouse over it, as a player would.
                     Input.ClickAt(camera.WorldToScreenPoint(collider.WorldCenter));
                     Engine.RunFrame();
                     return;
                 }
-                if (handlers.Count == 0) output.WriteLine($"click: '{target}' has nothing to click");
+                if (handlers.Count + downHandlers.Count == 0) output.WriteLine($"click: '{target}' has nothing to click");
+                if (go.GetComponent<Selectable>() is Selectable selectable)
+                {
+                    if (!selectable.IsInteractable()) output.WriteLine($"click: '{target}' is not interactable");
+                    else if (EventSystem.current != null) EventSystem.current.currentSelectedGameObject = go;
+                }
+                // The pointer goes down, then up over the same object: a click.
                 var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, clickCount = 1 };
+                foreach (var handler in downHandlers) handler.OnPointerDown(click);
                 foreach (var handler in handlers) handler.OnPointerClick(click);
                 Engine.RunFrame();
                 return;
@@ -165,6 +174,13 @@ namespace StandIn
             Engine.RunFrame();
             if (!guiClickTaken) output.WriteLine($"click: no active object or button named '{target}'");
         }
+
+        private static List<T> Active<T>(IEnumerable<T> handlers) => handlers.Where(h => !(h is Behaviour b) || b.isActiveAndEnabled).ToList();
+
+        /// <summary>The active control whose label (a text on it or under it) reads that text; the newest, which is drawn on top.</summary>
+        private static GameObject LabelledSelectable(string label) =>
+            Engine.FindObjects(typeof(Selectable), false).Cast<Component>()
+                .LastOrDefault(c => c.GetComponentsInChildren<Component>().Any(t => t.GetType().GetProperty("text")?.GetValue(t) as string == label))?.gameObject;
 
         private static void Type(string rest, TextWriter output)
         {
@@ -176,6 +192,11 @@ namespace StandIn
             if (field == null)
             {
                 output.WriteLine($"type: no active input field named '{target}'");
+                return;
+            }
+            if (field is Selectable selectable && !selectable.IsInteractable())
+            {
+                output.WriteLine($"type: '{target}' is not interactable");
                 return;
             }
             field.GetType().GetProperty("text").SetValue(field, text);
@@ -240,7 +261,7 @@ namespace StandIn
 
         private static void Print(GameObject go, int depth, TextWriter output)
         {
-            if (!go.activeInHierarchy) return;
+            if (!go.activeInHierarchy || go.GetComponent<CanvasGroup>() is CanvasGroup group && group.alpha <= 0f) return;
             var line = new StringBuilder(new string(' ', depth * 2)).Append(go.name);
             var components = go.components.Where(c => !(c is Transform)).ToList();
             if (components.Count > 0) line.Append(" [").Append(string.Join(", ", components.Select(c => c.GetType().Name))).Append(']');
@@ -257,7 +278,10 @@ namespace StandIn
             if (type.GetProperty("isOn")?.GetValue(component) is bool on) line.Append(on ? " on" : " off");
             var value = type.GetProperty("value")?.GetValue(component);
             if (value is float || value is int) line.Append(" value=").Append(Convert.ToString(value, CultureInfo.InvariantCulture));
-            if (type.GetProperty("interactable")?.GetValue(component) is false) line.Append(" (not interactable)");
+            if (component is Selectable selectable ? !selectable.IsInteractable() : type.GetProperty("interactable")?.GetValue(component) is false)
+            {
+                line.Append(" (not interactable)");
+            }
         }
     }
 }
