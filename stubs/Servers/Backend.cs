@@ -1,7 +1,9 @@
 // Stand-in for the app's cloud backend (the /app and /public paths under apiBaseUrl), served on loopback: it keeps
 // and returns what the app sends (consents, telemetry) and serves the legal terms version and the notices it is given.
+// The same listener also answers the other outside servers on their own paths (Backend.*.cs).
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -11,8 +13,29 @@ using Newtonsoft.Json.Linq;
 
 namespace Servers
 {
-    public sealed class Backend : IDisposable
+    public sealed partial class Backend : IDisposable
     {
+        /// <summary>A request as the handlers see it.</summary>
+        public sealed class Request
+        {
+            public string Method, Path, Body;
+            public NameValueCollection Query, Headers;
+            public JObject Json;
+            public string UserId => Headers["x-origin-user-id"];
+        }
+
+        /// <summary>What a handler answers: a status, a content type and the body's bytes.</summary>
+        public sealed class Reply
+        {
+            public int Status;
+            public string ContentType = "application/json; charset=utf-8";
+            public byte[] Body = Array.Empty<byte>();
+            public string Location;
+
+            public static Reply Json(int status, JObject json) => new Reply { Status = status, Body = Encoding.UTF8.GetBytes(json.ToString(Newtonsoft.Json.Formatting.None)) };
+            public static Reply Error(int status, string code) => Json(status, new JObject { ["ok"] = false, ["errorCode"] = code, ["message"] = code });
+        }
+
         private readonly HttpListener listener = new HttpListener();
         private readonly object gate = new object();
         private readonly List<JObject> notices = new List<JObject>();
@@ -58,60 +81,62 @@ namespace Servers
             {
                 return;
             }
-            var request = context.Request;
-            string body;
-            using (var reader = new StreamReader(request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
-            int status;
-            JObject reply;
-            lock (gate) (status, reply) = Handle(request.HttpMethod, request.Url.AbsolutePath, request.Headers["x-origin-user-id"], body);
-            var bytes = Encoding.UTF8.GetBytes(reply.ToString(Newtonsoft.Json.Formatting.None));
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json; charset=utf-8";
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            var request = new Request
+            {
+                Method = context.Request.HttpMethod,
+                Path = context.Request.Url.AbsolutePath,
+                Query = context.Request.QueryString,
+                Headers = context.Request.Headers,
+            };
+            using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) request.Body = reader.ReadToEnd();
+            Reply reply;
+            if (request.Body.StartsWith("{"))
+            {
+                try { request.Json = JObject.Parse(request.Body); }
+                catch (Newtonsoft.Json.JsonException) { request.Json = null; }
+            }
+            lock (gate) reply = Handle(request);
+            context.Response.StatusCode = reply.Status;
+            context.Response.ContentType = reply.ContentType;
+            if (reply.Location != null) context.Response.RedirectLocation = reply.Location;
+            context.Response.OutputStream.Write(reply.Body, 0, reply.Body.Length);
             context.Response.Close();
-            Logged?.Invoke($"{request.HttpMethod} {request.Url.PathAndQuery} {status}");
+            Logged?.Invoke($"{request.Method} {context.Request.Url.PathAndQuery} {reply.Status}");
         }
 
-        private (int, JObject) Handle(string method, string path, string userId, string body)
+        private Reply Handle(Request request)
         {
-            JObject json = null;
-            if (body.Length > 0)
-            {
-                try { json = JObject.Parse(body); }
-                catch (Newtonsoft.Json.JsonException) { return Error(400, "INVALID_JSON"); }
-            }
-            if (path.StartsWith("/app/") && string.IsNullOrWhiteSpace(userId)) return Error(401, "UNAUTHORIZED");
-            switch (method + " " + path)
+            if (request.Body.Length > 0 && request.Body.StartsWith("{") && request.Json == null) return Reply.Error(400, "INVALID_JSON");
+            if (request.Path.StartsWith("/app/") && string.IsNullOrWhiteSpace(request.UserId)) return Reply.Error(401, "UNAUTHORIZED");
+            var json = request.Json;
+            switch (request.Method + " " + request.Path)
             {
                 case "GET /public/legal-terms":
-                    return (200, new JObject { ["ok"] = true, ["requiredVersion"] = TermsVersion, ["currentVersion"] = TermsVersion, ["nextVersion"] = "", ["nextEffectiveAtIso"] = "" });
+                    return Reply.Json(200, new JObject { ["ok"] = true, ["requiredVersion"] = TermsVersion, ["currentVersion"] = TermsVersion, ["nextVersion"] = "", ["nextEffectiveAtIso"] = "" });
                 case "POST /public/legal-consent":
                 case "POST /app/legal-consent":
-                    if (json == null || (string)json["version"] != TermsVersion) return Error(400, "LEGAL_VERSION_MISMATCH");
-                    if (string.IsNullOrWhiteSpace((string)json["installId"])) return Error(400, "INSTALL_ID_REQUIRED");
-                    json["userId"] = userId ?? "";
+                    if (json == null || (string)json["version"] != TermsVersion) return Reply.Error(400, "LEGAL_VERSION_MISMATCH");
+                    if (string.IsNullOrWhiteSpace((string)json["installId"])) return Reply.Error(400, "INSTALL_ID_REQUIRED");
+                    json["userId"] = request.UserId ?? "";
                     json["acceptedAtIso"] = DateTime.UtcNow.ToString("o");
                     consents.Add(json);
-                    return (200, new JObject { ["ok"] = true });
+                    return Reply.Json(200, new JObject { ["ok"] = true });
                 case "GET /public/notices":
-                    return (200, new JObject { ["ok"] = true, ["notices"] = new JArray(notices) });
+                    return Reply.Json(200, new JObject { ["ok"] = true, ["notices"] = new JArray(notices) });
                 case "POST /app/telemetry":
-                    if (json == null) return Error(400, "INVALID_JSON");
-                    json["userId"] = userId;
+                    if (json == null) return Reply.Error(400, "INVALID_JSON");
+                    json["userId"] = request.UserId;
                     telemetry.Add(json);
-                    return (200, new JObject { ["ok"] = true });
+                    return Reply.Json(200, new JObject { ["ok"] = true });
                 case "GET /app/me":
-                    return (200, new JObject { ["user"] = new JObject { ["userId"] = userId, ["authMode"] = "guest", ["supportId"] = SupportIdOf(userId) } });
+                    return Reply.Json(200, new JObject { ["user"] = new JObject { ["userId"] = request.UserId, ["authMode"] = "guest", ["supportId"] = SupportIdOf(request.UserId) } });
                 default:
-                    return Error(404, "NOT_FOUND");
+                    return Reply.Error(404, "NOT_FOUND");
             }
         }
 
         /// <summary>The support ID the backend issues for a user: stable, short and readable over the phone.</summary>
         private static string SupportIdOf(string userId) =>
             "S-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(userId))).Substring(0, 10);
-
-        private static (int, JObject) Error(int status, string code) =>
-            (status, new JObject { ["ok"] = false, ["errorCode"] = code, ["message"] = code });
     }
 }
