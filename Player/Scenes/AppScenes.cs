@@ -13,7 +13,7 @@ namespace Player
 {
     /// <summary>The app's scenes (area D): Boot holds the object tagged "SceneManager" (Co_SceneManager), which loads
     /// Share; Share holds what every screen shares (popups, the generation overlay, saved data, sounds, the event
-    /// system); VTuberHome holds the home screen's panels.</summary>
+    /// system); VTuberHome holds the home screen's panels (and the point shop).</summary>
     internal static class AppScenes
     {
         internal static void BuildBoot()
@@ -64,6 +64,7 @@ namespace Player
 
             Title(Panel<RM_HomeNoticePanel>("NoticePanel", canvas).transform.Find("root"), "お知らせ");
             Panel<RM_AituberModalWindow>("ModalWindow", canvas);
+            Panel<RM_SteamShopController>("ShopPanel", canvas);
             Panel<RM_LegalConsentGate>("LegalConsentGate", canvas).transform.Find("root").gameObject.SetActive(true);
         }
 

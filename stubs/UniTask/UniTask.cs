@@ -155,6 +155,8 @@ namespace Cysharp.Threading.Tasks
         public UniTask<T> Task => new UniTask<T>(source.Task);
 
         public bool TrySetResult(T result) => source.TrySetResult(result);
+
+        public bool TrySetCanceled(CancellationToken cancellationToken = default) => source.TrySetCanceled(cancellationToken);
     }
 }
 

@@ -22,6 +22,20 @@ namespace Cysharp.Threading.Tasks
         public static UniTask<T> AttachExternalCancellation<T>(this UniTask<T> task, CancellationToken cancellationToken) =>
             new UniTask<T>((task.task ?? Task.FromResult(default(T))).WaitAsync(cancellationToken));
 
+        /// <summary>Completes with true instead of throwing when the task is cancelled.</summary>
+        public static async UniTask<bool> SuppressCancellationThrow(this UniTask task)
+        {
+            try
+            {
+                await task;
+                return false;
+            }
+            catch (OperationCanceledException)
+            {
+                return true;
+            }
+        }
+
         private static void LogFault(Task task) =>
             task?.ContinueWith(t => Debug.LogException(t.Exception.InnerException), CancellationToken.None,
                 TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);

@@ -13,10 +13,13 @@ namespace UnityEngine
         RGBA32 = 4,
     }
 
+    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+
     public class Texture : Object
     {
         public int width { get; protected set; }
         public int height { get; protected set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
 
     public class Texture2D : Texture
@@ -44,6 +47,21 @@ namespace UnityEngine
                 rgba[i * 4 + 1] = colors[i].g;
                 rgba[i * 4 + 2] = colors[i].b;
                 rgba[i * 4 + 3] = colors[i].a;
+            }
+        }
+
+        /// <summary>Copies pixels of the active RenderTexture (rows from the bottom) into the texture at (x, y).</summary>
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            var from = RenderTexture.active;
+            for (var y = 0; y < (int)source.height; y++)
+            {
+                for (var x = 0; x < (int)source.width; x++)
+                {
+                    int sx = (int)source.x + x, sy = (int)source.y + y, dx = destX + x, dy = destY + y;
+                    if (sx >= from.width || sy >= from.height || dx >= width || dy >= height) continue;
+                    Array.Copy(from.rgba, (sy * from.width + sx) * 4, rgba, (dy * width + dx) * 4, 4);
+                }
             }
         }
 
@@ -80,12 +98,25 @@ namespace UnityEngine
         /// <summary>Encodes the pixels as a PNG (top row first).</summary>
         public static byte[] EncodeToPNG(this Texture2D tex)
         {
+            using var stream = new MemoryStream();
+            new ImageWriter().WritePng(TopDown(tex), tex.width, tex.height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, stream);
+            return stream.ToArray();
+        }
+
+        /// <summary>Encodes the pixels as a JPG of that quality (top row first, no alpha).</summary>
+        public static byte[] EncodeToJPG(this Texture2D tex, int quality = 75)
+        {
+            using var stream = new MemoryStream();
+            new ImageWriter().WriteJpg(TopDown(tex), tex.width, tex.height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, stream, quality);
+            return stream.ToArray();
+        }
+
+        private static byte[] TopDown(Texture2D tex)
+        {
             var rowBytes = tex.width * 4;
             var topDown = new byte[tex.rgba.Length];
             for (var y = 0; y < tex.height; y++) Array.Copy(tex.rgba, y * rowBytes, topDown, (tex.height - 1 - y) * rowBytes, rowBytes);
-            using var stream = new MemoryStream();
-            new ImageWriter().WritePng(topDown, tex.width, tex.height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, stream);
-            return stream.ToArray();
+            return topDown;
         }
     }
 

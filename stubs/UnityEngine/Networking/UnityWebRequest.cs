@@ -22,6 +22,8 @@ namespace UnityEngine.Networking
             DataProcessingError,
         }
 
+        public const string kHttpVerbPUT = "PUT";
+
         private static readonly HttpClient client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         private readonly string url;
         private readonly string method;
@@ -41,6 +43,9 @@ namespace UnityEngine.Networking
         public Result result { get; private set; }
         public long responseCode { get; private set; }
         public string error { get; private set; }
+
+        /// <summary>The body arrives whole: 0 until the request ends, then 1.</summary>
+        public float downloadProgress => result == Result.InProgress ? 0f : 1f;
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandlerBuffer() };
 

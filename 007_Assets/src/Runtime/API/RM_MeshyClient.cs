@@ -210,7 +210,7 @@ public static class RM_MeshyClient
             // 70% まで生成に使っていたので、残り30%を DL へ
             progress?.Report(0.7f + 0.3f * Mathf.Clamp01(p));
         });
-        string savedPath = await RM_RuntimeDownloader.DownloadGlbAsync(glbUrl, prefix: "meshy_" + id, progress: dlProgress, ct: ct);
+        string savedPath = await RM_RuntimeDownloader.DownloadGlbAsync(glbUrl, fileName: "meshy_" + id, progress: dlProgress, ct: ct);
         return savedPath;
     }
 
@@ -663,7 +663,7 @@ public static class RM_MeshyClient
 
         // 4) ダウンロード & 保存
         var dlProgress = new Progress<float>(p => progress?.Report(Mathf.Clamp01(p)));
-        var savedPath = await RM_RuntimeDownloader.DownloadGlbAsync(animUrl, prefix: doAnimate ? $"meshy_anim_{actionId}_{rigId}" : "meshy_rigged_" + rigId, progress: dlProgress, ct: ct);
+        var savedPath = await RM_RuntimeDownloader.DownloadGlbAsync(animUrl, fileName: doAnimate ? $"meshy_anim_{actionId}_{rigId}" : "meshy_rigged_" + rigId, progress: dlProgress, ct: ct);
         return savedPath;
     }
 
@@ -1110,11 +1110,11 @@ public static class RM_MeshyClient
 
         if (!string.IsNullOrEmpty(riggedUrl))
         {
-            res.riggedPath = await RM_RuntimeDownloader.DownloadGlbAsync(riggedUrl, prefix: $"meshy_rigged_{rigId}", progress: dlProgress, ct: ct);
+            res.riggedPath = await RM_RuntimeDownloader.DownloadGlbAsync(riggedUrl, fileName: $"meshy_rigged_{rigId}", progress: dlProgress, ct: ct);
         }
         if (!string.IsNullOrEmpty(basicUrl))
         {
-            res.basicAnimPath = await RM_RuntimeDownloader.DownloadGlbAsync(basicUrl, prefix: $"meshy_basic_{rigId}", progress: dlProgress, ct: ct);
+            res.basicAnimPath = await RM_RuntimeDownloader.DownloadGlbAsync(basicUrl, fileName: $"meshy_basic_{rigId}", progress: dlProgress, ct: ct);
         }
 
         // 3) animation（任意）
@@ -1127,7 +1127,7 @@ public static class RM_MeshyClient
                 if (okA && !string.IsNullOrEmpty(animOutputUrl))
                 {
                     var dlA = new Progress<float>(p => progress?.Report(0.9f + 0.1f * Mathf.Clamp01(p)));
-                    res.animationPath = await RM_RuntimeDownloader.DownloadGlbAsync(animOutputUrl, prefix: $"meshy_anim_{actionId}_{rigId}", progress: dlA, ct: ct);
+                    res.animationPath = await RM_RuntimeDownloader.DownloadGlbAsync(animOutputUrl, fileName: $"meshy_anim_{actionId}_{rigId}", progress: dlA, ct: ct);
                 }
                 else
                 {

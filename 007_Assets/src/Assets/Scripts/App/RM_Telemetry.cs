@@ -21,6 +21,12 @@ public static class RM_Telemetry
         Send("info", eventName, string.Empty, string.Empty, props);
     }
 
+    /// <summary>利用の節目（キャラの有効化など）を記録するイベント。</summary>
+    public static void TrackEvent(string eventName, params (string, object)[] props)
+    {
+        Send("event", eventName, string.Empty, string.Empty, props);
+    }
+
     public static void TrackWarning(string eventName, params (string, object)[] props)
     {
         Send("warning", eventName, string.Empty, string.Empty, props);

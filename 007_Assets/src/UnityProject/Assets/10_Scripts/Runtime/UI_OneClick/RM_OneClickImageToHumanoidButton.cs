@@ -2462,7 +2462,7 @@ public class RM_OneClickImageToHumanoidButton : MonoBehaviour
             url,
             Path.Combine("meshy", "fbx"),
             fileStem,
-            ext: ".fbx",
+            extension: ".fbx",
             progress: null,
             ct: ct);
     }

@@ -61,7 +61,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
                 ".mp4",
                 null,
                 destroyCancellationToken,
-                retryCount: 2);
+                retry: 2);
 
             if (string.IsNullOrWhiteSpace(localVideoPath))
             {
@@ -124,7 +124,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
                 ".wav",
                 null,
                 destroyCancellationToken,
-                retryCount: 2) ?? string.Empty;
+                retry: 2) ?? string.Empty;
         }
 
         RM_MeshySave.StreamingGeneratedVideo saved = RM_MeshySave.UpsertStreamingGeneratedVideo(

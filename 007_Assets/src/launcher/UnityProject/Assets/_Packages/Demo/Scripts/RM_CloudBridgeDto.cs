@@ -389,6 +389,23 @@ public sealed class RM_CloudAituberGenerationJob
     public RM_GenerationSupportFailure supportFailure;
     public bool supportCanResume;
     public int supportRevision;
+    public bool modelGenerationReady;
+    public long meshySubmittedAtMilliseconds;
+    public double pollAfterSec;
+    public RM_CloudAituberGenerationResult result;
+    public RM_CloudAituberGenerationError lastError;
+}
+
+[Serializable]
+public sealed class RM_CloudAituberGenerationResult
+{
+    public string characterId;
+}
+
+[Serializable]
+public sealed class RM_CloudAituberGenerationError
+{
+    public string message;
 }
 
 [Serializable]
