@@ -1,6 +1,7 @@
-// Stand-in for the app's cloud backend (the /app and /public paths under apiBaseUrl), served on loopback: it keeps
-// and returns what the app sends (consents, telemetry) and serves the legal terms version and the notices it is given.
-// The same listener also answers the other outside servers on their own paths (Backend.*.cs).
+// Stand-in for the app's cloud backend (the /app, /public, /streaming and /health paths under apiBaseUrl), served on
+// loopback: it keeps and returns what the app sends (consents, telemetry, jobs, characters, uploads) and serves the legal
+// terms version and the notices it is given. The same listener also answers the other outside servers on their own
+// paths: Cognito sign-in (Backend.Cognito.cs) and the Meshy API (Backend.Meshy.cs); result files are served under /files.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -19,9 +20,15 @@ namespace Servers
         public sealed class Request
         {
             public string Method, Path, Body;
+            public byte[] Raw;
             public NameValueCollection Query, Headers;
             public JObject Json;
-            public string UserId => Headers["x-origin-user-id"];
+
+            /// <summary>The user of an /app or /streaming request: the Cognito token's sub, else the x-origin-user-id header.</summary>
+            public string UserId;
+
+            /// <summary>"cognito" when a token this server issued names the user, else "guest".</summary>
+            public string AuthMode;
         }
 
         /// <summary>What a handler answers: a status, a content type and the body's bytes.</summary>
@@ -33,7 +40,10 @@ namespace Servers
             public string Location;
 
             public static Reply Json(int status, JObject json) => new Reply { Status = status, Body = Encoding.UTF8.GetBytes(json.ToString(Newtonsoft.Json.Formatting.None)) };
-            public static Reply Error(int status, string code) => Json(status, new JObject { ["ok"] = false, ["errorCode"] = code, ["message"] = code });
+            public static Reply Error(int status, string code) => Json(status, new JObject { ["ok"] = false, ["errorCode"] = code, ["error"] = code, ["message"] = code });
+            public static Reply Bytes(string contentType, byte[] body) => new Reply { Status = 200, ContentType = contentType, Body = body };
+            public static Reply Html(string text) => Bytes("text/html; charset=utf-8", Encoding.UTF8.GetBytes($"<!doctype html><html><body><p>{WebUtility.HtmlEncode(text)}</p></body></html>"));
+            public static Reply Redirect(string location) => new Reply { Status = 302, ContentType = "text/plain", Location = location };
         }
 
         private readonly HttpListener listener = new HttpListener();
@@ -41,6 +51,7 @@ namespace Servers
         private readonly List<JObject> notices = new List<JObject>();
         private readonly List<JObject> telemetry = new List<JObject>();
         private readonly List<JObject> consents = new List<JObject>();
+        private readonly Dictionary<string, (byte[] Bytes, string Type)> files = new Dictionary<string, (byte[] Bytes, string Type)>();
 
         public Backend(int port)
         {
@@ -88,7 +99,12 @@ namespace Servers
                 Query = context.Request.QueryString,
                 Headers = context.Request.Headers,
             };
-            using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) request.Body = reader.ReadToEnd();
+            using (var body = new MemoryStream())
+            {
+                context.Request.InputStream.CopyTo(body);
+                request.Raw = body.ToArray();
+            }
+            request.Body = Encoding.UTF8.GetString(request.Raw);
             Reply reply;
             if (request.Body.StartsWith("{"))
             {
@@ -106,8 +122,11 @@ namespace Servers
 
         private Reply Handle(Request request)
         {
-            if (request.Body.Length > 0 && request.Body.StartsWith("{") && request.Json == null) return Reply.Error(400, "INVALID_JSON");
-            if (request.Path.StartsWith("/app/") && string.IsNullOrWhiteSpace(request.UserId)) return Reply.Error(401, "UNAUTHORIZED");
+            if (request.Json == null && request.Body.StartsWith("{") && !request.Path.StartsWith("/uploads/")) return Reply.Error(400, "INVALID_JSON");
+            if (request.Path.StartsWith("/oauth2/") || request.Path == "/logout") return HandleCognito(request);
+            if (request.Path.StartsWith("/openapi/v1/")) return HandleMeshy(request);
+            if (request.Method == "GET" && files.TryGetValue(request.Path, out var file)) return Reply.Bytes(file.Type, file.Bytes);
+            if ((request.Path.StartsWith("/app/") || request.Path.StartsWith("/streaming/")) && !Authenticate(request)) return Reply.Error(401, "UNAUTHORIZED");
             var json = request.Json;
             switch (request.Method + " " + request.Path)
             {
@@ -117,8 +136,8 @@ namespace Servers
                 case "POST /app/legal-consent":
                     if (json == null || (string)json["version"] != TermsVersion) return Reply.Error(400, "LEGAL_VERSION_MISMATCH");
                     if (string.IsNullOrWhiteSpace((string)json["installId"])) return Reply.Error(400, "INSTALL_ID_REQUIRED");
-                    json["userId"] = request.UserId ?? "";
-                    json["acceptedAtIso"] = DateTime.UtcNow.ToString("o");
+                    json["userId"] = request.UserId ?? request.Headers["x-origin-user-id"] ?? "";
+                    json["acceptedAtIso"] = Now();
                     consents.Add(json);
                     return Reply.Json(200, new JObject { ["ok"] = true });
                 case "GET /public/notices":
@@ -129,11 +148,56 @@ namespace Servers
                     telemetry.Add(json);
                     return Reply.Json(200, new JObject { ["ok"] = true });
                 case "GET /app/me":
-                    return Reply.Json(200, new JObject { ["user"] = new JObject { ["userId"] = request.UserId, ["authMode"] = "guest", ["supportId"] = SupportIdOf(request.UserId) } });
+                    return Reply.Json(200, new JObject { ["user"] = new JObject { ["userId"] = request.UserId, ["authMode"] = request.AuthMode, ["supportId"] = SupportIdOf(request.UserId) } });
                 default:
-                    return Reply.Error(404, "NOT_FOUND");
+                    return HandleApp(request);
             }
         }
+
+        /// <summary>
+        /// Finds the user of a request: a Bearer token must be a live access token this server issued (its sub is the
+        /// user); without one the x-origin-user-id header names a guest. False when neither names a user.
+        /// </summary>
+        private bool Authenticate(Request request)
+        {
+            var authorization = request.Headers["Authorization"] ?? string.Empty;
+            if (authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
+            {
+                request.UserId = SubjectOf(authorization.Substring(7).Trim());
+                request.AuthMode = "cognito";
+                return request.UserId != null;
+            }
+            request.UserId = request.Headers["x-origin-user-id"];
+            request.AuthMode = "guest";
+            return !string.IsNullOrWhiteSpace(request.UserId);
+        }
+
+        /// <summary>Keeps a file served by GET /files/{folder}/{name} and returns its asset reference {url, fileName, contentType, ...}.</summary>
+        private JObject AddFile(string folder, string name, byte[] bytes, string contentType)
+        {
+            var path = $"/files/{folder}/{name}";
+            files[path] = (bytes, contentType);
+            return new JObject
+            {
+                ["url"] = BaseUrl + path,
+                ["fileName"] = name,
+                ["contentType"] = contentType,
+                ["suggestedKey"] = $"{folder}/{name}",
+                ["localPath"] = "",
+                ["existsLocally"] = false,
+            };
+        }
+
+        /// <summary>The bytes of a file this server serves (by its URL), of a data URI, or null.</summary>
+        private byte[] BytesOf(string urlOrDataUri)
+        {
+            if (urlOrDataUri != null && urlOrDataUri.StartsWith(BaseUrl + "/") && files.TryGetValue(urlOrDataUri.Substring(BaseUrl.Length), out var file)) return file.Bytes;
+            return Artefacts.FromDataUri(urlOrDataUri);
+        }
+
+        private static string NewId(string prefix) => prefix + "_" + Guid.NewGuid().ToString("N").Substring(0, 16);
+
+        private static string Now() => DateTime.UtcNow.ToString("o");
 
         /// <summary>The support ID the backend issues for a user: stable, short and readable over the phone.</summary>
         private static string SupportIdOf(string userId) =>

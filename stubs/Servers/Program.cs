@@ -1,5 +1,6 @@
 // The stand-in servers as one console program: `dotnet run --project stubs/Servers -- [--port N] [--notices file.json]
-// [--terms-version V]` serves the backend on 127.0.0.1 until it is stopped (Ctrl+C), printing each request it answers.
+// [--terms-version V]` serves the backend, Cognito and Meshy on 127.0.0.1 until it is stopped (Ctrl+C), printing the
+// settings that point the app at it, then each request it answers.
 using System;
 using System.IO;
 using System.Net;
@@ -30,7 +31,10 @@ namespace Servers
             if (termsVersion != null) backend.TermsVersion = termsVersion;
             if (noticesFile != null) backend.AddNotices(JArray.Parse(File.ReadAllText(noticesFile)));
             backend.Logged += line => Console.WriteLine(line);
-            Console.WriteLine($"backend on {backend.BaseUrl} (set ORIGIN_CLOUD_API_BASE_URL={backend.BaseUrl})");
+            Console.WriteLine($"backend on {backend.BaseUrl}; point the app at it with:");
+            Console.WriteLine($"  ORIGIN_CLOUD_API_BASE_URL={backend.BaseUrl}");
+            Console.WriteLine($"  ORIGIN_COGNITO_DOMAIN={backend.BaseUrl} ORIGIN_COGNITO_APP_CLIENT_ID=<any>");
+            Console.WriteLine($"  RM_MeshySettings.baseUrl={backend.BaseUrl} MESHY_API_KEY=<any>");
             System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
             return 0;
         }
