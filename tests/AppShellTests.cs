@@ -14,26 +14,11 @@ namespace Tests
 {
     /// <summary>Area D, jobs D1 to D9: the app's start, its Share and VTuberHome scenes and the shell's services,
     /// against the stand-in backend on a loopback port of the test's own.</summary>
-    public class AppShellTests : PlayerTest
+    public class AppShellTests : BackendTest
     {
-        private readonly Servers.Backend backend = new Servers.Backend(Servers.Program.FreePort());
-        private readonly StringWriter console = new StringWriter();
-        private readonly TextWriter standardOutput = Console.Out;
-
-        public AppShellTests()
-        {
-            Environment.SetEnvironmentVariable("ORIGIN_CLOUD_API_BASE_URL", backend.BaseUrl);
-            Console.SetOut(console);
-            RM_Locale.Set(RM_Language.Japanese);
-        }
-
         public override void Dispose()
         {
             RM_ObsStreamService.SetEnabled(false);
-            RM_SupportId.Clear();
-            Console.SetOut(standardOutput);
-            Environment.SetEnvironmentVariable("ORIGIN_CLOUD_API_BASE_URL", null);
-            backend.Dispose();
             base.Dispose();
         }
 
@@ -45,8 +30,6 @@ namespace Tests
             Until(() => RM_TermsConsentService.EffectiveRequiredVersion == backend.TermsVersion);
             if (agree) Type("click 同意してはじめる");
         }
-
-        private static void Until(Func<bool> condition) => Assert.True(Engine.RunUntil(condition, 60f), "timed out");
 
         private static string Text(string path) => GameObject.Find(path).GetComponent<TMP_Text>().text;
 
@@ -208,8 +191,7 @@ namespace Tests
             Assert.Equal(1600, Screen.width);
 
             Assert.Equal("ログインすると表示されます", Text("supportIdText"));
-            var config = RM_CloudStreamingSettings.Load().BuildApiConfig();
-            RM_SupportId.EnsureAsync(config, default).Forget();
+            RM_SupportId.EnsureAsync(Config(), default).Forget();
             Until(() => RM_SupportId.Current.Length > 0);
             Assert.Equal(RM_SupportId.Current, Text("supportIdText"));
             Type("click copySupportIdButton");

@@ -93,6 +93,10 @@ namespace UnityEngine
             {
                 return false;
             }
+            finally
+            {
+                StbImage.stbi_set_flip_vertically_on_load(0);
+            }
         }
 
         /// <summary>Encodes the pixels as a PNG (top row first).</summary>

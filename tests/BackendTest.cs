@@ -1,0 +1,58 @@
+using System;
+using System.IO;
+using StandIn;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>A Player test with the stand-in servers on a loopback port of its own, the app's settings pointed at
+    /// them, and what the program prints (OpenURL...) kept.</summary>
+    public abstract class BackendTest : PlayerTest
+    {
+        protected readonly Servers.Backend backend = new Servers.Backend(Servers.Program.FreePort());
+        protected readonly StringWriter console = new StringWriter();
+        private readonly TextWriter standardOutput = Console.Out;
+
+        protected BackendTest()
+        {
+            Environment.SetEnvironmentVariable("ORIGIN_CLOUD_API_BASE_URL", backend.BaseUrl);
+            Environment.SetEnvironmentVariable("ORIGIN_COGNITO_DOMAIN", backend.BaseUrl);
+            Environment.SetEnvironmentVariable("ORIGIN_COGNITO_APP_CLIENT_ID", "app-client");
+            Console.SetOut(console);
+            RM_Locale.Set(RM_Language.Japanese);
+        }
+
+        public override void Dispose()
+        {
+            RM_CognitoAuthSession.SignOut(false);
+            RM_PointWallet.ClearForSignOut();
+            RM_SupportId.Clear();
+            Console.SetOut(standardOutput);
+            foreach (var name in new[] { "ORIGIN_CLOUD_API_BASE_URL", "ORIGIN_COGNITO_DOMAIN", "ORIGIN_COGNITO_APP_CLIENT_ID" })
+                Environment.SetEnvironmentVariable(name, null);
+            backend.Dispose();
+            base.Dispose();
+        }
+
+        /// <summary>The app's backend settings, as its screens build them.</summary>
+        protected static RM_CloudStreamingApiConfig Config() => RM_CloudStreamingSettings.Load().BuildApiConfig();
+
+        protected static void Until(Func<bool> condition) => Assert.True(Engine.RunUntil(condition, 60f), "timed out");
+
+        /// <summary>Runs frames until the task is done.</summary>
+        protected static void Await(Cysharp.Threading.Tasks.UniTask task)
+        {
+            var awaiter = task.GetAwaiter();
+            Until(() => awaiter.IsCompleted);
+            awaiter.GetResult();
+        }
+
+        /// <summary>Runs frames until the task is done and returns its result.</summary>
+        protected static T Await<T>(Cysharp.Threading.Tasks.UniTask<T> task)
+        {
+            var awaiter = task.GetAwaiter();
+            Until(() => awaiter.IsCompleted);
+            return awaiter.GetResult();
+        }
+    }
+}
