@@ -1,7 +1,10 @@
-// Stand-in for the app's cloud backend (the /app and /public paths under apiBaseUrl), served on loopback: it keeps
-// and returns what the app sends (consents, telemetry) and serves the legal terms version and the notices it is given.
+// Stand-in for the app's cloud backend (the /app, /public, /streaming and /health paths under apiBaseUrl), served on
+// loopback: it keeps and returns what the app sends (consents, telemetry, jobs, characters, uploads) and serves the legal
+// terms version and the notices it is given. The same listener also answers the other outside servers on their own
+// paths: Cognito sign-in (Backend.Cognito.cs) and the Meshy API (Backend.Meshy.cs); result files are served under /files.
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -11,13 +14,44 @@ using Newtonsoft.Json.Linq;
 
 namespace Servers
 {
-    public sealed class Backend : IDisposable
+    public sealed partial class Backend : IDisposable
     {
+        /// <summary>A request as the handlers see it.</summary>
+        public sealed class Request
+        {
+            public string Method, Path, Body;
+            public byte[] Raw;
+            public NameValueCollection Query, Headers;
+            public JObject Json;
+
+            /// <summary>The user of an /app or /streaming request: the Cognito token's sub, else the x-origin-user-id header.</summary>
+            public string UserId;
+
+            /// <summary>"cognito" when a token this server issued names the user, else "guest".</summary>
+            public string AuthMode;
+        }
+
+        /// <summary>What a handler answers: a status, a content type and the body's bytes.</summary>
+        public sealed class Reply
+        {
+            public int Status;
+            public string ContentType = "application/json; charset=utf-8";
+            public byte[] Body = Array.Empty<byte>();
+            public string Location;
+
+            public static Reply Json(int status, JObject json) => new Reply { Status = status, Body = Encoding.UTF8.GetBytes(json.ToString(Newtonsoft.Json.Formatting.None)) };
+            public static Reply Error(int status, string code) => Json(status, new JObject { ["ok"] = false, ["errorCode"] = code, ["error"] = code, ["message"] = code });
+            public static Reply Bytes(string contentType, byte[] body) => new Reply { Status = 200, ContentType = contentType, Body = body };
+            public static Reply Html(string text) => Bytes("text/html; charset=utf-8", Encoding.UTF8.GetBytes($"<!doctype html><html><body><p>{WebUtility.HtmlEncode(text)}</p></body></html>"));
+            public static Reply Redirect(string location) => new Reply { Status = 302, ContentType = "text/plain", Location = location };
+        }
+
         private readonly HttpListener listener = new HttpListener();
         private readonly object gate = new object();
         private readonly List<JObject> notices = new List<JObject>();
         private readonly List<JObject> telemetry = new List<JObject>();
         private readonly List<JObject> consents = new List<JObject>();
+        private readonly Dictionary<string, (byte[] Bytes, string Type)> files = new Dictionary<string, (byte[] Bytes, string Type)>();
 
         public Backend(int port)
         {
@@ -58,60 +92,115 @@ namespace Servers
             {
                 return;
             }
-            var request = context.Request;
-            string body;
-            using (var reader = new StreamReader(request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
-            int status;
-            JObject reply;
-            lock (gate) (status, reply) = Handle(request.HttpMethod, request.Url.AbsolutePath, request.Headers["x-origin-user-id"], body);
-            var bytes = Encoding.UTF8.GetBytes(reply.ToString(Newtonsoft.Json.Formatting.None));
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json; charset=utf-8";
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            var request = new Request
+            {
+                Method = context.Request.HttpMethod,
+                Path = context.Request.Url.AbsolutePath,
+                Query = context.Request.QueryString,
+                Headers = context.Request.Headers,
+            };
+            using (var body = new MemoryStream())
+            {
+                context.Request.InputStream.CopyTo(body);
+                request.Raw = body.ToArray();
+            }
+            request.Body = Encoding.UTF8.GetString(request.Raw);
+            Reply reply;
+            if (request.Body.StartsWith("{"))
+            {
+                try { request.Json = JObject.Parse(request.Body); }
+                catch (Newtonsoft.Json.JsonException) { request.Json = null; }
+            }
+            lock (gate) reply = Handle(request);
+            context.Response.StatusCode = reply.Status;
+            context.Response.ContentType = reply.ContentType;
+            if (reply.Location != null) context.Response.RedirectLocation = reply.Location;
+            context.Response.OutputStream.Write(reply.Body, 0, reply.Body.Length);
             context.Response.Close();
-            Logged?.Invoke($"{request.HttpMethod} {request.Url.PathAndQuery} {status}");
+            Logged?.Invoke($"{request.Method} {context.Request.Url.PathAndQuery} {reply.Status}");
         }
 
-        private (int, JObject) Handle(string method, string path, string userId, string body)
+        private Reply Handle(Request request)
         {
-            JObject json = null;
-            if (body.Length > 0)
-            {
-                try { json = JObject.Parse(body); }
-                catch (Newtonsoft.Json.JsonException) { return Error(400, "INVALID_JSON"); }
-            }
-            if (path.StartsWith("/app/") && string.IsNullOrWhiteSpace(userId)) return Error(401, "UNAUTHORIZED");
-            switch (method + " " + path)
+            if (request.Json == null && request.Body.StartsWith("{") && !request.Path.StartsWith("/uploads/")) return Reply.Error(400, "INVALID_JSON");
+            if (request.Path.StartsWith("/oauth2/") || request.Path == "/logout") return HandleCognito(request);
+            if (request.Path.StartsWith("/openapi/v1/")) return HandleMeshy(request);
+            if (request.Method == "GET" && files.TryGetValue(request.Path, out var file)) return Reply.Bytes(file.Type, file.Bytes);
+            if ((request.Path.StartsWith("/app/") || request.Path.StartsWith("/streaming/")) && !Authenticate(request)) return Reply.Error(401, "UNAUTHORIZED");
+            var json = request.Json;
+            switch (request.Method + " " + request.Path)
             {
                 case "GET /public/legal-terms":
-                    return (200, new JObject { ["ok"] = true, ["requiredVersion"] = TermsVersion, ["currentVersion"] = TermsVersion, ["nextVersion"] = "", ["nextEffectiveAtIso"] = "" });
+                    return Reply.Json(200, new JObject { ["ok"] = true, ["requiredVersion"] = TermsVersion, ["currentVersion"] = TermsVersion, ["nextVersion"] = "", ["nextEffectiveAtIso"] = "" });
                 case "POST /public/legal-consent":
                 case "POST /app/legal-consent":
-                    if (json == null || (string)json["version"] != TermsVersion) return Error(400, "LEGAL_VERSION_MISMATCH");
-                    if (string.IsNullOrWhiteSpace((string)json["installId"])) return Error(400, "INSTALL_ID_REQUIRED");
-                    json["userId"] = userId ?? "";
-                    json["acceptedAtIso"] = DateTime.UtcNow.ToString("o");
+                    if (json == null || (string)json["version"] != TermsVersion) return Reply.Error(400, "LEGAL_VERSION_MISMATCH");
+                    if (string.IsNullOrWhiteSpace((string)json["installId"])) return Reply.Error(400, "INSTALL_ID_REQUIRED");
+                    json["userId"] = request.UserId ?? request.Headers["x-origin-user-id"] ?? "";
+                    json["acceptedAtIso"] = Now();
                     consents.Add(json);
-                    return (200, new JObject { ["ok"] = true });
+                    return Reply.Json(200, new JObject { ["ok"] = true });
                 case "GET /public/notices":
-                    return (200, new JObject { ["ok"] = true, ["notices"] = new JArray(notices) });
+                    return Reply.Json(200, new JObject { ["ok"] = true, ["notices"] = new JArray(notices) });
                 case "POST /app/telemetry":
-                    if (json == null) return Error(400, "INVALID_JSON");
-                    json["userId"] = userId;
+                    if (json == null) return Reply.Error(400, "INVALID_JSON");
+                    json["userId"] = request.UserId;
                     telemetry.Add(json);
-                    return (200, new JObject { ["ok"] = true });
+                    return Reply.Json(200, new JObject { ["ok"] = true });
                 case "GET /app/me":
-                    return (200, new JObject { ["user"] = new JObject { ["userId"] = userId, ["authMode"] = "guest", ["supportId"] = SupportIdOf(userId) } });
+                    return Reply.Json(200, new JObject { ["user"] = new JObject { ["userId"] = request.UserId, ["authMode"] = request.AuthMode, ["supportId"] = SupportIdOf(request.UserId) } });
                 default:
-                    return Error(404, "NOT_FOUND");
+                    return HandleApp(request);
             }
         }
+
+        /// <summary>
+        /// Finds the user of a request: a Bearer token must be a live access token this server issued (its sub is the
+        /// user); without one the x-origin-user-id header names a guest. False when neither names a user.
+        /// </summary>
+        private bool Authenticate(Request request)
+        {
+            var authorization = request.Headers["Authorization"] ?? string.Empty;
+            if (authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
+            {
+                request.UserId = SubjectOf(authorization.Substring(7).Trim());
+                request.AuthMode = "cognito";
+                return request.UserId != null;
+            }
+            request.UserId = request.Headers["x-origin-user-id"];
+            request.AuthMode = "guest";
+            return !string.IsNullOrWhiteSpace(request.UserId);
+        }
+
+        /// <summary>Keeps a file served by GET /files/{folder}/{name} and returns its asset reference {url, fileName, contentType, ...}.</summary>
+        private JObject AddFile(string folder, string name, byte[] bytes, string contentType)
+        {
+            var path = $"/files/{folder}/{name}";
+            files[path] = (bytes, contentType);
+            return new JObject
+            {
+                ["url"] = BaseUrl + path,
+                ["fileName"] = name,
+                ["contentType"] = contentType,
+                ["suggestedKey"] = $"{folder}/{name}",
+                ["localPath"] = "",
+                ["existsLocally"] = false,
+            };
+        }
+
+        /// <summary>The bytes of a file this server serves (by its URL), of a data URI, or null.</summary>
+        private byte[] BytesOf(string urlOrDataUri)
+        {
+            if (urlOrDataUri != null && urlOrDataUri.StartsWith(BaseUrl + "/") && files.TryGetValue(urlOrDataUri.Substring(BaseUrl.Length), out var file)) return file.Bytes;
+            return Artefacts.FromDataUri(urlOrDataUri);
+        }
+
+        private static string NewId(string prefix) => prefix + "_" + Guid.NewGuid().ToString("N").Substring(0, 16);
+
+        private static string Now() => DateTime.UtcNow.ToString("o");
 
         /// <summary>The support ID the backend issues for a user: stable, short and readable over the phone.</summary>
         private static string SupportIdOf(string userId) =>
             "S-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(userId))).Substring(0, 10);
-
-        private static (int, JObject) Error(int status, string code) =>
-            (status, new JObject { ["ok"] = false, ["errorCode"] = code, ["message"] = code });
     }
 }
