@@ -1,6 +1,5 @@
 using System;
 using Cysharp.Threading.Tasks;
-using TriLibCore.SFB;
 using UnityEngine;
 using UnityEngine.UI;
 
