@@ -249,7 +249,7 @@ public partial class RM_WiseFelineLightDemoLoader : MonoBehaviour
             RM_RuntimeAnimationBinder.AttachAnimator(
                 animatorOwner,
                 movementAnimatorController,
-                normalizeBoneNames: false,
+                applyRootMotion: false,
                 RM_RuntimeAnimationBinder.BuildOptions.MeshyRuntime);
             armPoseCorrector?.ApplyNow();
 
@@ -406,7 +406,7 @@ public partial class RM_WiseFelineLightDemoLoader : MonoBehaviour
         }
 
         renamer.SetRoot(targetRoot);
-        renamer.Configure(runOnStart: false, root: null, applyAdditionalMappings: false);
+        renamer.Configure(false, null, false);
         renamer.RenameBones(targetRoot);
     }
 

@@ -89,7 +89,7 @@ public class RM_SampleFlowController : MonoBehaviour
         try
         {
             SetStatus(RM_Loc.T("Humanoid化..."));
-            RM_RuntimeAnimationBinder.AttachAnimator(go, humanoidController, keepExistingHumanOnly: true);
+            RM_RuntimeAnimationBinder.AttachAnimator(go, humanoidController, applyRootMotion: true);
             SetStatus(RM_Loc.T("完了"));
         }
         catch (Exception e)

@@ -1948,7 +1948,7 @@ public class RM_OneClickImageToHumanoidButton : MonoBehaviour
             }
             else
             {
-                var flatUnlitCount = RM_MeshyMaterialTransfer.ApplyFlatUnlitLook(go, excludeDoubleSidedVisorLikeShells: true);
+                var flatUnlitCount = RM_MeshyMaterialTransfer.ApplyFlatUnlitLook(go, disableShadows: true);
                 if (flatUnlitCount > 0)
                 {
                     SetStatus(RM_Loc.T("Flat Unlitプレビュー適用（{0} マテリアル）", $"{flatUnlitCount}"));
@@ -3244,7 +3244,7 @@ public class RM_OneClickImageToHumanoidButton : MonoBehaviour
                 RM_RuntimeAnimationBinder.AttachAnimator(
                     animatorRoot,
                     animatorController,
-                    addHumanoidComponents: false,
+                    applyRootMotion: false,
                     RM_RuntimeAnimationBinder.BuildOptions.MeshyRuntime);
                 _previewAnimator = animatorRoot.GetComponent<Animator>();
             }
