@@ -148,6 +148,7 @@ namespace StandIn
             if (go != null)
             {
                 var downHandlers = Active(go.components.OfType<IPointerDownHandler>());
+                var upHandlers = Active(go.components.OfType<IPointerUpHandler>());
                 var handlers = Active(go.components.OfType<IPointerClickHandler>());
                 if (handlers.Count + downHandlers.Count == 0 && go.GetComponent<Collider>() is Collider collider && Camera.main is Camera camera)
                 {
@@ -165,6 +166,7 @@ namespace StandIn
                 // The pointer goes down, then up over the same object: a click.
                 var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, clickCount = 1 };
                 foreach (var handler in downHandlers) handler.OnPointerDown(click);
+                foreach (var handler in upHandlers) handler.OnPointerUp(click);
                 foreach (var handler in handlers) handler.OnPointerClick(click);
                 Engine.RunFrame();
                 return;

@@ -25,6 +25,14 @@ namespace UnityEngine.AI
             return true;
         }
 
+        /// <summary>Moves the agent there at once, dropping its path.</summary>
+        public bool Warp(Vector3 newPosition)
+        {
+            transform.position = newPosition;
+            ResetPath();
+            return true;
+        }
+
         public void ResetPath()
         {
             hasPath = false;

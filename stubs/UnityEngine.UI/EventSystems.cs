@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.EventSystems (Unity uGUI package): the pointer events that the console's `click` sends
-// (down, then click, with the left button) and the event system that keeps the selected object.
+// (down, up, then click, with the left button) and the event system that keeps the selected object.
 namespace UnityEngine.EventSystems
 {
     public interface IEventSystemHandler { }
@@ -17,6 +17,17 @@ namespace UnityEngine.EventSystems
     public interface IPointerClickHandler : IEventSystemHandler
     {
         void OnPointerClick(PointerEventData eventData);
+    }
+
+    public interface IPointerUpHandler : IEventSystemHandler
+    {
+        void OnPointerUp(PointerEventData eventData);
+    }
+
+    /// <summary>Not sent by the console, which does not drag.</summary>
+    public interface IDragHandler : IEventSystemHandler
+    {
+        void OnDrag(PointerEventData eventData);
     }
 
     public class EventSystem : MonoBehaviour

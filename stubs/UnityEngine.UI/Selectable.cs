@@ -1,5 +1,6 @@
 // Stand-in for the uGUI controls (Unity UI package): Selectable and its settings, Button (the console's `click` fires
-// onClick) and Scrollbar. A control can be used when it is interactable and no CanvasGroup above it says otherwise.
+// onClick), Scrollbar and Slider. A control can be used when it is interactable and no CanvasGroup above it says
+// otherwise.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -68,5 +69,30 @@ namespace UnityEngine.UI
 
         public RectTransform handleRect { get; set; }
         public Direction direction { get; set; }
+    }
+
+    /// <summary>A value kept between minValue and maxValue; onValueChanged fires when it changes.</summary>
+    public class Slider : Selectable
+    {
+        [System.Serializable]
+        public class SliderEvent : UnityEvent<float> { }
+
+        private float valueField;
+
+        public float minValue { get; set; }
+        public float maxValue { get; set; } = 1f;
+        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
+
+        public float value
+        {
+            get => valueField;
+            set
+            {
+                var clamped = Mathf.Clamp(value, minValue, maxValue);
+                if (clamped == valueField) return;
+                valueField = clamped;
+                onValueChanged.Invoke(clamped);
+            }
+        }
     }
 }

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.Input and KeyCode (Unity engine): keys pressed by the console's `key` command.
+// Stand-in for UnityEngine.Input and KeyCode (Unity engine): keys pressed by the console's `key` command, and the left
+// mouse button that its `click` on a world object presses for one frame.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -40,8 +41,12 @@ namespace UnityEngine
         public static string compositionString => string.Empty;
 
         private static bool mouseClickedThisFrame;
+        private static bool mouseReleasedThisFrame;
         public static Vector3 mousePosition { get; private set; }
         public static bool GetMouseButtonDown(int button) => button == 0 && mouseClickedThisFrame;
+
+        /// <summary>The left button comes up in the frame after the click.</summary>
+        public static bool GetMouseButtonUp(int button) => button == 0 && mouseReleasedThisFrame;
 
         /// <summary>Presses the left mouse button over that screen point for the next frame (console `click` on a world object).</summary>
         internal static void ClickAt(Vector3 screenPoint)
@@ -55,8 +60,13 @@ namespace UnityEngine
         internal static void EndFrame()
         {
             pressedThisFrame.Clear();
+            mouseReleasedThisFrame = mouseClickedThisFrame;
             mouseClickedThisFrame = false;
         }
-        internal static void Clear() => EndFrame();
+        internal static void Clear()
+        {
+            EndFrame();
+            mouseReleasedThisFrame = false;
+        }
     }
 }

@@ -103,6 +103,8 @@ namespace UnityEngine
         public Transform transform => collider?.transform;
     }
 
+    public enum QueryTriggerInteraction { Ignore = 1 }
+
     public static class Physics
     {
         private static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
@@ -121,6 +123,23 @@ namespace UnityEngine
                 found = true;
             }
             return found;
+        }
+
+        /// <summary>Every collider in the layer mask that the ray meets within maxDistance, triggers left out.</summary>
+        public static RaycastHit[] RaycastAll(
+            Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            var ray = new Ray(origin, direction);
+            var hits = new List<RaycastHit>();
+            foreach (var collider in LiveColliders)
+            {
+                if (collider.isTrigger || (layerMask & (1 << collider.gameObject.layer)) == 0) continue;
+                if (collider.Raycast(ray, out var distance) && distance <= maxDistance)
+                {
+                    hits.Add(new RaycastHit { collider = collider, distance = distance, point = ray.GetPoint(distance) });
+                }
+            }
+            return hits.ToArray();
         }
 
         /// <summary>Finds the trigger pairs that began or ended touching since the last frame and sends their messages.</summary>
