@@ -12,11 +12,21 @@ namespace CylaLor.WiseFeline {
     [RequireComponent(typeof(NavMeshAgent))]
     public class NavmeshBasedAIMoement : MonoBehaviour, IAIMovement {
 
+        /// <summary>The Animator float parameter that gets the agent's speed each frame (none when empty).</summary>
+        public string animatorSpeedParameter = string.Empty;
+
         private NavMeshAgent agent;
+        private Animator animator;
         private Action onArrived;
 
         private void Awake() {
             agent = GetComponent<NavMeshAgent>();
+            RefreshAnimator();
+        }
+
+        /// <summary>Finds the Animator under the agent again, after its visual was replaced.</summary>
+        public void RefreshAnimator() {
+            animator = GetComponentInChildren<Animator>();
         }
 
         public bool MoveToPosition(Vector3 position, Action callback = null) {
@@ -33,6 +43,9 @@ namespace CylaLor.WiseFeline {
         }
 
         private void Update() {
+            if (animator != null && string.IsNullOrEmpty(animatorSpeedParameter) == false) {
+                animator.SetFloat(animatorSpeedParameter, agent.velocity.magnitude);
+            }
             if (onArrived == null || agent.isActiveAndEnabled == false || agent.pathPending || agent.remainingDistance > agent.stoppingDistance) {
                 return;
             }
