@@ -23,6 +23,18 @@ namespace UnityEngine
         public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
         public static Color yellow => new Color(1f, 0.921568632f, 0.0156862754f, 1f);
 
+        /// <summary>This linear colour in sRGB (gamma) space; alpha is kept.</summary>
+        public Color gamma => new Color(ToGamma(r), ToGamma(g), ToGamma(b), a);
+
+        /// <summary>This sRGB (gamma) colour in linear space; alpha is kept.</summary>
+        public Color linear => new Color(ToLinear(r), ToLinear(g), ToLinear(b), a);
+
+        private static float ToGamma(float c) =>
+            c <= 0.0031308f ? c * 12.92f : 1.055f * (float)Math.Pow(c, 1.0 / 2.4) - 0.055f;
+
+        private static float ToLinear(float c) =>
+            c <= 0.04045f ? c / 12.92f : (float)Math.Pow((c + 0.055) / 1.055, 2.4);
+
         public static Color Lerp(Color a, Color b, float t)
         {
             t = Mathf.Clamp01(t);

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.GameObject (Unity engine): components, activity, tags, scene membership.
+// Stand-in for UnityEngine.GameObject (Unity engine): components, activity, tags, scene membership, primitives.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -92,6 +92,18 @@ namespace UnityEngine
                 if (c != null) return c;
             }
             return default;
+        }
+
+        /// <summary>A cube or plane with its mesh, a renderer with the default material, and a box collider (the plane's
+        /// is flat, in place of the engine's mesh collider).</summary>
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitive(type);
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material { name = "Default-Material" };
+            var collider = go.AddComponent<BoxCollider>();
+            if (type == PrimitiveType.Plane) collider.size = new Vector3(10f, 0f, 10f);
+            return go;
         }
 
         public static GameObject Find(string name) => Engine.FindGameObject(name, false);

@@ -1,30 +1,136 @@
-// Stand-in for UnityEngine.Material, the renderers, lights, the audio listener and the cursor (Unity engine): they keep
-// the state the code sets (enabled, material colour, trail colours) and draw or play nothing.
+// Stand-in for the renderers, lights, the audio listener and the cursor (Unity engine): they keep the state the code
+// sets (enabled, materials, shadow settings, trail colours) and draw or play nothing. A renderer's bounds are its mesh's,
+// in world space; a skinned mesh renderer skins its mesh by its bones as the engine does (linear blend: each bone's
+// localToWorldMatrix times its bind pose, weighted).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.Rendering;
+
 namespace UnityEngine
 {
-    public class Material : Object
-    {
-        public Color color { get; set; } = Color.white;
-
-        /// <summary>A shader property: nothing is drawn, so nothing reads it.</summary>
-        public void SetFloat(string name, float value) { }
-    }
-
     public class Renderer : Component
     {
-        private Material materialValue;
+        private Material[] materialArray = Array.Empty<Material>();
+        private Material instance;
 
         public bool enabled { get; set; } = true;
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public bool forceRenderingOff { get; set; }
 
-        /// <summary>This renderer's own material, made on first use as the engine does.</summary>
+        public Material[] sharedMaterials
+        {
+            get => (Material[])materialArray.Clone();
+            set => materialArray = (Material[])value.Clone();
+        }
+
+        public Material sharedMaterial
+        {
+            get => materialArray.FirstOrDefault();
+            set
+            {
+                if (materialArray.Length == 0) materialArray = new Material[1];
+                materialArray[0] = value;
+            }
+        }
+
+        /// <summary>This renderer's own copy of its first material, made on first use as the engine does.</summary>
         public Material material
         {
-            get => materialValue ??= new Material { name = name + " (Instance)" };
-            set => materialValue = value;
+            get
+            {
+                if (instance == null || sharedMaterial != instance)
+                {
+                    var shared = sharedMaterial;
+                    sharedMaterial = instance = shared == null ? new Material() : new Material(shared);
+                    instance.name = (shared == null ? name : shared.name) + " (Instance)";
+                }
+                return instance;
+            }
+            set => sharedMaterial = instance = value;
+        }
+
+        /// <summary>The world-space box around what this renderer draws.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                var points = WorldPoints().ToList();
+                var box = new Bounds(points.Count > 0 ? points[0] : transform.position, Vector3.zero);
+                foreach (var p in points) box.Encapsulate(p);
+                return box;
+            }
+        }
+
+        /// <summary>The corners of the mesh's bounds, in world space.</summary>
+        internal virtual IEnumerable<Vector3> WorldPoints()
+        {
+            var mesh = GetComponent<MeshFilter>()?.sharedMesh;
+            if (mesh == null) return Enumerable.Empty<Vector3>();
+            Vector3 min = mesh.bounds.min, max = mesh.bounds.max;
+            var toWorld = transform.localToWorldMatrix;
+            return Enumerable.Range(0, 8).Select(i =>
+                toWorld.MultiplyPoint3x4(new Vector3((i & 1) == 0 ? min.x : max.x, (i & 2) == 0 ? min.y : max.y, (i & 4) == 0 ? min.z : max.z)));
         }
     }
 
     public class MeshRenderer : Renderer { }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+        private Transform[] boneArray = Array.Empty<Transform>();
+
+        public Mesh sharedMesh { get; set; }
+        public Transform rootBone { get; set; }
+        public bool updateWhenOffscreen { get; set; }
+
+        /// <summary>The transforms that the mesh's bone weights and bind poses index.</summary>
+        public Transform[] bones
+        {
+            get => (Transform[])boneArray.Clone();
+            set => boneArray = (Transform[])value.Clone();
+        }
+
+        /// <summary>Writes the shared mesh, skinned at the bones' current pose, into <paramref name="mesh"/>, in this
+        /// renderer's local space; without bones or weights, the mesh as it is.</summary>
+        public void BakeMesh(Mesh mesh)
+        {
+            var source = sharedMesh;
+            var vertices = source.vertices;
+            var normals = source.normals;
+            var weights = source.boneWeights;
+            var poses = source.bindposes;
+            if (boneArray.Length > 0 && weights.Length == vertices.Length)
+            {
+                var toLocal = transform.worldToLocalMatrix;
+                var skin = boneArray.Select((b, i) => (b == null || i >= poses.Length ? Matrix4x4.identity : toLocal * b.localToWorldMatrix * poses[i]).ToNumerics()).ToArray();
+                for (var v = 0; v < vertices.Length; v++)
+                {
+                    var w = weights[v];
+                    var blend = Matrix4x4.FromNumerics(skin[w.boneIndex0] * w.weight0 + skin[w.boneIndex1] * w.weight1 +
+                        skin[w.boneIndex2] * w.weight2 + skin[w.boneIndex3] * w.weight3);
+                    vertices[v] = blend.MultiplyPoint3x4(vertices[v]);
+                    if (v < normals.Length) normals[v] = blend.MultiplyVector(normals[v]).normalized;
+                }
+            }
+            mesh.vertices = vertices;
+            mesh.normals = normals;
+            mesh.uv = source.uv;
+            mesh.subMeshCount = source.subMeshCount;
+            for (var s = 0; s < source.subMeshCount; s++) mesh.SetTriangles(source.GetTriangles(s), s);
+        }
+
+        /// <summary>The skinned vertices, in world space.</summary>
+        internal override IEnumerable<Vector3> WorldPoints()
+        {
+            if (sharedMesh == null) return Enumerable.Empty<Vector3>();
+            var baked = new Mesh();
+            BakeMesh(baked);
+            var toWorld = transform.localToWorldMatrix;
+            return baked.vertices.Select(toWorld.MultiplyPoint3x4);
+        }
+    }
 
     public class TrailRenderer : Renderer
     {

@@ -111,6 +111,17 @@ namespace UnityEngine
             }
         }
 
+        public Matrix4x4 localToWorldMatrix
+        {
+            get
+            {
+                var local = Matrix4x4.TRS(localPosition, localRotation, localScale);
+                return parentTransform is null ? local : parentTransform.localToWorldMatrix * local;
+            }
+        }
+
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
