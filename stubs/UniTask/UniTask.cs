@@ -15,6 +15,7 @@ namespace Cysharp.Threading.Tasks
     /// <summary>Where in the frame a continuation runs; the stand-in runs every frame step just before Update.</summary>
     public enum PlayerLoopTiming
     {
+        Initialization,
         Update,
     }
 
@@ -34,6 +35,12 @@ namespace Cysharp.Threading.Tasks
         internal UniTask(Task task) => this.task = task;
 
         public Awaiter GetAwaiter() => new Awaiter(task ?? Task.CompletedTask);
+
+        /// <summary>Resumes on the main thread in a later frame.</summary>
+        public static UniTask CompletedTask => default;
+
+        /// <summary>Resumes on the main thread in a later frame.</summary>
+        public static UniTask Yield(CancellationToken cancellationToken = default) => Yield(PlayerLoopTiming.Update, cancellationToken);
 
         /// <summary>Resumes on the main thread in a later frame.</summary>
         public static UniTask Yield(PlayerLoopTiming timing, CancellationToken cancellationToken) => WaitUntil(() => true, timing, cancellationToken);

@@ -39,7 +39,9 @@ namespace UnityEngine
                     .SelectMany(src => Directory.EnumerateDirectories(src, "Resources", SearchOption.AllDirectories))
                 : Enumerable.Empty<string>();
 
-        public static T Load<T>(string path) where T : Object
+        public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
+
+        public static Object Load(string path, Type type)
         {
             foreach (var folder in Folders)
             {
@@ -47,12 +49,18 @@ namespace UnityEngine
                 if (!Directory.Exists(dir)) continue;
                 foreach (var file in Directory.EnumerateFiles(dir, Path.GetFileName(path) + ".*"))
                 {
-                    var asset = LoadFile(file, typeof(T));
-                    if (asset is T typed) return typed;
+                    var asset = LoadFile(file, type);
+                    if (asset != null && type.IsInstanceOfType(asset)) return asset;
                 }
             }
             return null;
         }
+
+        /// <summary>Every asset of that type in the folder (of every Resources folder).</summary>
+        public static Object[] LoadAll(string path, Type type) =>
+            Folders.Select(folder => Path.Combine(folder, path)).Where(Directory.Exists)
+                .SelectMany(dir => Directory.EnumerateFiles(dir)).Select(file => LoadFile(file, type))
+                .Where(asset => asset != null && type.IsInstanceOfType(asset)).ToArray();
 
         /// <summary>The stand-in holds no unused assets to free: the operation is done at once.</summary>
         public static AsyncOperation UnloadUnusedAssets()

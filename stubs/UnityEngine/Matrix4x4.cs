@@ -29,6 +29,17 @@ namespace UnityEngine
             };
         }
 
+        public Vector4 GetColumn(int index) => index switch
+        {
+            0 => new Vector4(m00, m10, m20, m30),
+            1 => new Vector4(m01, m11, m21, m31),
+            2 => new Vector4(m02, m12, m22, m32),
+            _ => new Vector4(m03, m13, m23, m33),
+        };
+
+        /// <summary>The rotation of the matrix's axes (scale taken out).</summary>
+        public Quaternion rotation => Quaternion.LookRotation(new Vector3(m02, m12, m22), new Vector3(m01, m11, m21));
+
         public Matrix4x4 inverse
         {
             get

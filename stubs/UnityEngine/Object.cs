@@ -9,6 +9,9 @@ namespace UnityEngine
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
 
+    [Flags]
+    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8 }
+
     public class Object
     {
         private static int nextInstanceId;
@@ -21,6 +24,9 @@ namespace UnityEngine
             get => GetName();
             set => SetName(value);
         }
+
+        /// <summary>Editor visibility flags: kept, nothing else.</summary>
+        public HideFlags hideFlags { get; set; }
 
         internal virtual string GetName() => objectName ?? string.Empty;
         internal virtual void SetName(string value) => objectName = value;

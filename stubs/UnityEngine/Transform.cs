@@ -147,6 +147,8 @@ namespace UnityEngine
             return parentTransform is null ? local : parentTransform.TransformPoint(local);
         }
 
+        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
+
         public Vector3 InverseTransformPoint(Vector3 point)
         {
             var local = parentTransform is null ? point : parentTransform.InverseTransformPoint(point);

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Vector4 (Unity engine): four floats (TextMeshPro keeps its margins in one).
+// Stand-in for UnityEngine.Vector4 (Unity engine): four floats (TextMeshPro keeps its margins in one; sums of quaternions).
 using System;
 
 namespace UnityEngine
@@ -12,5 +12,19 @@ namespace UnityEngine
         public float w;
 
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+
+        public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
+        public float sqrMagnitude => x * x + y * y + z * z + w * w;
+
+        public void Normalize()
+        {
+            var length = (float)Math.Sqrt(sqrMagnitude);
+            this = length > 1e-5f ? this / length : zero;
+        }
+
+        public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
+
+        public static Vector4 operator +(Vector4 a, Vector4 b) => new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
+        public static Vector4 operator /(Vector4 a, float d) => new Vector4(a.x / d, a.y / d, a.z / d, a.w / d);
     }
 }

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Cysharp.Threading.Tasks;
 using GLTFast;
-using GLTFast.Loading;
 using GLTFast.Materials;
 using GLTFast.Schema;
 using UnityEngine;
