@@ -47,6 +47,10 @@ namespace Player
             Scenes.Register("MemoriesDemo", MemoriesDemoScene.Build);
             Scenes.Register("BattleSandbox", BattleSandboxScene.Build);
             Scenes.Register("Dungeon", DungeonScene.Build);
+            Scenes.Register("GlbViewer", ModelScenes.BuildGlbViewer);
+            Scenes.Register("AnimationTest", ModelScenes.BuildAnimationTest);
+            Scenes.Register("MeshySamples", ModelScenes.BuildMeshySamples);
+            Scenes.Register("HomeDesigner", ModelScenes.BuildHomeDesigner);
         }
 
         /// <summary>Starts as the engine does: the initializers before the scene load, the scene, the initializers

@@ -108,7 +108,7 @@ public class RM_RigAndAnimateLatestButton : MonoBehaviour
             if (safeLoad)
             {
                 go = await RM_GltfRuntimeLoader.LoadLocalGlbViaGltfAssetAsync(
-                    chosen, spawnParent, ct, timeoutSec: 120f);
+                    chosen, spawnParent, ct, timeoutSeconds: 120f);
             }
             else
             {
