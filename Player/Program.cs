@@ -50,6 +50,7 @@ namespace Player
             Scenes.Register("GlbViewer", ModelScenes.BuildGlbViewer);
             Scenes.Register("AnimationTest", ModelScenes.BuildAnimationTest);
             Scenes.Register("MeshySamples", ModelScenes.BuildMeshySamples);
+            Scenes.Register("LifeSimCharacter", ModelScenes.BuildLifeSimCharacter);
             Scenes.Register("HomeDesigner", ModelScenes.BuildHomeDesigner);
         }
 

@@ -58,6 +58,20 @@ namespace Player
             WiseFelineScene.Set(WiseFelineScene.Set(rig, "settings", settings), "spawnParent", models);
         }
 
+        /// <summary>The LifeSim light demo with a saved character: the light demo loader gives the agents the latest
+        /// saved GLB as their visual on start; once the room's NavMesh is built (`call RM_RuntimeNavMeshWorld.RebuildNow`)
+        /// the need target resolver points them at the furniture it finds (`call RM_WiseFelineNeedTargetResolver.RefreshNeedTargets`).</summary>
+        internal static void BuildLifeSimCharacter()
+        {
+            LifeSimLightScene.Build();
+            Part<Transform>("Floor", null, PrimitiveType.Plane, Vector3.zero).localScale = new Vector3(2f, 1f, 2f);
+            foreach (var furniture in new[] { "Bed", "WC", "Refrigerator", "TV" })
+                Part<Transform>(furniture + "Model", GameObject.Find(furniture).transform, PrimitiveType.Cube, new Vector3(0f, 0.5f, 0f));
+            new GameObject("NavMeshWorld").AddComponent<RM_RuntimeNavMeshWorld>();
+            new GameObject("LightDemoLoader").AddComponent<RM_WiseFelineLightDemoLoader>();
+            new GameObject("NeedTargets").AddComponent<RM_WiseFelineNeedTargetResolver>();
+        }
+
         /// <summary>An Exoa building (a floor of one room with a door, its roof and ceiling) with a visitor;
         /// `call RM_RuntimeNavMeshWorld.RebuildNow` builds its NavMesh; `click NewProject` opens the floor map popup.</summary>
         internal static void BuildHomeDesigner()
