@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Cysharp.Threading.Tasks;
-using CylaLor.Core;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

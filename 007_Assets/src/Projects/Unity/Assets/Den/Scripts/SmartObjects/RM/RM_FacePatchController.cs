@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Networking;
-using UnityEngine.TextCore.LowLevel;
 using UnityEngine.UI;
 
 public sealed partial class RM_FacePatchController : MonoBehaviour
