@@ -40,14 +40,22 @@ namespace TMPro
             get => textValue;
             set
             {
-                value ??= string.Empty;
-                if (characterLimit > 0 && value.Length > characterLimit) value = value.Substring(0, characterLimit);
-                if (value == textValue) return;
-                textValue = value;
-                anchor = Math.Min(anchor, value.Length);
-                focus = Math.Min(focus, value.Length);
-                onValueChanged.Invoke(value);
+                if (SetText(value)) onValueChanged.Invoke(textValue);
             }
+        }
+
+        /// <summary>Sets the text (cut to the limit) without firing onValueChanged.</summary>
+        public void SetTextWithoutNotify(string input) => SetText(input);
+
+        private bool SetText(string value)
+        {
+            value ??= string.Empty;
+            if (characterLimit > 0 && value.Length > characterLimit) value = value.Substring(0, characterLimit);
+            if (value == textValue) return false;
+            textValue = value;
+            anchor = Math.Min(anchor, value.Length);
+            focus = Math.Min(focus, value.Length);
+            return true;
         }
 
         /// <summary>Where the selection starts (the caret when nothing is selected).</summary>

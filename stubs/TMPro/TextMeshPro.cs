@@ -10,7 +10,7 @@ namespace TMPro
     [Flags]
     public enum FontStyles { Normal = 0, Bold = 1 }
 
-    public enum TextAlignmentOptions { TopLeft = 257, Center = 514 }
+    public enum TextAlignmentOptions { TopLeft = 257, Center = 514, MidlineLeft = 4097, MidlineRight = 4100 }
 
     public enum TextWrappingModes { NoWrap = 0, Normal = 1 }
 
@@ -31,6 +31,13 @@ namespace TMPro
         public float fontSizeMax { get; set; } = 72f;
         public bool richText { get; set; } = true;
         public float lineSpacing { get; set; }
+
+        /// <summary>The colour's alpha.</summary>
+        public float alpha
+        {
+            get => color.a;
+            set => color = new Color(color.r, color.g, color.b, value);
+        }
 
         /// <summary>Left, top, right, bottom.</summary>
         public Vector4 margin { get; set; }

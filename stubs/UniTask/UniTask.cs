@@ -17,6 +17,7 @@ namespace Cysharp.Threading.Tasks
     {
         Initialization,
         Update,
+        LastPostLateUpdate,
     }
 
     /// <summary>The clock a Delay counts: Time.time, or Time.unscaledTime (simulated time has no separate real time).</summary>
@@ -47,6 +48,8 @@ namespace Cysharp.Threading.Tasks
 
         /// <summary>Resumes on the main thread in a later frame.</summary>
         public static UniTask NextFrame(PlayerLoopTiming timing, CancellationToken cancellationToken = default) => Yield(timing, cancellationToken);
+
+        public static UniTask NextFrame(CancellationToken cancellationToken) => Yield(PlayerLoopTiming.Update, cancellationToken);
 
         public static UniTask Delay(int millisecondsDelay, bool ignoreTimeScale = false, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update, CancellationToken cancellationToken = default) =>
             Delay(TimeSpan.FromMilliseconds(millisecondsDelay), ignoreTimeScale, delayTiming, cancellationToken);

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.EventSystems (Unity uGUI package): the pointer events that the console's `click` sends
-// (down, up, then click, with the left button) and the event system that keeps the selected object.
+// (down, up, then click, with the left button), the event system that keeps the selected object, and the handlers and
+// event data of moves, exits and scrolls (which the console does not send).
 namespace UnityEngine.EventSystems
 {
     public interface IEventSystemHandler { }
@@ -7,6 +8,21 @@ namespace UnityEngine.EventSystems
     public interface IPointerEnterHandler : IEventSystemHandler
     {
         void OnPointerEnter(PointerEventData eventData);
+    }
+
+    public interface IPointerExitHandler : IEventSystemHandler
+    {
+        void OnPointerExit(PointerEventData eventData);
+    }
+
+    public interface IPointerMoveHandler : IEventSystemHandler
+    {
+        void OnPointerMove(PointerEventData eventData);
+    }
+
+    public interface IScrollHandler : IEventSystemHandler
+    {
+        void OnScroll(PointerEventData eventData);
     }
 
     public interface IPointerDownHandler : IEventSystemHandler
@@ -38,12 +54,21 @@ namespace UnityEngine.EventSystems
         /// <summary>The object the last click selected (console `click` on a UI control).</summary>
         public GameObject currentSelectedGameObject { get; internal set; }
 
+        /// <summary>The input module on the event system's object, if any.</summary>
+        public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
+
         private void OnEnable() => current = this;
 
         private void OnDisable()
         {
             if (current == this) current = null;
         }
+    }
+
+    public abstract class BaseInputModule : MonoBehaviour
+    {
+        /// <summary>The scroll as wheel ticks: one tick a unit of scroll.</summary>
+        public virtual Vector2 ConvertPointerEventScrollDeltaToTicks(Vector2 scrollDelta) => scrollDelta;
     }
 
     public class BaseEventData
@@ -60,5 +85,12 @@ namespace UnityEngine.EventSystems
         public InputButton button { get; set; }
         public int clickCount { get; set; }
         public Vector2 position { get; set; }
+
+        /// <summary>How far the pointer moved since the last event.</summary>
+        public Vector2 delta { get; set; }
+        public Vector2 scrollDelta { get; set; }
+
+        /// <summary>The pen's pressure, 0..1.</summary>
+        public float pressure { get; set; }
     }
 }

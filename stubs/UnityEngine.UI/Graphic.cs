@@ -1,5 +1,5 @@
-// Stand-in for the uGUI graphics (Unity UI package): Graphic, MaskableGraphic, Image, Text and RectMask2D keep what the
-// code sets (colour, sprite, text) and draw nothing.
+// Stand-in for the uGUI graphics (Unity UI package): Graphic, MaskableGraphic, Image, RawImage, Text and RectMask2D
+// keep what the code sets (colour, sprite, texture, text) and draw nothing.
 namespace UnityEngine.UI
 {
     /// <summary>Something drawn on a canvas; it lives on a RectTransform.</summary>
@@ -23,6 +23,12 @@ namespace UnityEngine.UI
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
+    }
+
+    /// <summary>Shows a texture of any kind, render textures too.</summary>
+    public class RawImage : MaskableGraphic
+    {
+        public Texture texture { get; set; }
     }
 
     public class Text : MaskableGraphic

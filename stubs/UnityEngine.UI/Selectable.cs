@@ -26,7 +26,7 @@ namespace UnityEngine.UI
 
     public class Selectable : MonoBehaviour
     {
-        public enum Transition { ColorTint = 1 }
+        public enum Transition { None = 0, ColorTint = 1 }
 
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
@@ -94,5 +94,8 @@ namespace UnityEngine.UI
                 onValueChanged.Invoke(clamped);
             }
         }
+
+        /// <summary>Sets the value (clamped) without firing onValueChanged.</summary>
+        public void SetValueWithoutNotify(float input) => valueField = Mathf.Clamp(input, minValue, maxValue);
     }
 }

@@ -89,5 +89,8 @@ namespace UnityEngine
 
         /// <summary>The name the engine gives when it runs without a graphics device.</summary>
         public static string graphicsDeviceName => "Null Device";
+
+        /// <summary>The largest texture side a common desktop GPU takes.</summary>
+        public static int maxTextureSize => 16384;
     }
 }

@@ -20,6 +20,10 @@ namespace UnityEngine
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
 
+        /// <summary>True when the point lies inside or on the box.</summary>
+        public bool Contains(Vector3 point) =>
+            point.x >= min.x && point.x <= max.x && point.y >= min.y && point.y <= max.y && point.z >= min.z && point.z <= max.z;
+
         public void SetMinMax(Vector3 min, Vector3 max)
         {
             extents = (max - min) * 0.5f;

@@ -1,5 +1,7 @@
-// Stand-in for UnityEngine.Camera and Ray (Unity engine): a pinhole camera on a 1920x1080 screen, enough to turn a
-// screen point into a ray and back (the console's `click` on a world object presses the mouse over it).
+// Stand-in for UnityEngine.Camera, Ray, CameraClearFlags and GL (Unity engine): a pinhole or orthographic camera whose
+// image is the screen (1920x1080 unless changed) or its target texture, enough to turn screen and viewport points into
+// rays and back (the console's `click` on a world object presses the mouse over it) and to give its matrices as Unity
+// does. Rendering is plain: Render() clears the target texture to the background colour and draws no object.
 using System.Linq;
 using StandIn;
 
@@ -18,32 +20,113 @@ namespace UnityEngine
         public Vector3 GetPoint(float distance) => origin + direction * distance;
     }
 
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+
     public class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
-        public int pixelWidth => 1920;
-        public int pixelHeight => 1080;
+        public bool orthographic { get; set; }
+
+        /// <summary>Half the height of the view, in world units, when orthographic.</summary>
+        public float orthographicSize { get; set; } = 5f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public int cullingMask { get; set; } = -1;
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
+        public bool allowHDR { get; set; } = true;
+        public bool allowMSAA { get; set; } = true;
+        public bool useOcclusionCulling { get; set; } = true;
+
+        /// <summary>The texture the camera renders into instead of the screen.</summary>
+        public RenderTexture targetTexture { get; set; }
+
+        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
+        public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
+        public float aspect => pixelWidth / (float)pixelHeight;
 
         /// <summary>The first enabled camera tagged "MainCamera".</summary>
         public static Camera main =>
             Engine.FindObjects(typeof(Camera), false).Cast<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
 
-        private float TanHalf => Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-        private float Aspect => pixelWidth / (float)pixelHeight;
+        /// <summary>Half the view's height at one unit ahead (perspective) or in world units (orthographic).</summary>
+        private float HalfHeight => orthographic ? orthographicSize : Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
 
-        public Ray ScreenPointToRay(Vector3 position)
+        /// <summary>World to camera space: Unity's camera looks down -z (OpenGL's convention).</summary>
+        public Matrix4x4 worldToCameraMatrix => Matrix4x4.TRS(transform.position, transform.rotation, new Vector3(1f, 1f, -1f)).inverse;
+
+        /// <summary>OpenGL's projection: camera space to clip space, depth -1 at the near plane, 1 at the far plane.</summary>
+        public Matrix4x4 projectionMatrix
         {
-            var x = (position.x / pixelWidth * 2f - 1f) * TanHalf * Aspect;
-            var y = (position.y / pixelHeight * 2f - 1f) * TanHalf;
-            return new Ray(transform.position, transform.rotation * new Vector3(x, y, 1f));
+            get
+            {
+                float n = nearClipPlane, f = farClipPlane;
+                var m = new Matrix4x4 { m00 = 1f / (HalfHeight * aspect), m11 = 1f / HalfHeight };
+                if (orthographic)
+                {
+                    m.m22 = -2f / (f - n);
+                    m.m23 = -(f + n) / (f - n);
+                    m.m33 = 1f;
+                }
+                else
+                {
+                    m.m22 = -(f + n) / (f - n);
+                    m.m23 = -2f * f * n / (f - n);
+                    m.m32 = -1f;
+                }
+                return m;
+            }
+        }
+
+        /// <summary>A ray from the camera through the viewport point (0..1 across the image, from the bottom left).</summary>
+        public Ray ViewportPointToRay(Vector3 position)
+        {
+            var x = (position.x * 2f - 1f) * HalfHeight * aspect;
+            var y = (position.y * 2f - 1f) * HalfHeight;
+            return orthographic
+                ? new Ray(transform.position + transform.rotation * new Vector3(x, y, 0f), transform.forward)
+                : new Ray(transform.position, transform.rotation * new Vector3(x, y, 1f));
+        }
+
+        public Ray ScreenPointToRay(Vector3 position) =>
+            ViewportPointToRay(new Vector3(position.x / pixelWidth, position.y / pixelHeight, 0f));
+
+        /// <summary>Where the point shows in the viewport (0..1 from the bottom left); z is its distance ahead.</summary>
+        public Vector3 WorldToViewportPoint(Vector3 position)
+        {
+            var local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
+            var depth = orthographic ? 1f : local.z;
+            return new Vector3(
+                local.x / (depth * HalfHeight * aspect) * 0.5f + 0.5f,
+                local.y / (depth * HalfHeight) * 0.5f + 0.5f,
+                local.z);
         }
 
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
-            var local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
-            var x = local.x / (local.z * TanHalf * Aspect);
-            var y = local.y / (local.z * TanHalf);
-            return new Vector3((x + 1f) * 0.5f * pixelWidth, (y + 1f) * 0.5f * pixelHeight, local.z);
+            var viewport = WorldToViewportPoint(position);
+            return new Vector3(viewport.x * pixelWidth, viewport.y * pixelHeight, viewport.z);
         }
+
+        /// <summary>Renders into the target texture: it is cleared to the background colour (unless clearFlags keeps
+        /// it) and no object is drawn, as the stand-in has no renderer. Without a target texture, nothing happens.</summary>
+        public void Render()
+        {
+            if (targetTexture == null || clearFlags == CameraClearFlags.Depth || clearFlags == CameraClearFlags.Nothing) return;
+            Color32 clear = backgroundColor;
+            for (var i = 0; i < targetTexture.rgba.Length; i += 4)
+            {
+                targetTexture.rgba[i] = clear.r;
+                targetTexture.rgba[i + 1] = clear.g;
+                targetTexture.rgba[i + 2] = clear.b;
+                targetTexture.rgba[i + 3] = clear.a;
+            }
+        }
+    }
+
+    public static class GL
+    {
+        /// <summary>The projection matrix as the graphics device takes it: OpenGL's own, unchanged.</summary>
+        public static Matrix4x4 GetGPUProjectionMatrix(Matrix4x4 proj, bool renderIntoTexture) => proj;
     }
 }

@@ -14,6 +14,9 @@ namespace UnityEngine
         public bool overrideSorting { get; set; }
         public int sortingOrder { get; set; }
 
+        /// <summary>UI units to screen pixels: 1 unless a canvas scaler sets it.</summary>
+        public float scaleFactor { get; set; } = 1f;
+
         /// <summary>True when no canvas sits above this one.</summary>
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>(true) == null;
 

@@ -104,6 +104,27 @@ namespace UnityEngine
             set => SetColor("_Color", value);
         }
 
+        /// <summary>The shader's main texture: URP's _BaseMap where the shader has one, else _MainTex.</summary>
+        public Texture mainTexture
+        {
+            get => GetTexture(MainTextureName);
+            set => SetTexture(MainTextureName, value);
+        }
+
+        public Vector2 mainTextureScale
+        {
+            get => GetTextureScale(MainTextureName);
+            set => SetTextureScale(MainTextureName, value);
+        }
+
+        public Vector2 mainTextureOffset
+        {
+            get => GetTextureOffset(MainTextureName);
+            set => SetTextureOffset(MainTextureName, value);
+        }
+
+        private string MainTextureName => HasProperty("_BaseMap") ? "_BaseMap" : "_MainTex";
+
         /// <summary>Whether the material's shader declares that property.</summary>
         public bool HasProperty(string name) => shader != null && shader.Declares(name);
         public bool HasProperty(int nameID) => HasProperty(Shader.NameOfID(nameID));
@@ -119,6 +140,8 @@ namespace UnityEngine
         public void SetVector(string name, Vector4 value) => values[name] = value;
         public Vector4 GetVector(string name) => Get(name, default(Vector4));
 
+        public void SetMatrix(string name, Matrix4x4 value) => values[name] = value;
+
         public void SetTexture(string name, Texture value) => values[name] = value;
         public void SetTexture(int nameID, Texture value) => SetTexture(Shader.NameOfID(nameID), value);
         public Texture GetTexture(string name) => Get<Texture>(name, null);
@@ -129,7 +152,11 @@ namespace UnityEngine
         public Vector2 GetTextureOffset(string name) => Get(name + "_ST.offset", Vector2.zero);
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
+        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
+
+        /// <summary>Overrides a tag of the shader (such as RenderType), which only steers drawing: nothing to keep.</summary>
+        public void SetOverrideTag(string tag, string val) { }
 
         private T Get<T>(string name, T unset) => values.TryGetValue(name, out var value) && value is T typed ? typed : unset;
     }
@@ -151,6 +178,16 @@ namespace UnityEngine.Rendering
         Off = 0,
         On = 1,
     }
+
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
+
+    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1 }
+
+    public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+
+    public enum CullMode { Off = 0 }
+
+    public enum RenderQueue { Transparent = 3000 }
 
     public abstract class RenderPipelineAsset : ScriptableObject
     {

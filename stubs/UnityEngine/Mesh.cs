@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
@@ -12,6 +13,8 @@ namespace UnityEngine
         Cube = 3,
         Plane = 4,
     }
+
+    public enum MeshTopology { Triangles = 0 }
 
     public struct BoneWeight
     {
@@ -70,6 +73,26 @@ namespace UnityEngine
         public bool isReadable => true;
         public Bounds bounds { get; set; }
 
+        /// <summary>The index width the GPU buffer would use: kept (indices are ints here either way).</summary>
+        public IndexFormat indexFormat { get; set; }
+
+        /// <summary>Every submesh's triangles, one after the other; setting it leaves one submesh.</summary>
+        public int[] triangles
+        {
+            get => subMeshes.SelectMany(t => t).ToArray();
+            set
+            {
+                subMeshCount = 1;
+                SetTriangles(value, 0);
+            }
+        }
+
+        /// <summary>Only the first UV set is known to the stand-in.</summary>
+        public bool HasVertexAttribute(VertexAttribute attr) => attr == VertexAttribute.TexCoord0 && uvArray.Length > 0;
+
+        public MeshTopology GetTopology(int submesh) => MeshTopology.Triangles;
+        public uint GetIndexCount(int submesh) => (uint)subMeshes[submesh].Length;
+
         public int subMeshCount
         {
             get => subMeshes.Count;
@@ -79,19 +102,36 @@ namespace UnityEngine
         public int[] GetTriangles(int submesh) => (int[])subMeshes[submesh].Clone();
 
         /// <summary>Sets a submesh's triangles (vertex indices, three a triangle, clockwise from the front) and recalculates the bounds.</summary>
-        public void SetTriangles(int[] triangles, int submesh)
-        {
-            subMeshes[submesh] = (int[])triangles.Clone();
-            RecalculateBounds();
-        }
+        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
 
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh);
+
+        /// <summary>Sets a submesh's triangles, recalculating the bounds if asked.</summary>
+        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds)
+        {
+            subMeshes[submesh] = (int[])triangles.Clone();
+            if (calculateBounds) RecalculateBounds();
+        }
 
         public void RecalculateBounds()
         {
             var box = new Bounds(vertexArray.FirstOrDefault(), Vector3.zero);
             foreach (var v in vertexArray) box.Encapsulate(v);
             bounds = box;
+        }
+
+        /// <summary>Each vertex's normal: the sum of its triangles' normals (area-weighted), normalised.</summary>
+        public void RecalculateNormals()
+        {
+            var sums = new Vector3[vertexArray.Length];
+            var all = triangles;
+            for (var i = 0; i + 2 < all.Length; i += 3)
+            {
+                Vector3 a = vertexArray[all[i]], b = vertexArray[all[i + 1]], c = vertexArray[all[i + 2]];
+                var face = Vector3.Cross(b - a, c - a);
+                for (var k = 0; k < 3; k++) sums[all[i + k]] += face;
+            }
+            normalArray = sums.Select(n => n.normalized).ToArray();
         }
 
         /// <summary>Tangents only serve normal maps when drawing: none are kept.</summary>
@@ -122,4 +162,11 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
     }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
+
+    public enum VertexAttribute { TexCoord0 = 4 }
 }

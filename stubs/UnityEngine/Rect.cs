@@ -20,6 +20,8 @@ namespace UnityEngine
         public float yMin => y;
         public float xMax => x + width;
         public float yMax => y + height;
+        public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
+        public Vector2 size => new Vector2(width, height);
 
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
     }

@@ -12,12 +12,14 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] materialArray = Array.Empty<Material>();
-        private Material instance;
+        private readonly HashSet<Material> instances = new HashSet<Material>();
 
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public bool forceRenderingOff { get; set; }
+        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
+        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
 
         public Material[] sharedMaterials
         {
@@ -40,15 +42,27 @@ namespace UnityEngine
         {
             get
             {
-                if (instance == null || sharedMaterial != instance)
-                {
-                    var shared = sharedMaterial;
-                    sharedMaterial = instance = shared == null ? new Material() : new Material(shared);
-                    instance.name = (shared == null ? name : shared.name) + " (Instance)";
-                }
-                return instance;
+                if (materialArray.Length == 0) materialArray = new Material[1];
+                return Instance(0);
             }
-            set => sharedMaterial = instance = value;
+            set
+            {
+                sharedMaterial = value;
+                instances.Add(value);
+            }
+        }
+
+        /// <summary>This renderer's own copies of all its materials, made on first use.</summary>
+        public Material[] materials => Enumerable.Range(0, materialArray.Length).Select(Instance).ToArray();
+
+        private Material Instance(int index)
+        {
+            var shared = materialArray[index];
+            if (shared != null && instances.Contains(shared)) return shared;
+            var copy = shared == null ? new Material() : new Material(shared);
+            copy.name = (shared == null ? name : shared.name) + " (Instance)";
+            instances.Add(copy);
+            return materialArray[index] = copy;
         }
 
         /// <summary>The world-space box around what this renderer draws.</summary>
@@ -77,13 +91,26 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
 
+    public enum SkinQuality { Auto = 0 }
+
     public class SkinnedMeshRenderer : Renderer
     {
         private Transform[] boneArray = Array.Empty<Transform>();
+        private Bounds? localBoundsValue;
 
         public Mesh sharedMesh { get; set; }
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
+
+        /// <summary>Bones a vertex blends at most when drawn: kept.</summary>
+        public SkinQuality quality { get; set; }
+
+        /// <summary>The box the renderer is culled by, in its own space: the mesh's bounds until set.</summary>
+        public Bounds localBounds
+        {
+            get => localBoundsValue ?? sharedMesh?.bounds ?? default;
+            set => localBoundsValue = value;
+        }
 
         /// <summary>The transforms that the mesh's bone weights and bind poses index.</summary>
         public Transform[] bones
@@ -120,6 +147,9 @@ namespace UnityEngine
             mesh.subMeshCount = source.subMeshCount;
             for (var s = 0; s < source.subMeshCount; s++) mesh.SetTriangles(source.GetTriangles(s), s);
         }
+
+        /// <summary>The same bake: the stand-in always bakes with the renderer's scale (local space, as above).</summary>
+        public void BakeMesh(Mesh mesh, bool useScale) => BakeMesh(mesh);
 
         /// <summary>The skinned vertices, in world space.</summary>
         internal override IEnumerable<Vector3> WorldPoints()

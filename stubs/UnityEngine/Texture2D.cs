@@ -1,10 +1,13 @@
-// Stand-in for UnityEngine.Texture, Texture2D, TextureFormat, ImageConversion, Sprite and Font (Unity engine): a texture
-// holds the RGBA pixels that LoadImage decodes (PNG/JPG, through StbImageSharp) and EncodeToPNG writes (through
-// StbImageWriteSharp); a sprite and a font are plain assets.
+// Stand-in for UnityEngine.Texture, Texture2D, TextureFormat, ImageConversion, Sprite, Font and GraphicsFormat (Unity
+// engine): a texture holds the RGBA pixels that LoadImage decodes (PNG/JPG, through StbImageSharp) and EncodeToPNG
+// writes (through StbImageWriteSharp), and hands out its pixel memory itself as a NativeArray; a sprite (which keeps
+// its border) and a font are plain assets.
 using System;
 using System.IO;
 using StbImageSharp;
 using StbImageWriteSharp;
+using Unity.Collections;
+using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine
 {
@@ -15,11 +18,14 @@ namespace UnityEngine
 
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
 
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+
     public class Texture : Object
     {
         public int width { get; protected set; }
         public int height { get; protected set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; }
     }
 
     public class Texture2D : Texture
@@ -50,8 +56,15 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>The pixel memory itself (RGBA bytes, rows from the bottom) seen as elements of T: writes change the
+        /// texture.</summary>
+        public NativeArray<T> GetRawTextureData<T>() where T : struct => new NativeArray<T>(rgba);
+
+        /// <summary>How the GPU would hold the pixels: 8-bit RGBA.</summary>
+        public GraphicsFormat graphicsFormat => GraphicsFormat.R8G8B8A8_SRGB;
+
         /// <summary>Copies pixels of the active RenderTexture (rows from the bottom) into the texture at (x, y).</summary>
-        public void ReadPixels(Rect source, int destX, int destY)
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
             var from = RenderTexture.active;
             for (var y = 0; y < (int)source.height; y++)
@@ -100,10 +113,17 @@ namespace UnityEngine
         }
 
         /// <summary>Encodes the pixels as a PNG (top row first).</summary>
-        public static byte[] EncodeToPNG(this Texture2D tex)
+        public static byte[] EncodeToPNG(this Texture2D tex) => Png(tex.rgba, tex.width, tex.height);
+
+        /// <summary>Encodes raw 8-bit RGBA pixels (rows from the bottom, as a texture holds them) as a PNG; safe off the
+        /// main thread.</summary>
+        public static byte[] EncodeArrayToPNG(byte[] array, GraphicsFormat format, uint width, uint height, uint rowBytes = 0) =>
+            Png(array, (int)width, (int)height);
+
+        private static byte[] Png(byte[] rgba, int width, int height)
         {
             using var stream = new MemoryStream();
-            new ImageWriter().WritePng(TopDown(tex), tex.width, tex.height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, stream);
+            new ImageWriter().WritePng(TopDown(rgba, width, height), width, height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, stream);
             return stream.ToArray();
         }
 
@@ -111,24 +131,42 @@ namespace UnityEngine
         public static byte[] EncodeToJPG(this Texture2D tex, int quality = 75)
         {
             using var stream = new MemoryStream();
-            new ImageWriter().WriteJpg(TopDown(tex), tex.width, tex.height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, stream, quality);
+            new ImageWriter().WriteJpg(TopDown(tex.rgba, tex.width, tex.height), tex.width, tex.height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, stream, quality);
             return stream.ToArray();
         }
 
-        private static byte[] TopDown(Texture2D tex)
+        private static byte[] TopDown(byte[] rgba, int width, int height)
         {
-            var rowBytes = tex.width * 4;
-            var topDown = new byte[tex.rgba.Length];
-            for (var y = 0; y < tex.height; y++) Array.Copy(tex.rgba, y * rowBytes, topDown, (tex.height - 1 - y) * rowBytes, rowBytes);
+            var rowBytes = width * 4;
+            var topDown = new byte[rowBytes * height];
+            for (var y = 0; y < height; y++) Array.Copy(rgba, y * rowBytes, topDown, (height - 1 - y) * rowBytes, rowBytes);
             return topDown;
         }
     }
 
+    public enum SpriteMeshType { FullRect = 0, Tight = 1 }
+
     public class Sprite : Object
     {
+        /// <summary>Left, bottom, right, top edges that a sliced image keeps unstretched, in pixels.</summary>
+        public Vector4 border { get; private set; }
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0,
+            SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default) => new Sprite { border = border };
     }
 
     public class Font : Object
     {
+    }
+}
+
+namespace UnityEngine.Experimental.Rendering
+{
+    public enum GraphicsFormat { R8G8B8A8_SRGB = 4 }
+
+    public static class GraphicsFormatUtility
+    {
+        /// <summary>The bytes of one mip level: four a pixel.</summary>
+        public static uint ComputeMipmapSize(int width, int height, GraphicsFormat format) => (uint)(width * height * 4);
     }
 }

@@ -147,7 +147,12 @@ namespace UnityEngine
             return parentTransform is null ? local : parentTransform.TransformPoint(local);
         }
 
+        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
+
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
+
+        /// <summary>A world vector (not moved by position) in local space, scale included.</summary>
+        public Vector3 InverseTransformVector(Vector3 vector) => worldToLocalMatrix.MultiplyVector(vector);
 
         public Vector3 InverseTransformPoint(Vector3 point)
         {

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.Vector4 (Unity engine): four floats (TextMeshPro keeps its margins in one; sums of quaternions).
+// Stand-in for UnityEngine.Vector4 (Unity engine): four floats (TextMeshPro keeps its margins in one, a sprite its
+// border; sums of quaternions).
 using System;
 
 namespace UnityEngine
@@ -23,8 +24,17 @@ namespace UnityEngine
         }
 
         public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
+        public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
 
         public static Vector4 operator +(Vector4 a, Vector4 b) => new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
         public static Vector4 operator /(Vector4 a, float d) => new Vector4(a.x / d, a.y / d, a.z / d, a.w / d);
+        public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
+
+        /// <summary>Equal within Unity's tolerance.</summary>
+        public static bool operator ==(Vector4 a, Vector4 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
+        public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
+
+        public override bool Equals(object other) => other is Vector4 v && x == v.x && y == v.y && z == v.z && w == v.w;
+        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
     }
 }
