@@ -198,7 +198,7 @@ public static class RM_VrmExporter
         var face=source.AddComponent<RM_FacePatchController>();
         face.ConfigureVrmExportProjection();
         if(!face.Initialize(source,source.transform,null,temporaryKey,false,false,null,
-            useSupportedFaceCylinder:c.bodyMode=="bust"))
+            bustMode:c.bodyMode=="bust"))
             throw new InvalidOperationException(RM_Loc.T("VRM用の顔投影を準備できませんでした。"));
         foreach(var renderer in source.GetComponentsInChildren<Renderer>(true))
         {

@@ -302,12 +302,12 @@ public sealed partial class RM_AituberStreamingUi : MonoBehaviour
                 loadedCharacter.transform,
                 facePatchSettings,
                 storageKeyOverride,
-                enableFaceChat: false,
-                bindExistingPatchOnly: true,
-                ownerAituberId: _currentCharacter?.isBundledPreset == true
+                validateExistingCache: false,
+                warmExistingExpressionCache: true,
+                sourceAituberId: _currentCharacter?.isBundledPreset == true
                     ? RM_PresetCharacterSeeder.ResolveExpressionOwnerId(_currentCharacter)
                     : _currentCharacter?.aituberId,
-                bustShotMode: RM_AituberBodyMode.IsBust(_currentCharacter?.bodyMode)))
+                bustMode: RM_AituberBodyMode.IsBust(_currentCharacter?.bodyMode)))
         {
             Debug.LogWarning("[AITuberStreaming] FacePatch の初期化に失敗したため、配信チャットの lip sync を無効扱いにします。");
             if (createdNow)

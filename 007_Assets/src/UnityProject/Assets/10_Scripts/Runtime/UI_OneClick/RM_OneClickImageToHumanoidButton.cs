@@ -2000,8 +2000,8 @@ public class RM_OneClickImageToHumanoidButton : MonoBehaviour
                 settings,
                 facePatchStorageKey,
                 true,
-                useSharedHeadMesh: true,
-                ownerAituberId: facePatchOwnerId,
+                warmExistingExpressionCache: true,
+                sourceAituberId: facePatchOwnerId,
                 RM_AituberBodyMode.IsBust(sourceCharacter?.bodyMode ?? createdCharacter?.bodyMode));
             if (initialized)
             {
