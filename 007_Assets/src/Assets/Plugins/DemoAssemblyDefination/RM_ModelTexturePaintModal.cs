@@ -691,6 +691,6 @@ public sealed partial class RM_ModelTexturePaintModal : MonoBehaviour
             worldRadius, lateralRadius, paintBackface,
             actualBlendWeight, BlurGridDim,
             _blurAccumR, _blurAccumG, _blurAccumB, _blurAccumW,
-            isBlurMode: true, lut);
+            normalizeByWeight: true, lut);
     }
 }

@@ -157,6 +157,23 @@ public static class RM_CloudAituberCharacterService
         await UpsertAsync(config, cloud.aituberId, cloud.label, cloud.bundle, ct);
     }
 
+    /// <summary>
+    /// 初期テクスチャへ戻せるか。生成直後の GLB（クラウドの initial_generated / initial_rigged）か、
+    /// 端末内に退避した生成直後のモデルが残っているときだけ true。
+    /// </summary>
+    public static bool CanRestoreInitialTexture(RM_MeshySave.CreatedCharacter character)
+    {
+        if (character == null)
+        {
+            return false;
+        }
+
+        string backup = character.initialLocalModelBackupPath;
+        return !string.IsNullOrWhiteSpace(character.initialGeneratedGlbUrl)
+            || !string.IsNullOrWhiteSpace(character.initialRiggedGlbUrl)
+            || (!string.IsNullOrWhiteSpace(backup) && (File.Exists(backup) || Directory.Exists(backup)));
+    }
+
     /// <summary>クラウドのキャラ設定を、ファイルが URL のままの保存キャラにする。</summary>
     public static RM_MeshySave.CreatedCharacter ToCreatedCharacter(RM_CloudUserAituberConfig config)
     {

@@ -63,12 +63,6 @@ public sealed partial class RM_ModelTexturePaintModal : MonoBehaviour
     private const string PrefKeyViewportBgTone = "RM_TexturePaint_ViewportBgTone";
     private const string PrefKeyColorHistory = "RM_TexturePaint_ColorHistory";
 
-    // Only used to fill the color history when fewer than ColorHistoryCount colors are stored.
-    private static readonly Color32[] DefaultSeedHistory =
-    {
-        Hex("131317"), Hex("D8BE98"), Hex("E1C9B3"), Hex("9BCA3F"), Hex("514257"),
-        Hex("F0DCC8"), Hex("1E1F24"), Hex("FFC485"),
-    };
     private RM_MeshySave.CreatedCharacter _character;
     private string _sourceGlbPath;
     private bool _updateRiggedGlb;
@@ -134,7 +128,6 @@ public sealed partial class RM_ModelTexturePaintModal : MonoBehaviour
     private RectTransform _colorWheelRect;
     private RectTransform _hueCursorRect;
     private RectTransform _svCursorRect;
-    private ProceduralUiSprites _sprites;
     private Texture2D _hueRingTexture;
     private Texture2D _svSquareTexture;
     private Texture2D _brushPreviewTexture;
@@ -175,28 +168,6 @@ public sealed partial class RM_ModelTexturePaintModal : MonoBehaviour
     // Only image slots that resolve to an editable material appear here; every other
     // texture on the model is left untouched.
     private readonly List<EditableTextureSlot> _editableSlots = new List<EditableTextureSlot>();
-
-    // Every paintable triangle is cached with its world positions, geometric normal and
-    // transformed UVs, together with the slot its material binds to.
-    private float _symmetryCenterX;
-    private float _symmetryCenterZ;
-    private SpatialTriangle[] _spatialTriangles;
-    private readonly List<UndoStep> _undoStack = new List<UndoStep>();
-
-    private bool _pressureAffectsSize;
-    private bool _pressureAffectsOpacity;
-    private bool _showSymmetryGuideLine = true;
-    private Color32 _brushColor = Hex("E6A06F");
-    private Color32 _previousBrushColor = Hex("3A2A22");
-
-    // _lastCommittedPaintColor is the last color actually used; _colorHistory is the
-    // persisted history ribbon.
-    private Color32 _lastCommittedPaintColor = Hex("E6A06F");
-    private readonly List<Color32> _colorHistory = new List<Color32>();
-
-    private PaintModalResult _result;
-
-    private readonly Image[] _historyChipImages = new Image[ColorHistoryCount];
 
     private Button _resetSessionButton;
 

@@ -473,7 +473,7 @@ public sealed partial class RM_ModelTexturePaintModal : UnityEngine.MonoBehaviou
         if (isStylusEraserDown)
         {
             BeginPaintStroke(usingStylusEraser: true);
-            ApplyPaintAtPointerEvent(e, isStart: true);
+            ApplyPaintAtPointerEvent(e, isFirstPoint: true);
             return;
         }
 
@@ -496,7 +496,7 @@ public sealed partial class RM_ModelTexturePaintModal : UnityEngine.MonoBehaviou
             _currentTool == PaintTool.Smudge)
         {
             BeginPaintStroke();
-            ApplyPaintAtPointerEvent(e, isStart: true);
+            ApplyPaintAtPointerEvent(e, isFirstPoint: true);
         }
     }
 
@@ -539,7 +539,7 @@ public sealed partial class RM_ModelTexturePaintModal : UnityEngine.MonoBehaviou
 
         if (e.button == PointerEventData.InputButton.Left && _strokeActive)
         {
-            ApplyPaintAtPointerEvent(e, isStart: false);
+            ApplyPaintAtPointerEvent(e, isFirstPoint: false);
         }
     }
 

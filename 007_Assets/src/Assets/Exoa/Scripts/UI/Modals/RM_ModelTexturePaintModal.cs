@@ -201,10 +201,6 @@ public sealed partial class RM_ModelTexturePaintModal : MonoBehaviour
 
     #endregion
 
-    private readonly List<Mesh> _ownedColliderMeshes = new List<Mesh>();
-    private readonly List<Material> _ownedMaterials = new List<Material>();
-    private readonly List<EditableTextureSlot> _editableSlots = new List<EditableTextureSlot>();
-
     private float _symmetryCenterX = 250f;
     private float _symmetryCenterZ = 250f;
     private float _zoom = 1f;
@@ -575,7 +571,8 @@ public sealed partial class RM_ModelTexturePaintModal : MonoBehaviour
     {
         Canceled = 0,
         SavedPaint = 1,
-        RequestRestoreInitial = 2
+        RequestRestoreInitial = 2,
+        None = 3
     }
 
     public sealed class PaintModalResult

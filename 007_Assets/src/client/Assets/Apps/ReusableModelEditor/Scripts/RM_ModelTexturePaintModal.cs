@@ -89,7 +89,7 @@ public sealed partial class RM_ModelTexturePaintModal : MonoBehaviour
 		}
 
 		_redoStack.Add(step);
-		FlushDirtyTexturesToGpu(refreshMipmaps: true);
+		FlushDirtyTexturesToGpu(forceImmediate: true);
 		RefreshInteractiveStates();
 	}
 
@@ -109,7 +109,7 @@ public sealed partial class RM_ModelTexturePaintModal : MonoBehaviour
 		}
 
 		_undoStack.Add(step);
-		FlushDirtyTexturesToGpu(refreshMipmaps: true);
+		FlushDirtyTexturesToGpu(forceImmediate: true);
 		RefreshInteractiveStates();
 	}
 
