@@ -151,8 +151,8 @@ public sealed class RM_CloudExpressionCatalog
             job.request.expressionPrompt,
             cached,
             ct,
-            setAsCurrent: false,
-            aituberId: _aituberId,
+            applyAfterImport: false,
+            sourceAituberId: _aituberId,
             sourceJobId: job.jobId);
     }
 

@@ -354,10 +354,10 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
             await ShowExpressionAsync("neutral", ct);
         }
 
-        RemoveCachedTexture(baseExpressionKey, removeFile: true);
+        RemoveCachedTexture(baseExpressionKey, deleteOnDisk: true);
         foreach (var variantKey in EnumerateLipSyncVariantKeys(baseExpressionKey))
         {
-            RemoveCachedTexture(variantKey, removeFile: true);
+            RemoveCachedTexture(variantKey, deleteOnDisk: true);
         }
 
         if (RemoveCustomExpressionEntry(baseExpressionKey))

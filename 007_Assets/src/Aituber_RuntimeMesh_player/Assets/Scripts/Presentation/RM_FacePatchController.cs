@@ -551,7 +551,7 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
         return !string.IsNullOrWhiteSpace(expressionKey) && HasCachedExpressionTexture(expressionKey);
     }
 
-    public void ClearExpressionFamilyCache(string baseExpressionKey, bool includeBaseExpression)
+    public void ClearExpressionFamilyCache(string baseExpressionKey, bool includeBaseExpression = true)
     {
         if (string.IsNullOrWhiteSpace(baseExpressionKey))
         {

@@ -475,7 +475,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
                 : !string.IsNullOrWhiteSpace(refreshed.facePatchStorageKey)
                     ? refreshed.facePatchStorageKey
                     : refreshed.aituberId,
-            clearAtlasFacePixels: true);
+            clearNeutralCapture: true);
         SuppressDefaultNaturalCloseForScope(aituberId, current);
         if (generationController != null)
         {

@@ -473,7 +473,7 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
         try
         {
             float transformedScale, transformedDx, transformedDy, transformedScore, transformedIdentityScore;
-            if (!TryMeasureAlignment(neutral, referenceNow, preserveScale: true,
+            if (!TryMeasureAlignment(neutral, referenceNow, refine: true,
                     out transformedScale, out transformedDx, out transformedDy, out transformedScore, out transformedIdentityScore))
             {
                 return float.NaN;
@@ -522,7 +522,7 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
             try
             {
                 float measuredScore, measuredIdentityScore;
-                if (!TryMeasureAlignment(neutral, referenceNow, preserveScale: true,
+                if (!TryMeasureAlignment(neutral, referenceNow, refine: true,
                         out measuredScale, out measuredDx, out measuredDy, out measuredScore, out measuredIdentityScore))
                 {
                     AppendDebugLog("RecoverProjectionFrame skipped: alignment measurement unavailable.");
@@ -578,7 +578,7 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
                 try
                 {
                     float verifiedScale, verifiedDx, verifiedDy, verifyScore, verifyIdentityScore;
-                    if (TryMeasureAlignment(neutral, verifyTexture, preserveScale: true,
+                    if (TryMeasureAlignment(neutral, verifyTexture, refine: true,
                             out verifiedScale, out verifiedDx, out verifiedDy, out verifyScore, out verifyIdentityScore))
                     {
                         candidateResidual = MeasureFrameResidualPixels(verifiedScale, verifiedDx, verifiedDy);

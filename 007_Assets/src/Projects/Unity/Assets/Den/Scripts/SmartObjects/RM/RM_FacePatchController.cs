@@ -455,7 +455,7 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
             ApplyPatchPose(false);
             if (UsesTextureProjection && faceShellRenderer != null && faceShellRenderer.enabled)
             {
-                UpdateFaceShellProjectorMaterial(refreshValues: false);
+                UpdateFaceShellProjectorMaterial(emitDebugLog: false);
             }
         }
 
