@@ -43,7 +43,8 @@ namespace UnityEngine
 
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
-        public float aspect => pixelWidth / (float)pixelHeight;
+        float? _aspect;
+        public float aspect { get => _aspect ?? pixelWidth / (float)pixelHeight; set => _aspect = value; }
 
         /// <summary>The first enabled camera tagged "MainCamera".</summary>
         public static Camera main =>
