@@ -200,8 +200,10 @@ namespace Servers
                 var min = new Vector3(Math.Min(x, tipX) - width / 2, Math.Min(y, tipY), -width / 2) * height;
                 var max = new Vector3(Math.Max(x, tipX) + width / 2, Math.Max(y, tipY), width / 2) * height;
                 if (tipY == y) (min.Y, max.Y) = ((y - width / 2) * height, (y + width / 2) * height);
-                AddBox(min, max, positions, normals, uvs, indices);
-                for (var v = 0; v < 24; v++) joints.AddRange(new[] { (ushort)bone, (ushort)0, (ushort)0, (ushort)0 });
+                var first = positions.Count;
+                // The head's faces are a grid, so that the face has vertices enough to find its front.
+                AddBox(min, max, positions, normals, uvs, indices, Bones[bone].Name == "Head" ? 8 : 1);
+                for (var v = first; v < positions.Count; v++) joints.AddRange(new[] { (ushort)bone, (ushort)0, (ushort)0, (ushort)0 });
             }
 
             var material = model.CreateMaterial(name);
@@ -247,7 +249,7 @@ namespace Servers
             return model.WriteGLB().ToArray();
         }
 
-        private static void AddBox(Vector3 min, Vector3 max, List<Vector3> positions, List<Vector3> normals, List<Vector2> uvs, List<uint> indices)
+        private static void AddBox(Vector3 min, Vector3 max, List<Vector3> positions, List<Vector3> normals, List<Vector2> uvs, List<uint> indices, int divisions)
         {
             // Each face: its normal and one axis across it; the other axis makes (u x v) point along the normal.
             foreach (var (normal, u) in new[] { (Vector3.UnitX, Vector3.UnitY), (-Vector3.UnitX, Vector3.UnitZ), (Vector3.UnitY, Vector3.UnitZ),
@@ -255,14 +257,22 @@ namespace Servers
             {
                 var v = Vector3.Cross(normal, u);
                 var first = (uint)positions.Count;
-                foreach (var (a, b) in new[] { (-1f, -1f), (1f, -1f), (1f, 1f), (-1f, 1f) })
-                {
-                    var corner = normal + a * u + b * v;
-                    positions.Add(new Vector3(corner.X < 0 ? min.X : max.X, corner.Y < 0 ? min.Y : max.Y, corner.Z < 0 ? min.Z : max.Z));
-                    normals.Add(normal);
-                    uvs.Add(new Vector2((a + 1) / 2, (1 - b) / 2));
-                }
-                indices.AddRange(new[] { first, first + 1, first + 2, first, first + 2, first + 3 });
+                for (var j = 0; j <= divisions; j++)
+                    for (var i = 0; i <= divisions; i++)
+                    {
+                        float a = 2f * i / divisions - 1, b = 2f * j / divisions - 1;
+                        var corner = (normal + a * u + b * v + Vector3.One) / 2;
+                        positions.Add(min + corner * (max - min));
+                        normals.Add(normal);
+                        uvs.Add(new Vector2((a + 1) / 2, (1 - b) / 2));
+                    }
+                var row = (uint)divisions + 1;
+                for (uint j = 0; j < divisions; j++)
+                    for (uint i = 0; i < divisions; i++)
+                    {
+                        var corner = first + j * row + i;
+                        indices.AddRange(new[] { corner, corner + 1, corner + row + 1, corner, corner + row + 1, corner + row });
+                    }
             }
         }
 

@@ -29,6 +29,7 @@ namespace TMPro
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public OnValidateInput onValidateInput { get; set; }
         public TMP_Text textComponent { get; set; }
+        public RectTransform textViewport { get; set; }
         public CharacterValidation characterValidation { get; set; }
         public int characterLimit { get; set; }
         public bool readOnly { get; set; }

@@ -81,6 +81,9 @@ namespace UnityEngine.UI
 
         public float minValue { get; set; }
         public float maxValue { get; set; } = 1f;
+        public bool wholeNumbers { get; set; }
+        public RectTransform fillRect { get; set; }
+        public RectTransform handleRect { get; set; }
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
 
         public float value
@@ -88,7 +91,7 @@ namespace UnityEngine.UI
             get => valueField;
             set
             {
-                var clamped = Mathf.Clamp(value, minValue, maxValue);
+                var clamped = Mathf.Clamp(wholeNumbers ? Mathf.Round(value) : value, minValue, maxValue);
                 if (clamped == valueField) return;
                 valueField = clamped;
                 onValueChanged.Invoke(clamped);
