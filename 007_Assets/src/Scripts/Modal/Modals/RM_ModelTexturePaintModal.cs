@@ -8,7 +8,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.UI;
 using UnityEngine.Rendering;
-using UnityEngine.Rendering.Universal;
 using UnityEngine.UI;
 using Cysharp.Threading.Tasks;
 using Unity.Collections;
@@ -474,7 +473,7 @@ public sealed partial class RM_ModelTexturePaintModal : UnityEngine.MonoBehaviou
         if (isStylusEraserDown)
         {
             BeginPaintStroke(usingStylusEraser: true);
-            ApplyPaintAtPointerEvent(e, isStart: true);
+            ApplyPaintAtPointerEvent(e, isFirstPoint: true);
             return;
         }
 
@@ -497,7 +496,7 @@ public sealed partial class RM_ModelTexturePaintModal : UnityEngine.MonoBehaviou
             _currentTool == PaintTool.Smudge)
         {
             BeginPaintStroke();
-            ApplyPaintAtPointerEvent(e, isStart: true);
+            ApplyPaintAtPointerEvent(e, isFirstPoint: true);
         }
     }
 
@@ -540,7 +539,7 @@ public sealed partial class RM_ModelTexturePaintModal : UnityEngine.MonoBehaviou
 
         if (e.button == PointerEventData.InputButton.Left && _strokeActive)
         {
-            ApplyPaintAtPointerEvent(e, isStart: false);
+            ApplyPaintAtPointerEvent(e, isFirstPoint: false);
         }
     }
 
