@@ -133,6 +133,51 @@ namespace Tests
             Assert.False(Await(face.ImportGeneratedExpressionImageAsync("angry", "怒り", "p", Path.Combine(DataFolder, "missing.png"), default)));
         }
 
+        /// <summary>A face image: blotchy skin, two dark eyes and a red mouth, moved right by <paramref name="dx"/> and lighter by <paramref name="lighter"/>.</summary>
+        private static string Face(int dx, int lighter, bool mouth)
+        {
+            int Noise(int x, int y) => (int)((uint)((x >> 4) * 73856093 ^ (y >> 4) * 19349663) % 40);
+            bool In(int x, int y, int cx, int cy, int r) => (x - cx - dx) * (x - cx - dx) + (y - cy) * (y - cy) < r * r;
+            var texture = new Texture2D(1024, 1024, TextureFormat.RGBA32, false);
+            var pixels = new Color32[1024 * 1024];
+            for (int y = 0; y < 1024; y++)
+                for (int x = 0; x < 1024; x++)
+                    pixels[y * 1024 + x] = In(x, y, 400, 600, 40) || In(x, y, 624, 600, 40) ? new Color32((byte)(30 + lighter), (byte)(20 + lighter), (byte)(20 + lighter), 255)
+                        : mouth && In(x, y, 512, 380, 60) ? new Color32(190, 50, 60, 255)
+                        : new Color32((byte)(150 + Noise(x - dx, y) + lighter), (byte)(100 + Noise(x - dx, y) + lighter), (byte)(80 + Noise(x - dx, y) + lighter), 255);
+            texture.SetPixels32(pixels);
+            var path = Path.Combine(Application.persistentDataPath, Guid.NewGuid().ToString("N") + ".png");
+            File.WriteAllBytes(path, texture.EncodeToPNG());
+            return path;
+        }
+
+        private static Color32[] Pixels(string path)
+        {
+            var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+            texture.LoadImage(File.ReadAllBytes(path));
+            return texture.GetPixels32();
+        }
+
+        [Fact]
+        public void ImportRules_AlignsToTheNeutralAndMatchesItsColour()
+        {
+            Player.Program.Start("GlbViewer");
+            var face = Attach("hero");
+            File.Copy(Face(0, 0, false), Path.Combine(face.StorageDirectory, "neutral.png"));
+            Assert.True(Await(face.CaptureNeutralAndApplyAsync(default)));
+
+            // Moved 30 px to the right: the saved expression is moved back onto the neutral's face.
+            Assert.True(Await(face.ImportGeneratedExpressionImageAsync("moved", "moved", "p", Face(30, 0, true), default)));
+            var mouth = Pixels(Path.Combine(face.StorageDirectory, "moved.png")).Select((c, i) => (c, i)).Where(p => p.c.r > 150 && p.c.g < 80).ToArray();
+            Assert.InRange(mouth.Average(p => p.i % 1024), 506, 518);
+
+            // Lighter by 12: the saved expression takes the neutral's colour.
+            Assert.True(Await(face.ImportGeneratedExpressionImageAsync("lighter", "lighter", "p", Face(0, 12, true), default)));
+            var neutral = Pixels(Path.Combine(face.StorageDirectory, "neutral.png"));
+            var lighter = Pixels(Path.Combine(face.StorageDirectory, "lighter.png"));
+            Assert.InRange(lighter.Zip(neutral).Average(p => p.First.g - p.Second.g), -4, 4);
+        }
+
         [Fact]
         public void H5_LipSyncFrames_SwitchAtOnceAfterPreloadAndEvict()
         {
@@ -151,6 +196,8 @@ namespace Tests
                 Assert.NotSame(original, FaceTexture(face));
             }
             Assert.True(face.IsCurrentLipSyncVariant("natural", "o"));
+            Assert.Equal("smile__close", face.GetLipSyncCloseExpressionKey("smile__a"));
+            Assert.Equal("smile__o", face.GetLipSyncVariantExpressionKey("smile", " O "));
             Assert.True(face.TryApplyCachedExpressionImmediately("neutral"));
             Assert.Same(original, FaceTexture(face));
             Assert.True(face.EvictExpressionFamilyFromMemory("natural") > 0);
@@ -186,8 +233,17 @@ namespace Tests
             Player.Program.Start("GlbViewer");
             var face = Attach("hero");
             Assert.True(Await(face.ImportGeneratedExpressionImageAsync("smile", "笑顔", "p", Image(1024, new Color32(20, 200, 40, 255)), default)));
-            File.Copy(Image(512, new Color32(200, 120, 90, 255)), Path.Combine(face.StorageDirectory, "neutral.png"));
             Assert.True(RM_FacePatchController.HasUsableExpressionCacheFile(face.StorageDirectory, "smile"));
+
+            // The same storage on another figure: the capture signature changes, the baked texture goes, the image stays.
+            var taller = Path.Combine(DataFolder, "taller.glb");
+            File.WriteAllBytes(taller, Servers.Artefacts.Glb("hero", (200, 120, 90), 1.9f, true));
+            Attach("hero", model: Await(RM_GltfRuntimeLoader.LoadLocalGlbAsync(taller, null, default)));
+            Assert.Empty(Directory.GetFiles(face.StorageDirectory, "projected_v*.png"));
+            Assert.True(File.Exists(Path.Combine(face.StorageDirectory, "smile.png")));
+            Assert.True(Await(face.ShowExpressionAsync("smile", default)));   // baked again
+            Assert.Single(Directory.GetFiles(face.StorageDirectory, "projected_v*.png"));
+            File.Copy(Image(512, new Color32(200, 120, 90, 255)), Path.Combine(face.StorageDirectory, "neutral.png"));
             Assert.Equal(2, RM_FacePatchController.ClearAllProjectedTextureCachesForStorageKey("hero", clearNeutralCapture: true));
             Assert.Empty(Directory.GetFiles(face.StorageDirectory, "projected_v*.png"));
             Assert.False(File.Exists(Path.Combine(face.StorageDirectory, "neutral.png")));
