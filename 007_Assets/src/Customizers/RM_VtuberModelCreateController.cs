@@ -7,7 +7,6 @@ using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.Serialization;
 using UnityEngine.UI;
-using Exoa.Json;
 using Newtonsoft.Json;
 
 public sealed partial class RM_VtuberModelCreateController : MonoBehaviour

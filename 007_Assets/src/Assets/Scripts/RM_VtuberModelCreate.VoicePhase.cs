@@ -1,6 +1,5 @@
 using System;
 using Cysharp.Threading.Tasks;
-using Exoa.Json;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TMPro;

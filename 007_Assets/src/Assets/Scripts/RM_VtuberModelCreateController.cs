@@ -1,22 +1,15 @@
 using Cysharp.Threading.Tasks;
-using ExoaVideoDownloader;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using CylaLor.Notifications;
-using CylaLor.WiseFeline.Den;
-using CylaLor.WiseFeline.SmartObjects.Utilities;
 using System;
 using System.IO.Compression;
 using System.Linq;
 using TMPro;
-using TriLibCore;
-using TriLibCore.General;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using WebP;
 
 public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
 {

@@ -1,9 +1,6 @@
 using Cysharp.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using CylaLor.WiseFeline.SmartObjects.Characters;
-using CylaLor.WiseFeline.SmartObjects.Characters.Messages;
-using CylaLor.WiseFeline.SmartObjects.Characters.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,8 +11,6 @@ using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using Velopack;
-using CylaLor.WiseFeline.SmartObjects.Characters.Views;
 using TMPro;
 
 public sealed partial class RM_VtuberModelCreateController : MonoBehaviour

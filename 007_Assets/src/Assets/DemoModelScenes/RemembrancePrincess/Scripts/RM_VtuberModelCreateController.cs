@@ -6,7 +6,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using TriLibCore.SFB;
 using Debug = UnityEngine.Debug;
 using Application = UnityEngine.Application;
 

@@ -10,7 +10,6 @@ using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
 using Newtonsoft.Json;
-using ProceduralToolkit;
 
 public sealed partial class RM_AituberStreamingUi : MonoBehaviour
 {

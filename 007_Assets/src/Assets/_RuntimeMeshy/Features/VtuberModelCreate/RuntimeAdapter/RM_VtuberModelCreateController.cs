@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Cysharp.Threading.Tasks;
-using CylaLor.ClothFactory;
 using UnityEngine;
 using UnityEngine.UI;
 
-using RuntimeMeshy.Features.GenerationPipeline.RuntimeAdapter;
 
 
 

@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Cysharp.Threading.Tasks;
-using Origin;
 using MeshyTypes = RuntimeMeshy.MeshyTypes;
 using SFB;
 using TMPro;

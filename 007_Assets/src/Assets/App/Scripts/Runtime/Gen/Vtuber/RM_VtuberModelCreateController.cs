@@ -9,7 +9,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.Networking;
 using UnityEngine.Playables;
 using UnityEngine.Rendering;
-using UnityEngine.Rendering.Universal;
 using UnityEngine.UI;
 
 public sealed partial class RM_VtuberModelCreateController : MonoBehaviour

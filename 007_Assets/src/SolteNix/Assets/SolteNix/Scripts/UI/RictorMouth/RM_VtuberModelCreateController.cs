@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Cysharp.Threading.Tasks;
-using ProceduralToolkit;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
