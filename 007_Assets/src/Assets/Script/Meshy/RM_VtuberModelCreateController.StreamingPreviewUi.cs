@@ -11,7 +11,6 @@ using TMPro;
 
 public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
 {
-    private const float StreamingYawMin = -180f;
 
     private static string BuildImportedBackgroundLabel(string sourcePath)
     {
