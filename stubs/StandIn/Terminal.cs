@@ -190,6 +190,17 @@ namespace StandIn
             var target = space < 0 ? rest : rest.Substring(0, space);
             var text = space < 0 ? string.Empty : rest.Substring(space + 1);
             var go = Engine.FindGameObject(target, false);
+            if (go?.GetComponent<TMPro.TMP_Dropdown>() is TMPro.TMP_Dropdown dropdown)
+            {
+                // A dropdown: choose the option with that text, or at that index.
+                var index = dropdown.options.FindIndex(o => o.text == text);
+                if (index < 0 && !int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out index)) index = -1;
+                if (index < 0 || index >= dropdown.options.Count) output.WriteLine($"type: '{target}' has no option '{text}'");
+                else if (!dropdown.IsInteractable()) output.WriteLine($"type: '{target}' is not interactable");
+                else dropdown.value = index;
+                Engine.RunFrame();
+                return;
+            }
             var field = go?.components.FirstOrDefault(c => c.GetType().GetProperty("text")?.CanWrite == true && Member(c, "onEndEdit") != null);
             if (field == null)
             {

@@ -1,6 +1,7 @@
 // Stand-in for TextMeshPro's input field (Unity package com.unity.textmeshpro): it holds its text (cut to the character
 // limit) and fires onValueChanged when the text changes, by code as by the console's `type`, which then fires
-// onEndEdit. A pointer press focuses it with the caret after the text; the caret and selection are string positions.
+// onEndEdit. A pointer press (or Select) focuses it, with the caret after the text, and fires onSelect;
+// DeactivateInputField ends the editing with onEndEdit. The caret and selection are string positions.
 using System;
 using UnityEngine;
 using UnityEngine.Events;
@@ -13,6 +14,10 @@ namespace TMPro
     {
         public enum CharacterValidation { None = 0, Integer = 1, Decimal = 2 }
 
+        public enum ContentType { Standard = 0, DecimalNumber = 3 }
+
+        public enum LineType { SingleLine = 0, MultiLineNewline = 2 }
+
         public delegate char OnValidateInput(string text, int charIndex, char addedChar);
 
         [Serializable]
@@ -21,14 +26,25 @@ namespace TMPro
         [Serializable]
         public class SubmitEvent : UnityEvent<string> { }
 
+        [Serializable]
+        public class SelectionEvent : UnityEvent<string> { }
+
         private string textValue = string.Empty;
         private int anchor;
         private int focus;
 
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
+        public SelectionEvent onSelect { get; set; } = new SelectionEvent();
         public OnValidateInput onValidateInput { get; set; }
         public TMP_Text textComponent { get; set; }
+        public Graphic placeholder { get; set; }
+        public ContentType contentType { get; set; }
+        public LineType lineType { get; set; }
+        public bool onFocusSelectAll { get; set; } = true;
+        public bool resetOnDeActivation { get; set; } = true;
+        public bool richText { get; set; } = true;
+        public float scrollSensitivity { get; set; } = 1f;
         public RectTransform textViewport { get; set; }
         public CharacterValidation characterValidation { get; set; }
         public int characterLimit { get; set; }
@@ -85,9 +101,24 @@ namespace TMPro
             if (IsInteractable() && isActiveAndEnabled) isFocused = true;
         }
 
-        public void OnPointerDown(PointerEventData eventData)
+        /// <summary>Ends editing: a focused field loses the focus and fires onEndEdit.</summary>
+        public void DeactivateInputField(bool clearSelection = false)
+        {
+            if (!isFocused) return;
+            isFocused = false;
+            onEndEdit.Invoke(textValue);
+        }
+
+        /// <summary>Selected (by Select or a pointer press): it takes the focus and fires onSelect.</summary>
+        public override void OnSelect(BaseEventData eventData)
         {
             ActivateInputField();
+            if (isFocused) onSelect.Invoke(textValue);
+        }
+
+        public void OnPointerDown(PointerEventData eventData)
+        {
+            Select();
             if (isFocused) stringPosition = textValue.Length;
         }
     }

@@ -10,11 +10,14 @@ namespace TMPro
     [Flags]
     public enum FontStyles { Normal = 0, Bold = 1 }
 
-    public enum TextAlignmentOptions { TopLeft = 257, Center = 514, MidlineLeft = 4097, MidlineRight = 4100 }
+    public enum TextAlignmentOptions
+    {
+        TopLeft = 257, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, MidlineLeft = 4097, MidlineRight = 4100, CaplineLeft = 8193,
+    }
 
     public enum TextWrappingModes { NoWrap = 0, Normal = 1 }
 
-    public enum TextOverflowModes { Ellipsis = 1 }
+    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1 }
 
     public class TMP_Text : MaskableGraphic
     {
@@ -48,6 +51,12 @@ namespace TMPro
             get => textWrappingMode != TextWrappingModes.NoWrap;
             set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap;
         }
+
+        /// <summary>The width the text would take on one line (see GetPreferredValues).</summary>
+        public float preferredWidth => GetPreferredValues(text, 0f, 0f).x;
+
+        /// <summary>Lays the text out at once: nothing is drawn.</summary>
+        public void ForceMeshUpdate() { }
 
         /// <summary>The size the text would take, estimated with each character a font size wide and each line 1.2
         /// font sizes high, wrapped at the width when it is positive.</summary>

@@ -17,8 +17,11 @@ namespace Cysharp.Threading.Tasks
     {
         Initialization,
         Update,
+        PostLateUpdate,
         LastPostLateUpdate,
     }
+
+    public enum UniTaskStatus { Pending = 0, Succeeded = 1, Faulted = 2, Canceled = 3 }
 
     /// <summary>The clock a Delay counts: Time.time, or Time.unscaledTime (simulated time has no separate real time).</summary>
     public enum DelayType
@@ -56,6 +59,19 @@ namespace Cysharp.Threading.Tasks
 
         public static UniTask Delay(TimeSpan delayTimeSpan, bool ignoreTimeScale = false, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update, CancellationToken cancellationToken = default) =>
             Delay(delayTimeSpan, ignoreTimeScale ? DelayType.UnscaledDeltaTime : DelayType.DeltaTime, delayTiming, cancellationToken);
+
+        /// <summary>Resumes on the main thread that many frames later.</summary>
+        public static UniTask DelayFrame(int delayFrameCount, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update, CancellationToken cancellationToken = default)
+        {
+            var end = Time.frameCount + delayFrameCount;
+            return WaitUntil(() => Time.frameCount >= end, delayTiming, cancellationToken);
+        }
+
+        /// <summary>Resumes after the frame is drawn: on the main thread in the next frame here.</summary>
+        public static UniTask WaitForEndOfFrame(MonoBehaviour coroutineRunner, CancellationToken cancellationToken = default) =>
+            Yield(PlayerLoopTiming.Update, cancellationToken);
+
+        public static UniTask<T> FromResult<T>(T value) => new UniTask<T>(Task.FromResult(value));
 
         /// <summary>Resumes in the first frame by which that much game time has passed.</summary>
         public static UniTask Delay(TimeSpan delayTimeSpan, DelayType delayType, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update, CancellationToken cancellationToken = default)
@@ -135,6 +151,12 @@ namespace Cysharp.Threading.Tasks
         internal UniTask(Task<T> task) => this.task = task;
 
         public Awaiter GetAwaiter() => new Awaiter(task ?? Task.FromResult(default(T)));
+
+        public UniTaskStatus Status =>
+            task == null || task.IsCompletedSuccessfully ? UniTaskStatus.Succeeded
+            : task.IsCanceled ? UniTaskStatus.Canceled
+            : task.IsFaulted ? UniTaskStatus.Faulted
+            : UniTaskStatus.Pending;
 
         public readonly struct Awaiter : ICriticalNotifyCompletion
         {

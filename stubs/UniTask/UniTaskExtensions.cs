@@ -1,6 +1,7 @@
 // Stand-in for Cysharp UniTask's extensions (Cysharp.Threading.Tasks): Forget, AttachExternalCancellation,
-// GetCancellationTokenOnDestroy, CancelAfterSlim, awaiting Unity's AsyncOperation (checked once a frame) and a web
-// request's WithCancellation, which throws UnityWebRequestException for a request that did not succeed.
+// SuppressCancellationThrow, Preserve, AsUniTask, GetCancellationTokenOnDestroy, CancelAfterSlim, awaiting Unity's
+// AsyncOperation (checked once a frame) and a web request's WithCancellation or ToUniTask, which throw
+// UnityWebRequestException for a request that did not succeed.
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -35,6 +36,24 @@ namespace Cysharp.Threading.Tasks
                 return true;
             }
         }
+
+        /// <summary>Completes with (true, default) instead of throwing when the task is cancelled.</summary>
+        public static async UniTask<(bool IsCanceled, T Result)> SuppressCancellationThrow<T>(this UniTask<T> task)
+        {
+            try
+            {
+                return (false, await task);
+            }
+            catch (OperationCanceledException)
+            {
+                return (true, default);
+            }
+        }
+
+        /// <summary>A task that can be awaited more than once: every UniTask here can.</summary>
+        public static UniTask<T> Preserve<T>(this UniTask<T> task) => task;
+
+        public static UniTask<T> AsUniTask<T>(this Task<T> task) => new UniTask<T>(task);
 
         private static void LogFault(Task task) =>
             task?.ContinueWith(t => Debug.LogException(t.Exception.InnerException), CancellationToken.None,
@@ -71,6 +90,14 @@ namespace Cysharp.Threading.Tasks
         /// <summary>Awaits the operation: at once if it is done, else checked once a frame.</summary>
         public static UniTask.Awaiter GetAwaiter(this AsyncOperation asyncOperation) =>
             (asyncOperation.isDone ? default : UniTask.WaitUntil(() => asyncOperation.isDone)).GetAwaiter();
+
+        /// <summary>The operation as a task: done at once if it is done, else checked once a frame.</summary>
+        public static UniTask ToUniTask(this AsyncOperation asyncOperation, IProgress<float> progress = null, PlayerLoopTiming timing = PlayerLoopTiming.Update, CancellationToken cancellationToken = default) =>
+            asyncOperation.isDone ? default : UniTask.WaitUntil(() => asyncOperation.isDone, timing, cancellationToken);
+
+        /// <summary>The request as a task (see WithCancellation).</summary>
+        public static UniTask<UnityWebRequest> ToUniTask(this UnityWebRequestAsyncOperation asyncOperation, IProgress<float> progress = null, PlayerLoopTiming timing = PlayerLoopTiming.Update, CancellationToken cancellationToken = default) =>
+            asyncOperation.WithCancellation(cancellationToken);
 
         /// <summary>Awaits the request, checked once a frame: a cancellation aborts it, a result other than Success
         /// throws UnityWebRequestException.</summary>

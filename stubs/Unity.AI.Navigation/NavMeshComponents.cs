@@ -1,6 +1,6 @@
 // Stand-in for the AI Navigation package (com.unity.ai.navigation): NavMeshSurface builds a plain NavMesh, the top
-// faces of the physics colliders it collects (NavMesh.SamplePosition answers from them); modifiers keep objects out of
-// the build; links keep their settings (no paths are planned).
+// faces of the physics colliders it collects (all, or those under it; NavMesh.SamplePosition answers from them);
+// modifiers keep objects out of the build; links keep their settings (no paths are planned).
 using System.Collections.Generic;
 using StandIn;
 using UnityEngine;
@@ -8,7 +8,7 @@ using UnityEngine.AI;
 
 namespace Unity.AI.Navigation
 {
-    public enum CollectObjects { All = 0 }
+    public enum CollectObjects { All = 0, Children = 2 }
 
     public class NavMeshSurface : MonoBehaviour
     {
@@ -16,6 +16,10 @@ namespace Unity.AI.Navigation
 
         public int agentTypeID { get; set; }
         public CollectObjects collectObjects { get; set; }
+
+        /// <summary>The box (in the surface's space) a volume collection would take: kept.</summary>
+        public Vector3 center { get; set; } = new Vector3(0f, 2f, 0f);
+        public Vector3 size { get; set; } = new Vector3(10f, 10f, 10f);
         public NavMeshCollectGeometry useGeometry { get; set; }
         public LayerMask layerMask { get; set; } = ~0;
         public bool ignoreNavMeshAgent { get; set; } = true;
@@ -38,6 +42,7 @@ namespace Unity.AI.Navigation
             {
                 if (!collider.enabled || collider.isTrigger || (layerMask & (1 << collider.gameObject.layer)) == 0) continue;
                 if (ignoreNavMeshAgent && collider.GetComponentInParent<NavMeshAgent>() != null) continue;
+                if (collectObjects == CollectObjects.Children && !collider.transform.IsChildOf(transform)) continue;
                 if (NavMeshModifier.IgnoresFromBuild(collider.transform)) continue;
                 Vector3 center = collider.WorldCenter, half = collider.HalfExtents;
                 walkable.Add((center - half, center + half));

@@ -11,6 +11,11 @@ namespace UnityEngine.AI
         private Vector3 destinationValue;
 
         public float speed { get; set; } = 3.5f;
+        public float acceleration { get; set; } = 8f;
+        public float angularSpeed { get; set; } = 120f;
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+        public float baseOffset { get; set; }
         public float stoppingDistance { get; set; }
         public bool pathPending => false;
         public bool hasPath { get; private set; }

@@ -1,6 +1,6 @@
-// Stand-in for the uGUI controls (Unity UI package): Selectable and its settings, Button (the console's `click` fires
-// onClick), Scrollbar and Slider. A control can be used when it is interactable and no CanvasGroup above it says
-// otherwise.
+// Stand-in for the uGUI controls (Unity UI package): Selectable and its settings (Select makes it the selected object),
+// Button (the console's `click` fires onClick), Scrollbar and Slider. A control can be used when it is interactable and
+// no CanvasGroup above it says otherwise.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -34,6 +34,15 @@ namespace UnityEngine.UI
         public ColorBlock colors { get; set; }
         public Navigation navigation { get; set; }
 
+        /// <summary>Makes this the event system's selected object and tells it so (OnSelect).</summary>
+        public void Select()
+        {
+            if (EventSystem.current != null) EventSystem.current.currentSelectedGameObject = gameObject;
+            OnSelect(new BaseEventData(EventSystem.current));
+        }
+
+        public virtual void OnSelect(BaseEventData eventData) { }
+
         /// <summary>Interactable, and every enabled CanvasGroup on this object and above lets it be used.</summary>
         public bool IsInteractable()
         {
@@ -65,7 +74,7 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class Scrollbar : Selectable
     {
-        public enum Direction { BottomToTop = 2 }
+        public enum Direction { LeftToRight = 0, BottomToTop = 2 }
 
         public RectTransform handleRect { get; set; }
         public Direction direction { get; set; }
@@ -77,8 +86,11 @@ namespace UnityEngine.UI
         [System.Serializable]
         public class SliderEvent : UnityEvent<float> { }
 
+        public enum Direction { LeftToRight = 0 }
+
         private float valueField;
 
+        public Direction direction { get; set; }
         public float minValue { get; set; }
         public float maxValue { get; set; } = 1f;
         public bool wholeNumbers { get; set; }

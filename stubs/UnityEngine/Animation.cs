@@ -85,6 +85,13 @@ namespace UnityEngine
         public bool legacy { get; set; }
         public float frameRate { get; set; } = 60f;
         public WrapMode wrapMode { get; set; }
+        public bool isLooping => wrapMode == WrapMode.Loop;
+
+        /// <summary>False: clips here animate transforms, not an avatar's muscles.</summary>
+        public bool humanMotion => false;
+
+        /// <summary>True when the clip animates nothing.</summary>
+        public bool empty => curves.Count == 0;
 
         /// <summary>The time of the last key of its curves.</summary>
         public float length => curves.Select(c => c.curve.length > 0 ? c.curve.keyList[^1].time : 0f).DefaultIfEmpty(0f).Max();
@@ -156,6 +163,13 @@ namespace UnityEngine
         public float weight { get; set; }
         public float time { get; set; }
         public float speed { get; set; } = 1f;
+
+        /// <summary>The time as a part of the clip's length (1 is one play through).</summary>
+        public float normalizedTime
+        {
+            get => clip != null && clip.length > 0f ? time / clip.length : 0f;
+            set => time = clip != null ? value * clip.length : 0f;
+        }
     }
 
     /// <summary>The legacy animation component: named states over clips; Sample poses the object from the enabled ones
@@ -165,6 +179,13 @@ namespace UnityEngine
         private readonly List<AnimationState> states = new List<AnimationState>();
 
         public AnimationState this[string name] => states.Find(s => s.name == name);
+
+        /// <summary>The default clip (what Play without a name would play).</summary>
+        public AnimationClip clip { get; set; }
+        public WrapMode wrapMode { get; set; }
+        public bool playAutomatically { get; set; } = true;
+
+        public AnimationClip GetClip(string name) => this[name]?.clip;
 
         public void AddClip(AnimationClip clip, string newName)
         {

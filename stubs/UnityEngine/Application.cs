@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Application, SystemLanguage and SystemInfo (Unity engine): paths under the stand-in's data
-// folder, OpenURL, the machine's language and a description of the machine (no graphics device).
+// folder, OpenURL, the machine's platform and language, camera and microphone permission (granted, as on a desktop) and
+// a description of the machine (no graphics device).
 using System;
 using System.Globalization;
 using System.IO;
@@ -12,6 +13,10 @@ using StandIn;
 
 namespace UnityEngine
 {
+    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13 }
+
+    public enum UserAuthorization { WebCam = 1, Microphone = 2 }
+
     public enum SystemLanguage { Chinese = 6, English = 10, Japanese = 22, ChineseSimplified = 40, ChineseTraditional = 41, Unknown = 42 }
 
     public static class Application
@@ -24,6 +29,20 @@ namespace UnityEngine
         public static string streamingAssetsPath => Engine.StreamingAssetsFolder;
         public static bool isPlaying => true;
         public static bool isEditor => false;
+
+        /// <summary>The player of the machine's operating system.</summary>
+        public static RuntimePlatform platform =>
+            OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
+
+        /// <summary>A desktop player needs no permission for the camera or microphone: done at once, granted.</summary>
+        public static AsyncOperation RequestUserAuthorization(UserAuthorization mode)
+        {
+            var operation = new AsyncOperation();
+            operation.Complete();
+            return operation;
+        }
+
+        public static bool HasUserAuthorization(UserAuthorization mode) => true;
 
         /// <summary>The project's bundle version (Unity's default: the repository has no ProjectSettings).</summary>
         public static string version => "1.0";
@@ -92,5 +111,8 @@ namespace UnityEngine
 
         /// <summary>The largest texture side a common desktop GPU takes.</summary>
         public static int maxTextureSize => 16384;
+
+        /// <summary>Every render texture format there is here (ARGB32) can be rendered into.</summary>
+        public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
     }
 }

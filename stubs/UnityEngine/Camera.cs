@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine.Camera, Ray, CameraClearFlags and GL (Unity engine): a pinhole or orthographic camera whose
 // image is the screen (1920x1080 unless changed) or its target texture, enough to turn screen and viewport points into
 // rays and back (the console's `click` on a world object presses the mouse over it) and to give its matrices as Unity
-// does. Rendering is plain: Render() clears the target texture to the background colour and draws no object.
+// does. Rendering is plain: Render() (and GL.Clear on the active texture) clears the target texture to the background
+// colour and draws no object.
 using System.Linq;
 using StandIn;
 
@@ -37,6 +38,16 @@ namespace UnityEngine
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
         public bool useOcclusionCulling { get; set; } = true;
+
+        /// <summary>The part of the screen or target texture drawn into, as viewport coordinates (kept; the whole image is
+        /// used for rays).</summary>
+        public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
+
+        /// <summary>The projection follows the camera's settings again: it always does here.</summary>
+        public void ResetProjectionMatrix() { }
+
+        /// <summary>Culling follows the camera's own matrices again: it always does here.</summary>
+        public void ResetCullingMatrix() { }
 
         /// <summary>The texture the camera renders into instead of the screen.</summary>
         public RenderTexture targetTexture { get; set; }
@@ -114,19 +125,29 @@ namespace UnityEngine
         public void Render()
         {
             if (targetTexture == null || clearFlags == CameraClearFlags.Depth || clearFlags == CameraClearFlags.Nothing) return;
-            Color32 clear = backgroundColor;
-            for (var i = 0; i < targetTexture.rgba.Length; i += 4)
-            {
-                targetTexture.rgba[i] = clear.r;
-                targetTexture.rgba[i + 1] = clear.g;
-                targetTexture.rgba[i + 2] = clear.b;
-                targetTexture.rgba[i + 3] = clear.a;
-            }
+            GL.Fill(targetTexture, backgroundColor);
         }
     }
 
     public static class GL
     {
+        /// <summary>Clears the active render texture to the colour when clearColor is set (there is no depth buffer).</summary>
+        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor)
+        {
+            if (clearColor && RenderTexture.active != null) Fill(RenderTexture.active, backgroundColor);
+        }
+
+        internal static void Fill(RenderTexture target, Color32 color)
+        {
+            for (var i = 0; i < target.rgba.Length; i += 4)
+            {
+                target.rgba[i] = color.r;
+                target.rgba[i + 1] = color.g;
+                target.rgba[i + 2] = color.b;
+                target.rgba[i + 3] = color.a;
+            }
+        }
+
         /// <summary>The projection matrix as the graphics device takes it: OpenGL's own, unchanged.</summary>
         public static Matrix4x4 GetGPUProjectionMatrix(Matrix4x4 proj, bool renderIntoTexture) => proj;
     }

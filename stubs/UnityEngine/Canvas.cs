@@ -1,10 +1,10 @@
-// Stand-in for UnityEngine.Canvas, CanvasGroup, RenderMode, RectOffset and TextAnchor (Unity engine): the canvas and
-// group settings the UI code sets and reads; nothing is drawn.
+// Stand-in for UnityEngine.Canvas, CanvasGroup, CanvasRenderer, RenderMode, RectOffset and TextAnchor (Unity engine):
+// the canvas and group settings the UI code sets and reads; nothing is drawn.
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
 
-    public enum TextAnchor { UpperCenter = 1, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5 }
+    public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5 }
 
     [RequireComponent(typeof(RectTransform))]
     public class Canvas : Behaviour
@@ -33,7 +33,13 @@ namespace UnityEngine
                 return root;
             }
         }
+
+        /// <summary>Brings every canvas's layout up to date: no layout is computed here.</summary>
+        public static void ForceUpdateCanvases() { }
     }
+
+    /// <summary>What draws a graphic's mesh on the canvas: nothing is drawn.</summary>
+    public sealed class CanvasRenderer : Component { }
 
     /// <summary>Alpha and interaction for a part of the UI: a Selectable under a group that is not interactable cannot be
     /// used (UnityEngine.UI.Selectable.IsInteractable).</summary>
@@ -58,5 +64,6 @@ namespace UnityEngine
         public int right { get; set; }
         public int top { get; set; }
         public int bottom { get; set; }
+        public int vertical => top + bottom;
     }
 }

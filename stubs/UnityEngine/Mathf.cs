@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Mathf (Unity engine): float maths as the engine defines it.
 using System;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -11,6 +12,12 @@ namespace UnityEngine
 
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
+
+        /// <summary>The largest value (0 for none).</summary>
+        public static float Max(params float[] values) => values.Length == 0 ? 0f : values.Max();
+
+        /// <summary>The largest value (0 for none).</summary>
+        public static int Max(params int[] values) => values.Length == 0 ? 0 : values.Max();
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;

@@ -13,6 +13,9 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
 
+        /// <summary>Cancelled when the behaviour is destroyed.</summary>
+        public System.Threading.CancellationToken destroyCancellationToken => Engine.DestroyToken(this);
+
         public static void print(object message) => Debug.Log(message);
     }
 

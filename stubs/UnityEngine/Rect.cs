@@ -13,6 +13,8 @@ namespace UnityEngine
 
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
 
+        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
+
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) =>
             new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
 

@@ -56,6 +56,18 @@ namespace UnityEngine
             sizeDelta = delta;
         }
 
+        /// <summary>The corners (bottom left, top left, top right, bottom right) where they show on the screen: UI world
+        /// space is the screen here, as on an overlay canvas.</summary>
+        public void GetWorldCorners(Vector3[] fourCornersArray)
+        {
+            var r = rect;
+            var at = ScreenPivot;
+            fourCornersArray[0] = at + new Vector2(r.xMin, r.yMin);
+            fourCornersArray[1] = at + new Vector2(r.xMin, r.yMax);
+            fourCornersArray[2] = at + new Vector2(r.xMax, r.yMax);
+            fourCornersArray[3] = at + new Vector2(r.xMax, r.yMin);
+        }
+
         private bool IsRootCanvas => GetComponent<Canvas>() is Canvas canvas && canvas.isRootCanvas;
 
         /// <summary>The part of the parent's size that lies between the anchors.</summary>
@@ -90,6 +102,10 @@ namespace UnityEngine
             localPoint = screenPoint - rect.ScreenPivot;
             return true;
         }
+
+        /// <summary>The world point on the screen: as it is without a camera (UI world space is the screen), else through
+        /// the camera.</summary>
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam == null ? worldPoint : cam.WorldToScreenPoint(worldPoint);
 
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) =>
             ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var local) && rect.rect.Contains(local);

@@ -20,7 +20,9 @@ namespace UnityEngine
             rgba = new byte[width * height * 4];
         }
 
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) => this.format = format;
+
+        public RenderTextureFormat format { get; set; }
 
         public static RenderTexture active { get; set; }
 
@@ -30,11 +32,14 @@ namespace UnityEngine
         /// <summary>Makes the GPU surface in the engine: the pixels are there from the start.</summary>
         public bool Create() => true;
 
+        /// <summary>True: the pixels are there from the start.</summary>
+        public bool IsCreated() => true;
+
         /// <summary>Frees the GPU surface in the engine: the pixels stay until the texture is destroyed.</summary>
         public void Release() { }
 
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) =>
-            new RenderTexture(width, height, depthBuffer);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default) =>
+            new RenderTexture(width, height, depthBuffer, format);
 
         public static void ReleaseTemporary(RenderTexture temp) { }
     }

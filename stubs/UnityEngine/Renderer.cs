@@ -1,5 +1,6 @@
-// Stand-in for the renderers, lights, the audio listener and the cursor (Unity engine): they keep the state the code
-// sets (enabled, materials, shadow settings, trail colours) and draw or play nothing. A renderer's bounds are its mesh's,
+// Stand-in for the renderers, lights, the scene's render settings, the audio listener and the cursor (Unity engine):
+// they keep the state the code sets (enabled, materials, shadow settings, trail colours, sprites, light settings) and
+// draw or play nothing. A renderer's bounds are its mesh's,
 // in world space; a skinned mesh renderer skins its mesh by its bones as the engine does (linear blend: each bone's
 // localToWorldMatrix times its bind pose, weighted).
 using System;
@@ -18,6 +19,7 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public bool forceRenderingOff { get; set; }
+        public int sortingOrder { get; set; }
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
 
@@ -168,11 +170,31 @@ namespace UnityEngine
         public Color endColor { get; set; } = Color.white;
     }
 
+    public class SpriteRenderer : Renderer
+    {
+        public Sprite sprite { get; set; }
+        public Color color { get; set; } = Color.white;
+    }
+
     public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+
+    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
 
     public class Light : Behaviour
     {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public int cullingMask { get; set; } = -1;
         public LightShadows shadows { get; set; } = LightShadows.Soft;
+    }
+
+    /// <summary>The scene's lighting settings (a new scene's defaults).</summary>
+    public static class RenderSettings
+    {
+        public static Color ambientLight { get; set; } = new Color(0.212f, 0.227f, 0.259f, 1f);
+        public static AmbientMode ambientMode { get; set; } = AmbientMode.Skybox;
+        public static float ambientIntensity { get; set; } = 1f;
     }
 
     /// <summary>The ears of the scene (audio output is not played).</summary>
@@ -185,4 +207,9 @@ namespace UnityEngine
         public static CursorLockMode lockState { get; set; }
         public static bool visible { get; set; } = true;
     }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum AmbientMode { Skybox = 0 }
 }

@@ -16,6 +16,9 @@ namespace UnityEngine.SceneManagement
 
         public string name => data?.name;
         public int buildIndex => data?.buildIndex ?? -1;
+
+        /// <summary>Scenes here are built by code, not loaded from files: the path is the scene's name.</summary>
+        public string path => data?.name ?? string.Empty;
         public bool isLoaded => data?.isLoaded ?? false;
         public bool IsValid() => data != null;
 

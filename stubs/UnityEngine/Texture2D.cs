@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.Texture, Texture2D, TextureFormat, ImageConversion, Sprite, Font and GraphicsFormat (Unity
 // engine): a texture holds the RGBA pixels that LoadImage decodes (PNG/JPG, through StbImageSharp) and EncodeToPNG
-// writes (through StbImageWriteSharp), and hands out its pixel memory itself as a NativeArray; a sprite (which keeps
-// its border) and a font are plain assets.
+// writes (through StbImageWriteSharp), reads them one by one or blended, and hands out its pixel memory itself as a
+// NativeArray; a sprite keeps its rect, pivot and border (its bounds follow from them); a font is a plain asset.
 using System;
 using System.IO;
 using StbImageSharp;
@@ -44,6 +44,26 @@ namespace UnityEngine
             for (var i = 0; i < pixels.Length; i++) pixels[i] = new Color32(rgba[i * 4], rgba[i * 4 + 1], rgba[i * 4 + 2], rgba[i * 4 + 3]);
             return pixels;
         }
+
+        /// <summary>The pixel at (x, y), from the bottom left; outside the texture, as its wrap mode says.</summary>
+        public Color GetPixel(int x, int y)
+        {
+            x = wrapMode == TextureWrapMode.Repeat ? (x % width + width) % width : Math.Clamp(x, 0, width - 1);
+            y = wrapMode == TextureWrapMode.Repeat ? (y % height + height) % height : Math.Clamp(y, 0, height - 1);
+            var i = (y * width + x) * 4;
+            return new Color32(rgba[i], rgba[i + 1], rgba[i + 2], rgba[i + 3]);
+        }
+
+        /// <summary>The colour at UV (u, v) (0..1 across the texture), blended from the four nearest pixel centres.</summary>
+        public Color GetPixelBilinear(float u, float v)
+        {
+            float x = u * width - 0.5f, y = v * height - 0.5f;
+            int x0 = Mathf.FloorToInt(x), y0 = Mathf.FloorToInt(y);
+            float fx = x - x0, fy = y - y0;
+            return Color.Lerp(Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), fx), Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx), fy);
+        }
+
+        public void SetPixels(Color[] colors) => SetPixels32(Array.ConvertAll(colors, c => (Color32)c));
 
         public void SetPixels32(Color32[] colors)
         {
@@ -148,11 +168,29 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
+        private Vector2 pivot;
+        private float pixelsPerUnit;
+
         /// <summary>Left, bottom, right, top edges that a sliced image keeps unstretched, in pixels.</summary>
         public Vector4 border { get; private set; }
 
+        /// <summary>The part of the texture it shows, in pixels.</summary>
+        public Rect rect { get; private set; }
+
+        /// <summary>Its extent in its own space: rect size over pixels per unit, placed by the pivot.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                var size = new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f);
+                return new Bounds(new Vector3((0.5f - pivot.x) * size.x, (0.5f - pivot.y) * size.y, 0f), size);
+            }
+        }
+
+        /// <summary>The pivot is a part of the rect (0.5, 0.5 is its centre).</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0,
-            SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default) => new Sprite { border = border };
+            SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default) =>
+            new Sprite { border = border, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
     }
 
     public class Font : Object

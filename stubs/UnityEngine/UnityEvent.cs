@@ -25,6 +25,7 @@ namespace UnityEngine.Events
 
         public void AddListener(UnityAction<T0> call) => listeners += call;
         public void RemoveListener(UnityAction<T0> call) => listeners -= call;
+        public void RemoveAllListeners() => listeners = null;
         public void Invoke(T0 arg0) => listeners?.Invoke(arg0);
     }
 }

@@ -22,6 +22,7 @@ namespace UnityEngine.Networking
             DataProcessingError,
         }
 
+        public const string kHttpVerbPOST = "POST";
         public const string kHttpVerbPUT = "PUT";
 
         private static readonly HttpClient client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
@@ -49,10 +50,10 @@ namespace UnityEngine.Networking
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandlerBuffer() };
 
-        /// <summary>POSTs the form's fields, URL-encoded.</summary>
+        /// <summary>POSTs the form: URL-encoded, or multipart when it holds a file.</summary>
         public static UnityWebRequest Post(string uri, WWWForm formData) => new UnityWebRequest(uri, "POST")
         {
-            uploadHandler = new UploadHandlerRaw(formData.data) { contentType = "application/x-www-form-urlencoded" },
+            uploadHandler = new UploadHandlerRaw(formData.data) { contentType = formData.contentType },
             downloadHandler = new DownloadHandlerBuffer(),
         };
 
@@ -136,6 +137,13 @@ namespace UnityEngine.Networking
         internal readonly UnityWebRequest webRequest;
 
         internal UnityWebRequestAsyncOperation(UnityWebRequest webRequest) => this.webRequest = webRequest;
+    }
+
+    public static class UnityWebRequestMultimedia
+    {
+        /// <summary>A GET whose body is decoded into an AudioClip (DownloadHandlerAudioClip.GetContent); WAV only.</summary>
+        public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) =>
+            new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandlerAudioClip() };
     }
 
     public static class UnityWebRequestTexture
