@@ -14,7 +14,7 @@ namespace UnityEngine
 {
     public enum SystemLanguage { Chinese = 6, English = 10, Japanese = 22, ChineseSimplified = 40, ChineseTraditional = 41, Unknown = 42 }
 
-    public static class Application
+    public static partial class Application
     {
         private static CancellationTokenSource exitSource = new CancellationTokenSource();
 
