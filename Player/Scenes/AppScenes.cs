@@ -13,7 +13,7 @@ namespace Player
 {
     /// <summary>The app's scenes (area D): Boot holds the object tagged "SceneManager" (Co_SceneManager), which loads
     /// Share; Share holds what every screen shares (popups, the generation overlay, saved data, sounds, the event
-    /// system); VTuberHome holds the home screen's panels (and the point shop).</summary>
+    /// system); VTuberHome holds the home screen and its panels (and the point shop).</summary>
     internal static class AppScenes
     {
         internal static void BuildBoot()
@@ -62,10 +62,51 @@ namespace Player
             Set(language, "languageButtonLabels", languageButtons.Select(b => Text("Label", b.transform, string.Empty)).ToArray());
             Title(languageRoot, "言語");
 
-            Title(Panel<RM_HomeNoticePanel>("NoticePanel", canvas).transform.Find("root"), "お知らせ");
-            Panel<RM_AituberModalWindow>("ModalWindow", canvas);
-            Panel<RM_SteamShopController>("ShopPanel", canvas);
+            var notice = Panel<RM_HomeNoticePanel>("NoticePanel", canvas);
+            Title(notice.transform.Find("root"), "お知らせ");
+            var modal = Panel<RM_AituberModalWindow>("ModalWindow", canvas);
+            var shop = Panel<RM_SteamShopController>("ShopPanel", canvas);
             Panel<RM_LegalConsentGate>("LegalConsentGate", canvas).transform.Find("root").gameObject.SetActive(true);
+            Home(canvas, modal, shop, options, notice, language);
+        }
+
+        /// <summary>The home screen (RM_VtuberHomeController) beneath the panels: its two mode cards (a background
+        /// holding the button and its label), the point balance, the account, options, notices (with the unread badge),
+        /// language, contact and shop buttons and the status line; its panel links are the panels above, and the
+        /// scene wires each button to the controller's public method.</summary>
+        private static void Home(Transform canvas, params Component[] panels)
+        {
+            var home = Scenes.AddWithLinks<RM_VtuberHomeController>(UI("VtuberHome", canvas));
+            home.transform.SetAsFirstSibling();
+            var fields = new[] { "modalWindow", "shopController", "optionsPanel", "noticePanel", "languagePanel" };
+            for (var i = 0; i < fields.Length; i++)
+            {
+                Object.DestroyImmediate(home.transform.Find(fields[i]).gameObject);
+                Set(home, fields[i], panels[i]);
+            }
+            foreach (var (child, parent) in new[] { ("modelSetupButtonLabel", "modelSetupButton"), ("streamingButtonLabel", "streamingButton"),
+                ("accountButtonLabel", "accountButton"), ("modelSetupButton", "modelSetupCardBackground"),
+                ("streamingButton", "streamingCardBackground"), ("noticeBadge", "noticeButton") })
+                home.transform.Find(child).SetParent(home.transform.Find(parent), false);
+            Localized("Title", home.transform.Find("modelSetupCardBackground"), "モデル生成/設定").transform.SetAsFirstSibling();
+            Localized("Title", home.transform.Find("streamingCardBackground"), "配信").transform.SetAsFirstSibling();
+            Button("shopButton", home.transform);
+            var font = ScriptableObject.CreateInstance<TMP_FontAsset>();
+            font.name = "irohamaru-Medium SDF";
+            foreach (var text in home.GetComponentsInChildren<TMP_Text>(true)) text.font = font;
+            var buttons = home.GetComponentsInChildren<Button>(true).ToDictionary(b => b.name);
+            foreach (var (name, call, label) in new (string, UnityEngine.Events.UnityAction, string)[]
+            {
+                ("modelSetupButton", home.ShowModelSetupEntryWindow, null), ("streamingButton", home.ShowStreamingCharactersWindow, null),
+                ("accountButton", home.ToggleAccountSignIn, null), ("optionsButton", home.ShowOptionsPanel, "オプション"),
+                ("noticeButton", home.ShowNoticePanel, "お知らせ"), ("languageButton", home.OpenLanguagePanel, "言語"),
+                ("contactButton", home.OpenContactForm, "お問い合わせ"), ("shopButton", home.OpenShop, "ポイントの購入"),
+            })
+            {
+                Dress(buttons[name]);
+                buttons[name].onClick.AddListener(call);
+                if (label != null) Localized("Label", buttons[name].transform, label);
+            }
         }
 
         /// <summary>A panel as the scene holds it: the component on an object that stays active, its serialized links
@@ -114,11 +155,14 @@ namespace Player
         }
 
         /// <summary>A heading the scene holds in Japanese, translated by RM_LocalizedText.</summary>
-        private static void Title(Transform parent, string ja)
+        private static void Title(Transform parent, string ja) => Localized("Title", parent, ja).transform.SetAsFirstSibling();
+
+        /// <summary>A text the scene holds in Japanese, translated by RM_LocalizedText.</summary>
+        private static TextMeshProUGUI Localized(string name, Transform parent, string ja)
         {
-            var title = Text("Title", parent, ja);
-            title.transform.SetAsFirstSibling();
-            Set(title.gameObject.AddComponent<RM_LocalizedText>(), "sourceJa", ja);
+            var text = Text(name, parent, ja);
+            Set(text.gameObject.AddComponent<RM_LocalizedText>(), "sourceJa", ja);
+            return text;
         }
 
         /// <summary>The Ricimi modular popup prefab (kept inactive): title, subtitle, message, caption, an image and a

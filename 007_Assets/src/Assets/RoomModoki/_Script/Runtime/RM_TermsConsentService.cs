@@ -96,4 +96,39 @@ public static class RM_TermsConsentService
         RM_CloudStreamingApiConfig config = settings != null ? settings.BuildApiConfig() : null;
         return config != null && !string.IsNullOrWhiteSpace(config.baseUrl) ? config : null;
     }
+
+    /// <summary>
+    /// ログインが要る操作の前に呼ぶ。必要な版に同意済みなら true。未同意なら同意画面（RM_LegalConsentGate）を
+    /// 前面に出して false（その操作は止め、同意後の次の操作から進める）。
+    /// </summary>
+    public static bool EnsureAcceptedOrPrompt(string actionLabel)
+    {
+        if (HasAcceptedRequired)
+        {
+            return true;
+        }
+
+        RM_Telemetry.Track("legal.consent.required", ("action", actionLabel ?? string.Empty));
+        if (Updated == null)
+        {
+            Co_ModularPopupPresenter.ShowGlobal(
+                RM_Loc.T("利用規約への同意が必要です"),
+                RM_Loc.T("利用規約とプライバシーポリシーに同意してから、もう一度お試しください。"));
+            return false;
+        }
+
+        // 同意画面は Updated を受けて、未同意なら自分を開く。
+        Updated.Invoke();
+        return false;
+    }
+
+    /// <summary>ログイン直後に呼ぶ。未ログインで記録した同意を、アカウントの同意として Backend へ送り直す。</summary>
+    public static void SyncAfterSignIn()
+    {
+        string accepted = AcceptedVersion;
+        if (!string.IsNullOrWhiteSpace(accepted))
+        {
+            SendConsentAsync(accepted, CancellationToken.None).Forget();
+        }
+    }
 }
