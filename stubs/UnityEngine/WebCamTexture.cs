@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.WebCamTexture, WebCamDevice and the camera permission (UserAuthorization) of Application (Unity
+// Stand-in for UnityEngine.WebCamTexture and WebCamDevice (Unity
 // engine): the machine's one camera exists when the setting STANDIN_WEBCAM_IMAGE names an image file (PNG/JPG), and
 // while playing it delivers that image's pixels as its frames, at the frame rate asked for, as game time passes.
 using System;
@@ -6,21 +6,6 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public enum UserAuthorization { WebCam = 1 }
-
-    public static partial class Application
-    {
-        /// <summary>A desktop player asks nobody: the request is granted at once.</summary>
-        public static AsyncOperation RequestUserAuthorization(UserAuthorization mode)
-        {
-            var operation = new AsyncOperation();
-            operation.Complete();
-            return operation;
-        }
-
-        public static bool HasUserAuthorization(UserAuthorization mode) => true;
-    }
-
     public struct WebCamDevice
     {
         public string name { get; internal set; }
