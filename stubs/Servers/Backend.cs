@@ -20,6 +20,7 @@ namespace Servers
         public sealed class Request
         {
             public string Method, Path, Body;
+            public int Port;
             public byte[] Raw;
             public NameValueCollection Query, Headers;
             public JObject Json;
@@ -95,6 +96,7 @@ namespace Servers
             var request = new Request
             {
                 Method = context.Request.HttpMethod,
+                Port = context.Request.Url.Port,
                 Path = context.Request.Url.AbsolutePath,
                 Query = context.Request.QueryString,
                 Headers = context.Request.Headers,
@@ -122,6 +124,7 @@ namespace Servers
 
         private Reply Handle(Request request)
         {
+            if (request.Port == LlmPort || request.Port == SttPort) return HandleLocalAi(request);
             if (request.Json == null && request.Body.StartsWith("{") && !request.Path.StartsWith("/uploads/")) return Reply.Error(400, "INVALID_JSON");
             if (request.Path.StartsWith("/oauth2/") || request.Path == "/logout") return HandleCognito(request);
             if (request.Path.StartsWith("/openapi/v1/")) return HandleMeshy(request);

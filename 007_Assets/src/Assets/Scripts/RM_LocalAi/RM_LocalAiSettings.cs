@@ -118,7 +118,7 @@ public sealed class RM_LocalAiSettings : ScriptableObject
     // platform key
     // -------------------------------------------------------------------
 
-    public enum PlatformKey { MacArm64, MacX64, WinX64, Unsupported }
+    public enum PlatformKey { MacArm64, MacX64, WinX64, Unsupported, MacAppleSilicon = MacArm64 }
 
     public static PlatformKey CurrentPlatform
     {

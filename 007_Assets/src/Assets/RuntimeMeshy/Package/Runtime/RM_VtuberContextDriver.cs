@@ -415,9 +415,9 @@ public sealed class RM_VtuberContextDriver : MonoBehaviour
         {
             foreach (var catalogEntry in facePatch.GetAvailableExpressionCatalogEntries())
             {
-                var key = catalogEntry.Key;
+                var key = catalogEntry.key;
                 keys.Add(key);
-                entries.Add((key, catalogEntry.Usage));
+                entries.Add((key, catalogEntry.description));
             }
         }
 
