@@ -417,7 +417,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
                 {
                     _selectedGeneratedExpressionKey = facePatch.ResolveLipSyncBaseExpressionKey(
                         facePatch.CurrentExpressionKey);
-                    ShowExpressionModelPreview(_previewedCharacterRoot, collapseForm: true);
+                    ShowExpressionModelPreview(_previewedCharacterRoot);
                     ShowGenerationSuccessPopup(RM_Loc.T("表情を再生成しました。"));
                 }
                 else

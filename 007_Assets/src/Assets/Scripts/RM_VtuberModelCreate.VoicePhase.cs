@@ -244,7 +244,7 @@ public sealed partial class RM_VtuberModelCreateController
         }
 
         RenderGeneratedModelPreview(characterRoot, true);
-        RenderGeneratedModelPreviewNextFramesAsync(characterRoot, true).Forget();
+        RenderGeneratedModelPreviewNextFramesAsync(characterRoot, true, 4).Forget();
     }
 
     // ================= Update() からの毎フレーム更新 =================

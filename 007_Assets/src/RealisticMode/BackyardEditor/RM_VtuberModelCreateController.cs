@@ -438,9 +438,10 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
             Camera uiCamera = canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay
                 ? canvas.worldCamera
                 : null;
+            Vector2 localPrevious = default;
             bool localPointerConverted =
                 RectTransformUtility.ScreenPointToLocalPointInRectangle(rect, eventData.position, uiCamera, out Vector2 localCurrent)
-                && RectTransformUtility.ScreenPointToLocalPointInRectangle(rect, eventData.position - eventData.delta, uiCamera, out Vector2 localPrevious);
+                && RectTransformUtility.ScreenPointToLocalPointInRectangle(rect, eventData.position - eventData.delta, uiCamera, out localPrevious);
             if (localPointerConverted)
             {
                 Vector2 localDelta = localCurrent - localPrevious;

@@ -407,7 +407,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
         RefreshVoiceHeaderPill(hasCandidate, training);
     }
 
-    static void ApplyVoiceToggleVisual(Button button, string label, bool isOn, bool interactable, Color? activeBg = null)
+    static void ApplyVoiceToggleVisual(Button button, string label, bool isOn, bool interactable = true, Color? activeBg = null)
     {
         if (button == null)
         {

@@ -357,4 +357,311 @@ public static class RM_CloudAituberCharacterService
     {
         return DateTime.TryParse(iso, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime parsed) ? parsed : DateTime.MinValue;
     }
+
+    // ---- モデル作成画面から呼ぶ部分保存・テクスチャ加筆・初期テクスチャ復元 ----
+
+    /// <summary>端末内の変更がクラウドへ届いたか。</summary>
+    public enum CharacterCloudSyncOutcome
+    {
+        LocalOnly,
+        Synced,
+    }
+
+    public struct RestoreInitialTextureResult
+    {
+        public bool Restored;
+        public CharacterCloudSyncOutcome CloudOutcome;
+    }
+
+    /// <summary>生成直後のモデルを端末内に退避する場所（persistentDataPath 配下）。</summary>
+    private const string InitialModelsDirectory = "meshy/initial_models";
+
+    /// <summary>背景ごとの配信状態（位置・生成動画・非表示にしたジョブ）だけをクラウドの設定へ書き戻す。</summary>
+    public static async UniTask SaveCreatedCharacterPresetStatesOnlyAsync(RM_CloudStreamingApiConfig config, RM_MeshySave.CreatedCharacter character, CancellationToken ct)
+    {
+        RM_CloudUserAituberConfig cloud = await GetConfigAsync(config, character, ct);
+        if (cloud == null)
+        {
+            return;
+        }
+
+        string avatarId = cloud.bundle.avatars.FirstOrDefault(a => a != null)?.avatarId ?? cloud.aituberId;
+        cloud.bundle.presetStates = RM_MeshySave.GetStreamingPresetStatesForRelatedCharacter(character)
+            .Select(state => ToPresetState(state, avatarId))
+            .ToList();
+        await UploadAndUpsertAsync(config, cloud, ct);
+    }
+
+    /// <summary>配信で使わない表情キーをクラウドの設定へ書き戻す。</summary>
+    public static async UniTask SaveDisabledExpressionKeysAsync(RM_CloudStreamingApiConfig config, RM_MeshySave.CreatedCharacter character, IReadOnlyList<string> keys, CancellationToken ct)
+    {
+        RM_CloudUserAituberConfig cloud = await GetConfigAsync(config, character, ct);
+        if (cloud == null)
+        {
+            return;
+        }
+
+        foreach (RM_CloudAvatarAsset avatar in cloud.bundle.avatars.Where(a => a != null))
+        {
+            avatar.disabledExpressionKeysConfigured = true;
+            avatar.disabledExpressionKeys = new List<string>(keys ?? Array.Empty<string>());
+        }
+        await UpsertAsync(config, cloud.aituberId, cloud.label, cloud.bundle, ct);
+    }
+
+    /// <summary>ボイスチェンジャーの設定をクラウドへ書き戻す。プリセットの声は配布元の URL をそのまま参照にする。</summary>
+    public static async UniTask SaveVoiceChangerSettingsAsync(
+        RM_CloudStreamingApiConfig config,
+        RM_MeshySave.CreatedCharacter character,
+        CancellationToken ct,
+        string modelUrl = null,
+        string previewUrl = null)
+    {
+        RM_CloudUserAituberConfig cloud = await GetConfigAsync(config, character, ct);
+        if (cloud == null)
+        {
+            return;
+        }
+
+        foreach (RM_CloudAvatarAsset avatar in cloud.bundle.avatars.Where(a => a != null))
+        {
+            avatar.voicePresetId = character.voicePresetId;
+            avatar.voicePresetLabel = character.voicePresetLabel;
+            avatar.voiceDesignCaption = character.voiceDesignCaption;
+            avatar.voiceChangerEnabled = character.voiceChangerEnabled;
+            avatar.voiceAutoPitchEnabled = character.voiceAutoPitchEnabled;
+            avatar.voicePitchShiftSemitones = character.voicePitchShiftSemitones;
+            avatar.voiceFormantShiftSemitones = character.voiceFormantShiftSemitones;
+            avatar.voiceChangerTrainedAtIso = character.voiceChangerTrainedAtIso;
+            if (!string.IsNullOrWhiteSpace(modelUrl))
+            {
+                avatar.voiceChangerModel = new RM_CloudAssetRef { url = modelUrl };
+            }
+            if (!string.IsNullOrWhiteSpace(previewUrl))
+            {
+                avatar.voiceChangerPreviewAudio = new RM_CloudAssetRef { url = previewUrl };
+            }
+        }
+        await UpsertAsync(config, cloud.aituberId, cloud.label, cloud.bundle, ct);
+    }
+
+    /// <summary>
+    /// 加筆した GLB をキャラのモデル（生成 GLB か、リグ付き GLB）にする。初回は加筆前のモデルを退避し、
+    /// クラウドのキャラなら新しいモデルをアップロードする（初期モデルの参照は残す）。
+    /// </summary>
+    public static async UniTask<CharacterCloudSyncOutcome> SavePaintedCharacterModelAsync(
+        RM_CloudStreamingApiConfig config,
+        RM_MeshySave.CreatedCharacter character,
+        string paintedLocalGlbPath,
+        bool updateRiggedGlb,
+        CancellationToken ct)
+    {
+        if (character == null || string.IsNullOrWhiteSpace(paintedLocalGlbPath) || !File.Exists(paintedLocalGlbPath))
+        {
+            throw new InvalidOperationException(RM_Loc.T("加筆したモデルファイルが見つかりません。"));
+        }
+
+        BackupInitialLocalModel(character);
+        if (updateRiggedGlb)
+        {
+            character.rigged = paintedLocalGlbPath;
+        }
+        else
+        {
+            character.gen = paintedLocalGlbPath;
+        }
+        // 結合済みモデルは加筆前のテクスチャのままなので使わない。
+        RM_MeshySave.ClearCreatedCharacterMergedPath(character);
+        RM_MeshySave.UpsertCreatedCharacter(character);
+        return await SaveModelFilesAsync(config, character, ct);
+    }
+
+    /// <summary>生成直後のモデル（端末内の退避、無ければクラウドの初期モデル）へ戻す。</summary>
+    public static async UniTask<RestoreInitialTextureResult> RestoreInitialCharacterTextureAsync(
+        RM_CloudStreamingApiConfig config,
+        RM_MeshySave.CreatedCharacter character,
+        CancellationToken ct)
+    {
+        if (!CanRestoreInitialTexture(character))
+        {
+            return default;
+        }
+
+        string backup = character.initialLocalModelBackupPath;
+        string generated;
+        string rigged;
+        if (!string.IsNullOrWhiteSpace(backup) && Directory.Exists(backup))
+        {
+            generated = Directory.GetFiles(backup, "generated.*").FirstOrDefault();
+            rigged = Directory.GetFiles(backup, "rigged.*").FirstOrDefault();
+        }
+        else
+        {
+            string directory = RM_RuntimeImageIO.EnsureDirectory(Path.Combine(
+                CloudCharactersDirectory,
+                RM_RuntimeImageIO.SanitizeFileStem(string.IsNullOrWhiteSpace(character.aituberId) ? "character" : character.aituberId)));
+            generated = await FetchAsync(character.initialGeneratedGlbUrl, directory, "initial_generated", ct);
+            rigged = await FetchAsync(character.initialRiggedGlbUrl, directory, "initial_rigged", ct);
+        }
+
+        bool hasGenerated = !string.IsNullOrWhiteSpace(generated) && File.Exists(generated);
+        bool hasRigged = !string.IsNullOrWhiteSpace(rigged) && File.Exists(rigged);
+        if (!hasGenerated && !hasRigged)
+        {
+            return default;
+        }
+
+        if (hasGenerated)
+        {
+            character.gen = generated;
+        }
+        if (hasRigged)
+        {
+            character.rigged = rigged;
+        }
+        RM_MeshySave.ClearCreatedCharacterMergedPath(character);
+        RM_MeshySave.UpsertCreatedCharacter(character);
+        return new RestoreInitialTextureResult
+        {
+            Restored = true,
+            CloudOutcome = await SaveModelFilesAsync(config, character, ct),
+        };
+    }
+
+    /// <summary>初めてモデルを書き換える前に、生成 GLB とリグ付き GLB を端末内へ複製しておく。</summary>
+    private static void BackupInitialLocalModel(RM_MeshySave.CreatedCharacter character)
+    {
+        string existing = character.initialLocalModelBackupPath;
+        if (!string.IsNullOrWhiteSpace(existing) && (File.Exists(existing) || Directory.Exists(existing)))
+        {
+            return;
+        }
+
+        string stem = RM_RuntimeImageIO.SanitizeFileStem(string.IsNullOrWhiteSpace(character.aituberId)
+            ? RM_MeshySave.BuildCreatedCharacterKey(character)
+            : character.aituberId);
+        string directory = RM_RuntimeImageIO.EnsureDirectory(Path.Combine(InitialModelsDirectory, stem));
+        bool copied = false;
+        foreach ((string source, string name) in new[] { (character.gen, "generated"), (character.rigged, "rigged") })
+        {
+            if (string.IsNullOrWhiteSpace(source) || !File.Exists(source))
+            {
+                continue;
+            }
+
+            File.Copy(source, Path.Combine(directory, name + Path.GetExtension(source)), true);
+            copied = true;
+        }
+        if (copied)
+        {
+            character.initialLocalModelBackupPath = directory;
+        }
+    }
+
+    /// <summary>
+    /// 端末内のモデルをクラウドのキャラへアップロードする。クラウドに無いキャラや同梱キャラ、通信できないときは端末内だけになる。
+    /// </summary>
+    private static async UniTask<CharacterCloudSyncOutcome> SaveModelFilesAsync(RM_CloudStreamingApiConfig config, RM_MeshySave.CreatedCharacter character, CancellationToken ct)
+    {
+        if (character.isBundledPreset)
+        {
+            return CharacterCloudSyncOutcome.LocalOnly;
+        }
+
+        try
+        {
+            RM_CloudUserAituberConfig cloud = await GetConfigAsync(config, character, ct);
+            if (cloud == null)
+            {
+                return CharacterCloudSyncOutcome.LocalOnly;
+            }
+
+            foreach (RM_CloudAvatarAsset avatar in cloud.bundle.avatars.Where(a => a != null))
+            {
+                // 最初のモデルは初期テクスチャへ戻すときのために残す。
+                avatar.initialGeneratedGlb = string.IsNullOrWhiteSpace(Url(avatar.initialGeneratedGlb)) ? avatar.generatedGlb : avatar.initialGeneratedGlb;
+                avatar.initialRiggedGlb = string.IsNullOrWhiteSpace(Url(avatar.initialRiggedGlb)) ? avatar.riggedGlb : avatar.initialRiggedGlb;
+                avatar.generatedGlb = AssetRef(character.gen, "generated");
+                avatar.riggedGlb = AssetRef(character.rigged, "rigged");
+                avatar.mergedGlb = AssetRef(character.merged, "merged");
+            }
+            await UploadAndUpsertAsync(config, cloud, ct);
+
+            RM_CloudAvatarAsset saved = cloud.bundle.avatars.FirstOrDefault(a => a != null);
+            character.initialGeneratedGlbUrl = Url(saved?.initialGeneratedGlb) ?? character.initialGeneratedGlbUrl;
+            character.initialRiggedGlbUrl = Url(saved?.initialRiggedGlb) ?? character.initialRiggedGlbUrl;
+            character.isCloudBacked = true;
+            RM_MeshySave.UpsertCreatedCharacter(character);
+            return CharacterCloudSyncOutcome.Synced;
+        }
+        catch (Exception ex) when (!(ex is OperationCanceledException))
+        {
+            Debug.LogWarning("[CloudCharacter] モデルのクラウド保存をスキップしました: " + ex.Message);
+            return CharacterCloudSyncOutcome.LocalOnly;
+        }
+    }
+
+    private static async UniTask UploadAndUpsertAsync(RM_CloudStreamingApiConfig config, RM_CloudUserAituberConfig cloud, CancellationToken ct)
+    {
+        RM_CloudAssetUploadBatchResult upload = await RM_CloudAssetUploader.PrepareAndUploadBundleAssetsAsync(config, cloud.bundle, cloud.aituberId, ct);
+        if (!upload.ok)
+        {
+            throw new InvalidOperationException(RM_Loc.T("キャラのファイルをアップロードできませんでした: {0}", upload.errorMessage));
+        }
+
+        await UpsertAsync(config, cloud.aituberId, cloud.label, cloud.bundle, ct);
+    }
+
+    private static RM_CloudStreamingPresetState ToPresetState(RM_MeshySave.StreamingPresetState state, string avatarId)
+    {
+        return new RM_CloudStreamingPresetState
+        {
+            avatarId = avatarId,
+            localCharacterKey = state.characterKey,
+            presetId = state.presetId,
+            presetLabel = state.presetLabel,
+            hasUpperBodyOffsetOverride = state.hasUpperBodyOffsetOverride,
+            upperBodyVerticalBias = state.upperBodyVerticalBias,
+            upperBodyHorizontalBias = state.upperBodyHorizontalBias,
+            upperBodyScale = state.upperBodyScale,
+            characterYaw = state.characterYaw,
+            characterPitch = state.characterPitch,
+            armPoseLeftUpperArm = state.armPoseLeftUpperArm,
+            armPoseLeftLowerArm = state.armPoseLeftLowerArm,
+            armPoseRightUpperArm = state.armPoseRightUpperArm,
+            armPoseRightLowerArm = state.armPoseRightLowerArm,
+            armPoseHead = state.armPoseHead,
+            createdAtIso = state.createdAtIso,
+            updatedAtIso = state.updatedAtIso,
+            hiddenSetupJobIds = new List<string>(state.hiddenSetupJobIds ?? new List<string>()),
+            generatedVideos = (state.generatedVideos ?? new List<RM_MeshySave.StreamingGeneratedVideo>())
+                .Where(video => video != null)
+                .Select(video => new RM_CloudGeneratedVideo
+                {
+                    videoId = video.id,
+                    label = video.label,
+                    motionPrompt = video.motionPrompt,
+                    usageId = video.usageId,
+                    usageLabel = video.usageLabel,
+                    usageCustomText = video.usageCustomText,
+                    dialogueText = video.dialogueText,
+                    durationSec = video.durationSec,
+                    chromaOverrideEnabled = video.chromaOverrideEnabled,
+                    chromaTolerance = video.chromaTolerance,
+                    chromaSoftness = video.chromaSoftness,
+                    chromaSpill = video.chromaSpill,
+                    backendJobId = video.backendJobId,
+                    provider = video.provider,
+                    providerTaskId = video.providerTaskId,
+                    status = video.status,
+                    createdAtIso = video.createdAtIso,
+                    updatedAtIso = video.updatedAtIso,
+                    video = AssetRef(string.IsNullOrWhiteSpace(video.remoteVideoUrl) ? video.videoPath : video.remoteVideoUrl, "video_" + video.id),
+                    thumbnail = AssetRef(video.thumbnailPath, "video_thumbnail_" + video.id),
+                    sourceFrame = AssetRef(video.sourceFramePath, "video_source_" + video.id),
+                    dialogueAudio = AssetRef(string.IsNullOrWhiteSpace(video.remoteDialogueAudioUrl) ? video.dialogueAudioPath : video.remoteDialogueAudioUrl, "video_dialogue_" + video.id),
+                })
+                .ToList(),
+        };
+    }
 }

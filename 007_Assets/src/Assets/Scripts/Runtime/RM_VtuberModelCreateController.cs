@@ -25,7 +25,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
             var naturalKey = facePatch.DefaultLipSyncExpressionKey;
             var ok = false;
             if (!string.IsNullOrWhiteSpace(naturalKey))
-                ok = await TryRegenerateExpressionFamilyAsync(naturalKey, RM_Loc.T("Natural"), scaleCycleLength: true);
+                ok = await TryRegenerateExpressionFamilyAsync(naturalKey, RM_Loc.T("Natural"), forceFullRebuild: true);
             if (ok) AllowDefaultNaturalCloseForScope(ResolveCurrentAituberId(), facePatch);
         }
         catch (OperationCanceledException) { }
@@ -365,7 +365,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
         SetProgressPercent(voiceModelReady ? 65 : 45);
         SetInputState(_currentCreatedCharacter != null ? BuildCreatedCharacterTitle(_currentCreatedCharacter) : RM_Loc.T("モデル未読込"));
         SetPreviewState(HasCharacterReady ? RM_Loc.T("左ドラッグ: 回転 ／ 右・中ドラッグ: 移動 ／ ホイール: 拡大縮小") : RM_Loc.T("先に3Dモデルを生成または再開してください。"));
-        ShowVoiceModelPreview(_previewedCharacterRoot, autoPlay: true, resetCamera: true);
+        ShowVoiceModelPreview(_previewedCharacterRoot, true, true);
         EnsureVoiceModelLoadedForCharacterAsync(_currentCreatedCharacter).Forget();
 
         if (!_voiceOptionsFetched)

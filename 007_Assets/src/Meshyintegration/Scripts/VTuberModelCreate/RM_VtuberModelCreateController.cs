@@ -606,11 +606,11 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
         // retexture は状態連動: 通常は 200 pt、元に戻せる状態では 0 pt。
         if (_canRevertRetexture)
         {
-            ApplyCostLabel(retextureModelButton, RM_Loc.T("元のテクスチャに戻す"), 0, allowZero: true);
+            ApplyCostLabel(retextureModelButton, RM_Loc.T("元のテクスチャに戻す"), 0);
         }
         else
         {
-            ApplyCostLabel(retextureModelButton, RM_Loc.T("テクスチャを書き直す"), 200, allowZero: true);
+            ApplyCostLabel(retextureModelButton, RM_Loc.T("テクスチャを書き直す"), 200);
         }
         // 再開はチェックポイントがあれば 0 pt、無ければ 800 pt。
         ApplyCostLabel(resumeButton, RM_Loc.T("途中から再開"), generationController != null && generationController.HasCloudGenerationCheckpoint() ? 0 : 800);

@@ -125,7 +125,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
         return null;
     }
 
-    private TMP_Text CreateRuntimeText(string name, Transform parent, string text, float fontSize, Color color, FontStyles style)
+    private TMP_Text CreateRuntimeText(string name, Transform parent, string text, float fontSize, Color color, FontStyles style = FontStyles.Normal)
     {
         var textObject = new GameObject(name, typeof(RectTransform), typeof(TextMeshProUGUI), typeof(LayoutElement));
         textObject.transform.SetParent(parent, false);

@@ -31,7 +31,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
 			Debug.Log($"[VTuberModelCreate][MouthPreview] click base={baseExpressionKey} mouth={mouthShapeKey} variant={variantKey} has={controller.HasLipSyncVariant(baseExpressionKey, mouthShapeKey)} current={controller.CurrentExpressionKey} debugLog={controller.DebugLogPath}");
 			if (!controller.HasLipSyncVariant(baseExpressionKey, mouthShapeKey))
 			{
-				bool imported = await TryImportSucceededExpressionJobByKeyAsync(controller, variantKey, persistExportedAssets: false);
+				bool imported = await TryImportSucceededExpressionJobByKeyAsync(controller, variantKey, applyAfterImport: false);
 				Debug.Log($"[VTuberModelCreate][MouthPreview] import check variant={variantKey} imported={imported} has={controller.HasLipSyncVariant(baseExpressionKey, mouthShapeKey)}");
 				if (imported)
 				{
@@ -120,7 +120,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
 			SetProgressPercent(deleted ? 34 : 35);
 			if (deleted)
 			{
-				ShowExpressionModelPreview(_previewedCharacterRoot, forceResetProbeModeration: true, callBackendModeration: false);
+				ShowExpressionModelPreview(_previewedCharacterRoot);
 				// クラウド側 disabledExpressionKeys も同期する
 				SyncDisabledExpressionKeysToCloudAsync(controller).Forget();
 			}

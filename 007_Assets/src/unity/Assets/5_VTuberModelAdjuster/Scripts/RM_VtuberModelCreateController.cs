@@ -493,7 +493,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
             if (!string.IsNullOrWhiteSpace(naturalKey))
             {
                 SetStatus(RM_Loc.T("標準表情を作り直しています。"), RM_Loc.T("標準表情"));
-                bool regenerated = await TryRegenerateExpressionFamilyAsync(naturalKey, RM_Loc.T("Natural"), skipDiff: true);
+                bool regenerated = await TryRegenerateExpressionFamilyAsync(naturalKey, RM_Loc.T("Natural"), forceFullRebuild: true);
                 if (regenerated)
                 {
                     AllowDefaultNaturalCloseForScope(aituberId, facePatch);

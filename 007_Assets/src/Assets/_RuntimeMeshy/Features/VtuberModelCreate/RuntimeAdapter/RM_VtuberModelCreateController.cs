@@ -44,7 +44,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
                 bool importedOne = await TryImportSucceededExpressionJobByKeyAsync(
                     facePatch,
                     keys[i],
-                    showPopupOnSuccess: false);
+                    applyAfterImport: false);
                 importedAny = hasImportedBefore || importedOne;
             }
         }
@@ -165,7 +165,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
 
             RM_CloudAituberSetupJob existingJob = FindSucceededSetupExpressionJob(expressionKey);
             if (IsSucceededSetupJob(existingJob) &&
-                (await TryImportCompletedExpressionImageJobAsync(existingJob, showPopupOnSuccess: true) ||
+                (await TryImportCompletedExpressionImageJobAsync(existingJob, true, applyAfterImport: true) ||
                  facePatch.HasExpressionCache(expressionKey)))
             {
                 backendHandledCount++;
@@ -332,7 +332,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
             await TryImportSucceededExpressionJobByKeyAsync(
                 facePatch,
                 closeKey,
-                showPopupOnSuccess: false);
+                applyAfterImport: false);
             if (!facePatch.HasLipSyncVariant(normalizedBaseKey, "close"))
             {
                 Debug.LogWarning(
@@ -347,7 +347,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
             await TryImportSucceededExpressionJobByKeyAsync(
                 facePatch,
                 sourceExpressionKey,
-                showPopupOnSuccess: false);
+                applyAfterImport: false);
             if (!facePatch.HasExpressionCache(sourceExpressionKey))
             {
                 Debug.LogWarning(

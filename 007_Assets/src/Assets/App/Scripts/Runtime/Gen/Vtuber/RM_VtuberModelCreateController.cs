@@ -148,10 +148,10 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
             job.resultVideo.provider,
             job.resultVideo.providerTaskId,
             "Succeeded",
-            videoLipSync: existingVideo != null
+            lipSync: existingVideo != null
                 ? existingVideo.lipSync
                 : job.request != null && job.request.videoLipSync,
-            videoTransparentBackground: existingVideo != null
+            transparentBackground: existingVideo != null
                 ? existingVideo.transparentBackground
                 : job.request != null && job.request.videoTransparentBackground);
 
@@ -337,7 +337,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
             FirstNonEmpty(job.resultVideo?.providerTaskId, job.vendorTaskId, string.Empty),
             status,
             stageLabel: RM_StreamingVideoStatus.StageLabelFromJob(job),
-            videoTransparentBackground: job.request != null ? job.request.videoTransparentBackground : (bool?)null);
+            transparentBackground: job.request != null ? job.request.videoTransparentBackground : (bool?)null);
         if (saved != null && _streamingPreviewUi != null && string.Equals(_streamingPreviewUi.CurrentPresetId, presetId, StringComparison.OrdinalIgnoreCase))
         {
             _streamingPreviewUi.UpsertGeneratedVideoForExternal(saved);
