@@ -96,4 +96,26 @@ public static class RM_ObsStreamService
             Thread.Sleep(PublishIntervalMilliseconds);
         }
     }
+
+    /// <summary>
+    /// 配信画面が合成したフレーム（FrameWidth x FrameHeight、下の行から）を JPEG 変換へ渡す。
+    /// 停止中や変換の空きがない時は捨てて false。
+    /// </summary>
+    public static bool SubmitFrame(UnityEngine.Color32[] pixels)
+    {
+        RM_ObsJpegWorker worker = _worker;
+        if (worker == null || !worker.TryAcquireBuffer(out byte[] buffer))
+        {
+            return false;
+        }
+
+        for (int index = 0; index < pixels.Length; index++)
+        {
+            buffer[index * 4] = pixels[index].r;
+            buffer[index * 4 + 1] = pixels[index].g;
+            buffer[index * 4 + 2] = pixels[index].b;
+            buffer[index * 4 + 3] = pixels[index].a;
+        }
+        return worker.SubmitBuffer(buffer, true);
+    }
 }

@@ -14,7 +14,9 @@ public sealed class RM_AituberStreamingPresetCatalog : ScriptableObject
         Background,
         Accessory,
         LivePreview,
-        VideoOverlay
+        VideoOverlay,
+        // CreateImage で作る画像レイヤー（アクセサリ）の別名。
+        Image = Accessory
     }
 
     [Serializable]

@@ -272,7 +272,7 @@ public sealed partial class RM_AituberStreamingUi : MonoBehaviour
     /// <summary>外部コントローラー専用: 背景プリセットを切り替える。</summary>
     public void SelectStreamingPresetForExternal(string presetId)
     {
-        SelectStreamingPreset(presetId, saveSelection: true);
+        SelectStreamingPreset(presetId, userInitiated: true);
     }
 
     public void PreviewUpperBodyOffsetForExternal(float verticalBias, float horizontalBias)
@@ -478,8 +478,8 @@ public sealed partial class RM_AituberStreamingUi : MonoBehaviour
             return null;
         }
 
-        var video = RM_MeshySave.AddStreamingGeneratedVideo(_currentCharacterKey, _currentPreset.Id, _currentPreset.Label, motionPrompt, status: "Pending",
-            clientVideoId: clientVideoId, usageId: usageId, usageLabel: usageLabel, usageCustomText: usageCustomText, dialogueText: dialogueText,
+        var video = RM_MeshySave.AddStreamingGeneratedVideo(_currentCharacterKey, _currentPreset.Id, _currentPreset.Label, motionPrompt, null, status: "Pending",
+            id: clientVideoId, usageId: usageId, usageLabel: usageLabel, usageCustomText: usageCustomText, dialogueText: dialogueText,
             lipSync: lipSync, durationSec: durationSec, sourceFramePath: sourceFramePath, transparentBackground: transparentBackground);
         RefreshCurrentPresetState(createIfMissing: true);
         RefreshPresetSaveStatus();
