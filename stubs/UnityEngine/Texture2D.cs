@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.Texture, Texture2D, TextureFormat, ImageConversion, Sprite, Font and GraphicsFormat (Unity
 // engine): a texture holds the RGBA pixels that LoadImage decodes (PNG/JPG, through StbImageSharp) and EncodeToPNG
 // writes (through StbImageWriteSharp), reads them one by one or blended, and hands out its pixel memory itself as a
-// NativeArray; a sprite keeps its rect, pivot and border (its bounds follow from them); a font is a plain asset.
+// NativeArray; a sprite keeps its texture, rect, pivot and border (its bounds follow from them); a font is a plain asset.
 using System;
 using System.IO;
 using StbImageSharp;
@@ -174,6 +174,9 @@ namespace UnityEngine
         /// <summary>Left, bottom, right, top edges that a sliced image keeps unstretched, in pixels.</summary>
         public Vector4 border { get; private set; }
 
+        /// <summary>The texture it shows a part of.</summary>
+        public Texture2D texture { get; private set; }
+
         /// <summary>The part of the texture it shows, in pixels.</summary>
         public Rect rect { get; private set; }
 
@@ -190,7 +193,7 @@ namespace UnityEngine
         /// <summary>The pivot is a part of the rect (0.5, 0.5 is its centre).</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0,
             SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default) =>
-            new Sprite { border = border, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+            new Sprite { texture = texture, border = border, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
     }
 
     public class Font : Object
