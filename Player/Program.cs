@@ -41,6 +41,7 @@ namespace Player
             Scenes.Register("Boot", AppScenes.BuildBoot);
             Scenes.Register("Share", AppScenes.BuildShare);
             Scenes.Register("VTuberHome", AppScenes.BuildHome);
+            Scenes.Register("VTuberModelCreate", CreateScene.Build);
             Scenes.Register("LifeSim", LifeSimScene.Build);
             Scenes.Register("LifeSimLight", LifeSimLightScene.Build);
             Scenes.Register("BlackboardDemo", BlackboardDemoScene.Build);

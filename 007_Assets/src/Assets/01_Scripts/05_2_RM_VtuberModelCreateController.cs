@@ -272,7 +272,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
         {
             return string.Equals(generationController.GetSelectedInputImagePath(), saved.imagePath, StringComparison.Ordinal);
         }
-        if (!generationController.AdoptInputImage(saved.imagePath, validateWithImageBridge: false))
+        if (!generationController.AdoptInputImage(saved.imagePath))
         {
             return false;
         }
@@ -511,7 +511,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
             RefreshGenerationButtons();
             return;
         }
-        if (!generationController.AdoptInputImage(generatedPath, validateWithImageBridge: true))
+        if (!generationController.AdoptInputImage(generatedPath))
         {
             SetStatus(RM_Loc.T("生成した画像を入力画像として採用できませんでした。"), RM_Loc.T("生成失敗"));
             SetInputState(RM_Loc.T("採用失敗"));

@@ -54,7 +54,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
         _chromaCheckPopup.transform.SetAsLastSibling();
         RefreshChromaKeyCheckPopupUi();
         if (_chromaCheckView != null)
-            _chromaCheckView.Play(location, _chromaCheckValues, loop: true);
+            _chromaCheckView.Play(location, _chromaCheckValues, useChromaKey: true);
     }
 
     private void CloseChromaKeyCheckPopup()

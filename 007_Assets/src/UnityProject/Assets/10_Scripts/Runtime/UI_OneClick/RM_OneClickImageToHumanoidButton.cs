@@ -874,8 +874,8 @@ public class RM_OneClickImageToHumanoidButton : MonoBehaviour
                 ct,
                 GenerationMode,
                 ExpectedGenerationPointCost,
-                multiViewReferenceImagePaths: new[] { checkpoint.imagePath, checkpoint.leftImagePath, checkpoint.backImagePath, checkpoint.rightImagePath },
-                sourceImageCheckProgress: ShowSourceImageCheckRetryWaiting);
+                sourceViewPaths: new[] { checkpoint.imagePath, checkpoint.leftImagePath, checkpoint.backImagePath, checkpoint.rightImagePath },
+                onRetryWaiting: ShowSourceImageCheckRetryWaiting);
             SaveCloudGenerationCheckpoint(checkpoint, job);
         }
 
