@@ -27,10 +27,6 @@ namespace Player
             canvas.gameObject.AddComponent<GraphicRaycaster>();
             var c = Scenes.AddWithLinks<RM_VtuberModelCreateController>(UI("VTuberModelCreate", canvas.transform).gameObject);
             var links = c.transform;
-            Set(c, "homeSceneName", "VTuberHome");
-            Set(c, "streamingPreviewSceneName", "VTuberStreamingRuntime");
-            Set(c, "useCloudSetupJobs", true);
-            Set(c, "setupJobPollIntervalSec", 2f);
 
             var generation = links.Find("generationController").GetComponent<RM_OneClickImageToHumanoidButton>();
             var settings = ScriptableObject.CreateInstance<RM_MeshySettings>();
@@ -113,6 +109,7 @@ namespace Player
             Text("Helper", input, "正面に近い全身または上半身の画像を推奨。");
             var dropZone = Group("ImageDropZone", input, false, "inputPreviewImage", "inputPreviewPlaceholder");
             dropZone.GetComponent<LayoutElement>().preferredHeight = 400f;
+            foreach (var art in new[] { "DropFrame", "DropIcon" }) UI(art, dropZone).gameObject.AddComponent<Image>();
             Text("DropLabel", dropZone, "画像を選択");
             Text("DropDetail", dropZone, "PNG / JPG");
             Put(input, "inputStateText=InputState");
