@@ -41,7 +41,6 @@ namespace Player
             Scenes.Register("Boot", AppScenes.BuildBoot);
             Scenes.Register("Share", AppScenes.BuildShare);
             Scenes.Register("VTuberHome", AppScenes.BuildHome);
-            Scenes.Register("VTuberModelCreate", CreateScene.Build);
             Scenes.Register("LifeSim", LifeSimScene.Build);
             Scenes.Register("LifeSimLight", LifeSimLightScene.Build);
             Scenes.Register("BlackboardDemo", BlackboardDemoScene.Build);
@@ -53,6 +52,7 @@ namespace Player
             Scenes.Register("MeshySamples", ModelScenes.BuildMeshySamples);
             Scenes.Register("LifeSimCharacter", ModelScenes.BuildLifeSimCharacter);
             Scenes.Register("HomeDesigner", ModelScenes.BuildHomeDesigner);
+            Scenes.Register("VTuberModelCreate", CreateScene.Build);
         }
 
         /// <summary>Starts as the engine does: the initializers before the scene load, the scene, the initializers
