@@ -33,6 +33,7 @@ namespace Player
             settings.baseUrl = Environment.GetEnvironmentVariable("MESHY_BASE_URL") is { Length: > 0 } url ? url : settings.baseUrl;
             Set(generation, "settings", settings);
             Set(generation, "spawnParent", new GameObject("GeneratedCharacters").transform);
+            Set(generation, "buildExpressionButtons", false); // the screen lists the expressions itself
             Set(generation, "animatorController", new RuntimeAnimatorController { name = "HumanoidLocomotion", parameters = new[] { new AnimatorControllerParameter { name = "SpeedMultiplyer" } } });
 
             var shop = Scenes.AddWithLinks<RM_SteamShopController>(UI("ShopPanel", canvas.transform).gameObject);

@@ -140,14 +140,21 @@ namespace Servers
             return stream.ToArray();
         }
 
-        /// <summary>An MP4 placeholder: the file-type box alone (no tracks).</summary>
-        public static byte[] Mp4()
+        /// <summary>An MP4 with no samples: the file-type box and a movie header with one video track, so that a player
+        /// reads its length and picture size (the first frame's, or 1280x720).</summary>
+        public static byte[] Mp4(double seconds, byte[] firstFrame)
         {
-            var box = new List<byte> { 0, 0, 0, 24 };
-            box.AddRange(Encoding.ASCII.GetBytes("ftypisom"));
-            box.AddRange(new byte[] { 0, 0, 2, 0 });
-            box.AddRange(Encoding.ASCII.GetBytes("isommp41"));
-            return box.ToArray();
+            static byte[] U32(int value) => new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
+            static byte[] Box(string type, params byte[][] parts) =>
+                U32(8 + parts.Sum(p => p.Length)).Concat(Encoding.ASCII.GetBytes(type)).Concat(parts.SelectMany(p => p)).ToArray();
+            var frame = Decode(firstFrame);
+            var (width, height) = frame != null ? (frame.Width, frame.Height) : (1280, 720);
+            var matrix = new[] { 0x10000, 0, 0, 0, 0x10000, 0, 0, 0, 0x40000000 }.SelectMany(U32).ToArray();
+            var duration = U32((int)(seconds * 1000));
+            var mvhd = Box("mvhd", new byte[12], U32(1000), duration, U32(0x10000), new byte[] { 1, 0 }, new byte[10], matrix, new byte[24], U32(2));
+            var tkhd = Box("tkhd", U32(3), new byte[8], U32(1), new byte[4], duration, new byte[16], matrix, U32(width << 16), U32(height << 16));
+            return Box("ftyp", Encoding.ASCII.GetBytes("isom"), U32(0x200), Encoding.ASCII.GetBytes("isommp41"))
+                .Concat(Box("moov", mvhd, Box("trak", tkhd))).ToArray();
         }
 
         /// <summary>An FBX placeholder: an ASCII FBX 7.4 header with no objects.</summary>

@@ -327,7 +327,7 @@ namespace Servers
                         ["usageLabel"] = request["videoUsageLabel"], ["usageCustomText"] = request["videoUsageCustomText"], ["dialogueText"] = dialogue,
                         ["durationSec"] = (int?)request["videoDurationSec"] ?? 5, ["backendJobId"] = id, ["provider"] = "stand-in", ["providerTaskId"] = id,
                         ["status"] = "Succeeded", ["createdAtIso"] = json["createdAtIso"], ["updatedAtIso"] = Now(),
-                        ["video"] = AddFile(id, "video.mp4", Artefacts.Mp4(), "video/mp4"),
+                        ["video"] = AddFile(id, "video.mp4", Artefacts.Mp4((int?)request["videoDurationSec"] ?? 5, frame), "video/mp4"),
                         ["thumbnail"] = AddFile(id, "thumbnail.png", Artefacts.Png(320, 180, Artefacts.AverageColour(frame, prompt)), "image/png"),
                         ["sourceFrame"] = AddFile(id, "first_frame" + Artefacts.ExtensionOf(frame), frame, Artefacts.TypeOf(frame)),
                         ["dialogueAudio"] = dialogue.Length > 0 ? Wav("dialogue.wav", 330) : null,
