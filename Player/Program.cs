@@ -53,6 +53,7 @@ namespace Player
             Scenes.Register("MeshySamples", ModelScenes.BuildMeshySamples);
             Scenes.Register("LifeSimCharacter", ModelScenes.BuildLifeSimCharacter);
             Scenes.Register("HomeDesigner", ModelScenes.BuildHomeDesigner);
+            Scenes.Register("VTuberModelCreate", CreateScene.Build);
         }
 
         /// <summary>Starts as the engine does: the initializers before the scene load, the scene, the initializers
