@@ -190,8 +190,7 @@ namespace Tests
             Type("wait 11");
             Assert.Equal(1600, Screen.width);
 
-            Assert.Equal("ログインすると表示されます", Text("supportIdText"));
-            RM_SupportId.EnsureAsync(Config(), default).Forget();
+            // The home screen fetches the support ID when it starts.
             Until(() => RM_SupportId.Current.Length > 0);
             Assert.Equal(RM_SupportId.Current, Text("supportIdText"));
             Type("click copySupportIdButton");

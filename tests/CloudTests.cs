@@ -117,7 +117,7 @@ namespace Tests
             var (character, _) = Await(RM_CloudAituberGenerationService.WaitForCompletedCharacterAsync(Config(), job.jobId, null, default));
             Assert.True(File.Exists(character.rigged));
             Assert.Equal("glTF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(character.rigged), 0, 4));
-            Assert.Equal(job.aituberId ?? character.aituberId, RM_MeshySave.GetCreatedCharacters().Single().aituberId);
+            Assert.Equal(job.aituberId ?? character.aituberId, RM_MeshySave.GetCreatedCharacters().Single(c => !c.isBundledPreset).aituberId);
         }
 
         // The backend's refusals reach the caller as their own exceptions: an image already published, a character
@@ -173,9 +173,9 @@ namespace Tests
             Await(RM_CloudAituberCharacterService.RenameAituberAsync(Config(), cloud, "ミミ2", default));
             Assert.Equal("ミミ2", Await(RM_CloudAituberCharacterService.ListCreatedCharactersAsync(Config(), default)).Single().label);
 
-            RM_MeshySave.DeleteCreatedCharacter(RM_MeshySave.GetCreatedCharacters().Single());
+            RM_MeshySave.DeleteCreatedCharacter(RM_MeshySave.GetCreatedCharacters().Single(c => !c.isBundledPreset));
             var merged = RM_CloudAituberCharacterService.MergeWithLocalCreatedCharacters(new System.Collections.Generic.List<RM_MeshySave.CreatedCharacter> { cloud });
-            var fetched = Await(RM_CloudAituberCharacterService.EnsureLocalFilesAsync(merged.Single(), default));
+            var fetched = Await(RM_CloudAituberCharacterService.EnsureLocalFilesAsync(merged.Single(c => c.aituberId == "mine"), default));
             Assert.Equal(File.ReadAllBytes(model), File.ReadAllBytes(fetched.gen));
             Assert.Contains(Path.Combine("meshy", "cloud_characters", "mine"), fetched.gen);
 
