@@ -22,15 +22,6 @@ namespace Tests
             base.Dispose();
         }
 
-        /// <summary>Starts the app as `dotnet run --project Player` does; once the gate knows the backend's terms
-        /// version, agrees to it.</summary>
-        private void StartApp(bool agree = true)
-        {
-            Player.Program.Start("Boot");
-            Until(() => RM_TermsConsentService.EffectiveRequiredVersion == backend.TermsVersion);
-            if (agree) Type("click 同意してはじめる");
-        }
-
         private static string Text(string path) => GameObject.Find(path).GetComponent<TMP_Text>().text;
 
         private const string GateTitle = "HomeCanvas/LegalConsentGate/root/titleText";

@@ -34,6 +34,18 @@ namespace Tests
             base.Dispose();
         }
 
+        /// <summary>Starts the app as `dotnet run --project Player` does; once the gate knows the backend's terms
+        /// version, agrees to it.</summary>
+        protected void StartApp(bool agree = true)
+        {
+            Player.Program.Start("Boot");
+            Until(() => RM_TermsConsentService.EffectiveRequiredVersion == backend.TermsVersion);
+            if (agree) Type("click 同意してはじめる");
+        }
+
+        /// <summary>Signs in through the stand-in Cognito, as the account button does.</summary>
+        protected static void SignIn() => Assert.True(Await(RM_CognitoAuthSession.SignInAsync(Config(), default)));
+
         /// <summary>The app's backend settings, as its screens build them.</summary>
         protected static RM_CloudStreamingApiConfig Config() => RM_CloudStreamingSettings.Load().BuildApiConfig();
 

@@ -21,11 +21,6 @@ namespace Tests
             return path;
         }
 
-        private static void SignIn()
-        {
-            Assert.True(Await(RM_CognitoAuthSession.SignInAsync(Config(), default)));
-        }
-
         private static UniTask<RM_CloudAituberGenerationJob> CreateJob(string image) =>
             RM_CloudAituberGenerationService.CreateGenerationJobAsync(Config(), image, "ミミ", "", "", "", true, true, true, true, 1.6f,
                 new RuntimeMeshy.MeshyTypes.RM_MeshyCreateOptions(), "full", default);
