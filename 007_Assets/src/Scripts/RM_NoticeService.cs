@@ -18,7 +18,7 @@ public static class RM_NoticeService
     private static readonly List<RM_NoticeEntry> _entries = new List<RM_NoticeEntry>();
     private static float _lastFetchedAt = -1f;
 
-    /// <summary>受信の開始・完了のたびに発火する。</summary>
+    /// <summary>受信の開始・完了と、未読を既読にしたときに発火する。</summary>
     public static event Action Updated;
 
     public static IReadOnlyList<RM_NoticeEntry> Entries => _entries;
@@ -41,6 +41,7 @@ public static class RM_NoticeService
 
     public static void MarkAllRead()
     {
+        bool hadUnread = HasUnread;
         var ids = new List<string>();
         foreach (RM_NoticeEntry entry in _entries)
         {
@@ -48,6 +49,11 @@ public static class RM_NoticeService
         }
         PlayerPrefs.SetString(ReadIdsPrefsKey, string.Join("\n", ids));
         PlayerPrefs.Save();
+        if (hadUnread)
+        {
+            // 既読になったことをホームの「新着」バッジへ伝える。
+            Updated?.Invoke();
+        }
     }
 
     /// <summary>お知らせを受信する。force でなければ前回の受信から一定時間は受信し直さない。</summary>
