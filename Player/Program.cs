@@ -54,6 +54,7 @@ namespace Player
             Scenes.Register("LifeSimCharacter", ModelScenes.BuildLifeSimCharacter);
             Scenes.Register("HomeDesigner", ModelScenes.BuildHomeDesigner);
             Scenes.Register("VTuberModelCreate", CreateScene.Build);
+            Scenes.Register("MeshyPrototype", PrototypeScene.Build);
         }
 
         /// <summary>Starts as the engine does: the initializers before the scene load, the scene, the initializers

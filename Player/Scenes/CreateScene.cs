@@ -166,7 +166,7 @@ namespace Player
             })
             {
                 var sliderRow = Group(row, streaming, false);
-                Text("Label", Group("LabelRow", sliderRow, true, value).transform, label).transform.SetAsFirstSibling();
+                Text("Label", Group("LabelRow", sliderRow, true, value + "=Value").transform, label).transform.SetAsFirstSibling();
                 Put(sliderRow, slider);
             }
             Group("OffsetButtons", streaming, true, "streamingSaveOffsetButton", "streamingResetOffsetButton");

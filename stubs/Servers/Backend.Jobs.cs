@@ -157,14 +157,14 @@ namespace Servers
                 "VideoRequest" => 85 * Math.Max(1, (int?)request["videoDurationSec"] ?? 5),
                 "VoiceDesignPreview" => VoicePreviewPointCost,
                 "VoiceChangerTrain" => VoiceTrainPointCost,
-                "VoiceSample" or "ModelRetextureRevert" or "MeshyRerig" => 0,
+                "VoiceSample" or "ModelRetextureRevert" or "MeshyRerig" or "MeshyIdleAnimation" => 0,
                 _ => -1,
             };
             if (cost < 0) return Reply.Error(400, "UNKNOWN_SETUP_JOB_KIND");
             if (faceRegion && (kind != "ExpressionImage" || (string)region?["version"] != "face-region-v1" || ((int?)region["width"] ?? 0) <= 0)) return Reply.Error(400, "EXPRESSION_REGION_REQUIRED");
             if (kind == "ExpressionImage" && Artefacts.FromDataUri((string)request["sourceImageDataUri"]) == null) return Reply.Error(400, "SOURCE_IMAGE_REQUIRED");
             if (kind == "VideoRequest" && Artefacts.FromDataUri((string)request["videoFirstFrameDataUri"]) == null) return Reply.Error(400, "VIDEO_FIRST_FRAME_REQUIRED");
-            if (kind.StartsWith("Model") || kind == "MeshyRerig")
+            if (kind.StartsWith("Model") || kind.StartsWith("Meshy"))
             {
                 var avatar = AvatarOf(user, aituberId);
                 if (avatar == null) return Reply.Error(404, "AITUBER_NOT_FOUND");
@@ -345,7 +345,8 @@ namespace Servers
         private JObject AvatarOf(string user, string aituberId) =>
             ConfigOf(user, aituberId)?["bundle"]?["avatars"]?.FirstOrDefault() as JObject;
 
-        /// <summary>ModelRetexture, ModelRetextureRevert and MeshyRerig change the character's models in its stored config.</summary>
+        /// <summary>ModelRetexture, ModelRetextureRevert and MeshyRerig change the character's models in its stored config;
+        /// MeshyIdleAnimation gives it an idle motion (an FBX placeholder for the asked action).</summary>
         private void Remodel(Job job, JObject avatar)
         {
             if (avatar == null) return;
@@ -362,6 +363,9 @@ namespace Servers
                 case "ModelRetextureRevert":
                     (avatar["generatedGlb"], avatar["riggedGlb"]) = (avatar["initialGeneratedGlb"], avatar["initialRiggedGlb"]);
                     avatar.Remove("previousGeneratedGlb");
+                    break;
+                case "MeshyIdleAnimation":
+                    avatar["idleFbx"] = AddFile(job.Id, "idle.fbx", Artefacts.Fbx("idle " + (int?)job.Request["idleActionId"]), "application/octet-stream");
                     break;
                 default:
                     avatar["riggedGlb"] = AddFile(job.Id, "rigged.glb", Artefacts.Glb("rigged", colour, 1.7f, true), "model/gltf-binary");

@@ -590,6 +590,8 @@ namespace StandIn
             pendingDestroy.RemoveAll(p => p.at <= Time.time);
             foreach (var (target, _) in due) DestroyNow(target);
 
+            if (Volatile.Read(ref UnityEngine.Networking.UnityWebRequest.InFlight) > 0)
+                UnityEngine.Networking.UnityWebRequest.Finished.WaitOne(TimeSpan.FromSeconds(FrameDeltaTime));
             context.WaitAndPump(1);
         }
 

@@ -201,6 +201,14 @@ namespace StandIn
                 Engine.RunFrame();
                 return;
             }
+            if (go?.GetComponent<Slider>() is Slider slider)
+            {
+                // A slider: drag its handle to that value.
+                if (!slider.IsInteractable()) output.WriteLine($"type: '{target}' is not interactable");
+                else slider.value = float.Parse(text, CultureInfo.InvariantCulture);
+                Engine.RunFrame();
+                return;
+            }
             var field = go?.components.FirstOrDefault(c => c.GetType().GetProperty("text")?.CanWrite == true && Member(c, "onEndEdit") != null);
             if (field == null)
             {

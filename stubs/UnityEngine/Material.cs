@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.Material, Shader and the UnityEngine.Rendering members the code reads (Unity engine): a
 // material keeps what is set on it by property name (colours, floats, vectors, textures and their scale and offset,
-// keywords); a shader is known by name with the properties it declares (Unity's built-in shaders, URP's and glTFast's:
-// the project's own shaders are not shipped), and nothing is drawn. The render pipeline is the built-in one.
+// keywords); a shader is known by name with the properties it declares (Unity's built-in shaders, URP's and glTFast's;
+// of the project's own shaders, which are not shipped, only the video overlay's chroma key), and nothing is drawn. The render pipeline is the built-in one.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,6 +31,7 @@ namespace UnityEngine
             ["Universal Render Pipeline/Unlit"] = "_BaseMap:Texture _BaseColor:Color _Cutoff:Range _Cull:Float",
             ["glTF/Unlit"] = "baseColorFactor:Color baseColorTexture:Texture baseColorTexture_Rotation:Vector " +
                 "baseColorTexture_texCoord:Float alphaCutoff:Range _CullMode:Float",
+            ["Hidden/AITuber/ChromaKeyFromCorner"] = "_MainTex:Texture _KeyTolerance:Range _KeySoftness:Range _SpillSuppression:Range _UseChromaKey:Float",
         };
 
         private static readonly Dictionary<string, Shader> found = new Dictionary<string, Shader>();

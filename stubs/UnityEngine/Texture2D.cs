@@ -83,10 +83,12 @@ namespace UnityEngine
         /// <summary>How the GPU would hold the pixels: 8-bit RGBA.</summary>
         public GraphicsFormat graphicsFormat => GraphicsFormat.R8G8B8A8_SRGB;
 
-        /// <summary>Copies pixels of the active RenderTexture (rows from the bottom) into the texture at (x, y).</summary>
+        /// <summary>Copies pixels of the active RenderTexture (rows from the bottom) into the texture at (x, y); with none
+        /// active it reads the screen, on which nothing is drawn (the texture keeps its pixels).</summary>
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
             var from = RenderTexture.active;
+            if (from == null) return;
             for (var y = 0; y < (int)source.height; y++)
             {
                 for (var x = 0; x < (int)source.width; x++)

@@ -522,7 +522,7 @@ public sealed partial class RM_VtuberModelCreateController
         RM_MeshySave.StreamingGeneratedVideo saved = _streamingPreviewUi.SaveVideoGenerationRequestForExternal(
             prompt, usageCategory, usageCategoryLabel, usageText, referenceFilePath,
             lipSync, durationSec,
-            sourceId, framePath);
+            sourceId, framePath, transparentBackground: true);
         if (saved == null)
         {
             SetStatus(RM_Loc.T("動画生成リクエストのローカル保存に失敗しました。"), RM_Loc.T("保存失敗"));

@@ -31,6 +31,11 @@ namespace UnityEngine.Networking
         private readonly Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private readonly CancellationTokenSource aborted = new CancellationTokenSource();
 
+        /// <summary>Requests in flight: while any is, the stand-in's frames keep to real time, as the engine's do
+        /// while the network answers.</summary>
+        internal static int InFlight;
+        internal static readonly AutoResetEvent Finished = new AutoResetEvent(false);
+
         public UnityWebRequest(string url, string method)
         {
             this.url = url;
@@ -62,9 +67,12 @@ namespace UnityEngine.Networking
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             var operation = new UnityWebRequestAsyncOperation(this);
+            Interlocked.Increment(ref InFlight);
             Task.Run(async () =>
             {
                 var (outcome, code, message) = await Fetch();
+                Interlocked.Decrement(ref InFlight);
+                Finished.Set();
                 Engine.Post(() =>
                 {
                     result = outcome;

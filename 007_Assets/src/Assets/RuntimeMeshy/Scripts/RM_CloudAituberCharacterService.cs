@@ -76,7 +76,7 @@ public static class RM_CloudAituberCharacterService
             .ToList();
     }
 
-    /// <summary>URL のままのファイルを取得してローカル保存キャラにする。取得済みのファイルは取り直さない。</summary>
+    /// <summary>URL のままのファイルを取得してローカル保存キャラにする。取得済みのファイルは、クラウドの設定のほうが新しいときだけ取り直す。</summary>
     public static async UniTask<RM_MeshySave.CreatedCharacter> EnsureLocalFilesAsync(RM_MeshySave.CreatedCharacter character, CancellationToken ct)
     {
         if (character == null)
@@ -87,6 +87,12 @@ public static class RM_CloudAituberCharacterService
         string directory = RM_RuntimeImageIO.EnsureDirectory(Path.Combine(
             CloudCharactersDirectory,
             RM_RuntimeImageIO.SanitizeFileStem(string.IsNullOrWhiteSpace(character.aituberId) ? "character" : character.aituberId)));
+        // クラウドの設定が取得済みのファイルより新しい（再リギングやテクスチャ変更の後）なら、取り直す。
+        DateTime cloudUpdatedAt = ParseIso(character.cloudConfigUpdatedAtIso);
+        foreach (string stale in Directory.GetFiles(directory).Where(path => File.GetLastWriteTimeUtc(path) < cloudUpdatedAt))
+        {
+            File.Delete(stale);
+        }
         character.gen = await FetchAsync(character.gen, directory, "generated", ct);
         character.rigged = await FetchAsync(character.rigged, directory, "rigged", ct);
         character.merged = await FetchAsync(character.merged, directory, "merged", ct);

@@ -561,6 +561,12 @@ public sealed partial class RM_AituberStreamingUi : MonoBehaviour
     private void GoHome()
     {
         if (string.IsNullOrWhiteSpace(homeSceneName)) return;
+        // Share（ポップアップ・サウンド）を残すため、アプリのシーン切り替えを通す。
+        if (Enum.TryParse(homeSceneName, out Co_SceneManager.SceneName sceneName) && Co_SceneManager.Instance != null)
+        {
+            Co_SceneManager.Instance.ChangeScene(sceneName);
+            return;
+        }
         UnityEngine.SceneManagement.SceneManager.LoadScene(homeSceneName);
     }
 
