@@ -244,8 +244,9 @@ namespace Tests
             Assert.Empty(Await(RM_CloudAituberCharacterService.ListCreatedCharactersAsync(Config(), default)));
         }
 
-        // G6, export: a character without its model on this machine is refused; otherwise the export asks for a
-        // folder, and the Windows folder picker (COM) reports a cancel here, so nothing is written.
+        // G6 and F7, export: a character without its model on this machine is refused; otherwise the export asks for a
+        // folder, and the Windows folder picker (COM) reports a cancel here, so nothing is written; given a folder, as
+        // the home does with the picker's answer, the exporter writes the model marked as AI-made, and the readme.
         [Fact]
         public void G6_Export_StopsAtTheWindowsFolderPicker()
         {
@@ -260,6 +261,11 @@ namespace Tests
             Assert.Contains("Windows folder dialog failed", console.ToString());
             Assert.Equal("", PlayerPrefs.GetString("RM_LastExportDirectory"));
             Assert.DoesNotContain("書き出しました", Type("tree ShareCanvas"));
+
+            var export = RM_CharacterExporter.Export(Preset(), DataFolder);
+            Assert.True(export.Success, export.Message);
+            Assert.Contains("digitalSourceType", File.ReadAllText(Path.Combine(export.Directory, "model.glb")));
+            Assert.True(File.Exists(Path.Combine(export.Directory, "はじめにお読みください.txt")));
         }
     }
 }
