@@ -181,6 +181,25 @@ namespace Tests
             Assert.Equal(2, Object.FindObjectOfType<RM_WiseFelineNeedTargetResolver>().LastConfiguredAgentCount);
         }
 
+        // F8: the bridge makes the character loaded by the button an agent of the LifeSim's house: it gets the need
+        // targets and the movement controller, and walks to one of them.
+        [Fact]
+        public void F8_LifeSimBridge_TheLoadedCharacterBecomesAnAgent()
+        {
+            Player.Program.Start("LifeSimCharacter");
+            SavedGlb(true);
+            Type("click loadButton");
+            Until(() => GameObject.Find("RuntimeMeshyLifeAgent") != null);
+            var agent = GameObject.Find("WiseFeline LifeSim/RuntimeMeshyLifeAgent");
+            var animator = agent.transform.Find("RuntimeVisual").GetComponentInChildren<Animator>();
+            Assert.NotNull(animator.GetComponentInChildren<SkinnedMeshRenderer>());
+            Assert.Equal("SpeedMultiplyer", animator.runtimeAnimatorController.parameters[0].name);
+            Assert.Equal(GameObject.Find("BedFront"), agent.GetComponent<CylaLor.WiseFeline.BlackBoards.BlackBoard>().GetGameObject("Bed"));
+            Type("wait 1");
+            var fronts = new[] { "BedFront", "ToiletFront", "FridgeFront", "TvFront" }.Select(n => GameObject.Find(n).transform.position);
+            Assert.True(fronts.Min(f => Vector3.Distance(f, agent.transform.position)) < 4.5f);
+        }
+
         // F9: the home designer's NavMesh bridges the door and warps the visitor onto the floor; "new project" opens
         // the floor map popup unless the app suppresses it.
         [Fact]

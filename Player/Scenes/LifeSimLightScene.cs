@@ -26,9 +26,7 @@ namespace Player
             var tv = Place("TV", new Vector3(-6f, 0f, -6f));
             for (var i = 0; i < 2; i++)
             {
-                var go = Place("LightDemoAgent" + (i + 1), new Vector3(2f * i, 0f, 0f));
-                Agent(go, 3f, Use("Bed", "Energy"), Use("WC", "Bladder"), Use("Refrigerator", "Hunger"), Use("TV", "Entertainment"));
-                var agent = go.AddComponent<LightDemoAgent>();
+                var agent = LightAgent(Place("LightDemoAgent" + (i + 1), new Vector3(2f * i, 0f, 0f)));
                 Set(agent, "bedGameObject", bed);
                 Set(agent, "wcGameObject", wc);
                 Set(agent, "refrigeratorGameObject", refrigerator);
@@ -45,6 +43,13 @@ namespace Player
             var oakPrefab = Place("Oak", Vector3.zero, Prefabs());
             oakPrefab.AddComponent<MeshRenderer>();
             Set(Place("OakTree", new Vector3(0f, 0.2f, 4f)).AddComponent<OakTree>(), "oakPrefab", oakPrefab);
+        }
+
+        /// <summary>A LightDemoAgent that walks to the furniture of its lowest need.</summary>
+        internal static LightDemoAgent LightAgent(GameObject go)
+        {
+            Agent(go, 3f, Use("Bed", "Energy"), Use("WC", "Bladder"), Use("Refrigerator", "Hunger"), Use("TV", "Entertainment"));
+            return go.AddComponent<LightDemoAgent>();
         }
 
         /// <summary>Walks to the furniture the blackboard names, uses it for 2 s, and the need is met.</summary>

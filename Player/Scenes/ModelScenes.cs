@@ -60,7 +60,9 @@ namespace Player
 
         /// <summary>The LifeSim light demo with a saved character: the light demo loader gives the agents the latest
         /// saved GLB as their visual on start; once the room's NavMesh is built (`call RM_RuntimeNavMeshWorld.RebuildNow`)
-        /// the need target resolver points them at the furniture it finds (`call RM_WiseFelineNeedTargetResolver.RefreshNeedTargets`).</summary>
+        /// the need target resolver points them at the furniture it finds (`call RM_WiseFelineNeedTargetResolver.RefreshNeedTargets`).
+        /// `click loadButton` loads the latest saved GLB and the WiseFeline bridge makes it an agent
+        /// ("WiseFeline LifeSim/RuntimeMeshyLifeAgent") in a house of its own with a NavMesh.</summary>
         internal static void BuildLifeSimCharacter()
         {
             LifeSimLightScene.Build();
@@ -70,6 +72,17 @@ namespace Player
             new GameObject("NavMeshWorld").AddComponent<RM_RuntimeNavMeshWorld>();
             new GameObject("LightDemoLoader").AddComponent<RM_WiseFelineLightDemoLoader>();
             new GameObject("NeedTargets").AddComponent<RM_WiseFelineNeedTargetResolver>();
+
+            // The bridge's templates: a house with the four need markers on a floor, and a light demo agent.
+            var prefabs = Prefabs();
+            var house = Place("House", Vector3.zero, prefabs);
+            Part<Transform>("HouseFloor", house.transform, PrimitiveType.Plane, Vector3.zero);
+            foreach (var (front, x, z) in new[] { ("BedFront", -4f, 4f), ("ToiletFront", 4f, 4f), ("FridgeFront", 4f, -4f), ("TvFront", -4f, -4f) })
+                Place(front, new Vector3(x, 0f, z), house.transform);
+            var bridge = new GameObject("LifeSimBridge").AddComponent<RM_WiseFelineLifeSimBridge>();
+            Set(Set(bridge, "housePrefab", house), "agentPrefab", LifeSimLightScene.LightAgent(Place("LifeAgent", Vector3.zero, prefabs)).gameObject);
+            Set(bridge, "loadSource", Scenes.AddWithLinks<RM_LoadLatestSavedGlbButton>(UIObject("LoadLatest", Canvas())));
+            Set(bridge, "movementAnimatorController", new RuntimeAnimatorController { name = "HumanoidLocomotion", parameters = new[] { new AnimatorControllerParameter { name = "SpeedMultiplyer" } } });
         }
 
         /// <summary>An Exoa building (a floor of one room with a door, its roof and ceiling) with a visitor;

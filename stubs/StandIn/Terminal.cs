@@ -291,7 +291,7 @@ namespace StandIn
             foreach (var child in go.transform.children.ToList()) Print(child.gameObject, depth + 1, output);
         }
 
-        /// <summary>What a UI part shows: its text, toggle state, value and whether it can be used.</summary>
+        /// <summary>What a UI part shows: its text, toggle state, value and whether it can be used; where an agent stands.</summary>
         private static void Describe(Component component, StringBuilder line)
         {
             var type = component.GetType();
@@ -299,6 +299,7 @@ namespace StandIn
             if (type.GetProperty("isOn")?.GetValue(component) is bool on) line.Append(on ? " on" : " off");
             var value = type.GetProperty("value")?.GetValue(component);
             if (value is float || value is int) line.Append(" value=").Append(Convert.ToString(value, CultureInfo.InvariantCulture));
+            if (component is UnityEngine.AI.NavMeshAgent agent) line.Append(" at ").Append(agent.transform.position);
             if (component is Selectable selectable ? !selectable.IsInteractable() : type.GetProperty("interactable")?.GetValue(component) is false)
             {
                 line.Append(" (not interactable)");
