@@ -267,12 +267,12 @@ namespace Tests
 
         private static RM_MeshySave.CreatedCharacter Current(string id) => RM_MeshySave.GetCreatedCharacters().Single(c => c.aituberId == id);
 
-        // I8: retexturing a cloud character (200 pt, confirmed) reloads it with its new model and offers a free revert,
-        // which brings the model back.
+        // I8: retexturing a cloud character (200 pt, confirmed) reloads it with its new model and offers a revert, free
+        // but open only while 200 pt are held, which brings the model back.
         [Fact]
         public void I8_Retexture_ThenRevert()
         {
-            OpenOn(() => InTheCloud(Saved("mimi", "ミミ")), 200);
+            OpenOn(() => InTheCloud(Saved("mimi", "ミミ")), 400);
             var original = File.ReadAllBytes(Current("mimi").gen);
             Type("call RM_VtuberModelCreateController.RetextureModel");
             Choose("書き直す");
@@ -336,6 +336,25 @@ namespace Tests
             Assert.Equal(original, File.ReadAllBytes(Current("mimi").gen));
         }
 
+        // I16: a generation that stops for the user's review shows the generated model in the review popup; "完了" posts
+        // the review, after which the job succeeds and the character loads.
+        [Fact]
+        public void I16_ReviewPopup_ConfirmsTheModelBeforeItLoads()
+        {
+            backend.AwaitReview = true;
+            OpenCreate(800);
+            Select(Picture("front.png", new Color32(200, 120, 90, 255)));
+            Type("click startGenerationButton");
+            Choose("GenerateMode2");
+            Until(() => Type("tree GenerationReview").Contains("「完了」でモデルを保存します。"));
+            var job = Generator.GetCloudGenerationCheckpointJobId();
+            Assert.Null(Generator.SpawnedCharacter);
+            Type("click 完了");
+            Until(() => Ready);
+            Assert.Null(GameObject.Find("GenerationReview"));
+            Assert.Equal("accept", Await(RM_CloudAituberGenerationService.GetGenerationJobAsync(Config(), job, default)).reviewDecision);
+        }
+
         // Phase gating: until a character is loaded the later steps stay shut (the screen stays on step 1 and says why),
         // and neither 3D generation without an input image nor the next step can be pressed.
         [Fact]
@@ -343,8 +362,8 @@ namespace Tests
         {
             OpenCreate();
             foreach (var (step, status) in new[] { ("expressionStepBackground", "先に3Dモデルを生成、または保存済みモデルを読み込んでください。"),
-                ("Step3_Voice", "3D生成が完了するまで「ボイス設定」には進めません。"), ("streamingStepBackground", "3D生成が完了するまで「配信設定」には進めません。"),
-                ("videoGenerationStepBackground", "3D生成が完了するまで「動画生成」には進めません。"), ("otherStepBackground", "3D生成が完了するまで「その他」には進めません。") })
+                ("Step3_Voice", "3D生成が完了するまで「ボイス設定」には進めません。"), ("streamingStepBackground", "配信設定には先に3Dモデルの生成、または保存済みモデルの再開が必要です。"),
+                ("videoGenerationStepBackground", "動画生成には先に3Dモデルの生成、または保存済みモデルの再開が必要です。"), ("otherStepBackground", "3D生成が完了するまで「その他」には進めません。") })
             {
                 Type("click " + step);
                 Assert.Equal(("現在: 1 / 6", status), (Text("currentStepPillText"), Text("statusText")));

@@ -36,6 +36,9 @@ namespace Servers
         /// <summary>The message the next created job (generation or setup) fails with at its last step (then cleared); its points are refunded.</summary>
         public string NextJobFailure { get; set; }
 
+        /// <summary>Generation jobs stop at "AwaitingReview", with their result files, until the app posts its review.</summary>
+        public bool AwaitReview { get; set; }
+
         private Reply HandleJobs(Request request, Account account, string[] parts, JObject json)
         {
             var user = request.UserId;
@@ -82,8 +85,9 @@ namespace Servers
                     return status == "Queued" || status == "Running" ? Reply.Error(409, "JOB_NOT_AWAITING_SUPPORT") : Reply.Error(410, "RESUME_PERIOD_ENDED");
                 case ("POST", ["app", "aituber-generation-jobs", var jobId, "review"]):
                     var reviewed = FindJob(user, parts[1], jobId);
-                    if ((string)reviewed.Json["status"] != "Succeeded") return Reply.Error(409, "JOB_NOT_SUCCEEDED");
+                    if ((string)reviewed.Json["status"] is not ("Succeeded" or "AwaitingReview")) return Reply.Error(409, "JOB_NOT_SUCCEEDED");
                     reviewed.Json["reviewDecision"] = (string)json["decision"] ?? "";
+                    reviewed.Json["status"] = "Succeeded";
                     return Reply.Json(200, new JObject { ["ok"] = true });
                 default:
                     return Reply.Error(404, "NOT_FOUND");
@@ -240,7 +244,7 @@ namespace Servers
                 return;
             }
             job.Finish();
-            json["status"] = "Succeeded";
+            json["status"] = job.Generation && AwaitReview ? "AwaitingReview" : "Succeeded";
             json["vendorStatus"] = "SUCCEEDED";
             json[job.Generation ? "overallProgress" : "progress"] = 1f;
             if (job.Generation) json["vendorProgress"] = 1f;

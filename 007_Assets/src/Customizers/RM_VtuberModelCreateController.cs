@@ -65,7 +65,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
 
         if (generateImageButton != null)
         {
-            generateImageButton.interactable = true;
+            generateImageButton.interactable = HasEnoughPoints(25);
         }
 
         if (selectImageButton != null)
