@@ -32,11 +32,12 @@ namespace Tests
             File.WriteAllBytes(Path.Combine(Face, "neutral.png"), Picture(512, 512, new Color32(200, 120, 90, 255)));
         }
 
-        /// <summary>Goes to a phase that shows the streaming screen and waits until it holds the character.</summary>
+        /// <summary>Goes to a phase that shows the streaming screen and waits until it holds the character and its
+        /// loading overlay is gone.</summary>
         private static RM_AituberStreamingUi Streaming(string step)
         {
             Type("click " + step);
-            Until(() => Object.FindObjectOfType<RM_AituberStreamingUi>() is { CurrentCharacterKey.Length: > 0 } ui && ui.CurrentPresetId.Length > 0);
+            Until(() => Object.FindObjectOfType<RM_VtuberModelCreateController>().StreamingPreviewReady && !Type("tree GenerationOverlay").Contains("配信プレビューを読み込んでいます"));
             return Object.FindObjectOfType<RM_AituberStreamingUi>();
         }
 
@@ -73,15 +74,14 @@ namespace Tests
             return Type("click " + path);
         }
 
-        /// <summary>The newest active object of that name under which a label reads the text.</summary>
+        /// <summary>The newest active object whose name starts so under which a label reads the text.</summary>
         private static Transform Row(string name, string text) =>
             Object.FindObjectsOfType<TMPro.TMP_Text>().Where(t => t.text == text).Select(t => t.transform.parent)
-                .Select(t => { while (t != null && t.name != name) t = t.parent; return t; }).Last(t => t != null);
+                .Select(t => { while (t != null && !t.name.StartsWith(name)) t = t.parent; return t; }).Last(t => t != null);
 
         private static List<RM_CloudAituberSetupJob> Jobs(string aituberId = TrialId) =>
             Await(RM_CloudAituberSetupJobService.ListSetupJobsAsync(Config(), aituberId, default)).jobs;
 
-        public override void Dispose() { File.WriteAllText("/tmp/tcreateb/last.txt", console.ToString()); base.Dispose(); }
 
         private static byte[] Download(string url) => new System.Net.Http.HttpClient().GetByteArrayAsync(url).Result;
 
@@ -150,8 +150,6 @@ namespace Tests
         [Fact]
         public void I11_Voice_DesignTrainMicTestAndSave()
         {
-            var requests = new List<string>();
-            backend.Logged += line => { lock (requests) requests.Add(line); };
             setenv("STANDIN_AUDIO_OUTPUT_DEVICES", "Speakers;CABLE Input (VB-Audio Virtual Cable)", 1);
             StandIn.Engine.MicrophoneWav = Path.Combine(DataFolder, "voice.wav");
             File.WriteAllBytes(StandIn.Engine.MicrophoneWav, Tone());
@@ -173,7 +171,6 @@ namespace Tests
                 Until(() => Type("tree VoicePhaseStatusText").Contains("ボイス設定を保存しました。"));
                 Assert.Contains("value=15", Type("tree VoicePitchSliderRow"));
                 Assert.Contains("CABLE", RM_AudioOutputDeviceManager.ResolvePreferredOutputDeviceId(RM_AudioOutputDeviceManager.GetOutputDevices()));
-                lock (requests) File.WriteAllLines("/tmp/tcreateb/req.txt", requests);
             }
             finally
             {
@@ -249,10 +246,10 @@ namespace Tests
             Assert.Equal((4, true, 340), (job.request.videoDurationSec, job.request.videoTransparentBackground, job.pointCost));
             Type("click SavedGeneratedVideoFoldoutHeader");
             Assert.Contains("[完了] [グリーンバック]", Type("tree StreamingVideoRow"));
-            Assert.Contains("\"停止\"", Type("tree PlayButton"));
+            Until(() => Type("tree PlayButton").Contains("\"停止\""));
             Type("type UsageInput ゲームの話をするとき");
             Assert.Equal("ゲームの話をするとき", ui.GetCurrentGeneratedVideos().Single().usageCustomText);
-            Type("click DeleteButton", "click streamingVideoDeleteConfirmButton", "click streamingStepBackground", "wait 12");
+            Type("click DeleteButton", "click streamingVideoDeleteConfirmButton", "click Step3_Voice", "wait 2");
             Assert.Empty(ui.GetCurrentGeneratedVideos());
             Assert.Contains("ignored setup video job", console.ToString());
         }
