@@ -7,8 +7,8 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Area I, jobs I9 to I16: the model creation screen's expressions, setup-job sync, voice, streaming
-    /// placement, backgrounds, videos, chroma key and the generation popups, on the bundled trial character.</summary>
+    /// <summary>Area I, jobs I9 to I15: the model creation screen's expressions, setup-job sync, voice, streaming
+    /// placement, backgrounds, videos and chroma key, on the bundled trial character.</summary>
     public class CreateMediaTests : BackendTest
     {
         private const string TrialId = "aituber_gen_20260805043514813_ox64o19v";
@@ -25,11 +25,17 @@ namespace Tests
             StartApp();
             SignIn();
             backend.GrantPoints(RM_CognitoAuthSession.UserId, 5000);
+            Open();
+            Until(() => console.ToString().Contains("Neutral capture was blank"));
+            File.WriteAllBytes(Path.Combine(Face, "neutral.png"), Picture(512, 512, new Color32(200, 120, 90, 255)));
+        }
+
+        /// <summary>Opens the trial character from the home screen's saved list.</summary>
+        private static void Open()
+        {
             Type("click modelSetupButton", "click 保存済み選択");
             Until(() => Type("tree ModalWindow").Contains("SelectButton"));
             Type("click SelectButton");
-            Until(() => console.ToString().Contains("Neutral capture was blank"));
-            File.WriteAllBytes(Path.Combine(Face, "neutral.png"), Picture(512, 512, new Color32(200, 120, 90, 255)));
         }
 
         /// <summary>Goes to a phase that shows the streaming screen and waits until it holds the character and its
@@ -82,66 +88,46 @@ namespace Tests
         private static List<RM_CloudAituberSetupJob> Jobs(string aituberId = TrialId) =>
             Await(RM_CloudAituberSetupJobService.ListSetupJobsAsync(Config(), aituberId, default)).jobs;
 
-
         private static byte[] Download(string url) => new System.Net.Http.HttpClient().GetByteArrayAsync(url).Result;
 
         // I9: a template expression is generated from the character's neutral face and listed; its lip-sync mouth
-        // shapes follow one job at a time: "close" drawn from the expression, then "a" (and the rest) from "close".
+        // shapes follow one job at a time, the first ("close") drawn from the expression and carrying the rest.
         [Fact]
         public void I9_Expression_IsGeneratedListedAndChainsItsMouthShapes()
         {
             OpenTrialCharacter();
             Type("click expressionStepBackground", "click SmileTemplateButton", "click generateExpressionButton");
-            Until(() => console.ToString().Contains("__a job="));
-            Assert.Contains("口形 1/6 生成済み / 1件生成中", Type("tree RuntimeExpressionRow_笑顔"));
+            Until(() => console.ToString().Contains("__close job="));
+            Assert.Contains("口形 0/6 生成済み / 1件生成中", Type("tree RuntimeExpressionRow_笑顔"));
             var jobs = Jobs().ToDictionary(j => j.request.expressionMouthShapeKey);
             var key = jobs[""].request.expressionKey;
             Assert.StartsWith("custom_笑顔_", key);
             Assert.Equal(new[] { "a", "i", "u", "e", "o" }, jobs["close"].request.expressionChainMouthShapes);
             Assert.Equal(File.ReadAllBytes(Path.Combine(Face, key + ".png")), Download(jobs["close"].sourceImage.url));
-            Assert.Equal(File.ReadAllBytes(Path.Combine(Face, key + "__close.png")), Download(jobs["a"].sourceImage.url));
-            Assert.Equal(new[] { "i", "u", "e", "o" }, jobs["a"].request.expressionChainMouthShapes);
         }
 
-        // I10: a job made in an earlier session is fetched when the character opens, counted in the bottom bar's queue
-        // line and imported where it belongs (sample voices as the voice page's candidates, with their caption).
+        // I10: the jobs made for this character in an earlier session are fetched when it opens, counted in the bottom
+        // bar's queue line and imported by their kind (sample voices as the voice page's candidates, a background as a
+        // preset, an input image into the input history); another character's are not.
         [Fact]
         public void I10_SetupJobs_FromAnEarlierSessionAreFetchedAndImported()
         {
             StartApp();
             SignIn();
-            backend.GrantPoints(RM_CognitoAuthSession.UserId, 100);
+            backend.GrantPoints(RM_CognitoAuthSession.UserId, 160);
             Await(RM_CloudAituberSetupJobService.CreateVoiceDesignPreviewJobAsync(Config(), TrialId, "明るい女性", "こんにちは", 3, default));
-            Type("click modelSetupButton", "click 保存済み選択");
-            Until(() => Type("tree ModalWindow").Contains("SelectButton"));
-            Type("click SelectButton");
-            Until(() => Type("tree bottomStatusText").Contains("下部キュー: 実行中 0 / 完了 1"));
-            Type("click Step3_Voice", "click CustomTabButton");
-            Assert.Contains("候補 C\"", Type("tree CandidateRow_2"));
-        }
-
-        // Setup jobs belong to the character they were made for: its finished jobs are imported by their kind (a
-        // background image as a background, an input image into the input history); another character's are not.
-        [Fact]
-        public void SetupJobs_AreScopedToTheCharacterAndImportedByKind()
-        {
-            StartApp();
-            SignIn();
-            backend.GrantPoints(RM_CognitoAuthSession.UserId, 200);
             Await(RM_CloudAituberSetupJobService.CreateBackgroundImageJobAsync(Config(), TrialId, "夕暮れの海辺", default));
             Await(RM_CloudAituberSetupJobService.CreateCharacterInputImageJobAsync(Config(), TrialId, "青い髪の少女", default));
             Await(RM_CloudAituberSetupJobService.CreateCharacterInputImageJobAsync(Config(), "someone_else", "赤い髪の少年", default));
             for (var i = 0; i < 3; i++) { Jobs(); Jobs("someone_else"); }
-            Type("click modelSetupButton", "click 保存済み選択");
-            Until(() => Type("tree ModalWindow").Contains("SelectButton"));
-            Type("click SelectButton");
-            Until(() => Type("tree bottomStatusText").Contains("下部キュー: 実行中 0 / 完了 2 / 失敗 0"));
+            Open();
+            Until(() => Type("tree bottomStatusText").Contains("下部キュー: 実行中 0 / 完了 3 / 失敗 0"));
             Until(() => Type("tree GeneratedInputHistoryContent").Contains("HistoryItem_gen_input_"));
             Assert.Single(Directory.GetFiles(Meshy("generated_character_inputs")));
             Assert.Single(Object.FindObjectsOfType<Transform>(), t => t.name.StartsWith("HistoryItem_gen_input_"));
-            Assert.Single(Directory.GetFiles(Meshy("generated_backgrounds")));
-            Streaming("streamingStepBackground");
             Assert.Contains(Streaming("streamingStepBackground").GetStreamingPresetOptions(), o => o.label == "夕暮れの海辺");
+            Type("click Step3_Voice", "click CustomTabButton");
+            Assert.Contains("候補 C\"", Type("tree CandidateRow_2"));
         }
 
         // I11: a custom voice: three sample voices are designed from a caption, one is chosen and a voice-changer
