@@ -104,6 +104,7 @@ namespace Tests
             Assert.StartsWith("custom_笑顔_", key);
             Assert.Equal(new[] { "a", "i", "u", "e", "o" }, jobs["close"].request.expressionChainMouthShapes);
             Assert.Equal(File.ReadAllBytes(Path.Combine(Face, key + ".png")), Download(jobs["close"].sourceImage.url));
+            Assert.Equal(2, jobs.Count);
         }
 
         // I10: the jobs made for this character in an earlier session are fetched when it opens, counted in the bottom
