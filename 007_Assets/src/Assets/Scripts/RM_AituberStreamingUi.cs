@@ -385,7 +385,7 @@ public sealed partial class RM_AituberStreamingUi : MonoBehaviour
         float savedH = _currentPreset.DefaultUpperBodyHorizontalBias;
         float savedS = _currentPreset.DefaultUpperBodyScale;
         float savedYaw = 0f;
-        float savedPitch = 0f;
+        float savedPitch = DefaultCharacterPitch;
         Vector3 savedLeftUpperArm = Vector3.zero;
         Vector3 savedLeftLowerArm = Vector3.zero;
         Vector3 savedRightUpperArm = Vector3.zero;
