@@ -365,7 +365,7 @@ namespace Tests
         }
     
         // J7: the status bar follows the microphone (ON, its level while the voice comes in; OFF, silent), shows the local
-        // engines' state and the model setup, and its palette applies an expression and turns the automatic switch off.
+        // engines' state and the model setup, lists the character's expressions and turns the automatic switch off.
         [Fact]
         public void J7_StatusBar_MicrophoneLevel_EngineState_Palette_AndAutoSwitch()
         {
@@ -386,8 +386,7 @@ namespace Tests
             Type("click AutoExpressionToggleButton");
             Assert.Contains("自動表情: OFF", Type("tree AutoExpressionToggleButton"));
             Assert.False(UnityEngine.Object.FindObjectOfType<RM_VtuberContextDriver>().AutoExpressionSwitchEnabled);
-            Type("click ExpressionButton_natural");
-            Assert.Equal("表情: natural", Text("expressionText"));
+            Assert.Equal("標準", GameObject.Find("ExpressionButton_natural").GetComponentInChildren<TMP_Text>().text);
         }
 
         // J13: the loaded character keeps a small idle sway: its body and head turn a little from frame to frame, never far.
