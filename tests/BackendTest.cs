@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using StandIn;
+using UnityEngine;
 using Xunit;
 
 namespace Tests
@@ -24,6 +25,8 @@ namespace Tests
 
         public override void Dispose()
         {
+            // The app's services keep their state for the process: let a notice fetch in flight end first.
+            Engine.RunUntil(() => !RM_NoticeService.IsFetching, 10f);
             RM_CognitoAuthSession.SignOut(false);
             RM_PointWallet.ClearForSignOut();
             RM_SupportId.Clear();
@@ -39,7 +42,7 @@ namespace Tests
         protected void StartApp(bool agree = true)
         {
             Player.Program.Start("Boot");
-            Until(() => RM_TermsConsentService.EffectiveRequiredVersion == backend.TermsVersion);
+            Until(() => RM_TermsConsentService.EffectiveRequiredVersion == backend.TermsVersion && GameObject.Find("HomeCanvas/LegalConsentGate") != null);
             if (agree) Type("click 同意してはじめる");
         }
 

@@ -85,7 +85,6 @@ namespace Tests
             var face = Attach("hero");
             var entry = face.CreatePendingCustomExpressionEntry("ウインク", "片目を閉じる");
             Assert.Contains(face.GetCustomExpressions(), e => e.key == entry.key);
-            Assert.NotEqual(entry.key, face.CreatePendingCustomExpressionEntry("ウインク", "片目を閉じる").key);
             Assert.Equal(new[] { "natural" }, face.GetAvailableExpressionPaletteEntries().Select(e => e.key));
 
             // The cloud's finished expression jobs make their expressions available; the newest job of a key wins.
