@@ -22,15 +22,6 @@ namespace Tests
             base.Dispose();
         }
 
-        /// <summary>Starts the app as `dotnet run --project Player` does; once the gate knows the backend's terms
-        /// version, agrees to it.</summary>
-        private void StartApp(bool agree = true)
-        {
-            Player.Program.Start("Boot");
-            Until(() => RM_TermsConsentService.EffectiveRequiredVersion == backend.TermsVersion);
-            if (agree) Type("click 同意してはじめる");
-        }
-
         private static string Text(string path) => GameObject.Find(path).GetComponent<TMP_Text>().text;
 
         private const string GateTitle = "HomeCanvas/LegalConsentGate/root/titleText";
@@ -190,8 +181,7 @@ namespace Tests
             Type("wait 11");
             Assert.Equal(1600, Screen.width);
 
-            Assert.Equal("ログインすると表示されます", Text("supportIdText"));
-            RM_SupportId.EnsureAsync(Config(), default).Forget();
+            // The home screen fetches the support ID when it starts.
             Until(() => RM_SupportId.Current.Length > 0);
             Assert.Equal(RM_SupportId.Current, Text("supportIdText"));
             Type("click copySupportIdButton");

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using StandIn;
+using UnityEngine;
 using Xunit;
 
 namespace Tests
@@ -24,6 +25,8 @@ namespace Tests
 
         public override void Dispose()
         {
+            // The app's services keep their state for the process: let a notice fetch in flight end first.
+            Engine.RunUntil(() => !RM_NoticeService.IsFetching, 10f);
             RM_CognitoAuthSession.SignOut(false);
             RM_PointWallet.ClearForSignOut();
             RM_SupportId.Clear();
@@ -33,6 +36,18 @@ namespace Tests
             backend.Dispose();
             base.Dispose();
         }
+
+        /// <summary>Starts the app as `dotnet run --project Player` does; once the gate knows the backend's terms
+        /// version, agrees to it.</summary>
+        protected void StartApp(bool agree = true)
+        {
+            Player.Program.Start("Boot");
+            Until(() => RM_TermsConsentService.EffectiveRequiredVersion == backend.TermsVersion && GameObject.Find("HomeCanvas/LegalConsentGate") != null);
+            if (agree) Type("click 同意してはじめる");
+        }
+
+        /// <summary>Signs in through the stand-in Cognito, as the account button does.</summary>
+        protected static void SignIn() => Assert.True(Await(RM_CognitoAuthSession.SignInAsync(Config(), default)));
 
         /// <summary>The app's backend settings, as its screens build them.</summary>
         protected static RM_CloudStreamingApiConfig Config() => RM_CloudStreamingSettings.Load().BuildApiConfig();

@@ -36,6 +36,9 @@ namespace Servers
         /// <summary>The message the next created job (generation or setup) fails with at its last step (then cleared); its points are refunded.</summary>
         public string NextJobFailure { get; set; }
 
+        /// <summary>Generation jobs stop at "AwaitingReview", with their result files, until the app posts its review.</summary>
+        public bool AwaitReview { get; set; }
+
         private Reply HandleJobs(Request request, Account account, string[] parts, JObject json)
         {
             var user = request.UserId;
@@ -82,8 +85,9 @@ namespace Servers
                     return status == "Queued" || status == "Running" ? Reply.Error(409, "JOB_NOT_AWAITING_SUPPORT") : Reply.Error(410, "RESUME_PERIOD_ENDED");
                 case ("POST", ["app", "aituber-generation-jobs", var jobId, "review"]):
                     var reviewed = FindJob(user, parts[1], jobId);
-                    if ((string)reviewed.Json["status"] != "Succeeded") return Reply.Error(409, "JOB_NOT_SUCCEEDED");
+                    if ((string)reviewed.Json["status"] is not ("Succeeded" or "AwaitingReview")) return Reply.Error(409, "JOB_NOT_SUCCEEDED");
                     reviewed.Json["reviewDecision"] = (string)json["decision"] ?? "";
+                    reviewed.Json["status"] = "Succeeded";
                     return Reply.Json(200, new JObject { ["ok"] = true });
                 default:
                     return Reply.Error(404, "NOT_FOUND");
@@ -157,14 +161,14 @@ namespace Servers
                 "VideoRequest" => 85 * Math.Max(1, (int?)request["videoDurationSec"] ?? 5),
                 "VoiceDesignPreview" => VoicePreviewPointCost,
                 "VoiceChangerTrain" => VoiceTrainPointCost,
-                "VoiceSample" or "ModelRetextureRevert" or "MeshyRerig" => 0,
+                "VoiceSample" or "ModelRetextureRevert" or "MeshyRerig" or "MeshyIdleAnimation" => 0,
                 _ => -1,
             };
             if (cost < 0) return Reply.Error(400, "UNKNOWN_SETUP_JOB_KIND");
             if (faceRegion && (kind != "ExpressionImage" || (string)region?["version"] != "face-region-v1" || ((int?)region["width"] ?? 0) <= 0)) return Reply.Error(400, "EXPRESSION_REGION_REQUIRED");
             if (kind == "ExpressionImage" && Artefacts.FromDataUri((string)request["sourceImageDataUri"]) == null) return Reply.Error(400, "SOURCE_IMAGE_REQUIRED");
             if (kind == "VideoRequest" && Artefacts.FromDataUri((string)request["videoFirstFrameDataUri"]) == null) return Reply.Error(400, "VIDEO_FIRST_FRAME_REQUIRED");
-            if (kind.StartsWith("Model") || kind == "MeshyRerig")
+            if (kind.StartsWith("Model") || kind.StartsWith("Meshy"))
             {
                 var avatar = AvatarOf(user, aituberId);
                 if (avatar == null) return Reply.Error(404, "AITUBER_NOT_FOUND");
@@ -240,7 +244,7 @@ namespace Servers
                 return;
             }
             job.Finish();
-            json["status"] = "Succeeded";
+            json["status"] = job.Generation && AwaitReview ? "AwaitingReview" : "Succeeded";
             json["vendorStatus"] = "SUCCEEDED";
             json[job.Generation ? "overallProgress" : "progress"] = 1f;
             if (job.Generation) json["vendorProgress"] = 1f;
@@ -327,7 +331,7 @@ namespace Servers
                         ["usageLabel"] = request["videoUsageLabel"], ["usageCustomText"] = request["videoUsageCustomText"], ["dialogueText"] = dialogue,
                         ["durationSec"] = (int?)request["videoDurationSec"] ?? 5, ["backendJobId"] = id, ["provider"] = "stand-in", ["providerTaskId"] = id,
                         ["status"] = "Succeeded", ["createdAtIso"] = json["createdAtIso"], ["updatedAtIso"] = Now(),
-                        ["video"] = AddFile(id, "video.mp4", Artefacts.Mp4(), "video/mp4"),
+                        ["video"] = AddFile(id, "video.mp4", Artefacts.Mp4((int?)request["videoDurationSec"] ?? 5, frame), "video/mp4"),
                         ["thumbnail"] = AddFile(id, "thumbnail.png", Artefacts.Png(320, 180, Artefacts.AverageColour(frame, prompt)), "image/png"),
                         ["sourceFrame"] = AddFile(id, "first_frame" + Artefacts.ExtensionOf(frame), frame, Artefacts.TypeOf(frame)),
                         ["dialogueAudio"] = dialogue.Length > 0 ? Wav("dialogue.wav", 330) : null,
@@ -345,7 +349,8 @@ namespace Servers
         private JObject AvatarOf(string user, string aituberId) =>
             ConfigOf(user, aituberId)?["bundle"]?["avatars"]?.FirstOrDefault() as JObject;
 
-        /// <summary>ModelRetexture, ModelRetextureRevert and MeshyRerig change the character's models in its stored config.</summary>
+        /// <summary>ModelRetexture, ModelRetextureRevert and MeshyRerig change the character's models in its stored config;
+        /// MeshyIdleAnimation gives it an idle motion (an FBX placeholder for the asked action).</summary>
         private void Remodel(Job job, JObject avatar)
         {
             if (avatar == null) return;
@@ -362,6 +367,9 @@ namespace Servers
                 case "ModelRetextureRevert":
                     (avatar["generatedGlb"], avatar["riggedGlb"]) = (avatar["initialGeneratedGlb"], avatar["initialRiggedGlb"]);
                     avatar.Remove("previousGeneratedGlb");
+                    break;
+                case "MeshyIdleAnimation":
+                    avatar["idleFbx"] = AddFile(job.Id, "idle.fbx", Artefacts.Fbx("idle " + (int?)job.Request["idleActionId"]), "application/octet-stream");
                     break;
                 default:
                     avatar["riggedGlb"] = AddFile(job.Id, "rigged.glb", Artefacts.Glb("rigged", colour, 1.7f, true), "model/gltf-binary");

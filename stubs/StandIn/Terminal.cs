@@ -190,6 +190,25 @@ namespace StandIn
             var target = space < 0 ? rest : rest.Substring(0, space);
             var text = space < 0 ? string.Empty : rest.Substring(space + 1);
             var go = Engine.FindGameObject(target, false);
+            if (go?.GetComponent<TMPro.TMP_Dropdown>() is TMPro.TMP_Dropdown dropdown)
+            {
+                // A dropdown: choose the option with that text, or at that index.
+                var index = dropdown.options.FindIndex(o => o.text == text);
+                if (index < 0 && !int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out index)) index = -1;
+                if (index < 0 || index >= dropdown.options.Count) output.WriteLine($"type: '{target}' has no option '{text}'");
+                else if (!dropdown.IsInteractable()) output.WriteLine($"type: '{target}' is not interactable");
+                else dropdown.value = index;
+                Engine.RunFrame();
+                return;
+            }
+            if (go?.GetComponent<Slider>() is Slider slider)
+            {
+                // A slider: drag its handle to that value.
+                if (!slider.IsInteractable()) output.WriteLine($"type: '{target}' is not interactable");
+                else slider.value = float.Parse(text, CultureInfo.InvariantCulture);
+                Engine.RunFrame();
+                return;
+            }
             var field = go?.components.FirstOrDefault(c => c.GetType().GetProperty("text")?.CanWrite == true && Member(c, "onEndEdit") != null);
             if (field == null)
             {
@@ -272,7 +291,7 @@ namespace StandIn
             foreach (var child in go.transform.children.ToList()) Print(child.gameObject, depth + 1, output);
         }
 
-        /// <summary>What a UI part shows: its text, toggle state, value and whether it can be used.</summary>
+        /// <summary>What a UI part shows: its text, toggle state, value and whether it can be used; where an agent stands.</summary>
         private static void Describe(Component component, StringBuilder line)
         {
             var type = component.GetType();
@@ -280,6 +299,7 @@ namespace StandIn
             if (type.GetProperty("isOn")?.GetValue(component) is bool on) line.Append(on ? " on" : " off");
             var value = type.GetProperty("value")?.GetValue(component);
             if (value is float || value is int) line.Append(" value=").Append(Convert.ToString(value, CultureInfo.InvariantCulture));
+            if (component is UnityEngine.AI.NavMeshAgent agent) line.Append(" at ").Append(agent.transform.position);
             if (component is Selectable selectable ? !selectable.IsInteractable() : type.GetProperty("interactable")?.GetValue(component) is false)
             {
                 line.Append(" (not interactable)");

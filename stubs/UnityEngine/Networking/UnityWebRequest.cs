@@ -22,6 +22,7 @@ namespace UnityEngine.Networking
             DataProcessingError,
         }
 
+        public const string kHttpVerbPOST = "POST";
         public const string kHttpVerbPUT = "PUT";
 
         private static readonly HttpClient client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
@@ -29,6 +30,11 @@ namespace UnityEngine.Networking
         private readonly string method;
         private readonly Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private readonly CancellationTokenSource aborted = new CancellationTokenSource();
+
+        /// <summary>Requests in flight: while any is, the stand-in's frames keep to real time, as the engine's do
+        /// while the network answers.</summary>
+        internal static int InFlight;
+        internal static readonly AutoResetEvent Finished = new AutoResetEvent(false);
 
         public UnityWebRequest(string url, string method)
         {
@@ -49,10 +55,10 @@ namespace UnityEngine.Networking
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandlerBuffer() };
 
-        /// <summary>POSTs the form's fields, URL-encoded.</summary>
+        /// <summary>POSTs the form: URL-encoded, or multipart when it holds a file.</summary>
         public static UnityWebRequest Post(string uri, WWWForm formData) => new UnityWebRequest(uri, "POST")
         {
-            uploadHandler = new UploadHandlerRaw(formData.data) { contentType = "application/x-www-form-urlencoded" },
+            uploadHandler = new UploadHandlerRaw(formData.data) { contentType = formData.contentType },
             downloadHandler = new DownloadHandlerBuffer(),
         };
 
@@ -61,9 +67,12 @@ namespace UnityEngine.Networking
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             var operation = new UnityWebRequestAsyncOperation(this);
+            Interlocked.Increment(ref InFlight);
             Task.Run(async () =>
             {
                 var (outcome, code, message) = await Fetch();
+                Interlocked.Decrement(ref InFlight);
+                Finished.Set();
                 Engine.Post(() =>
                 {
                     result = outcome;
@@ -136,6 +145,13 @@ namespace UnityEngine.Networking
         internal readonly UnityWebRequest webRequest;
 
         internal UnityWebRequestAsyncOperation(UnityWebRequest webRequest) => this.webRequest = webRequest;
+    }
+
+    public static class UnityWebRequestMultimedia
+    {
+        /// <summary>A GET whose body is decoded into an AudioClip (DownloadHandlerAudioClip.GetContent); WAV only.</summary>
+        public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) =>
+            new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandlerAudioClip() };
     }
 
     public static class UnityWebRequestTexture

@@ -1,9 +1,6 @@
 using Cysharp.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using CylaLor.WiseFeline.SmartObjects.Characters;
-using CylaLor.WiseFeline.SmartObjects.Characters.Messages;
-using CylaLor.WiseFeline.SmartObjects.Characters.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,8 +11,6 @@ using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using Velopack;
-using CylaLor.WiseFeline.SmartObjects.Characters.Views;
 using TMPro;
 
 public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
@@ -412,7 +407,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
         RefreshVoiceHeaderPill(hasCandidate, training);
     }
 
-    static void ApplyVoiceToggleVisual(Button button, string label, bool isOn, bool interactable, Color? activeBg = null)
+    static void ApplyVoiceToggleVisual(Button button, string label, bool isOn, bool interactable = true, Color? activeBg = null)
     {
         if (button == null)
         {

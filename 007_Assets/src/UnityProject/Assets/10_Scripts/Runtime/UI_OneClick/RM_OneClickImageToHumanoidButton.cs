@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Cysharp.Threading.Tasks;
-using Origin;
 using MeshyTypes = RuntimeMeshy.MeshyTypes;
 using SFB;
 using TMPro;
@@ -875,8 +874,8 @@ public class RM_OneClickImageToHumanoidButton : MonoBehaviour
                 ct,
                 GenerationMode,
                 ExpectedGenerationPointCost,
-                multiViewReferenceImagePaths: new[] { checkpoint.imagePath, checkpoint.leftImagePath, checkpoint.backImagePath, checkpoint.rightImagePath },
-                sourceImageCheckProgress: ShowSourceImageCheckRetryWaiting);
+                sourceViewPaths: new[] { checkpoint.imagePath, checkpoint.leftImagePath, checkpoint.backImagePath, checkpoint.rightImagePath },
+                onRetryWaiting: ShowSourceImageCheckRetryWaiting);
             SaveCloudGenerationCheckpoint(checkpoint, job);
         }
 
