@@ -52,7 +52,15 @@ namespace Tests
         /// <summary>The app's backend settings, as its screens build them.</summary>
         protected static RM_CloudStreamingApiConfig Config() => RM_CloudStreamingSettings.Load().BuildApiConfig();
 
-        protected static void Until(Func<bool> condition) => Assert.True(Engine.RunUntil(condition, 60f), "timed out");
+        /// <summary>Runs frames until the condition holds: 60 game seconds, and at least 30 real ones, for what the
+        /// app waits on outside its frames (servers, files, threads).</summary>
+        protected static void Until(Func<bool> condition)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            var held = Engine.RunUntil(condition, 60f);
+            while (!held && clock.Elapsed.TotalSeconds < 30 && !Engine.QuitRequested) held = Engine.RunUntil(condition, 1f);
+            Assert.True(held, "timed out");
+        }
 
         /// <summary>Runs frames until the task is done.</summary>
         protected static void Await(Cysharp.Threading.Tasks.UniTask task)

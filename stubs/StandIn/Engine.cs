@@ -76,7 +76,11 @@ namespace StandIn
         /// <summary>Starts afresh: every object is destroyed, scenes, time, input and PlayerPrefs start over (tests).</summary>
         public static void Reset(string dataFolder = null)
         {
-            foreach (var go in gameObjects.Where(g => g.transform.parent is null).ToList()) DestroyNow(go);
+            // What the teardown's OnDisable/OnDestroy create (a singleton found missing...) goes in a further pass.
+            for (var pass = 0; pass < 3 && gameObjects.Count > 0; pass++)
+            {
+                foreach (var go in gameObjects.Where(g => g.transform.parent is null).ToList()) DestroyNow(go);
+            }
             gameObjects.Clear();
             behaviours.Clear();
             coroutines.Clear();
