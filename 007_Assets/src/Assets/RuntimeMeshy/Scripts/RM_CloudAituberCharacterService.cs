@@ -89,20 +89,16 @@ public static class RM_CloudAituberCharacterService
             RM_RuntimeImageIO.SanitizeFileStem(string.IsNullOrWhiteSpace(character.aituberId) ? "character" : character.aituberId)));
         // クラウドの設定が取得済みのファイルより新しい（再リギングやテクスチャ変更の後）なら、取り直す。
         DateTime cloudUpdatedAt = ParseIso(character.cloudConfigUpdatedAtIso);
-        foreach (string stale in Directory.GetFiles(directory).Where(path => File.GetLastWriteTimeUtc(path) < cloudUpdatedAt))
-        {
-            File.Delete(stale);
-        }
-        character.gen = await FetchAsync(character.gen, directory, "generated", ct);
-        character.rigged = await FetchAsync(character.rigged, directory, "rigged", ct);
-        character.merged = await FetchAsync(character.merged, directory, "merged", ct);
-        character.rigFbxPath = await FetchAsync(character.rigFbxPath, directory, "rigged_fbx", ct);
-        character.walkingFbxPath = await FetchAsync(character.walkingFbxPath, directory, "walking", ct);
-        character.idleFbxPath = await FetchAsync(character.idleFbxPath, directory, "idle", ct);
-        character.sourceImagePath = await FetchAsync(character.sourceImagePath, directory, "source", ct);
-        character.thumbnailPath = await FetchAsync(character.thumbnailPath, directory, "thumbnail", ct);
-        character.voiceChangerModelPath = await FetchAsync(character.voiceChangerModelPath, directory, "voice_model", ct);
-        character.voiceChangerPreviewAudioPath = await FetchAsync(character.voiceChangerPreviewAudioPath, directory, "voice_preview", ct);
+        character.gen = await FetchAsync(character.gen, directory, "generated", cloudUpdatedAt, ct);
+        character.rigged = await FetchAsync(character.rigged, directory, "rigged", cloudUpdatedAt, ct);
+        character.merged = await FetchAsync(character.merged, directory, "merged", cloudUpdatedAt, ct);
+        character.rigFbxPath = await FetchAsync(character.rigFbxPath, directory, "rigged_fbx", cloudUpdatedAt, ct);
+        character.walkingFbxPath = await FetchAsync(character.walkingFbxPath, directory, "walking", cloudUpdatedAt, ct);
+        character.idleFbxPath = await FetchAsync(character.idleFbxPath, directory, "idle", cloudUpdatedAt, ct);
+        character.sourceImagePath = await FetchAsync(character.sourceImagePath, directory, "source", cloudUpdatedAt, ct);
+        character.thumbnailPath = await FetchAsync(character.thumbnailPath, directory, "thumbnail", cloudUpdatedAt, ct);
+        character.voiceChangerModelPath = await FetchAsync(character.voiceChangerModelPath, directory, "voice_model", cloudUpdatedAt, ct);
+        character.voiceChangerPreviewAudioPath = await FetchAsync(character.voiceChangerPreviewAudioPath, directory, "voice_preview", cloudUpdatedAt, ct);
         RM_MeshySave.UpsertCreatedCharacter(character);
         return character;
     }
@@ -330,7 +326,7 @@ public static class RM_CloudAituberCharacterService
         }, ct);
     }
 
-    private static async UniTask<string> FetchAsync(string pathOrUrl, string directory, string stem, CancellationToken ct)
+    private static async UniTask<string> FetchAsync(string pathOrUrl, string directory, string stem, DateTime notOlderThan, CancellationToken ct)
     {
         if (!IsRemote(pathOrUrl))
         {
@@ -339,7 +335,7 @@ public static class RM_CloudAituberCharacterService
 
         string extension = Path.GetExtension(new Uri(pathOrUrl).AbsolutePath);
         string existing = Path.Combine(directory, stem + (string.IsNullOrWhiteSpace(extension) ? ".bin" : extension));
-        if (File.Exists(existing))
+        if (File.Exists(existing) && File.GetLastWriteTimeUtc(existing) >= notOlderThan)
         {
             return existing;
         }
@@ -506,8 +502,8 @@ public static class RM_CloudAituberCharacterService
             string directory = RM_RuntimeImageIO.EnsureDirectory(Path.Combine(
                 CloudCharactersDirectory,
                 RM_RuntimeImageIO.SanitizeFileStem(string.IsNullOrWhiteSpace(character.aituberId) ? "character" : character.aituberId)));
-            generated = await FetchAsync(character.initialGeneratedGlbUrl, directory, "initial_generated", ct);
-            rigged = await FetchAsync(character.initialRiggedGlbUrl, directory, "initial_rigged", ct);
+            generated = await FetchAsync(character.initialGeneratedGlbUrl, directory, "initial_generated", DateTime.MinValue, ct);
+            rigged = await FetchAsync(character.initialRiggedGlbUrl, directory, "initial_rigged", DateTime.MinValue, ct);
         }
 
         bool hasGenerated = !string.IsNullOrWhiteSpace(generated) && File.Exists(generated);
