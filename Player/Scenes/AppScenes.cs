@@ -79,11 +79,7 @@ namespace Player
             var home = Scenes.AddWithLinks<RM_VtuberHomeController>(UI("VtuberHome", canvas));
             home.transform.SetAsFirstSibling();
             var fields = new[] { "modalWindow", "shopController", "optionsPanel", "noticePanel", "languagePanel" };
-            for (var i = 0; i < fields.Length; i++)
-            {
-                Object.DestroyImmediate(home.transform.Find(fields[i]).gameObject);
-                Set(home, fields[i], panels[i]);
-            }
+            for (var i = 0; i < fields.Length; i++) Link(home, fields[i], panels[i]);
             foreach (var (child, parent) in new[] { ("modelSetupButtonLabel", "modelSetupButton"), ("streamingButtonLabel", "streamingButton"),
                 ("accountButtonLabel", "accountButton"), ("modelSetupButton", "modelSetupCardBackground"),
                 ("streamingButton", "streamingCardBackground"), ("noticeBadge", "noticeButton") })

@@ -34,14 +34,13 @@ namespace Player
             Set(generation, "settings", settings);
             Set(generation, "spawnParent", new GameObject("GeneratedCharacters").transform);
             Set(generation, "buildExpressionButtons", false); // the screen lists the expressions itself
-            Set(generation, "animatorController", new RuntimeAnimatorController { name = "HumanoidLocomotion", parameters = new[] { new AnimatorControllerParameter { name = "SpeedMultiplyer" } } });
+            Set(generation, "animatorController", AnimatorController("HumanoidLocomotion"));
 
             var shop = Scenes.AddWithLinks<RM_SteamShopController>(UI("ShopPanel", canvas.transform).gameObject);
             var shopRoot = shop.transform.Find("root");
             foreach (var link in shop.transform.Cast<Transform>().Where(t => t != shopRoot).ToList()) link.SetParent(shopRoot, false);
             shopRoot.gameObject.SetActive(false);
-            UnityEngine.Object.DestroyImmediate(links.Find("shopController").gameObject);
-            Set(c, "shopController", shop);
+            Link(c, "shopController", shop);
 
             // Links go where the scene held them: "field" keeps its name, "field=Name" takes the name the code looks for.
             void Put(Transform parent, params string[] fields)
@@ -153,8 +152,7 @@ namespace Player
             var streaming = Card("StreamingSettingsCard", phase, "配信設定");
             Status(streaming, "streaming");
             Put(streaming, "streamingInputStateText", "streamingPresetLabelText=PresetLabel");
-            UnityEngine.Object.DestroyImmediate(links.Find("streamingPresetButtonRoot").gameObject);
-            Set(c, "streamingPresetButtonRoot", UI("streamingPresetButtonRoot", streaming));
+            Link(c, "streamingPresetButtonRoot", UI("streamingPresetButtonRoot", streaming));
             Put(streaming, "streamingPresetStatusText");
             foreach (var (row, label, slider, value) in new[]
             {
@@ -186,8 +184,7 @@ namespace Player
             Text("VideoPromptLabel", video, "動画の内容");
             Put(video, "streamingVideoPromptInput=StreamingVideoPromptInput", "streamingSaveVideoRequestButton=StreamingSaveVideoRequestButton");
             Text("GeneratedVideoListTitle", video, "保存済み動画");
-            UnityEngine.Object.DestroyImmediate(links.Find("streamingGeneratedVideoListRoot").gameObject);
-            Set(c, "streamingGeneratedVideoListRoot", Group("streamingGeneratedVideoListRoot", video, false));
+            Link(c, "streamingGeneratedVideoListRoot", Group("streamingGeneratedVideoListRoot", video, false));
 
             phase = workspace.Find("otherPhaseRoot");
             preview = Card("OtherPreviewCard", phase, "プレビュー");
@@ -224,13 +221,6 @@ namespace Player
                 Dress(button, label);
                 if (action != null) button.onClick.AddListener(action);
             }
-        }
-
-        private static Transform UI(string name, Transform parent)
-        {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            return go.transform;
         }
 
         private static TextMeshProUGUI Text(string name, Transform parent, string text)

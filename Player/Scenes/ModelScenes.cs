@@ -34,7 +34,7 @@ namespace Player
         internal static void BuildAnimationTest()
         {
             MainCamera();
-            var controller = new RuntimeAnimatorController { name = "HumanoidLocomotion", parameters = new[] { new AnimatorControllerParameter { name = "SpeedMultiplyer" } } };
+            var controller = AnimatorController("HumanoidLocomotion");
             var harness = Scenes.AddWithLinks<RM_MeshyAnimationTestHarness>(new GameObject("AnimationTest"));
             WiseFelineScene.Set(harness, "animatorController", controller);
             var apply = Scenes.AddWithLinks<RM_HumanoidApplyController>(UIObject("HumanoidApply", Canvas()));
@@ -82,7 +82,7 @@ namespace Player
             var bridge = new GameObject("LifeSimBridge").AddComponent<RM_WiseFelineLifeSimBridge>();
             Set(Set(bridge, "housePrefab", house), "agentPrefab", LifeSimLightScene.LightAgent(Place("LifeAgent", Vector3.zero, prefabs)).gameObject);
             Set(bridge, "loadSource", Scenes.AddWithLinks<RM_LoadLatestSavedGlbButton>(UIObject("LoadLatest", Canvas())));
-            Set(bridge, "movementAnimatorController", new RuntimeAnimatorController { name = "HumanoidLocomotion", parameters = new[] { new AnimatorControllerParameter { name = "SpeedMultiplyer" } } });
+            Set(bridge, "movementAnimatorController", AnimatorController("HumanoidLocomotion"));
         }
 
         /// <summary>An Exoa building (a floor of one room with a door, its roof and ceiling) with a visitor;

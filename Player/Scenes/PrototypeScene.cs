@@ -46,13 +46,6 @@ namespace Player
             Link(ui, "expressionItemTemplate", expression);
         }
 
-        /// <summary>Replaces the plain link the scene helper made with the scene's own object.</summary>
-        private static void Link(Component owner, string field, Component value)
-        {
-            UnityEngine.Object.DestroyImmediate(owner.transform.Find(field).gameObject);
-            Set(owner, field, value);
-        }
-
         private static void Nest(Component row, params (string child, string parent)[] moves)
         {
             foreach (var (child, parent) in moves) row.transform.Find(child).SetParent(row.transform.Find(parent), false);
@@ -60,12 +53,5 @@ namespace Player
 
         private static void Label(Transform button, string text) =>
             UI("Label", button).gameObject.AddComponent<TextMeshProUGUI>().text = text;
-
-        private static Transform UI(string name, Transform parent)
-        {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            return go.transform;
-        }
     }
 }

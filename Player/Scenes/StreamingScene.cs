@@ -1,4 +1,3 @@
-using System.Reflection;
 using StandIn;
 using TMPro;
 using UnityEngine;
@@ -41,7 +40,7 @@ namespace Player
             Link(ui, "microphoneLipSyncDriver", microphone);
             Link(ui, "vtuberContextDriver", context);
             Set(ui, "hideSiblingUiInRuntimeOutput", false);
-            Set(ui, "defaultAnimatorController", new RuntimeAnimatorController { name = "StreamingIdle", parameters = new[] { new AnimatorControllerParameter { name = "SpeedMultiplyer" } } });
+            Set(ui, "defaultAnimatorController", AnimatorController("StreamingIdle"));
             Set(Set(Set(Set(Set(context, "speechToText", speechToText), "languageModel", languageModel), "microphoneHub", microphone), "streamingUi", ui), "bodyMotion", bodyMotion);
 
             // The UI's controls sit beside its object on the canvas (HideStreamingUi hides the canvas' other children).
@@ -76,14 +75,6 @@ namespace Player
             Move(statusObject, UI("MicrophoneLevel", statusObject), "microphoneLevelFill");
         }
 
-        /// <summary>Sets a link to the scene's own object, in place of the plain one the scene helper made for it.</summary>
-        private static void Link(Component component, string field, Object value)
-        {
-            var made = component.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(component);
-            if (made is Component madeComponent) Object.DestroyImmediate(madeComponent.gameObject);
-            Set(component, field, value);
-        }
-
         /// <summary>Puts the objects the scene helper made for these links under the parent.</summary>
         private static void Move(Transform from, Transform parent, params string[] links)
         {
@@ -95,13 +86,6 @@ namespace Player
         {
             UI("Label", parent).gameObject.AddComponent<TextMeshProUGUI>();
             return parent;
-        }
-
-        private static Transform UI(string name, Transform parent)
-        {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            return go.transform;
         }
     }
 }
