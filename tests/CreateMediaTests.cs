@@ -143,10 +143,7 @@ namespace Tests
             try
             {
                 OpenTrialCharacter();
-                // The RVC base models are outside model files the app downloads once; here they are placed.
-                Directory.CreateDirectory(RM_LocalAiSettings.ModelsDir);
-                using (var f = File.Create(RM_LocalAiSettings.RvcContentVecModelPath)) f.SetLength(RM_LocalAiSettings.RvcContentVecModelSize);
-                using (var f = File.Create(RM_LocalAiSettings.RvcRmvpeModelPath)) f.SetLength(RM_LocalAiSettings.RvcRmvpeModelSize);
+                PlaceRvcBaseModels();
                 Type("click Step3_Voice", "click CustomTabButton", "click PresetChip_0", "click GenerateVoicePreviewButton");
                 Until(() => Type("tree CandidateRow_1").Contains("\"候補 B\""));
                 Press(Row("CandidateRow_1", "候補 B").Find("SelectButton"));
@@ -164,6 +161,41 @@ namespace Tests
                 StandIn.Engine.MicrophoneWav = null;
                 setenv("STANDIN_AUDIO_OUTPUT_DEVICES", "", 1);
             }
+        }
+
+        // I11: a preset voice costs nothing: its sample plays from the presets' host, and "use this voice" loads the
+        // preset's model into the voice changer and saves it on the character.
+        [Fact]
+        public void I11_VoicePreset_PlaysAndIsUsed()
+        {
+            System.Environment.SetEnvironmentVariable("ORIGIN_VOICE_PRESET_BASE_URL", backend.BaseUrl + "/voice-presets/v1/");
+            try
+            {
+                OpenTrialCharacter();
+                PlaceRvcBaseModels();
+                Type("click Step3_Voice");
+                var row = GameObject.Find("ModelPresetRow_m2").transform;
+                Press(row.Find("PlayButton"));
+                Until(() => Type("tree ModelPresetRow_m2").Contains("\"停止\""));
+                Press(row.Find("UseButton"));
+                Until(() => Type("tree VoicePhaseStatusText").Contains("「男性2 低め・落ち着き」を設定しました。"));
+                var character = RM_MeshySave.GetCreatedCharacters().Single();
+                Assert.Equal((RM_VoicePresetCatalog.Presets[6].PreviewUrl, true), (character.voiceChangerPreviewAudioPath, character.voiceChangerEnabled));
+                Assert.True(File.Exists(character.voiceChangerModelPath));
+                Assert.True(File.Exists(Path.Combine(Object.FindObjectOfType<RM_BeatriceVoiceChanger>().LoadedModelDirectory, "model.onnx")));
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("ORIGIN_VOICE_PRESET_BASE_URL", null);
+            }
+        }
+
+        /// <summary>The RVC base models are outside model files the app downloads once; here they are placed.</summary>
+        private static void PlaceRvcBaseModels()
+        {
+            Directory.CreateDirectory(RM_LocalAiSettings.ModelsDir);
+            using (var f = File.Create(RM_LocalAiSettings.RvcContentVecModelPath)) f.SetLength(RM_LocalAiSettings.RvcContentVecModelSize);
+            using (var f = File.Create(RM_LocalAiSettings.RvcRmvpeModelPath)) f.SetLength(RM_LocalAiSettings.RvcRmvpeModelSize);
         }
 
         // I12: the streaming phase shows the streaming screen with the character; a slider moves it in the preview,

@@ -1,7 +1,8 @@
 // Stand-in for the app's cloud backend (the /app, /public, /streaming and /health paths under apiBaseUrl), served on
 // loopback: it keeps and returns what the app sends (consents, telemetry, jobs, characters, uploads) and serves the legal
 // terms version and the notices it is given. The same listener also answers the other outside servers on their own
-// paths: Cognito sign-in (Backend.Cognito.cs) and the Meshy API (Backend.Meshy.cs); result files are served under /files.
+// paths: Cognito sign-in (Backend.Cognito.cs), the Meshy API (Backend.Meshy.cs) and the voice presets' download host
+// (/voice-presets/v1/); result files are served under /files.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -10,6 +11,7 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
 namespace Servers
@@ -128,6 +130,7 @@ namespace Servers
             if (request.Json == null && request.Body.StartsWith("{") && !request.Path.StartsWith("/uploads/")) return Reply.Error(400, "INVALID_JSON");
             if (request.Path.StartsWith("/oauth2/") || request.Path == "/logout") return HandleCognito(request);
             if (request.Path.StartsWith("/openapi/v1/")) return HandleMeshy(request);
+            if (request.Path.StartsWith("/voice-presets/")) return HandleVoicePreset(request);
             if (request.Method == "GET" && files.TryGetValue(request.Path, out var file)) return Reply.Bytes(file.Type, file.Bytes);
             if ((request.Path.StartsWith("/app/") || request.Path.StartsWith("/streaming/")) && !Authenticate(request)) return Reply.Error(401, "UNAUTHORIZED");
             var json = request.Json;
@@ -155,6 +158,20 @@ namespace Servers
                 default:
                     return HandleApp(request);
             }
+        }
+
+        /// <summary>
+        /// The voice presets' download host (RM_VoicePresetCatalog's base, ORIGIN_VOICE_PRESET_BASE_URL =
+        /// {BaseUrl}/voice-presets/v1/): rvc_preset_{id}.zip is a voice model and preview_{id}.wav a second of a tone,
+        /// higher for a higher-numbered and a female ("f") preset, for the catalog's ids f1-f5 and m1-m5; else 404.
+        /// </summary>
+        private static Reply HandleVoicePreset(Request request)
+        {
+            var match = Regex.Match(request.Path, @"^/voice-presets/v1/(?:rvc_preset_([fm][1-5])\.zip|preview_([fm][1-5])\.wav)$");
+            if (request.Method != "GET" || !match.Success) return Reply.Error(404, "NOT_FOUND");
+            if (match.Groups[1].Success) return Reply.Bytes("application/zip", Artefacts.VoiceModelZip("preset " + match.Groups[1].Value));
+            var (female, number) = (match.Groups[2].Value[0] == 'f', match.Groups[2].Value[1] - '0');
+            return Reply.Bytes("audio/wav", Artefacts.Wav(1.0, female ? 150 + 60 * number : 80 + 20 * number));
         }
 
         /// <summary>

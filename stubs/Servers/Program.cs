@@ -1,7 +1,7 @@
 // The stand-in servers as one console program: `dotnet run --project stubs/Servers -- [--port N] [--llm-port N]
-// [--stt-port N] [--notices file.json] [--terms-version V]` serves the backend, Cognito and Meshy on 127.0.0.1, and
-// llama-server and whisper-server on the ports RM_LocalAiSettings names (58081, 58082), until it is stopped (Ctrl+C),
-// printing the settings that point the app at it, then each request it answers.
+// [--stt-port N] [--notices file.json] [--terms-version V]` serves the backend, Cognito, Meshy and the voice presets on
+// 127.0.0.1, and llama-server and whisper-server on the ports RM_LocalAiSettings names (58081, 58082), until it is
+// stopped (Ctrl+C), printing the settings that point the app at it, then each request it answers.
 using System;
 using System.IO;
 using System.Net;
@@ -38,6 +38,7 @@ namespace Servers
             Console.WriteLine($"backend on {backend.BaseUrl}; point the app at it with:");
             Console.WriteLine($"  ORIGIN_CLOUD_API_BASE_URL={backend.BaseUrl}");
             Console.WriteLine($"  ORIGIN_COGNITO_DOMAIN={backend.BaseUrl} ORIGIN_COGNITO_APP_CLIENT_ID=<any>");
+            Console.WriteLine($"  ORIGIN_VOICE_PRESET_BASE_URL={backend.BaseUrl}/voice-presets/v1/");
             Console.WriteLine($"  RM_MeshySettings.baseUrl={backend.BaseUrl} MESHY_API_KEY=<any>");
             Console.WriteLine($"llama-server on 127.0.0.1:{llmPort}, whisper-server on 127.0.0.1:{sttPort} (RM_LocalAiSettings serverHost, llmPort, sttPort)");
             System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);

@@ -2,14 +2,16 @@ using UnityEngine;
 
 public static class RM_VoicePresetCatalog {
     public const string BaseUrl = "https://cdn.voice-presets.example/voice-presets/v1/";
+    public const string BaseUrlEnvVar = "ORIGIN_VOICE_PRESET_BASE_URL";
+    public static string ResolvedBaseUrl { get { string fromEnv=System.Environment.GetEnvironmentVariable(BaseUrlEnvVar); return string.IsNullOrWhiteSpace(fromEnv)?BaseUrl:fromEnv.Trim().TrimEnd('/')+"/"; } }
 
     public readonly struct Preset {
         public readonly string id, label;
         public readonly int pitchHz;
         public readonly bool isFemale;
         public Preset(string id,bool isFemale,string label,int pitchHz){this.id=id;this.isFemale=isFemale;this.label=label;this.pitchHz=pitchHz;}
-        public string ModelUrl => BaseUrl+"rvc_preset_"+id+".zip";
-        public string PreviewUrl => BaseUrl+"preview_"+id+".wav";
+        public string ModelUrl => ResolvedBaseUrl+"rvc_preset_"+id+".zip";
+        public string PreviewUrl => ResolvedBaseUrl+"preview_"+id+".wav";
     }
 
     public static readonly Preset[] Presets={
