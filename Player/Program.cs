@@ -30,7 +30,7 @@ namespace Player
                 return 2;
             }
             Start(scene);
-            System.Console.WriteLine($"scene {scene} loaded; commands: call, click, type, key, pick, wait, frames, tree, quit");
+            System.Console.WriteLine($"scene {scene} loaded; commands: call, click, drag, type, key, pick, wait, frames, tree, quit");
             StandIn.Terminal.Run(System.Console.In, System.Console.Out);
             return 0;
         }

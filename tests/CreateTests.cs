@@ -316,16 +316,7 @@ namespace Tests
             var original = File.ReadAllBytes(Current("mimi").gen);
             Type("click OpenTexturePaintButton");
             Until(() => Type("tree").Contains("テクスチャ 4×4 px"));
-            Type("frames 1");
-            var modal = UnityEngine.Object.FindObjectOfType<RM_ModelTexturePaintModal>();
-            var surface = (RectTransform)typeof(RM_ModelTexturePaintModal).GetField("_previewSurface", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(modal);
-            RectTransformUtility.ScreenPointToLocalPointInRectangle(surface, Vector2.zero, null, out var origin);
-            var (from, to) = (surface.rect.center - origin + new Vector2(0, 40), surface.rect.center - origin + new Vector2(0, 80));
-            var e = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, position = from };
-            foreach (var h in surface.GetComponents<IPointerDownHandler>()) h.OnPointerDown(e);
-            (e.position, e.delta) = (to, to - from);
-            foreach (var h in surface.GetComponents<IDragHandler>()) h.OnDrag(e);
-            foreach (var h in surface.GetComponents<IPointerUpHandler>()) h.OnPointerUp(e);
+            Type("frames 1", "drag ViewportSurface 0 80");
             Type("click PaintSaveButton");
             Until(() => Text("statusPillText") == "加筆完了");
             Assert.NotEqual(original, File.ReadAllBytes(Current("mimi").gen));

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using StandIn;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using Xunit;
 
 namespace Tests
@@ -280,14 +279,6 @@ namespace Tests
         }
 
         /// <summary>The modal's viewport, and a screen point at its centre.</summary>
-        private static (GameObject receiver, Vector2 centre) Viewport()
-        {
-            var modal = UnityEngine.Object.FindObjectOfType<RM_ModelTexturePaintModal>();
-            var surface = (RectTransform)typeof(RM_ModelTexturePaintModal).GetField("_previewSurface", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(modal);
-            RectTransformUtility.ScreenPointToLocalPointInRectangle(surface, Vector2.zero, null, out var origin);
-            return (surface.gameObject, surface.rect.center - origin);
-        }
-
         [Fact]
         public void H9_PaintModal_PaintsUndoesAndSavesAPaintedGlb()
         {
@@ -296,19 +287,10 @@ namespace Tests
             var shown = RM_ModelTexturePaintModal.ShowAsync(character, default).GetAwaiter();
             Until(() => Type("tree").Contains("テクスチャ 4×4 px"));
             Engine.RunFrame();   // the preview camera takes its place
-            var (viewport, centre) = Viewport();
-            void Stroke(Vector2 from, Vector2 to)
-            {
-                var e = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, position = from };
-                foreach (var h in viewport.GetComponents<IPointerDownHandler>()) h.OnPointerDown(e);
-                e.position = to; e.delta = to - from;
-                foreach (var h in viewport.GetComponents<IDragHandler>()) h.OnDrag(e);
-                foreach (var h in viewport.GetComponents<IPointerUpHandler>()) h.OnPointerUp(e);
-            }
-            // Up the spine: the centre of the view falls between the legs.
+            // From the centre of the view, which falls between the legs, up the spine.
             const string SaveDisabled = "PaintSaveButton [Image, Button] (not interactable)";
             Assert.Contains(SaveDisabled, Type("tree"));
-            Stroke(centre + new Vector2(0, 40), centre + new Vector2(0, 80));
+            Type("drag ViewportSurface 0 80");
             Assert.DoesNotContain(SaveDisabled, Type("tree"));
             Type("click PaintUndoButton");
             Assert.Contains("PaintUndoButton [Image, Button] (not interactable)", Type("tree"));

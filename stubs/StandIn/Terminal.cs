@@ -15,6 +15,8 @@ namespace StandIn
 {
     public static class Terminal
     {
+        /// <summary>The moves a console `drag` makes between the pointer's down and up.</summary>
+        private const int DragSteps = 4;
         private static readonly Queue<string> picks = new Queue<string>();
         private static string pendingGuiClick;
         private static bool guiClickTaken;
@@ -61,6 +63,7 @@ namespace StandIn
                 {
                     case "call": Call(rest, output); break;
                     case "click": Click(rest, output); break;
+                    case "drag": Drag(rest, output); break;
                     case "type": Type(rest, output); break;
                     case "key":
                         Input.Press(rest.Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k.Trim(), true)));
@@ -71,7 +74,7 @@ namespace StandIn
                     case "frames": Engine.RunFrames(int.Parse(rest, CultureInfo.InvariantCulture)); break;
                     case "tree": Tree(rest, output); break;
                     case "quit": Engine.Quit(); break;
-                    default: output.WriteLine($"unknown command '{command}': call, click, type, key, pick, wait, frames, tree, quit"); break;
+                    default: output.WriteLine($"unknown command '{command}': call, click, drag, type, key, pick, wait, frames, tree, quit"); break;
                 }
             }
             catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException)
@@ -175,6 +178,39 @@ namespace StandIn
             guiClickTaken = false;
             Engine.RunFrame();
             if (!guiClickTaken) output.WriteLine($"click: no active object or button named '{target}'");
+        }
+
+        /// <summary>Presses the pointer at the object's centre, drags it by (dx, dy) screen pixels in a few steps and
+        /// releases it there.</summary>
+        private static void Drag(string rest, TextWriter output)
+        {
+            var args = Tokenize(rest);
+            if (args.Count != 3)
+            {
+                output.WriteLine("drag: expected <name or path> <dx> <dy>");
+                return;
+            }
+            var go = Engine.FindGameObject(args[0], false);
+            if (!(go?.transform is RectTransform rect))
+            {
+                output.WriteLine($"drag: no active UI object named '{args[0]}'");
+                return;
+            }
+            var by = new Vector2(float.Parse(args[1], CultureInfo.InvariantCulture), float.Parse(args[2], CultureInfo.InvariantCulture));
+            var dragHandlers = Active(go.components.OfType<IDragHandler>());
+            if (dragHandlers.Count == 0) output.WriteLine($"drag: '{args[0]}' has nothing to drag");
+            var corners = new Vector3[4];
+            rect.GetWorldCorners(corners);
+            var drag = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, position = (corners[0] + corners[2]) * 0.5f };
+            foreach (var handler in Active(go.components.OfType<IPointerDownHandler>())) handler.OnPointerDown(drag);
+            for (var step = 0; step < DragSteps; step++)
+            {
+                drag.delta = by / DragSteps;
+                drag.position += drag.delta;
+                foreach (var handler in dragHandlers) handler.OnDrag(drag);
+            }
+            foreach (var handler in Active(go.components.OfType<IPointerUpHandler>())) handler.OnPointerUp(drag);
+            Engine.RunFrame();
         }
 
         private static List<T> Active<T>(IEnumerable<T> handlers) => handlers.Where(h => !(h is Behaviour b) || b.isActiveAndEnabled).ToList();

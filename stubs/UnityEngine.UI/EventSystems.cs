@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.EventSystems (Unity uGUI package): the pointer events that the console's `click` sends
-// (down, up, then click, with the left button), the event system that keeps the selected object, and the handlers and
-// event data of moves, exits and scrolls (which the console does not send).
+// (down, up, then click, with the left button) and its `drag` (down, drags, then up), the event system that keeps the
+// selected object, and the handlers and event data of moves, exits and scrolls (which the console does not send).
 namespace UnityEngine.EventSystems
 {
     public interface IEventSystemHandler { }
@@ -40,7 +40,7 @@ namespace UnityEngine.EventSystems
         void OnPointerUp(PointerEventData eventData);
     }
 
-    /// <summary>Not sent by the console, which does not drag.</summary>
+    /// <summary>Sent by the console's `drag`, between the pointer's down and up.</summary>
     public interface IDragHandler : IEventSystemHandler
     {
         void OnDrag(PointerEventData eventData);
