@@ -8,6 +8,8 @@ using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
 #if ENABLE_MEDIAPIPE_TASKS
+using UnityEngine.Rendering.Universal;
+using Mediapipe.Tasks.Vision.PoseLandmarker;
 #endif
 
 public sealed partial class RM_AituberStreamingUi : MonoBehaviour
