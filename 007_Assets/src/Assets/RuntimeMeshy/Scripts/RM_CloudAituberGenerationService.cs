@@ -339,8 +339,25 @@ public static class RM_CloudAituberGenerationService
             if (RM_AituberSupportState.IsAttentionStatus(job.status))
             {
                 // 利用者の対応待ち: 確認・配置・サポートのポップアップを出し、「一時保存して閉じる」なら中断扱いで返す。
-                if (job.status == "AwaitingReview") await RM_GenerationReviewPopup.ShowAsync(apiConfig, job, ct);
-                else if (await (job.status == "AwaitingSupport" ? RM_GenerationSupportPopup.ShowAsync(apiConfig, job, ct) : RM_GenerationPlacementPopup.ShowAsync(apiConfig, job, ct))) return (null, true);
+                bool pausedByUser = false;
+                if (job.status == "AwaitingReview")
+                {
+                    await RM_GenerationReviewPopup.ShowAsync(apiConfig, job, ct);
+                }
+                else if (job.status == "AwaitingSupport")
+                {
+                    pausedByUser = await RM_GenerationSupportPopup.ShowAsync(apiConfig, job, ct);
+                }
+                else
+                {
+                    pausedByUser = await RM_GenerationPlacementPopup.ShowAsync(apiConfig, job, ct);
+                }
+
+                if (pausedByUser)
+                {
+                    return (null, true);
+                }
+
                 await UniTask.Delay(TimeSpan.FromSeconds(Math.Clamp(job.pollAfterSec, 1.0, 30.0)), DelayType.Realtime, PlayerLoopTiming.Update, ct);
                 continue;
             }
