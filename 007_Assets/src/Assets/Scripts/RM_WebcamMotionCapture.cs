@@ -292,31 +292,4 @@ public sealed class RM_WebcamMotionCapture : MonoBehaviour
             Destroy(_panel.gameObject);
         }
     }
-
-    // 配信 UI を持つシーンが読み込まれたら、同じオブジェクトにカメラ追従を付けて Configure する（パネルもここで作られる）。
-    [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
-    static void AttachToStreamingScenes()
-    {
-        UnityEngine.SceneManagement.SceneManager.sceneLoaded -= OnSceneLoaded;
-        UnityEngine.SceneManagement.SceneManager.sceneLoaded += OnSceneLoaded;
-    }
-
-    static void OnSceneLoaded(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
-    {
-        foreach (var root in scene.GetRootGameObjects())
-        {
-            foreach (var streaming in root.GetComponentsInChildren<RM_AituberStreamingUi>(true))
-            {
-                var capture = streaming.GetComponent<RM_WebcamMotionCapture>();
-                if (capture == null)
-                {
-                    capture = streaming.gameObject.AddComponent<RM_WebcamMotionCapture>();
-                }
-                if (capture._streaming == null)
-                {
-                    capture.Configure(streaming);
-                }
-            }
-        }
-    }
 }

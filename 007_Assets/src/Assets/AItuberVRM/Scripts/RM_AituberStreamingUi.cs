@@ -343,6 +343,12 @@ public sealed partial class RM_AituberStreamingUi : MonoBehaviour
 
     void Start()
     {
+        // カメラ追従を同じオブジェクトに付けて Configure する（パネルもここで作られる）。
+        var webcamMotionCapture = GetComponent<RM_WebcamMotionCapture>();
+        if (webcamMotionCapture == null)
+            webcamMotionCapture = gameObject.AddComponent<RM_WebcamMotionCapture>();
+        webcamMotionCapture.Configure(this);
+
         if (ShouldLoadPendingCharacterOnStart())
         {
             Debug.Log($"[AITuberStreaming] Start pending character load. scene={gameObject.scene.name}");
