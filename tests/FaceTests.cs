@@ -278,7 +278,6 @@ namespace Tests
             Assert.ThrowsAny<Exception>(() => Await(RM_VrmExporter.ExportAsync(new RM_MeshySave.CreatedCharacter { bodyMode = "full" }, output, "Author", null, default)));
         }
 
-        /// <summary>The modal's viewport, and a screen point at its centre.</summary>
         [Fact]
         public void H9_PaintModal_PaintsUndoesAndSavesAPaintedGlb()
         {
