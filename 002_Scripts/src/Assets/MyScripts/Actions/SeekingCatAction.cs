@@ -29,7 +29,10 @@ namespace CylaLor.UtilityAI.Sample
 
             targetCat = ChosenTarget.GetComponent<CatAgent>();
             if (targetCat.IsBusy())
+            {
                 ActionFailed();
+                return;
+            }
 
             targetCat.WaitForOtherCompanionship(Brain.gameObject);
             myBlackboard.SetGameObject("TargetCat", ChosenTarget.gameObject);
