@@ -145,6 +145,10 @@ namespace CylaLor.UtilityAI.Sample
 
         private void SetNextFollowableAgent()
         {
+            if (followableAgents[currentFollowingTypeIndex].Count == 0)
+            {
+                return;
+            }
             currentFollowingAgentIndex++;
             currentFollowingAgentIndex %= followableAgents[currentFollowingTypeIndex].Count;
 
