@@ -36,9 +36,8 @@ public class DayAndNightCycle : Singleton<DayAndNightCycle>
     
     private void RotateSun()
     {
-        float sunAngle = Random.Range(currentTimeOfDay * 15 - 180, currentTimeOfDay * 15 + 180);
-        float seasonalAngle = Random.Range(Mathf.Sin((dayofdYear / (float)daysInYear) * Mathf.PI * 2f) * axisTILT, 
-            Mathf.Cos((dayofdYear / (float)daysInYear) * Mathf.PI * 2f) * axisTILT);
+        float sunAngle = currentTimeOfDay * 15;
+        float seasonalAngle = Mathf.Sin((dayofdYear / (float)daysInYear) * Mathf.PI * 2f) * axisTILT;
         
         sunTransform.rotation = Quaternion.Euler(sunAngle, 90, seasonalAngle);
     }
