@@ -81,7 +81,7 @@ namespace CylaLor.WiseFeline.Remembrance {
             var currentSmallestDiff = float.MaxValue;
             for (var i = memories.Count - 1; i >= 0; i--) {
                 var click = memories[i];
-                if (click.ActionType.IsAssignableFrom(type) && time - click.GetTime(useEndTime) < currentSmallestDiff) {
+                if (click.ActionType != null && type.IsAssignableFrom(click.ActionType) && time - click.GetTime(useEndTime) < currentSmallestDiff) {
                     currentSmallestDiff = time - click.GetTime(useEndTime);
                     index = i;
                 }
@@ -95,7 +95,7 @@ namespace CylaLor.WiseFeline.Remembrance {
             var currentSmallestDiff = float.MaxValue;
             for (var i = memories.Count - 1; i >= 0; i--) {
                 var click = memories[i];
-                if (click.ActionType.IsAssignableFrom(type) && click.Target == target &&  time - click.GetTime(useEndTime) < currentSmallestDiff) {
+                if (click.ActionType != null && type.IsAssignableFrom(click.ActionType) && click.Target == target &&  time - click.GetTime(useEndTime) < currentSmallestDiff) {
                     currentSmallestDiff = time - click.GetTime(useEndTime);
                     index = i;
                 }
@@ -109,7 +109,7 @@ namespace CylaLor.WiseFeline.Remembrance {
             var currentSmallestDiff = float.MaxValue;
             for (var i = memories.Count - 1; i >= 0; i--) {
                 var click = memories[i];
-                if (click.ActionType.IsAssignableFrom(type) && click.Initiator == initiator && click.Target == target && time - click.GetTime(useEndTime) < currentSmallestDiff) {
+                if (click.ActionType != null && type.IsAssignableFrom(click.ActionType) && click.Initiator == initiator && click.Target == target && time - click.GetTime(useEndTime) < currentSmallestDiff) {
                     currentSmallestDiff = time - click.GetTime(useEndTime);
                     index = i;
                 }
