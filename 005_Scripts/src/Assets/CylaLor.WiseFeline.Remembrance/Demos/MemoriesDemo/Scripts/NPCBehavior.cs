@@ -144,7 +144,7 @@ namespace CylaLor.WiseFeline.Remembrance.Demo
         //private method used to help us test scenarios in this demo
         void Update()
         {  
-            if (shouldExecutePlayerInput) //this means that we are this agent and will receive input from the player
+            if (shouldExecutePlayerInput && activeAgent != null) //this means that we are this agent and will receive input from the player
             {
                 if (Input.GetKeyDown(KeyCode.Alpha1)) //will trigger a memory of an enemy
                 {
