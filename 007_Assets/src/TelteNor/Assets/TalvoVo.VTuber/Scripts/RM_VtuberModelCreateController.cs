@@ -115,7 +115,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
         RectTransform previewCard = FindVideoGenerationRect("VideoGenerationPreviewCard");
         if (previewCard != null)
         {
-            LayoutElement cardLayout = previewCard.GetComponent<LayoutElement>() ?? previewCard.gameObject.AddComponent<LayoutElement>();
+            LayoutElement cardLayout = previewCard.TryGetComponent(out LayoutElement existingCardLayout) ? existingCardLayout : previewCard.gameObject.AddComponent<LayoutElement>();
             cardLayout.flexibleWidth = 1f;
             cardLayout.flexibleHeight = 0f;
 
@@ -337,7 +337,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
             return;
         }
         VerticalLayoutGroup vertical = root.GetComponent<VerticalLayoutGroup>();
-        LayoutElement element = root.GetComponent<LayoutElement>() ?? root.AddComponent<LayoutElement>();
+        LayoutElement element = root.TryGetComponent(out LayoutElement existingElement) ? existingElement : root.AddComponent<LayoutElement>();
         if (vertical == null)
         {
             return;

@@ -40,7 +40,10 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
             return;
         }
 
-        string videoId = string.IsNullOrWhiteSpace(job.resultVideo.videoId) ? job.jobId : job.resultVideo.videoId;
+        string videoId = FirstNonEmpty(
+            job.resultVideo.videoId,
+            job.request?.clientVideoId,
+            job.jobId);
         if (IsHiddenVideoRequestJob(job, characterKey, presetId, videoId))
         {
             IgnoreSetupVideoRequestJob(job, "deleted generated video");
