@@ -316,7 +316,9 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
     private void MirrorDeletedStreamingVideoTombstone(string videoId, RM_MeshySave.StreamingGeneratedVideo deleteTarget)
     {
         if (string.IsNullOrWhiteSpace(videoId) || _streamingPreviewUi == null) return;
-        string presetId = _streamingPreviewUi.CurrentPresetId;
+        string presetId = !string.IsNullOrWhiteSpace(_pendingStreamingVideoDeleteOwnerPresetId)
+            ? _pendingStreamingVideoDeleteOwnerPresetId
+            : _streamingPreviewUi.CurrentPresetId;
         if (string.IsNullOrWhiteSpace(presetId)) return;
 
         var keys = new List<string>();
