@@ -59,6 +59,8 @@ public sealed class RM_BeatriceVoiceChanger : MonoBehaviour
     private string _loadedModelDir = string.Empty;
     private string _lastErrorMessage = string.Empty;
     private bool _pendingAudioOutputRestart = false;
+    // スレッドプールでのモデル読込とコンテキスト破棄が重ならないようにする
+    private readonly object _nativeLoadLock = new object();
 
     public bool IsModelLoaded => _isModelLoaded && _ctx != IntPtr.Zero;
     public string LoadedModelDirectory => _loadedModelDir;
@@ -300,7 +302,8 @@ public sealed class RM_BeatriceVoiceChanger : MonoBehaviour
 
         var ctxCopy = _ctx;
         var dirUtf8 = ToNullTerminatedUtf8(fullDir);
-        int rc = await UniTask.RunOnThreadPool(() => ait_vc_load_model(ctxCopy, dirUtf8, 0), cancellationToken: ct);
+        int rc = await UniTask.RunOnThreadPool(() => { lock (_nativeLoadLock) { return _ctx == ctxCopy ? ait_vc_load_model(ctxCopy, dirUtf8, 0) : -1; } }, cancellationToken: ct);
+        if (_ctx != ctxCopy) return false;
         if (rc != 0)
         {
             _isModelLoaded = false;
@@ -612,15 +615,18 @@ public sealed class RM_BeatriceVoiceChanger : MonoBehaviour
         StopAudioOutput();
         if (_ctx != IntPtr.Zero)
         {
-            try
+            lock (_nativeLoadLock)
             {
-                ait_vc_destroy(_ctx);
+                try
+                {
+                    ait_vc_destroy(_ctx);
+                }
+                catch (Exception ex)
+                {
+                    Debug.LogWarning("[VoiceChanger] ネイティブコンテキスト破棄中に例外が発生しました: " + ex.Message);
+                }
+                _ctx = IntPtr.Zero;
             }
-            catch (Exception ex)
-            {
-                Debug.LogWarning("[VoiceChanger] ネイティブコンテキスト破棄中に例外が発生しました: " + ex.Message);
-            }
-            _ctx = IntPtr.Zero;
         }
         _isModelLoaded = false;
         _loadedModelDir = string.Empty;
