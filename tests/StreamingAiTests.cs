@@ -217,6 +217,25 @@ namespace Tests
             }
         }
 
+        // Engines whose preparation failed (no files yet, and the downloader refuses this platform) prepare again for
+        // the next utterance, once the files are in place.
+        [Fact]
+        public void SpeechToExpression_PreparesAgainAfterAFailedPreparation()
+        {
+            var settings = ScriptableObject.CreateInstance<RM_LocalAiSettings>();
+            (settings.llmPort, settings.sttPort) = (Servers.Program.FreePort(), Servers.Program.FreePort());
+            backend.ServeLocalAi(settings.serverHost, settings.llmPort, settings.sttPort);
+            RM_LocalAiSettings.OverrideShared(settings);
+            Engine.MicrophoneWav = Wav(('-', 0.5f), ('a', 1.5f), ('-', 4), ('a', 1.5f), ('-', 2));
+
+            Player.Program.Start("VTuberStreamingRuntime");
+            var driver = Find<RM_VtuberContextDriver>();
+            Until(() => driver.LastSttStatusText == "STT が準備できません");
+            foreach (var file in LocalAiFiles) Placed(file);
+            Until(() => driver.LastLlmStatusText == "成功");
+            Assert.Contains("STT: 動作中", Type("tree StatusPanel"));
+        }
+
         // Whisper's answers that hold no speech are dropped: bracketed notes alone, stock phrases it makes up for
         // silence; a phrase inside real speech is kept.
         [Fact]

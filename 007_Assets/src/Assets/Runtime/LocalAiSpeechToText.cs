@@ -97,7 +97,7 @@ public sealed class RM_WhisperServerSpeechToText : MonoBehaviour, IRM_LocalSpeec
 
     public UniTask<bool> PrepareAsync(CancellationToken ct = default)
     {
-        if (_prepareStarted) return _prepareTask;
+        if (_prepareStarted && _state != EngineState.Error) return _prepareTask;
         _prepareStarted = true;
         _prepareTask = PrepareInternalAsync(this.GetCancellationTokenOnDestroy()).Preserve();
         return _prepareTask;

@@ -216,7 +216,7 @@ public sealed class RM_LlamaServerLanguageModel : MonoBehaviour, IRM_LocalLangua
 
     public UniTask<bool> PrepareAsync(CancellationToken ct = default)
     {
-        if (_prepareStarted)
+        if (_prepareStarted && _state != EngineState.Error)
         {
             return _prepareTask;
         }
