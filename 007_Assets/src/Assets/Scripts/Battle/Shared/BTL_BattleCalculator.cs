@@ -12,7 +12,7 @@ public static class BTL_BattleCalculator
             for (int i = 0; i < c.Statuses.Count; i++)
             {
                 var s = c.Statuses[i];
-                if (s.Type == BTL_StatusType.BuffATK)
+                if (s.Type == BTL_StatusType.BuffATK && s.RemainingTurns != 0)
                 {
                     mul *= (1f + s.Rate);
                 }
@@ -34,7 +34,7 @@ public static class BTL_BattleCalculator
             for (int i = 0; i < c.Statuses.Count; i++)
             {
                 var s = c.Statuses[i];
-                if (s.Type == BTL_StatusType.BuffDEF)
+                if (s.Type == BTL_StatusType.BuffDEF && s.RemainingTurns != 0)
                 {
                     mul *= (1f + s.Rate);
                 }
@@ -56,7 +56,7 @@ public static class BTL_BattleCalculator
             for (int i = 0; i < c.Statuses.Count; i++)
             {
                 var s = c.Statuses[i];
-                if (s.Type == BTL_StatusType.BuffAGI)
+                if (s.Type == BTL_StatusType.BuffAGI && s.RemainingTurns != 0)
                 {
                     mul *= (1f + s.Rate);
                 }
