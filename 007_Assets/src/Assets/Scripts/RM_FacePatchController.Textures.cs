@@ -462,6 +462,11 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
         shellTexture.SetPixels32(pixels);
         shellTexture.Apply(false, false);
         RestoreOriginalProjectionTexture();
+        if (_appliedFaceShellTexture != null)
+        {
+            Destroy(_appliedFaceShellTexture);
+        }
+
         _appliedFaceShellTexture = shellTexture;
         SetMaterialMainTexture(_faceShellMaterial, shellTexture);
         if (_faceShellDirty)
