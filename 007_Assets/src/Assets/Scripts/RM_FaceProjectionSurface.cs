@@ -185,6 +185,7 @@ public static class RM_FaceProjectionSurface
     /// <summary>読み込んだ GLB の首の接続面を登録し、以後は補助面として扱う。</summary>
     public static void MarkLegacyNeckConnections(GameObject root, string glbPath)
     {
+        LegacyNeckConnectionNames.Clear();
         if (root == null || string.IsNullOrWhiteSpace(glbPath) || !File.Exists(glbPath))
         {
             return;
