@@ -29,7 +29,11 @@ public static class RM_ModelPreviewDiagnostics
             return;
         }
 
-        AspectRatioFitter fitter = image.GetComponent<AspectRatioFitter>() ?? image.gameObject.AddComponent<AspectRatioFitter>();
+        AspectRatioFitter fitter = image.GetComponent<AspectRatioFitter>();
+        if (fitter == null)
+        {
+            fitter = image.gameObject.AddComponent<AspectRatioFitter>();
+        }
         fitter.aspectMode = AspectRatioFitter.AspectMode.FitInParent;
         fitter.aspectRatio = aspectRatio;
     }
