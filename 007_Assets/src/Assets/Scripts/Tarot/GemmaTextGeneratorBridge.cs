@@ -21,6 +21,7 @@ public static class GemmaTextGeneratorBridge
         string modelPath = Path.Combine(workDir ?? Application.streamingAssetsPath, modelRelativePath);
         string outPath = Path.Combine(workDir ?? Application.streamingAssetsPath, outputFileName);
         string args = $"--mode text --model \"{modelPath.Replace("\"", "\\\"")}\" --max_tokens {Mathf.Max(1, maxTokens)} --temperature {Mathf.Clamp01(temperature).ToString(CultureInfo.InvariantCulture)} --out \"{outPath.Replace("\"", "\\\"")}\" --prompt \"{EscapeForCli(prompt)}\"";
+        if (File.Exists(outPath)) File.Delete(outPath);
         var proc = await ExternalProcessRunner.RunAsync(exePath, args, workingDirectory: workDir, timeoutMs: timeoutMs, cancellation: cancellation);
         string text = TryReadOutFile(outPath);
         if (string.IsNullOrEmpty(text))
