@@ -115,7 +115,7 @@ public static class TarotImageGeneratorBridge
         }
 
         // Copy to Persistent (runs on the calling thread).
-        if (copyToPersistent && newPngs.Count > 0)
+        if (copyToPersistent && (newPngs.Count > 0 || newFailJsonPaths.Count > 0))
         {
             string destDir = Path.Combine(Application.persistentDataPath, persistentSubDir ?? "TarotOutputs");
             Directory.CreateDirectory(destDir);
