@@ -325,6 +325,9 @@ namespace ZALREREN
             {
                 var p = halls[i];
                 cells[p.x, p.y] = ZALREREN_DungeonCellType.Wall;
+                var beyond = p + (p - entrance);
+                if (InBounds(beyond, W, H) && !IsReachableIgnoringLocked(cells, W, H, entrance, beyond))
+                    cells[p.x, p.y] = ZALREREN_DungeonCellType.Hall;
             }
         }
 
@@ -378,6 +381,7 @@ namespace ZALREREN
                 int y = rng.Next(yMinLimit, yMaxLimit + 1); y = MakeOdd(y);
 
                 var rect = new RectInt(x, y, rw, rh);
+                if (rect.Contains(new Vector2Int(1, 1))) continue;
                 if (IntersectsAnyWithMargin(rect, rooms, margin)) continue;
                 if (!AreaIsAll(cells, rect, ZALREREN_DungeonCellType.Wall)) continue;
 
@@ -483,7 +487,7 @@ namespace ZALREREN
                     if (!InBounds(p, W, H)) continue;
                     if (p.Equals(doorPos)) continue;
 
-                    if (IsRoomBoundaryWall(p, cells, new List<RectInt> { lockedRoom }))
+                    if ((x == lockedRoom.xMin - 1 || x == lockedRoom.xMax) != (y == lockedRoom.yMin - 1 || y == lockedRoom.yMax))
                     {
                         if (cells[p.x, p.y] == ZALREREN_DungeonCellType.Hall)
                             cells[p.x, p.y] = ZALREREN_DungeonCellType.Wall;
@@ -561,8 +565,7 @@ namespace ZALREREN
 
                     if (t != ZALREREN_DungeonCellType.Treasure &&
                         t != ZALREREN_DungeonCellType.Upstairs &&
-                        t != ZALREREN_DungeonCellType.DownStairs &&
-                        t != ZALREREN_DungeonCellType.Door)
+                        t != ZALREREN_DungeonCellType.DownStairs)
                     {
                         seen[np.x, np.y] = true;
                         q.Enqueue(np);
