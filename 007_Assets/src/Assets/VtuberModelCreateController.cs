@@ -189,7 +189,12 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
             return;
         }
 
-        var layoutElement = target.GetComponent<LayoutElement>() ?? target.gameObject.AddComponent<LayoutElement>();
+        var layoutElement = target.GetComponent<LayoutElement>();
+        if (layoutElement == null)
+        {
+            layoutElement = target.gameObject.AddComponent<LayoutElement>();
+        }
+
         layoutElement.preferredHeight = preferredHeight;
     }
 
