@@ -47,6 +47,7 @@ public sealed class RM_AituberModalWindow : MonoBehaviour
     RectTransform _spinnerTransform;
     int _contentGeneration;
     int _layoutSwapVersion;
+    GridLayoutGroup _pendingDestroyGrid;
 
     void Awake()
     {
@@ -311,7 +312,7 @@ public sealed class RM_AituberModalWindow : MonoBehaviour
 
         if (useGrid)
         {
-            if (gridLayout != null)
+            if (gridLayout != null && gridLayout != _pendingDestroyGrid)
             {
                 ConfigureGridLayout(gridLayout);
                 gridLayout.enabled = true;
@@ -326,8 +327,9 @@ public sealed class RM_AituberModalWindow : MonoBehaviour
             return;
         }
 
-        if (gridLayout != null)
+        if (gridLayout != null && gridLayout != _pendingDestroyGrid)
         {
+            _pendingDestroyGrid = gridLayout;
             Destroy(gridLayout);
             SwapContentLayoutAsync(false, generation, version).Forget();
             return;
