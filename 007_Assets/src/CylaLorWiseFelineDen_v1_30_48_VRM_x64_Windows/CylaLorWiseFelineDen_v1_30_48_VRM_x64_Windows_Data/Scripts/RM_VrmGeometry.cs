@@ -155,7 +155,7 @@ public static class RM_VrmGeometry
                 weights[i] = weight;
             }
             baked.boneWeights = weights;
-            var exportBones = renderer.bones.Select(b => mapped[b]).ToArray();
+            var exportBones = renderer.bones.Select(b => b != null ? mapped[b] : exportRoot.transform).ToArray();
             baked.bindposes = exportBones.Select(b => b.worldToLocalMatrix).ToArray();
             baked.RecalculateBounds();
             baked.RecalculateTangents();
