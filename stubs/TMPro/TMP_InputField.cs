@@ -1,7 +1,7 @@
-// Stand-in for TextMeshPro's input field (Unity package com.unity.textmeshpro): it holds its text (cut to the character
-// limit) and fires onValueChanged when the text changes, by code as by the console's `type`, which then fires
-// onEndEdit. A pointer press (or Select) focuses it, with the caret after the text, and fires onSelect;
-// DeactivateInputField ends the editing with onEndEdit. The caret and selection are string positions.
+// Stand-in for TextMeshPro's input field and its TMP_InputValidator (Unity package com.unity.textmeshpro): it holds its
+// text (cut to the character limit) and fires onValueChanged when the text changes, by code as by the console's `type`,
+// which then fires onEndEdit. A pointer press (or Select) focuses it, with the caret after the text, and fires
+// onSelect; DeactivateInputField ends the editing with onEndEdit. The caret and selection are string positions.
 using System;
 using UnityEngine;
 using UnityEngine.Events;
@@ -12,7 +12,7 @@ namespace TMPro
 {
     public class TMP_InputField : Selectable, IPointerDownHandler
     {
-        public enum CharacterValidation { None = 0, Integer = 1, Decimal = 2 }
+        public enum CharacterValidation { None = 0, Integer = 1, Decimal = 2, Alphanumeric = 3, Name = 4, EmailAddress = 5, CustomValidator = 6 }
 
         public enum ContentType { Standard = 0, DecimalNumber = 3 }
 
@@ -47,6 +47,7 @@ namespace TMPro
         public float scrollSensitivity { get; set; } = 1f;
         public RectTransform textViewport { get; set; }
         public CharacterValidation characterValidation { get; set; }
+        public TMP_InputValidator inputValidator { get; set; }
         public int characterLimit { get; set; }
         public bool readOnly { get; set; }
         public bool multiLine { get; set; }
@@ -121,5 +122,11 @@ namespace TMPro
             Select();
             if (isFocused) stringPosition = textValue.Length;
         }
+    }
+
+    /// <summary>A field's own character check (CustomValidator): it puts the character into the text itself.</summary>
+    public abstract class TMP_InputValidator : ScriptableObject
+    {
+        public abstract char Validate(ref string text, ref int pos, char ch);
     }
 }

@@ -701,6 +701,48 @@ public sealed class RM_TmpInputPasteHelper : MonoBehaviour, IPointerClickHandler
                     c = '\0';
                 }
             }
+            else if (field.characterValidation == TMP_InputField.CharacterValidation.Alphanumeric)
+            {
+                if (!((c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z') || (c >= '0' && c <= '9')))
+                {
+                    c = '\0';
+                }
+            }
+            else if (field.characterValidation == TMP_InputField.CharacterValidation.Name)
+            {
+                char prev = result.Length > 0 ? result[result.Length - 1] : ' ';
+                if (char.IsLetter(c))
+                {
+                    if (prev == ' ' || prev == '-')
+                    {
+                        c = char.ToUpper(c);
+                    }
+                }
+                else if (!((c == ' ' || c == '-' || c == '\'') && char.IsLetter(prev)))
+                {
+                    c = '\0';
+                }
+            }
+            else if (field.characterValidation == TMP_InputField.CharacterValidation.EmailAddress)
+            {
+                bool alnum = (c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z') || (c >= '0' && c <= '9');
+                bool allowed = alnum ||
+                               (c == '@' && result.ToString().IndexOf('@') < 0) ||
+                               "!#$%&'*+-/=?^_`{|}~".IndexOf(c) >= 0 ||
+                               (c == '.' && result.Length > 0 && result[result.Length - 1] != '.');
+                if (!allowed)
+                {
+                    c = '\0';
+                }
+            }
+            else if (field.characterValidation == TMP_InputField.CharacterValidation.CustomValidator && field.inputValidator != null)
+            {
+                string current = result.ToString();
+                int pos = current.Length;
+                field.inputValidator.Validate(ref current, ref pos, c);
+                result.Clear().Append(current);
+                c = '\0';
+            }
 
             if (c != '\0')
             {
