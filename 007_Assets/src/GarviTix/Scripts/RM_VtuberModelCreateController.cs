@@ -137,9 +137,10 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
             }
             else
             {
-                // 古い job の場合でも、採用中のモデルが http(s) の URL ならローカルキャッシュへ差し替える。
+                // 古い job の場合でも、採用中のモデルがこの job の http(s) URL ならローカルキャッシュへ差し替える。
                 if (Uri.TryCreate(_currentCreatedCharacter.voiceChangerModelPath, UriKind.Absolute, out Uri existingUri)
-                    && (existingUri.Scheme == Uri.UriSchemeHttp || existingUri.Scheme == Uri.UriSchemeHttps))
+                    && (existingUri.Scheme == Uri.UriSchemeHttp || existingUri.Scheme == Uri.UriSchemeHttps)
+                    && string.Equals(_currentCreatedCharacter.voiceChangerModelPath, job.resultVoiceModel.url, StringComparison.Ordinal))
                 {
                     _currentCreatedCharacter.voiceChangerModelPath = downloadedZip;
                     RM_MeshySave.UpsertCreatedCharacter(_currentCreatedCharacter);
