@@ -698,7 +698,7 @@ public static class RM_LocalAiModelDownloader
                 File.Move(partPath, targetPath);
                 return true;
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 TryDeleteFile(partPath);
                 throw;
