@@ -222,7 +222,7 @@ public class RM_WiseFelineLifeSimBridge : MonoBehaviour
             float radius = Mathf.Clamp(Mathf.Max(bounds.size.x, bounds.size.z) * 0.18f, 0.15f, 0.3f);
             navMeshAgent.height = height;
             navMeshAgent.radius = radius;
-            navMeshAgent.baseOffset = height * 0.5f;
+            navMeshAgent.baseOffset = 0f;
             navMeshAgent.speed = 2.0f;
             navMeshAgent.acceleration = 8.0f;
             navMeshAgent.angularSpeed = 360f;
