@@ -141,6 +141,18 @@ public static class RM_CloudAssetUploader
         }
 
         batch = await UploadFilesAsync(response, ct);
+
+        if (response?.targets != null)
+        {
+            for (int i = response.targets.Count - 1; i >= 0; i--)
+            {
+                if (i >= batch.files.Count || !batch.files[i].ok)
+                {
+                    response.targets.RemoveAt(i);
+                }
+            }
+        }
+
         ApplyUploadedTargets(bundle, response);
 
         return batch;
