@@ -359,7 +359,7 @@ public sealed partial class RM_ModelTexturePaintModal : MonoBehaviour
         Vector2 q = new Vector2(Vector2.Dot(p, new Vector2(pb.y, -pb.x)), Vector2.Dot(p, pb)) / Mathf.Sqrt(h);
         q.x = Mathf.Abs(q.x);
         float b = ra - rb;
-        Vector2 c = new Vector2(Mathf.Sqrt(Mathf.Max(0f, h - b * b)), b);
+        Vector2 c = new Vector2(Mathf.Sqrt(Mathf.Max(0f, h - b * b)), b) / Mathf.Sqrt(h);
         float k = c.x * q.y - c.y * q.x;
         float m = Vector2.Dot(c, q);
         float n = Vector2.Dot(q, q);
