@@ -157,6 +157,7 @@ namespace Tests
 
         // The controller's status rules: a sleeper skips its action and wakes when hit, an attack spell (kind Attack)
         // deals damage, poison takes 5% at the end of the turn, and statuses count down at the start of the next one.
+        // An escape ends the battle; the next battle, reset as "Load Random" does, resolves its actions again.
         [Fact]
         public void Turn_SleepPoisonAndAttackSpells()
         {
@@ -181,6 +182,21 @@ namespace Tests
             Assert.InRange(foe.HP, 200 - 16, 200 - 15);
             Assert.Equal(18, hero.MP);
             Assert.DoesNotContain(foe.Statuses, s => s.Type == BTL_StatusType.Sleep);
+
+            for (var turn = 0; turn < 50 && !c.IsBattleFinished(); turn++)
+            {
+                c.BeginTurn();
+                c.RegisterAllyAction(new BTL_BattleAction { Type = BTL_ActionType.Run, Actor = hero });
+                c.ResolveTurn();
+            }
+            Assert.Contains("うまく にげきれた！", BattleLog);
+            var next = Fighter("next", hp: 200);
+            c.Enemies = new List<SHA_Character> { next };
+            c.ResetBattle();
+            c.BeginTurn();
+            c.RegisterAllyAction(new BTL_BattleAction { Type = BTL_ActionType.Spell, Actor = hero, Target = next, SpellId = "spell.ember" });
+            c.ResolveTurn();
+            Assert.True(next.HP < 200);
         }
 
         // The loaders skip comments, blank, malformed and incomplete lines and keep loading; enum names fall back to

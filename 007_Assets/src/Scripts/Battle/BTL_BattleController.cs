@@ -32,7 +32,8 @@ public class BTL_BattleController : SingletonMonoBehaviour<BTL_BattleController>
         _pendingActions.Clear();
         _log.Length = 0;
 
-        // 戦闘終了フラグはここではリセットしない。
+        // 戦闘終了フラグもここでリセットする。
+        _battleEnded = false;
         foreach (var a in Allies) if (a != null) a.IsGuarding = false;
         foreach (var e in Enemies) if (e != null) e.IsGuarding = false;
     }
@@ -495,7 +496,7 @@ public class BTL_BattleController : SingletonMonoBehaviour<BTL_BattleController>
         // 抜刀の儀：ATK+30%（簡易：次のターン開始から1ターン）
         if (skill.Id == "skill.blade_release")
         {
-            a.Actor.Statuses.Add(new BTL_StatusEffect { Type = BTL_StatusType.BuffATK, Rate = 0.30f, RemainingTurns = 1 });
+            a.Actor.Statuses.Add(new BTL_StatusEffect { Type = BTL_StatusType.BuffATK, Rate = 0.30f, RemainingTurns = 2 });
             _log.AppendLine(a.Actor.DisplayName + " は とうき を かいほうした！（ATK+30%）");
             return;
         }
@@ -503,7 +504,7 @@ public class BTL_BattleController : SingletonMonoBehaviour<BTL_BattleController>
         // 鋼の構え：DEF+50%（簡易：次のターンから1ターン）
         if (skill.Id == "skill.stonewall")
         {
-            a.Actor.Statuses.Add(new BTL_StatusEffect { Type = BTL_StatusType.BuffDEF, Rate = 0.50f, RemainingTurns = 1 });
+            a.Actor.Statuses.Add(new BTL_StatusEffect { Type = BTL_StatusType.BuffDEF, Rate = 0.50f, RemainingTurns = 2 });
             _log.AppendLine(a.Actor.DisplayName + " は てっぺき の しせい！（DEF+50%）");
             return;
         }
@@ -545,6 +546,7 @@ public class BTL_BattleController : SingletonMonoBehaviour<BTL_BattleController>
 
         foreach (var t0 in targets)
         {
+            if (!a.Actor.IsAlive) break;
             // カバー肩代わりを先に解決
             var t = RedirectForCoverIfAny(a.Actor, t0);
             if (t == null || !t.IsAlive) continue;
@@ -651,6 +653,8 @@ public class BTL_BattleController : SingletonMonoBehaviour<BTL_BattleController>
                 a.Actor.AddHP(-recoil);
                 _log.AppendLine($"{a.Actor.DisplayName} は たいあたりの はんどうで {recoil} の ダメージ！");
             }
+
+            if (!a.Actor.IsAlive) break;
 
             // 癒しの一撃（与ダメ後に自HP5%回復）
             if (skill.Id == "skill.healing_smite")
