@@ -97,7 +97,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
         RectTransform workspace = FindVideoGenerationRect("VideoGenerationWorkspace");
         if (workspace != null)
         {
-            LayoutElement workspaceLayout = workspace.GetComponent<LayoutElement>() ?? workspace.gameObject.AddComponent<LayoutElement>();
+            LayoutElement workspaceLayout = workspace.TryGetComponent(out LayoutElement existingWorkspaceLayout) ? existingWorkspaceLayout : workspace.gameObject.AddComponent<LayoutElement>();
             workspaceLayout.minHeight = VideoGenerationWorkspaceHeight;
             workspaceLayout.preferredHeight = VideoGenerationWorkspaceHeight;
             workspaceLayout.flexibleHeight = 0f;
@@ -320,7 +320,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
         {
             return;
         }
-        LayoutElement layoutElement = target.GetComponent<LayoutElement>() ?? target.gameObject.AddComponent<LayoutElement>();
+        LayoutElement layoutElement = target.TryGetComponent(out LayoutElement existingLayoutElement) ? existingLayoutElement : target.gameObject.AddComponent<LayoutElement>();
         layoutElement.minHeight = height;
         layoutElement.preferredHeight = height;
         layoutElement.flexibleHeight = flexibleHeight;
@@ -478,7 +478,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
             headerLayout.minHeight = Mathf.Max(headerLayout.minHeight, ChromaKeySectionHeaderHeight);
             headerLayout.preferredHeight = Mathf.Max(headerLayout.preferredHeight, ChromaKeySectionHeaderHeight);
         }
-        button = header.GetComponent<Button>() ?? header.gameObject.AddComponent<Button>();
+        button = header.TryGetComponent(out Button existingButton) ? existingButton : header.gameObject.AddComponent<Button>();
         button.targetGraphic = image;
         button.onClick.RemoveListener(onClick);
         button.onClick.AddListener(onClick);
