@@ -1634,6 +1634,11 @@ public class RM_OneClickImageToHumanoidButton : MonoBehaviour
             Destroy(_spawned);
             _spawned = null;
         }
+        if (_generatedSource != null)
+        {
+            Destroy(_generatedSource);
+            _generatedSource = null;
+        }
         _facePatch = null;
         _previewAnimator = null;
         _previewVersion++;
@@ -1736,7 +1741,8 @@ public class RM_OneClickImageToHumanoidButton : MonoBehaviour
             if (genGo != null)
             {
                 genGo.name = "gen_source_DO_NOT_DESTROY"; // ガード付き命名で誤爆防止
-                genGo.SetActive(false);                     // 非表示にするが破棄しない
+                genGo.SetActive(false);                     // 非表示にし、次回ロード時に破棄する
+                _generatedSource = genGo;
                 genGo.hideFlags |= HideFlags.HideInHierarchy; // Hierarchy から隠す
                 LogMaterialSnapshot(genGo, "gen-loaded");
             }
@@ -3870,6 +3876,7 @@ public class RM_OneClickImageToHumanoidButton : MonoBehaviour
 
     #region Runtime State
     private GameObject _spawned;
+    private GameObject _generatedSource;
     private bool _isRunning;
 
     // Face patch
