@@ -59,8 +59,8 @@ namespace Tests
             Assert.Contains(backend.BaseUrl + "/logout?", console.ToString());
         }
 
-        // An access token about to expire is refreshed with the stored refresh token; a refused refresh ends the
-        // session and removes the stored token.
+        // An access token about to expire is refreshed with the stored refresh token; a refresh that meets an outage
+        // keeps the session for the next try; a refused refresh ends the session and removes the stored token.
         [Fact]
         public void Session_RefreshesTheToken_AndEndsWhenRefused()
         {
@@ -68,6 +68,10 @@ namespace Tests
             backend.AccessTokenLifetimeSeconds = 60;
             SignIn();
             Assert.False(RM_CognitoAuthSession.HasValidAccessToken);
+            Assert.True(Await(RM_CognitoAuthSession.EnsureSessionAsync(Config(), default)));
+
+            backend.FailNextRefresh = true;
+            Assert.False(Await(RM_CognitoAuthSession.EnsureSessionAsync(Config(), default)));
             Assert.True(Await(RM_CognitoAuthSession.EnsureSessionAsync(Config(), default)));
 
             backend.RevokeRefreshTokens();

@@ -29,6 +29,7 @@ public static class RM_CognitoAuthSession
     private static string _email = string.Empty;
     private static DateTime _expiresAtUtc;
     private static bool _restoredFromDisk;
+    private static bool _lastTokenRequestRejected;
     private static RM_CognitoAuthConfig _config;
 
     public static RM_CognitoAuthConfig Config => _config;
@@ -603,7 +604,7 @@ public static class RM_CognitoAuthSession
         form.AddField("refresh_token", _refreshToken);
 
         var ok = await PostTokenRequestAsync(authConfig, form, keepExistingRefreshToken: true, ct);
-        if (!ok)
+        if (!ok && _lastTokenRequestRejected)
         {
             Debug.LogWarning("[CognitoAuth] トークン更新に失敗したため再ログインが必要です。");
             _refreshToken = string.Empty;
@@ -621,6 +622,7 @@ public static class RM_CognitoAuthSession
         CancellationToken ct)
     {
         var url = authConfig.domain + "/oauth2/token";
+        _lastTokenRequestRejected = false;
         using var request = UnityWebRequest.Post(url, form);
         request.timeout = authConfig.timeoutSec;
         try
@@ -633,12 +635,14 @@ public static class RM_CognitoAuthSession
         }
         catch (Exception e)
         {
+            _lastTokenRequestRejected = request.result == UnityWebRequest.Result.ProtocolError && request.responseCode < 500;
             Debug.LogWarning("[CognitoAuth] トークンエンドポイントの呼び出しに失敗しました: " + e.Message);
             return false;
         }
 
         if (request.result != UnityWebRequest.Result.Success)
         {
+            _lastTokenRequestRejected = request.result == UnityWebRequest.Result.ProtocolError && request.responseCode < 500;
             Debug.LogWarning($"[CognitoAuth] トークン取得に失敗しました。 code={request.responseCode} body={Truncate(request.downloadHandler?.text, 200)}");
             return false;
         }
