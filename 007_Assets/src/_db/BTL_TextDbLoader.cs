@@ -115,7 +115,7 @@ public static class BTL_TextDbLoader {
             if (e == null || string.IsNullOrEmpty(e.id) || string.IsNullOrEmpty(e.name)) { return; }
             BTL_Skill sk = new BTL_Skill() {
                 Id = e.id, Name = e.name, Desc = e.desc,
-                Kind = BTL_SkillKind.Physical,
+                Kind = ParseEnum<BTL_SkillKind>(e.kind, BTL_SkillKind.Physical),
                 Category = ParseEnum<BTL_SkillCategory>(e.category, BTL_SkillCategory.Normal),
                 TargetType = ParseEnum<BTL_TargetType>(e.target, BTL_TargetType.OneEnemy),
                 Power = e.power,
