@@ -391,8 +391,8 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
         _voiceOutputDeviceDropdown = CreateRuntimeDropdownClone("VoiceOutputDeviceDropdown", outputDeviceRow.transform);
         if (_voiceOutputDeviceDropdown != null)
         {
-            LayoutElement dropdownLayout = _voiceOutputDeviceDropdown.GetComponent<LayoutElement>() ??
-                _voiceOutputDeviceDropdown.gameObject.AddComponent<LayoutElement>();
+            LayoutElement dropdownLayout = _voiceOutputDeviceDropdown.TryGetComponent(out LayoutElement existingDropdownLayout) ?
+                existingDropdownLayout : _voiceOutputDeviceDropdown.gameObject.AddComponent<LayoutElement>();
             dropdownLayout.flexibleWidth = 1f;
             dropdownLayout.preferredHeight = 38f;
             _voiceOutputDeviceDropdown.onValueChanged = new TMP_Dropdown.DropdownEvent();

@@ -368,7 +368,7 @@ public sealed class Co_ModularPopupPresenter : MonoBehaviour
         const float choiceCardScrollbarGutter = 18f;
         button.gameObject.SetActive(true);
         button.interactable = enabled;
-        LayoutElement layout = button.GetComponent<LayoutElement>() ?? button.gameObject.AddComponent<LayoutElement>();
+        LayoutElement layout = button.TryGetComponent(out LayoutElement existingLayout) ? existingLayout : button.gameObject.AddComponent<LayoutElement>();
         layout.minWidth = 0f;
         layout.minHeight = layout.preferredHeight = 64f;
 
@@ -654,8 +654,8 @@ public sealed class Co_ModularPopupPresenter : MonoBehaviour
                 continue;
             }
 
-            LayoutElement buttonLayout = button.GetComponent<LayoutElement>()
-                ?? button.gameObject.AddComponent<LayoutElement>();
+            LayoutElement buttonLayout = button.TryGetComponent(out LayoutElement existingButtonLayout)
+                ? existingButtonLayout : button.gameObject.AddComponent<LayoutElement>();
             buttonLayout.minWidth = Mathf.Max(buttonLayout.minWidth, 220f);
         }
 
