@@ -66,7 +66,7 @@ public sealed partial class RM_ModelTexturePaintModal : MonoBehaviour
         return tmp;
     }
 
-    private (Button btn, Image bg, TMP_Text lbl) CreateStyledActionButton(
+    private (Button btn, Image icon, TMP_Text lbl) CreateStyledActionButton(
         Transform parent,
         string name,
         Vector2 anchorMin,
