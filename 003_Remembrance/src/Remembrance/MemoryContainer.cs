@@ -38,9 +38,9 @@ namespace CylaLor.WiseFeline.Remembrance {
             var index = -1;
             var currentSmallestDiff = float.MaxValue;
             for (var i = memories.Count - 1; i >= 0; i--) {
-                var click = memories[i];
-                if (time - click.GetTime(useEndTime) < currentSmallestDiff) {
-                    currentSmallestDiff = time - click.GetTime(useEndTime);
+                var memory = memories[i];
+                if (time - memory.GetTime(useEndTime) < currentSmallestDiff) {
+                    currentSmallestDiff = time - memory.GetTime(useEndTime);
                     index = i;
                 }
             }
@@ -53,9 +53,9 @@ namespace CylaLor.WiseFeline.Remembrance {
             var index = -1;
             var currentSmallestDiff = float.MaxValue;
             for (var i = memories.Count - 1; i >= 0; i--) {
-                var click = memories[i];
-                if (pred(click) && time - click.GetTime(useEndTime) < currentSmallestDiff) {
-                    currentSmallestDiff = time - click.GetTime(useEndTime);
+                var memory = memories[i];
+                if (pred(memory) && time - memory.GetTime(useEndTime) < currentSmallestDiff) {
+                    currentSmallestDiff = time - memory.GetTime(useEndTime);
                     index = i;
                 }
             }
@@ -67,9 +67,9 @@ namespace CylaLor.WiseFeline.Remembrance {
             
             var memoriesByFilter = new List<T>();
             for (var i = memories.Count - 1; i >= 0; i--) {
-                var click = memories[i];
-                if (pred(click)) {
-                    memoriesByFilter.Add(click);
+                var memory = memories[i];
+                if (pred(memory)) {
+                    memoriesByFilter.Add(memory);
                 }
             }
 
@@ -80,9 +80,9 @@ namespace CylaLor.WiseFeline.Remembrance {
             var index = -1;
             var currentSmallestDiff = float.MaxValue;
             for (var i = memories.Count - 1; i >= 0; i--) {
-                var click = memories[i];
-                if (click.ActionType != null && type.IsAssignableFrom(click.ActionType) && time - click.GetTime(useEndTime) < currentSmallestDiff) {
-                    currentSmallestDiff = time - click.GetTime(useEndTime);
+                var memory = memories[i];
+                if (memory.ActionType != null && type.IsAssignableFrom(memory.ActionType) && time - memory.GetTime(useEndTime) < currentSmallestDiff) {
+                    currentSmallestDiff = time - memory.GetTime(useEndTime);
                     index = i;
                 }
             }
@@ -94,9 +94,9 @@ namespace CylaLor.WiseFeline.Remembrance {
             var index = -1;
             var currentSmallestDiff = float.MaxValue;
             for (var i = memories.Count - 1; i >= 0; i--) {
-                var click = memories[i];
-                if (click.ActionType != null && type.IsAssignableFrom(click.ActionType) && click.Target == target &&  time - click.GetTime(useEndTime) < currentSmallestDiff) {
-                    currentSmallestDiff = time - click.GetTime(useEndTime);
+                var memory = memories[i];
+                if (memory.ActionType != null && type.IsAssignableFrom(memory.ActionType) && memory.Target == target &&  time - memory.GetTime(useEndTime) < currentSmallestDiff) {
+                    currentSmallestDiff = time - memory.GetTime(useEndTime);
                     index = i;
                 }
             }
@@ -108,9 +108,9 @@ namespace CylaLor.WiseFeline.Remembrance {
             var index = -1;
             var currentSmallestDiff = float.MaxValue;
             for (var i = memories.Count - 1; i >= 0; i--) {
-                var click = memories[i];
-                if (click.ActionType != null && type.IsAssignableFrom(click.ActionType) && click.Initiator == initiator && click.Target == target && time - click.GetTime(useEndTime) < currentSmallestDiff) {
-                    currentSmallestDiff = time - click.GetTime(useEndTime);
+                var memory = memories[i];
+                if (memory.ActionType != null && type.IsAssignableFrom(memory.ActionType) && memory.Initiator == initiator && memory.Target == target && time - memory.GetTime(useEndTime) < currentSmallestDiff) {
+                    currentSmallestDiff = time - memory.GetTime(useEndTime);
                     index = i;
                 }
             }
@@ -122,9 +122,9 @@ namespace CylaLor.WiseFeline.Remembrance {
             var index = -1;
             var currentSmallestDiff = float.MaxValue;
             for (var i = memories.Count - 1; i >= 0; i--) {
-                var click = memories[i];
-                if (click.Initiator == initiator && time - click.GetTime(useEndTime) < currentSmallestDiff) {
-                    currentSmallestDiff = time - click.GetTime(useEndTime);
+                var memory = memories[i];
+                if (memory.Initiator == initiator && time - memory.GetTime(useEndTime) < currentSmallestDiff) {
+                    currentSmallestDiff = time - memory.GetTime(useEndTime);
                     index = i;
                 }
             }
@@ -136,9 +136,9 @@ namespace CylaLor.WiseFeline.Remembrance {
             var index = -1;
             var currentSmallestDiff = float.MaxValue;
             for (var i = memories.Count - 1; i >= 0; i--) {
-                var click = memories[i];
-                if (click.Initiator == initiator && click.Target == target && time - click.GetTime(useEndTime) < currentSmallestDiff) {
-                    currentSmallestDiff = time - click.GetTime(useEndTime);
+                var memory = memories[i];
+                if (memory.Initiator == initiator && memory.Target == target && time - memory.GetTime(useEndTime) < currentSmallestDiff) {
+                    currentSmallestDiff = time - memory.GetTime(useEndTime);
                     index = i;
                 }
             }
@@ -151,9 +151,9 @@ namespace CylaLor.WiseFeline.Remembrance {
             var index = -1;
             var currentSmallestDiff = float.MaxValue;
             for (var i = memories.Count - 1; i >= 0; i--) {
-                var click = memories[i];
-                if (click.ActionId == actionId && time - click.GetTime(useEndTime) < currentSmallestDiff) {
-                    currentSmallestDiff = time - click.GetTime(useEndTime);
+                var memory = memories[i];
+                if (memory.ActionId == actionId && time - memory.GetTime(useEndTime) < currentSmallestDiff) {
+                    currentSmallestDiff = time - memory.GetTime(useEndTime);
                     index = i;
                 }
             }
@@ -166,9 +166,9 @@ namespace CylaLor.WiseFeline.Remembrance {
             var index = -1;
             var currentSmallestDiff = float.MaxValue;
             for (var i = memories.Count - 1; i >= 0; i--) {
-                var click = memories[i];
-                if (click.ActionId == actionId && click.Target == target && time - click.GetTime(useEndTime) < currentSmallestDiff) {
-                    currentSmallestDiff = time - click.GetTime(useEndTime);
+                var memory = memories[i];
+                if (memory.ActionId == actionId && memory.Target == target && time - memory.GetTime(useEndTime) < currentSmallestDiff) {
+                    currentSmallestDiff = time - memory.GetTime(useEndTime);
                     index = i;
                 }
             }
