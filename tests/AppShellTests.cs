@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Area D, jobs D1 to D9: the app's start, its Share and VTuberHome scenes and the shell's services,
+    /// <summary>The app's start, its Share and VTuberHome scenes and the shell's services,
     /// against the stand-in backend on a loopback port of the test's own.</summary>
     public class AppShellTests : BackendTest
     {
@@ -28,10 +28,10 @@ namespace Tests
 
         private static string SceneNames() => string.Join(",", Co_SceneManager.Instance.GetCurrentSceneNames());
 
-        // D1: the boot object loads Share and the start opens the home screen; the boot object and Steam live on,
+        // The boot object loads Share and the start opens the home screen; the boot object and Steam live on,
         // the display settings are applied at start; a scene change reloads the home screen and keeps Share.
         [Fact]
-        public void D1_Start_LoadsShareThenHome_AndSceneChangesKeepShare()
+        public void Start_LoadsShareThenHome_AndSceneChangesKeepShare()
         {
             Player.Program.Start("Boot");
             Assert.Equal("Share,VTuberHome", SceneNames());
@@ -57,10 +57,10 @@ namespace Tests
             Assert.False(Co_SceneManager.Instance.IsLoaded(Co_SceneManager.SceneName.VTuberHome));
         }
 
-        // D2: a two-choice popup runs the chosen action once and closes; the overlay shows progress and runs its
+        // A two-choice popup runs the chosen action once and closes; the overlay shows progress and runs its
         // cancel action once; the modal window's choice cards run theirs.
         [Fact]
-        public void D2_Popups_Overlay_AndModalWindow()
+        public void Popups_Overlay_AndModalWindow()
         {
             StartApp();
             var chosen = "";
@@ -86,9 +86,9 @@ namespace Tests
             Assert.Equal("image", chosen);
         }
 
-        // D3: choosing a language in the panel stores it and re-translates the open panels' labels.
+        // Choosing a language in the panel stores it and re-translates the open panels' labels.
         [Fact]
-        public void D3_LanguagePanel_SwitchesTheLanguage_AndTheLabels()
+        public void LanguagePanel_SwitchesTheLanguage_AndTheLabels()
         {
             StartApp();
             Type("call RM_HomeOptionsPanel.Open", "call RM_LanguagePanel.Open", "click English");
@@ -118,9 +118,9 @@ namespace Tests
             Assert.Equal("閉じる", RM_Loc.T("閉じる"));
         }
 
-        // D4: on first use the gate asks for consent; agreeing stores the version and sends it to the backend.
+        // On first use the gate asks for consent; agreeing stores the version and sends it to the backend.
         [Fact]
-        public void D4_ConsentGate_StoresAndSendsTheConsent()
+        public void ConsentGate_StoresAndSendsTheConsent()
         {
             StartApp(false);
             Assert.Equal("ご利用の前に", Text(GateTitle));
@@ -164,10 +164,10 @@ namespace Tests
             Assert.Contains("MIT License", tree);
         }
 
-        // D5: a resolution is applied at once and reverted when not confirmed within 10 s; a confirmed one is kept;
+        // A resolution is applied at once and reverted when not confirmed within 10 s; a confirmed one is kept;
         // the support ID from the backend shows and is copied.
         [Fact]
-        public void D5_Options_ConfirmOrRevertTheDisplay_AndCopyTheSupportId()
+        public void Options_ConfirmOrRevertTheDisplay_AndCopyTheSupportId()
         {
             StartApp();
             Type("call RM_HomeOptionsPanel.Open", "click 1280x720");
@@ -189,10 +189,10 @@ namespace Tests
             Assert.StartsWith("sid=" + RM_SupportId.Current, RM_ContactLink.BuildUrl().Split('?')[1]);
         }
 
-        // D6: the options toggle starts the OBS output: its page embeds the MJPEG stream, which sends JPEG frames
+        // The options toggle starts the OBS output: its page embeds the MJPEG stream, which sends JPEG frames
         // (black until the streaming screen sends its own); the toggle stops it again.
         [Fact]
-        public void D6_ObsOutput_ServesThePageAndAJpegStream()
+        public void ObsOutput_ServesThePageAndAJpegStream()
         {
             StartApp();
             Type("call RM_HomeOptionsPanel.Open", "click obsToggleButton");
@@ -238,10 +238,10 @@ namespace Tests
             Assert.Null(RM_BaselineJpegEncoder.EncodeRgba(rgba, width, height, 90, false, () => true));
         }
 
-        // D7: the notice panel lists what the backend posts, in the chosen language (Japanese where a language is
+        // The notice panel lists what the backend posts, in the chosen language (Japanese where a language is
         // missing), marks it read and opens the post's link.
         [Fact]
-        public void D7_Notices_AreListed_MarkedRead_AndOpened()
+        public void Notices_AreListed_MarkedRead_AndOpened()
         {
             backend.AddNotices(JArray.Parse(@"[{""id"":""n1"",""postedAt"":""2026-12-01T09:00:00Z"",""url"":""https://x.com/TordeNex/status/1"",
                 ""title"":{""ja"":""バージョン1.2を公開しました"",""en"":""Version 1.2 is out""},""body"":{""ja"":""表情の生成が速くなりました。""}}]"));
@@ -272,10 +272,10 @@ namespace Tests
             Assert.Contains("お知らせ2", Type("tree NoticePanel"));
         }
 
-        // D8: characters and the pending character saved through RM_MeshySave (Easy Save 3 under SHA_UserData) are
+        // Characters and the pending character saved through RM_MeshySave (Easy Save 3 under SHA_UserData) are
         // there after a restart.
         [Fact]
-        public void D8_SavedData_RoundTripsAcrossARestart()
+        public void SavedData_RoundTripsAcrossARestart()
         {
             Player.Program.Start("Boot");
             RM_MeshySave.UpsertCreatedCharacter(new RM_MeshySave.CreatedCharacter { aituberId = "a1", label = "ミミ", gen = "/tmp/a1.glb" });
@@ -292,9 +292,9 @@ namespace Tests
             Assert.Null(RM_MeshySave.GetPendingCreatedCharacter());
         }
 
-        // D9: Ctrl+V pastes the clipboard into the focused input field (one line, at the caret); the buttons sound.
+        // Ctrl+V pastes the clipboard into the focused input field (one line, at the caret); the buttons sound.
         [Fact]
-        public void D9_PasteIntoAField_AndButtonSounds()
+        public void PasteIntoAField_AndButtonSounds()
         {
             StartApp();
             var field = new GameObject("NameField", typeof(RectTransform)).AddComponent<TMP_InputField>();

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Area C, jobs C1 to C3: the battle sandbox scene, its controller, calculator and data loaders.</summary>
+    /// <summary>The battle sandbox scene, its controller, calculator and data loaders.</summary>
     public class BattleTests : PlayerTest
     {
         // The databases are static: each test starts from the built-in entries.
@@ -36,10 +36,10 @@ namespace Tests
         private static SHA_Character Fighter(string name, int agi = 5, int hp = 100, bool player = false) =>
             new SHA_Character { Id = name, DisplayName = name, IsPlayer = player, MaxHP = hp, HP = hp, MaxMP = 20, MP = 20, ATK = 20, DEF = 10, AGI = agi };
 
-        // C1: "行動開始" registers the allies' attacks and the enemies' auto attacks, resolves them fastest first
+        // "行動開始" registers the allies' attacks and the enemies' auto attacks, resolves them fastest first
         // (hero: AGI 10 + first_gambit 20, dracky 9, mage 8, slime 7) and appends the turn to the battle log.
         [Fact]
-        public void C1_ActionStart_ResolvesTheTurnInAgiOrder_AndAppendsTheBattleLog()
+        public void ActionStart_ResolvesTheTurnInAgiOrder_AndAppendsTheBattleLog()
         {
             Player.Program.Start("BattleSandbox");
             Type("click 行動開始");
@@ -54,10 +54,10 @@ namespace Tests
             Assert.Contains("--- Turn Start ---", Type("tree"));
         }
 
-        // C2: the jsonl files under dataPath replace the built-in spells and fill the enemy list that "Load Random"
+        // The jsonl files under dataPath replace the built-in spells and fill the enemy list that "Load Random"
         // fields; "Generate x1" (no image program here) makes a rank-B enemy and appends it to both enemies.jsonl.
         [Fact]
-        public void C2_DataFilesLoad_AndGeneratedEnemiesAreAppended()
+        public void DataFilesLoad_AndGeneratedEnemiesAreAppended()
         {
             Db("spells.jsonl", "{\"id\":\"spell.test\",\"name\":\"試し火\",\"kind\":\"Attack\",\"power\":30,\"mp\":1}");
             var db = Db("enemies.jsonl",
@@ -97,9 +97,9 @@ namespace Tests
             public BTL_EnemySpec.ImageInfo image;
         }
 
-        // C3: the IMGUI driver: the hero's Spell tab, the spell list's second page and a spell on it, then "行動開始".
+        // The IMGUI driver: the hero's Spell tab, the spell list's second page and a spell on it, then "行動開始".
         [Fact]
-        public void C3_SandboxButtons_PickASpellFromTheList_AndCastIt()
+        public void SandboxButtons_PickASpellFromTheList_AndCastIt()
         {
             Player.Program.Start("BattleSandbox");
             Type("click Spell", "click 一覧", "click 次へ", "click 雷撃 (MP3)");

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Area E: the cloud backend, Cognito sign-in, points and the shop, cloud and setup jobs, character sync,
+    /// <summary>The cloud backend, Cognito sign-in, points and the shop, cloud and setup jobs, character sync,
     /// uploads and the Meshy pipeline, against the stand-in servers.</summary>
     public class CloudTests : BackendTest
     {
@@ -25,10 +25,10 @@ namespace Tests
             RM_CloudAituberGenerationService.CreateGenerationJobAsync(Config(), image, "ミミ", "", "", "", true, true, true, true, 1.6f,
                 new RuntimeMeshy.MeshyTypes.RM_MeshyCreateOptions(), "full", default);
 
-        // E1: the settings take the backend from the environment; requests carry the guest ID; a failure gives its
+        // The settings take the backend from the environment; requests carry the guest ID; a failure gives its
         // error code and is reported to the backend's telemetry.
         [Fact]
-        public void E1_BackendConnection_SendsTheGuestId_AndReportsFailures()
+        public void BackendConnection_SendsTheGuestId_AndReportsFailures()
         {
             Player.Program.Start("Boot");
             var config = Config();
@@ -41,10 +41,10 @@ namespace Tests
             Until(() => backend.Telemetry.Any(e => (string)e["event"] == "api.request_failed" && (string)e["props"]["path"] == "/app/no-such-path"));
         }
 
-        // E2: sign-in opens the browser on Cognito's authorize page, takes the loopback callback, exchanges the code
+        // Sign-in opens the browser on Cognito's authorize page, takes the loopback callback, exchanges the code
         // (PKCE) and keeps the refresh token on disk; requests then go as the signed-in user; sign-out opens logout.
         [Fact]
-        public void E2_SignIn_ThroughTheBrowserAndLoopback_ThenSignOut()
+        public void SignIn_ThroughTheBrowserAndLoopback_ThenSignOut()
         {
             Player.Program.Start("Boot");
             SignIn();
@@ -80,10 +80,10 @@ namespace Tests
             Assert.False(File.Exists(Path.Combine(Application.persistentDataPath, "cognito_refresh_token")));
         }
 
-        // E3: the wallet of a new account is 0 and the shop lists the point packs; a purchase opens the checkout and
+        // The wallet of a new account is 0 and the shop lists the point packs; a purchase opens the checkout and
         // completes only once the payment is finalized (a test's own call: billing answers unpaid).
         [Fact]
-        public void E3_Wallet_Shop_AndAPurchaseThatOnlyAPaymentCompletes()
+        public void Wallet_Shop_AndAPurchaseThatOnlyAPaymentCompletes()
         {
             Player.Program.Start("Boot");
             Type("click agreeButton");
@@ -102,10 +102,10 @@ namespace Tests
             Until(() => RM_PointWallet.Balance > 0);
         }
 
-        // E4: a generation job costs points (402 to an empty wallet); with points it runs to Succeeded and its rigged
+        // A generation job costs points (402 to an empty wallet); with points it runs to Succeeded and its rigged
         // model is saved as a local character; the wallet shows the cost taken.
         [Fact]
-        public void E4_GenerationJob_RunsToACharacter_AndCostsPoints()
+        public void GenerationJob_RunsToACharacter_AndCostsPoints()
         {
             Player.Program.Start("Boot");
             var image = SourceImage();
@@ -140,9 +140,9 @@ namespace Tests
             return Await(RM_CloudAituberGenerationService.WaitForCompletedCharacterAsync(Config(), job.jobId, null, default)).character;
         }
 
-        // E5: an expression image job for a character (the face region set) runs to its result image, which downloads.
+        // An expression image job for a character (the face region set) runs to its result image, which downloads.
         [Fact]
-        public void E5_SetupJob_RunsToAnExpressionImage()
+        public void SetupJob_RunsToAnExpressionImage()
         {
             Player.Program.Start("Boot");
             var character = GeneratedCharacter();
@@ -155,10 +155,10 @@ namespace Tests
             Assert.Equal((64, 96), (image.width, image.height));
         }
 
-        // E6: a character saved to the cloud (its files uploaded) is listed from the cloud, renamed and hidden there;
+        // A character saved to the cloud (its files uploaded) is listed from the cloud, renamed and hidden there;
         // on another machine (no local copy) its files are fetched into the cloud characters folder.
         [Fact]
-        public void E6_CharacterSync_SaveListRenameHide_AndFetchFiles()
+        public void CharacterSync_SaveListRenameHide_AndFetchFiles()
         {
             Player.Program.Start("Boot");
             var model = Path.Combine(Application.persistentDataPath, "meshy", "mine.glb");
@@ -182,10 +182,10 @@ namespace Tests
             Assert.Empty(Await(RM_CloudAituberCharacterService.ListCreatedCharactersAsync(Config(), default)));
         }
 
-        // E7: a bundle's local files are uploaded to the targets the backend gives and served back; a stream draft is
+        // A bundle's local files are uploaded to the targets the backend gives and served back; a stream draft is
         // created for a character and its runner config read.
         [Fact]
-        public void E7_UploadsAndStreamingApi()
+        public void UploadsAndStreamingApi()
         {
             Player.Program.Start("Boot");
             var file = Path.Combine(DataFolder, "avatar.glb");
@@ -202,10 +202,10 @@ namespace Tests
             Assert.True(Await(RM_CloudStreamingClient.GetRunnerConfigAsync(Config(), stream.streamId, default)).ok);
         }
 
-        // E8: the Meshy pipeline turns an image into a GLB saved under meshy/, then rigs it; without an API key it
+        // The Meshy pipeline turns an image into a GLB saved under meshy/, then rigs it; without an API key it
         // does not start.
         [Fact]
-        public void E8_MeshyPipeline_ImageToGlb_ThenRig()
+        public void MeshyPipeline_ImageToGlb_ThenRig()
         {
             Player.Program.Start("Boot");
             var settings = ScriptableObject.CreateInstance<RM_MeshySettings>();

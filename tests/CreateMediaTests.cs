@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Area I, jobs I9 to I15: the model creation screen's expressions, setup-job sync, voice, streaming
+    /// <summary>The model creation screen's expressions, setup-job sync, voice, streaming
     /// placement, backgrounds, videos and chroma key, on the bundled trial character.</summary>
     public class CreateMediaTests : BackendTest
     {
@@ -90,10 +90,10 @@ namespace Tests
 
         private static byte[] Download(string url) => new System.Net.Http.HttpClient().GetByteArrayAsync(url).Result;
 
-        // I9: a template expression is generated from the character's neutral face and listed; its lip-sync mouth
+        // A template expression is generated from the character's neutral face and listed; its lip-sync mouth
         // shapes follow one job at a time, the first ("close") drawn from the expression and carrying the rest.
         [Fact]
-        public void I9_Expression_IsGeneratedListedAndChainsItsMouthShapes()
+        public void Expression_IsGeneratedListedAndChainsItsMouthShapes()
         {
             OpenTrialCharacter();
             Type("click expressionStepBackground", "click SmileTemplateButton", "click generateExpressionButton");
@@ -107,11 +107,11 @@ namespace Tests
             Assert.Equal(2, jobs.Count);
         }
 
-        // I10: the jobs made for this character in an earlier session are fetched when it opens, counted in the bottom
+        // The jobs made for this character in an earlier session are fetched when it opens, counted in the bottom
         // bar's queue line and imported by their kind (sample voices as the voice page's candidates, a background as a
         // preset, an input image into the input history); another character's are not.
         [Fact]
-        public void I10_SetupJobs_FromAnEarlierSessionAreFetchedAndImported()
+        public void SetupJobs_FromAnEarlierSessionAreFetchedAndImported()
         {
             StartApp();
             SignIn();
@@ -131,11 +131,11 @@ namespace Tests
             Assert.Contains("候補 C\"", Type("tree CandidateRow_2"));
         }
 
-        // I11: a custom voice: three sample voices are designed from a caption, one is chosen and a voice-changer
+        // A custom voice: three sample voices are designed from a caption, one is chosen and a voice-changer
         // model trained from it is loaded; the mic test converts the microphone (a WAV), an output device and a pitch
         // preset are chosen, and the settings are saved to the character in the cloud.
         [Fact]
-        public void I11_Voice_DesignTrainMicTestAndSave()
+        public void Voice_DesignTrainMicTestAndSave()
         {
             setenv("STANDIN_AUDIO_OUTPUT_DEVICES", "Speakers;CABLE Input (VB-Audio Virtual Cable)", 1);
             StandIn.Engine.MicrophoneWav = Path.Combine(DataFolder, "voice.wav");
@@ -163,10 +163,10 @@ namespace Tests
             }
         }
 
-        // I11: a preset voice costs nothing: its sample plays from the presets' host, and "use this voice" loads the
+        // A preset voice costs nothing: its sample plays from the presets' host, and "use this voice" loads the
         // preset's model into the voice changer and saves it on the character.
         [Fact]
-        public void I11_VoicePreset_PlaysAndIsUsed()
+        public void VoicePreset_PlaysAndIsUsed()
         {
             System.Environment.SetEnvironmentVariable("ORIGIN_VOICE_PRESET_BASE_URL", backend.BaseUrl + "/voice-presets/v1/");
             try
@@ -198,10 +198,10 @@ namespace Tests
             using (var f = File.Create(RM_LocalAiSettings.RvcRmvpeModelPath)) f.SetLength(RM_LocalAiSettings.RvcRmvpeModelSize);
         }
 
-        // I12: the streaming phase shows the streaming screen with the character; a slider moves it in the preview,
+        // The streaming phase shows the streaming screen with the character; a slider moves it in the preview,
         // "save" keeps the place for the background, and a place named in the history is applied again.
         [Fact]
-        public void I12_StreamingPlacement_SavesAndComesBackFromTheHistory()
+        public void StreamingPlacement_SavesAndComesBackFromTheHistory()
         {
             OpenTrialCharacter();
             var ui = Streaming("streamingStepBackground");
@@ -219,11 +219,11 @@ namespace Tests
             Assert.Contains("左寄り", Type("tree streamingStatusText"));
         }
 
-        // I13: backgrounds: a picture from the computer becomes a 1920x1080 background; an AI background is made from a
+        // Backgrounds: a picture from the computer becomes a 1920x1080 background; an AI background is made from a
         // green-screen capture of the character (reference and mask) and added; the picker applies a preset and deletes
         // a generated one with its file.
         [Fact]
-        public void I13_Backgrounds_ImportGeneratePickAndDelete()
+        public void Backgrounds_ImportGeneratePickAndDelete()
         {
             OpenTrialCharacter();
             var ui = Streaming("streamingStepBackground");
@@ -245,11 +245,11 @@ namespace Tests
             Assert.False(File.Exists(generated));
         }
 
-        // I14: a video request sends the green-screen first frame in a VideoRequest job priced by its length; when done,
+        // A video request sends the green-screen first frame in a VideoRequest job priced by its length; when done,
         // the MP4, its thumbnail and first frame are saved and the row lists it with its usage text and plays it;
         // the usage text is edited; a deleted video leaves a tombstone so that the next sync does not bring it back.
         [Fact]
-        public void I14_Video_GeneratedListedPlayedAndDeleted()
+        public void Video_GeneratedListedPlayedAndDeleted()
         {
             OpenTrialCharacter();
             var ui = Streaming("videoGenerationStepBackground");
@@ -273,10 +273,10 @@ namespace Tests
             Assert.Contains("ignored setup video job", console.ToString());
         }
 
-        // I15: chroma key: the global tolerance slider saves the setting; the check popup plays a green-screen video
+        // Chroma key: the global tolerance slider saves the setting; the check popup plays a green-screen video
         // through the chroma-key view with it; a setting saved there for one video applies to that video only.
         [Fact]
-        public void I15_ChromaKey_GlobalSettingCheckAndPerVideoOverride()
+        public void ChromaKey_GlobalSettingCheckAndPerVideoOverride()
         {
             OpenTrialCharacter();
             var ui = Streaming("videoGenerationStepBackground");

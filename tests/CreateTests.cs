@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Area I, jobs I1 to I8: the model creation screen (VTuberModelCreate) opened from the home screen, its
+    /// <summary>The model creation screen (VTuberModelCreate) opened from the home screen, its
     /// generation controller and the prototype lists, against the stand-in backend.</summary>
     public class CreateTests : BackendTest
     {
@@ -79,10 +79,10 @@ namespace Tests
         /// <summary>Clicks a button (by name or label) once it shows, as a user waiting for a popup or list does.</summary>
         private static void Choose(string button) => Until(() => !Type("click " + button).Contains("click:"));
 
-        // I1: one click runs the cloud generation job from the input image, keeping its checkpoint while it runs, to a
+        // One click runs the cloud generation job from the input image, keeping its checkpoint while it runs, to a
         // character loaded with the generated material, humanoid bones and the face patch; its expressions are listed.
         [Fact]
-        public void I1_OneClick_GeneratesAndLoadsTheCharacter()
+        public void OneClick_GeneratesAndLoadsTheCharacter()
         {
             OpenCreate(800);
             Select(Picture("front.png", new Color32(200, 120, 90, 255)));
@@ -103,11 +103,11 @@ namespace Tests
             Assert.Contains("Mouth_a", list);
         }
 
-        // I2: the prototype screen lists the saved characters and loads one at a click (the one-click controller adds
+        // The prototype screen lists the saved characters and loads one at a click (the one-click controller adds
         // its expression buttons); its expression list shows Natural with the mouth frames in the cache, one of which
         // shows at a click, and a custom expression made from a prompt, which it deletes.
         [Fact]
-        public void I2_PrototypeLists_LoadAModel_AndShowItsExpressions()
+        public void PrototypeLists_LoadAModel_AndShowItsExpressions()
         {
             Player.Program.Start("MeshyPrototype");
             Saved("hero", "ヒーロー");
@@ -129,10 +129,10 @@ namespace Tests
             Assert.Empty(Generator.CurrentFacePatch.GetCustomExpressions());
         }
 
-        // I3: on a loaded character the step rail opens each phase (header and phase root follow); "save and close"
+        // On a loaded character the step rail opens each phase (header and phase root follow); "save and close"
         // saves the character, to the cloud too, and goes home; "home" goes home.
         [Fact]
-        public void I3_Phases_Navigate_SaveAndCloseGoesHome()
+        public void Phases_Navigate_SaveAndCloseGoesHome()
         {
             OpenOn(() => Saved("mimi", "ミミ"));
             foreach (var (step, pill, root) in new[] { ("expressionStepBackground", "現在: 2 / 6", "expressionPhaseRoot"), ("Step3_Voice", "現在: 3 / 6", null),
@@ -152,10 +152,10 @@ namespace Tests
             Until(() => Screen == null && GameObject.Find("modelSetupButton") != null);
         }
 
-        // I4: a picked image becomes the front input (copied and checked by the backend); a feature text makes an input
+        // A picked image becomes the front input (copied and checked by the backend); a feature text makes an input
         // image (25 pt) that is adopted and kept in the history, from which it is chosen again after another pick.
         [Fact]
-        public void I4_InputImage_PickGenerateFromTextAndHistory()
+        public void InputImage_PickGenerateFromTextAndHistory()
         {
             OpenCreate(25);
             var mine = Picture("mine.png", new Color32(30, 90, 200, 255));
@@ -177,10 +177,10 @@ namespace Tests
             Assert.Equal("銀髪で猫耳の少女", GameObject.Find("characterFeaturePromptInput").GetComponent<TMP_InputField>().text);
         }
 
-        // I5: the generation mode cards show the backend's costs and the chosen body goes with the job; a generation cut
+        // The generation mode cards show the backend's costs and the chosen body goes with the job; a generation cut
         // off by closing the app is resumed from the home screen on the next start, to the same paid job's character.
         [Fact]
-        public void I5_ModeCards_AndResumeAfterARestart()
+        public void ModeCards_AndResumeAfterARestart()
         {
             OpenCreate(800);
             Select(Picture("front.png", new Color32(200, 120, 90, 255)));
@@ -202,10 +202,10 @@ namespace Tests
             Assert.Equal(0, RM_PointWallet.Balance);
         }
 
-        // I6: the saved models list joins the cloud's characters to this machine's; a click on one kept only in the
+        // The saved models list joins the cloud's characters to this machine's; a click on one kept only in the
         // cloud fetches its files and loads it.
         [Fact]
-        public void I6_SavedModels_ListTheCloudsAndLoadOnClick()
+        public void SavedModels_ListTheCloudsAndLoadOnClick()
         {
             OpenCreate(0, () =>
             {
@@ -221,10 +221,10 @@ namespace Tests
             Assert.Equal("保存済みキャラ「ハナ」を読み込みました。", Text("statusText"));
         }
 
-        // I7: the preview viewport: the side and front buttons turn the camera about the model, a left drag rotates it,
+        // The preview viewport: the side and front buttons turn the camera about the model, a left drag rotates it,
         // a right drag pans, the wheel zooms, a double click resets the view, and the rotate button turns it on its own.
         [Fact]
-        public void I7_PreviewViewport_RotatePanZoomFrontSide()
+        public void PreviewViewport_RotatePanZoomFrontSide()
         {
             OpenOn(() => Saved("mimi", "ミミ"));
             var camera = GameObject.Find("modelPreviewCamera").GetComponent<Camera>();
@@ -267,10 +267,10 @@ namespace Tests
 
         private static RM_MeshySave.CreatedCharacter Current(string id) => RM_MeshySave.GetCreatedCharacters().Single(c => c.aituberId == id);
 
-        // I8: retexturing a cloud character (200 pt, confirmed) reloads it with its new model and offers a revert, free
+        // Retexturing a cloud character (200 pt, confirmed) reloads it with its new model and offers a revert, free
         // but open only while 200 pt are held, which brings the model back.
         [Fact]
-        public void I8_Retexture_ThenRevert()
+        public void Retexture_ThenRevert()
         {
             OpenOn(() => InTheCloud(Saved("mimi", "ミミ")), 400);
             var original = File.ReadAllBytes(Current("mimi").gen);
@@ -287,10 +287,10 @@ namespace Tests
             Assert.Equal(original, File.ReadAllBytes(Current("mimi").gen));
         }
 
-        // I8: a bust cloud character whose rig failed its check, opened from the home screen's saved list, is offered a
+        // A bust cloud character whose rig failed its check, opened from the home screen's saved list, is offered a
         // rig retry (RM_RigRetryPrompt); "yes" runs the free rerig job and reloads it with the rig that passed.
         [Fact]
-        public void I8_RigRetry_RerigsACharacterWhoseRigFailed()
+        public void RigRetry_RerigsACharacterWhoseRigFailed()
         {
             StartApp();
             SignIn();
@@ -307,10 +307,10 @@ namespace Tests
             Assert.False(Current("riko").rigValidationFailed);
         }
 
-        // I8: the texture paint button opens the paint modal on the loaded character; a saved stroke reloads it with the
+        // The texture paint button opens the paint modal on the loaded character; a saved stroke reloads it with the
         // painted model, after which "restore the initial texture" (confirmed) brings the model back as it was made.
         [Fact]
-        public void I8_TexturePaint_ThenRestoreTheInitialTexture()
+        public void TexturePaint_ThenRestoreTheInitialTexture()
         {
             OpenOn(() => Saved("mimi", "ミミ"));
             var original = File.ReadAllBytes(Current("mimi").gen);
@@ -327,10 +327,10 @@ namespace Tests
             Assert.Equal(original, File.ReadAllBytes(Current("mimi").gen));
         }
 
-        // I16: a generation that stops for the user's review shows the generated model in the review popup; "完了" posts
+        // A generation that stops for the user's review shows the generated model in the review popup; "完了" posts
         // the review, after which the job succeeds and the character loads.
         [Fact]
-        public void I16_ReviewPopup_ConfirmsTheModelBeforeItLoads()
+        public void ReviewPopup_ConfirmsTheModelBeforeItLoads()
         {
             backend.AwaitReview = true;
             OpenCreate(800);

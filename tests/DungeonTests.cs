@@ -10,12 +10,12 @@ using Cell = ZALREREN.ZALREREN_DungeonCellType;
 
 namespace Tests
 {
-    /// <summary>Area C, job C5: the two grid dungeon generators of the Dungeon scene.</summary>
+    /// <summary>The two grid dungeon generators of the Dungeon scene.</summary>
     public class DungeonTests : PlayerTest
     {
-        // C5: both generators make a map on start and another on key G; the scene prints each one.
+        // Both generators make a map on start and another on key G; the scene prints each one.
         [Fact]
-        public void C5_DungeonScene_MakesMapsOnStartAndOnKeyG()
+        public void DungeonScene_MakesMapsOnStartAndOnKeyG()
         {
             var log = new StringWriter();
             var stdout = Console.Out;

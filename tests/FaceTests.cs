@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Area H: the face controller on a loaded rigged character, and the texture paint modal.</summary>
+    /// <summary>The face controller on a loaded rigged character, and the texture paint modal.</summary>
     public class FaceTests : BackendTest
     {
         private static readonly string[] Mouths = { "close", "a", "i", "u", "e", "o" };
@@ -51,7 +51,7 @@ namespace Tests
         }
 
         [Fact]
-        public void H1_Initialize_FindsTheHeadAndFaceOnALoadedCharacter()
+        public void Initialize_FindsTheHeadAndFaceOnALoadedCharacter()
         {
             Player.Program.Start("GlbViewer");
             var face = Attach("hero");
@@ -63,7 +63,7 @@ namespace Tests
         }
 
         [Fact]
-        public void H2_NeutralCapture_UsesTheSavedNeutralAndRejectsABlankRender()
+        public void NeutralCapture_UsesTheSavedNeutralAndRejectsABlankRender()
         {
             Player.Program.Start("GlbViewer");
             var face = Attach("hero");
@@ -78,7 +78,7 @@ namespace Tests
         }
 
         [Fact]
-        public void H3_ExpressionLibrary_CustomEntriesDisabledKeysPaletteAndCatalog()
+        public void ExpressionLibrary_CustomEntriesDisabledKeysPaletteAndCatalog()
         {
             Player.Program.Start("GlbViewer");
             var face = Attach("hero");
@@ -116,7 +116,7 @@ namespace Tests
         }
 
         [Fact]
-        public void H4_ImportExpressionImage_BakesIntoTheFaceTextureAndCaches()
+        public void ImportExpressionImage_BakesIntoTheFaceTextureAndCaches()
         {
             Player.Program.Start("GlbViewer");
             var face = Attach("hero");
@@ -177,7 +177,7 @@ namespace Tests
         }
 
         [Fact]
-        public void H5_LipSyncFrames_SwitchAtOnceAfterPreloadAndEvict()
+        public void LipSyncFrames_SwitchAtOnceAfterPreloadAndEvict()
         {
             Player.Program.Start("GlbViewer");
             var face = Attach("hero");
@@ -204,7 +204,7 @@ namespace Tests
         }
 
         [Fact]
-        public void H6_PatchNudges_MoveThePatchAndItFollowsTheHead()
+        public void PatchNudges_MoveThePatchAndItFollowsTheHead()
         {
             Player.Program.Start("GlbViewer");
             var face = Attach("hero");
@@ -226,7 +226,7 @@ namespace Tests
         }
 
         [Fact]
-        public void H7_CacheMaintenance_ClearsProjectedFilesAndFamilies()
+        public void CacheMaintenance_ClearsProjectedFilesAndFamilies()
         {
             Player.Program.Start("GlbViewer");
             var face = Attach("hero");
@@ -261,7 +261,7 @@ namespace Tests
         }
 
         [Fact]
-        public void H8_VrmExport_BakesTheSavedExpressionsIntoTheAtlas()
+        public void VrmExport_BakesTheSavedExpressionsIntoTheAtlas()
         {
             Player.Program.Start("GlbViewer");
             var character = new RM_MeshySave.CreatedCharacter { label = "Hero", bodyMode = "bust", rigged = SavedGlb(true), gen = SavedGlb(false), appearanceRestoredVersion = 1, facePatchStorageKey = "hero" };
@@ -279,7 +279,7 @@ namespace Tests
         }
 
         [Fact]
-        public void H9_PaintModal_PaintsUndoesAndSavesAPaintedGlb()
+        public void PaintModal_PaintsUndoesAndSavesAPaintedGlb()
         {
             Player.Program.Start("GlbViewer");
             var character = new RM_MeshySave.CreatedCharacter { aituberId = "hero", gen = SavedGlb(false), rigged = SavedGlb(true) };
@@ -307,7 +307,7 @@ namespace Tests
         }
 
         [Fact]
-        public void H9_PaintModal_CancelsAtOnceWithoutChangesAndRestoresOnlyWithAnInitialModel()
+        public void PaintModal_CancelsAtOnceWithoutChangesAndRestoresOnlyWithAnInitialModel()
         {
             Player.Program.Start("GlbViewer");
             var character = new RM_MeshySave.CreatedCharacter { aituberId = "hero", gen = SavedGlb(false) };

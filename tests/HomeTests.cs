@@ -9,7 +9,7 @@ using Character = RM_MeshySave.CreatedCharacter;
 
 namespace Tests
 {
-    /// <summary>Area G, jobs G1 to G6: the home screen (RM_VtuberHomeController in VTuberHome) with its sign-in gate,
+    /// <summary>The home screen (RM_VtuberHomeController in VTuberHome) with its sign-in gate,
     /// against the stand-in servers, driven through its buttons and the modal window's cards.</summary>
     public class HomeTests : BackendTest
     {
@@ -37,10 +37,10 @@ namespace Tests
             return Modal();
         }
 
-        // G1: the start seeds the bundled trial character and shows the mode (the update gate has no source here and
+        // The start seeds the bundled trial character and shows the mode (the update gate has no source here and
         // goes on); a home start repairs the saved list: cloud-only entries go, one entry per character stays.
         [Fact]
-        public void G1_Start_SeedsTheTrialCharacter_AndRepairsTheSavedList()
+        public void Start_SeedsTheTrialCharacter_AndRepairsTheSavedList()
         {
             StartApp();
             var preset = Preset();
@@ -60,10 +60,10 @@ namespace Tests
             Assert.Equal("旧", RM_MeshySave.GetCreatedCharacters().Single(c => c.aituberId == "a2").label);
         }
 
-        // G2 and the sign-in gate: the shop asks for the terms consent first, then for sign-in; signing in from the
+        // And the sign-in gate: the shop asks for the terms consent first, then for sign-in; signing in from the
         // gate's popup shows the balance (0) and the shop its point packs; the account button signs out again.
         [Fact]
-        public void G2_Account_SignInThroughTheGate_Balance_Shop_AndSignOut()
+        public void Account_SignInThroughTheGate_Balance_Shop_AndSignOut()
         {
             StartApp(false);
             Type("click shopButton");
@@ -84,10 +84,10 @@ namespace Tests
             Assert.Equal(("ログインが必要", "ログイン", "ログアウトしました。"), (Text(Balance), Text("accountButtonLabel"), Text(Status)));
         }
 
-        // G3: the side buttons open the notices (reading them clears the unread badge), the options and language
+        // The side buttons open the notices (reading them clears the unread badge), the options and language
         // panels, and the contact form in the browser.
         [Fact]
-        public void G3_SidePanels_Notices_Options_Language_AndContact()
+        public void SidePanels_Notices_Options_Language_AndContact()
         {
             backend.AddNotices(JArray.Parse(@"[{""id"":""g3"",""postedAt"":""2026-12-01"",""title"":{""ja"":""新しい表情""}}]"));
             StartApp();
@@ -103,10 +103,10 @@ namespace Tests
             Assert.Contains("OpenURL: https://contact.example/?sid=" + RM_SupportId.Current, console.ToString());
         }
 
-        // G4, new model: the entry offers its three choices; "new" clears what a former creation left (pending
+        // New model: the entry offers its three choices; "new" clears what a former creation left (pending
         // character, checkpoint) and the app changes to model creation.
         [Fact]
-        public void G4_NewModel_ClearsTheLeftovers_AndChangesToModelCreation()
+        public void NewModel_ClearsTheLeftovers_AndChangesToModelCreation()
         {
             StartApp();
             RM_MeshySave.SaveOneClickCheckpoint(new RM_MeshySave.OneClickCheckpoint { generationTaskId = "gen_old" });
@@ -132,10 +132,10 @@ namespace Tests
         private RM_CloudAituberGenerationJob CreateJob(string label) => Await(RM_CloudAituberGenerationService.CreateGenerationJobAsync(
             Config(), SourceImage(), label, "", "", "", true, true, true, true, 1.6f, new RuntimeMeshy.MeshyTypes.RM_MeshyCreateOptions(), "full", default));
 
-        // G4, resume: refused while signed out (the sign-in gate); signed in, it lists the server's unfinished
+        // Resume: refused while signed out (the sign-in gate); signed in, it lists the server's unfinished
         // generation jobs (not a canceled or finished one), and picking one stores its checkpoint and opens model creation.
         [Fact]
-        public void G4_Resume_ListsTheUnfinishedServerJobs_AndResumesOne()
+        public void Resume_ListsTheUnfinishedServerJobs_AndResumesOne()
         {
             StartApp();
             Type("click modelSetupButton", "click 生成途中から再開");
@@ -158,10 +158,10 @@ namespace Tests
             Until(() => SceneNames() == "Share,VTuberModelCreate");
         }
 
-        // G5: a saved character picked in the saved list is stored as the pending character and opened in model
+        // A saved character picked in the saved list is stored as the pending character and opened in model
         // creation; picked in the streaming card's list, it is loaded on the streaming screen.
         [Fact]
-        public void G5_SavedCharacter_OpensInModelCreation_AndInStreaming()
+        public void SavedCharacter_OpensInModelCreation_AndInStreaming()
         {
             StartApp();
             Preset();
@@ -191,10 +191,10 @@ namespace Tests
             return character;
         }
 
-        // G5 with the cloud: the saved list merges the cloud's characters into the local ones (one card per
+        // With the cloud: the saved list merges the cloud's characters into the local ones (one card per
         // character, hidden ones left out); a cloud-only one is fetched into the cloud characters folder when opened.
         [Fact]
-        public void G5_CloudCharacters_MergeIntoTheList_AndAreFetchedWhenOpened()
+        public void CloudCharacters_MergeIntoTheList_AndAreFetchedWhenOpened()
         {
             StartApp();
             SaveToCloud("both", "両方のミミ", "2026-01-01T00:00:00Z");
@@ -216,10 +216,10 @@ namespace Tests
             Assert.Equal(File.ReadAllBytes(Preset().rigged), File.ReadAllBytes(fetched.rigged));
         }
 
-        // G6: a saved character is renamed (locally and in the cloud), its ID copied, and deleted after two
+        // A saved character is renamed (locally and in the cloud), its ID copied, and deleted after two
         // confirmations (removed locally, hidden in the cloud); the trial character offers no delete.
         [Fact]
-        public void G6_Rename_CopyId_AndDeleteAfterTwoConfirmations()
+        public void Rename_CopyId_AndDeleteAfterTwoConfirmations()
         {
             StartApp();
             SaveToCloud("mimi", "ミミ", "2030-01-01T00:00:00Z");
@@ -244,11 +244,11 @@ namespace Tests
             Assert.Empty(Await(RM_CloudAituberCharacterService.ListCreatedCharactersAsync(Config(), default)));
         }
 
-        // G6 and F7, export: a character without its model on this machine is refused; otherwise the export asks for a
+        // Export: a character without its model on this machine is refused; otherwise the export asks for a
         // folder, and the Windows folder picker (COM) reports a cancel here, so nothing is written; given a folder, as
         // the home does with the picker's answer, the exporter writes the model marked as AI-made, and the readme.
         [Fact]
-        public void G6_Export_StopsAtTheWindowsFolderPicker()
+        public void Export_StopsAtTheWindowsFolderPicker()
         {
             StartApp();
             SaveToCloud("far", "遠いミミ", "2030-01-01T00:00:00Z");

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Area C, job C4: the Tarot and Gemma bridges run the stand-in executable (stubs/LocalGenerators, built
+    /// <summary>The Tarot and Gemma bridges run the stand-in executable (stubs/LocalGenerators, built
     /// beside the tests) installed under the names they call, in a StreamingAssets folder of the test's own.</summary>
     public class LocalGeneratorTests : PlayerTest, IDisposable
     {
@@ -42,10 +42,10 @@ namespace Tests
             return task.GetAwaiter().GetResult();
         }
 
-        // C4: "Generate x1" in the sandbox runs the Tarot program; its hq_ image and metadata move to persistentDataPath
+        // "Generate x1" in the sandbox runs the Tarot program; its hq_ image and metadata move to persistentDataPath
         // and the enemy keeps the image. The Gemma bridge, called on its own, returns the text its program wrote.
         [Fact]
-        public void C4_TarotImageForAGeneratedEnemy_AndGemmaText()
+        public void TarotImageForAGeneratedEnemy_AndGemmaText()
         {
             Player.Program.Start("BattleSandbox");
             Type("click Generate x1");

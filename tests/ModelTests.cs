@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Area F: GLB load and export, FBX without TriLib, humanoid rigs and motion, textures in GLBs, the VRM
+    /// <summary>GLB load and export, FBX without TriLib, humanoid rigs and motion, textures in GLBs, the VRM
     /// document, the LifeSim character and the home designer's NavMesh.</summary>
     public class ModelTests : BackendTest
     {
@@ -35,9 +35,9 @@ namespace Tests
             return task.Result;
         }
 
-        // F1: the viewer loads the latest saved GLB: a mesh with its material and texture, under the scene's models.
+        // The viewer loads the latest saved GLB: a mesh with its material and texture, under the scene's models.
         [Fact]
-        public void F1_GlbViewer_LoadsTheLatestSavedGlb()
+        public void GlbViewer_LoadsTheLatestSavedGlb()
         {
             Player.Program.Start("GlbViewer");
             SavedGlb(false);
@@ -49,9 +49,9 @@ namespace Tests
             Assert.NotNull(TextureOf(renderer));
         }
 
-        // F2: a loaded GLB written back by the export bridge reads back with the same nodes, vertices and texture.
+        // A loaded GLB written back by the export bridge reads back with the same nodes, vertices and texture.
         [Fact]
-        public void F2_ExportBridge_WritesTheTreeBack()
+        public void ExportBridge_WritesTheTreeBack()
         {
             Player.Program.Start("GlbViewer");
             var first = Load(SavedGlb(true));
@@ -68,10 +68,10 @@ namespace Tests
             Assert.Equal(Pixel(first), Pixel(second));
         }
 
-        // F3: without TriLib the FBX loader says so and returns nothing (its callers fall back to GLB); an idle clip
+        // Without TriLib the FBX loader says so and returns nothing (its callers fall back to GLB); an idle clip
         // is moved to another rig by bone name.
         [Fact]
-        public void F3_FbxWithoutTriLib_AndIdleClipsByBoneName()
+        public void FbxWithoutTriLib_AndIdleClipsByBoneName()
         {
             Player.Program.Start("GlbViewer");
             var fbx = Path.Combine(DataFolder, "hero.fbx");
@@ -103,10 +103,10 @@ namespace Tests
             Assert.True(Quaternion.Angle(Spine(source), Spine(target)) < 0.5f);
         }
 
-        // F4: the animation test loads the saved rig; applying the humanoid maps its Mixamo bones; the renamer gives
+        // The animation test loads the saved rig; applying the humanoid maps its Mixamo bones; the renamer gives
         // them Unity's humanoid names; a rig without a required bone is refused.
         [Fact]
-        public void F4_HumanoidRig_FromMixamoNames()
+        public void HumanoidRig_FromMixamoNames()
         {
             Player.Program.Start("AnimationTest");
             SavedGlb(true);
@@ -128,10 +128,10 @@ namespace Tests
             Assert.ThrowsAny<System.Exception>(() => RM_RuntimeAnimationBinder.AttachAnimator(rig, null, false));
         }
 
-        // F5: a GLB's base-colour image is replaced in place and the GLB still loads, with the new pixels; the rig
+        // A GLB's base-colour image is replaced in place and the GLB still loads, with the new pixels; the rig
         // stub's image is marked auxiliary.
         [Fact]
-        public void F5_TextureReplacement_KeepsTheGlbValid()
+        public void TextureReplacement_KeepsTheGlbValid()
         {
             Player.Program.Start("GlbViewer");
             var path = SavedGlb(false);
@@ -148,10 +148,10 @@ namespace Tests
             Assert.False(RM_FaceProjectionSurface.IsAuxiliary("Body"));
         }
 
-        // F6: a rig normalized for VRM (vrm_* bones) exported as a GLB becomes a VRM 1.0 document with its humanoid
+        // A rig normalized for VRM (vrm_* bones) exported as a GLB becomes a VRM 1.0 document with its humanoid
         // bones, meta and author.
         [Fact]
-        public void F6_VrmDocument_FromAVrmNamedRig()
+        public void VrmDocument_FromAVrmNamedRig()
         {
             Player.Program.Start("GlbViewer");
             var rig = Load(SavedGlb(true));
@@ -168,10 +168,10 @@ namespace Tests
             Assert.Throws<System.ArgumentException>(() => RM_VrmDocument.Complete(File.ReadAllBytes(glb), "ミミ", " ", new string[0]));
         }
 
-        // F8: in the LifeSim, the agents take the saved character as their visual and, once the room has its NavMesh,
+        // In the LifeSim, the agents take the saved character as their visual and, once the room has its NavMesh,
         // find the furniture for their needs.
         [Fact]
-        public void F8_LifeSimCharacter_TakesTheSavedModel_AndFindsTheFurniture()
+        public void LifeSimCharacter_TakesTheSavedModel_AndFindsTheFurniture()
         {
             SavedGlb(true);
             Player.Program.Start("LifeSimCharacter");
@@ -181,10 +181,10 @@ namespace Tests
             Assert.Equal(2, Object.FindObjectOfType<RM_WiseFelineNeedTargetResolver>().LastConfiguredAgentCount);
         }
 
-        // F8: the bridge makes the character loaded by the button an agent of the LifeSim's house: it gets the need
+        // The bridge makes the character loaded by the button an agent of the LifeSim's house: it gets the need
         // targets and the movement controller, and walks to one of them.
         [Fact]
-        public void F8_LifeSimBridge_TheLoadedCharacterBecomesAnAgent()
+        public void LifeSimBridge_TheLoadedCharacterBecomesAnAgent()
         {
             Player.Program.Start("LifeSimCharacter");
             SavedGlb(true);
@@ -200,10 +200,10 @@ namespace Tests
             Assert.True(fronts.Min(f => Vector3.Distance(f, agent.transform.position)) < 4.5f);
         }
 
-        // F9: the home designer's NavMesh bridges the door and warps the visitor onto the floor; "new project" opens
+        // The home designer's NavMesh bridges the door and warps the visitor onto the floor; "new project" opens
         // the floor map popup unless the app suppresses it.
         [Fact]
-        public void F9_HomeDesigner_NavMeshAndFloorMapPopup()
+        public void HomeDesigner_NavMeshAndFloorMapPopup()
         {
             Player.Program.Start("HomeDesigner");
             Assert.Contains("= True", Type("call RM_RuntimeNavMeshWorld.RebuildNow"));

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Area J, the streaming screen's voice, local AI and webcam: lip sync and speech segmentation, the voice
+    /// <summary>The streaming screen's voice, local AI and webcam: lip sync and speech segmentation, the voice
     /// changer, speech to expression through the local servers, the local AI assets, webcam motion.</summary>
     public class StreamingAiTests : BackendTest
     {
@@ -88,10 +88,10 @@ namespace Tests
             .Select(p => "bin/" + string.Format(p, RM_LocalAiSettings.CurrentPlatformSubdir))
             .Concat(new[] { "models/qwen2.5-1.5b-instruct-q4_k_m.gguf", "models/ggml-small.bin", "models/ggml-silero-v5.1.2.bin" }).ToArray();
 
-        // J8: the microphone's vowels move the character's mouth (its cached lip-sync frames), and its speech is cut
+        // The microphone's vowels move the character's mouth (its cached lip-sync frames), and its speech is cut
         // into utterances: partial snapshots while speaking, one final snapshot after each pause.
         [Fact]
-        public void J8_MicrophoneLipSync_MovesTheMouthAndCutsUtterances()
+        public void MicrophoneLipSync_MovesTheMouthAndCutsUtterances()
         {
             Engine.MicrophoneWav = Wav(('-', 2), ('a', 1.5f), ('-', 1.5f), ('i', 1.5f), ('-', 1.5f));
             var frame = new Texture2D(64, 64, TextureFormat.RGBA32, false);
@@ -161,11 +161,11 @@ namespace Tests
             Assert.DoesNotContain(snapshots, s => s.UtteranceId == 3);
         }
 
-        // J9: the character's voice model loads into the voice changer (its native library: a stand-in), which takes
+        // The character's voice model loads into the voice changer (its native library: a stand-in), which takes
         // the microphone while on, the lip sync waiting for the converted voice; the panel turns it off (saved with
         // the character) and sets the pitch presets.
         [Fact]
-        public void J9_VoiceChanger_LoadsTheVoiceModelAndConvertsTheMicrophone()
+        public void VoiceChanger_LoadsTheVoiceModelAndConvertsTheMicrophone()
         {
             foreach (var (model, size) in new[] { (RM_LocalAiSettings.RvcContentVecModelPath, RM_LocalAiSettings.RvcContentVecModelSize), (RM_LocalAiSettings.RvcRmvpeModelPath, RM_LocalAiSettings.RvcRmvpeModelSize) })
                 using (var file = File.Create(Placed(model))) file.SetLength(size);
@@ -189,11 +189,11 @@ namespace Tests
             Assert.Equal(15f, voice.PitchShiftSemitones);
         }
 
-        // J10: with the local AI files in place (the downloader refuses this platform, see J11), the screen uses
+        // With the local AI files in place (the downloader refuses this platform), the screen uses
         // whisper-server and llama-server on the settings' host and ports: each utterance is transcribed, shown, and
         // sent to the language model for an expression.
         [Fact]
-        public void J10_SpeechToExpression_TranscribesAndAsksTheLanguageModel()
+        public void SpeechToExpression_TranscribesAndAsksTheLanguageModel()
         {
             foreach (var file in LocalAiFiles) Placed(file);
             var settings = ScriptableObject.CreateInstance<RM_LocalAiSettings>();
@@ -276,11 +276,11 @@ namespace Tests
             Assert.Equal(("topic", "D"), Idle("{\"choice\":\"D\"}"));
         }
 
-        // J11: the model downloader refuses this platform (Linux): that refusal is its result here. What follows it,
+        // The model downloader refuses this platform (Linux): that refusal is its result here. What follows it,
         // the bundled seed, copies the binaries and models the manifest lists into LocalAI (never a path leaving it),
         // makes the servers executable and stamps the bundle version, so the engines need no download.
         [Fact]
-        public void J11_LocalAiAssets_RefusedHere_AndTheBundledSeedIsPlaced()
+        public void LocalAiAssets_RefusedHere_AndTheBundledSeedIsPlaced()
         {
             Engine.StreamingAssetsFolder = Path.Combine(DataFolder, "StreamingAssets");
             var settings = RM_LocalAiSettings.Shared;
@@ -305,10 +305,10 @@ namespace Tests
             Assert.False(File.Exists(Path.Combine(Application.persistentDataPath, "outside.txt")));
         }
 
-        // J12: the webcam panel lists the camera and starts it, with the pose estimator, on a character with a humanoid
+        // The webcam panel lists the camera and starts it, with the pose estimator, on a character with a humanoid
         // rig; the estimator (a plain stand-in) finds no body in the frames, as the panel says; stop stops it.
         [Fact]
-        public void J12_WebcamMotion_StartsTheCameraAndReportsNoBody()
+        public void WebcamMotion_StartsTheCameraAndReportsNoBody()
         {
             Engine.StreamingAssetsFolder = Path.Combine(DataFolder, "StreamingAssets");
             Placed("MotionCapture/pose_landmarker_full.task", Engine.StreamingAssetsFolder);

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Area J, jobs J1 to J7, J13 and J14: the streaming screen (VTuberStreamingRuntime) with a saved character
+    /// <summary>The streaming screen (VTuberStreamingRuntime) with a saved character
     /// opened from the home screen, against the stand-in servers.</summary>
     public class StreamingTests : BackendTest
     {
@@ -97,11 +97,11 @@ namespace Tests
             return Ui;
         }
 
-        // J1: a saved character opened from home loads into the preview with its idle motion (a runtime humanoid for a
+        // A saved character opened from home loads into the preview with its idle motion (a runtime humanoid for a
         // split-generated model; the Animator plays the idle controller) and the camera frames it; the pending character
         // is used up; Hide leaves only the preview and Esc brings the UI back; Back returns home, Share kept.
         [Fact]
-        public void J1_OpensASavedCharacter_WithIdleMotionAndFraming_HidesTheUi_AndGoesHome()
+        public void OpensASavedCharacter_WithIdleMotionAndFraming_HidesTheUi_AndGoesHome()
         {
             StartApp();
             SavedCharacter("ミミ", c => (c.generationMode, c.appearanceRestoredVersion) = ("split", 1));
@@ -129,11 +129,11 @@ namespace Tests
             Assert.Equal("Share,VTuberHome", string.Join(",", Co_SceneManager.Instance.GetCurrentSceneNames()));
         }
 
-        // J2: a cloud bust character whose rig check failed is offered a re-rig on load; accepting runs a MeshyRerig setup
+        // A cloud bust character whose rig check failed is offered a re-rig on load; accepting runs a MeshyRerig setup
         // job, reloads the character from the job's new rigged model and offers to rebuild the expressions. The idle swap
         // (the screen's context menu) runs a MeshyIdleAnimation job whose idle FBX is fetched with the character.
         [Fact]
-        public void J2_RigRetry_RunsARerigJob_ReloadsTheCharacter_AndTheIdleSwapFetchesItsMotion()
+        public void RigRetry_RunsARerigJob_ReloadsTheCharacter_AndTheIdleSwapFetchesItsMotion()
         {
             StartApp();
             SignIn();
@@ -160,11 +160,11 @@ namespace Tests
             RM_MeshySave.AddGeneratedBackgroundPreset(label, path, label, null);
         }
 
-        // J3: the background presets (built-in green screen, generated backgrounds) switch the preview's layers; the
+        // The background presets (built-in green screen, generated backgrounds) switch the preview's layers; the
         // framing sliders move the camera and Apply saves them for this character and preset; the last preset and its
         // framing come back when the character is opened again.
         [Fact]
-        public void J3_BackgroundPresets_Framing_AndPerCharacterStates()
+        public void BackgroundPresets_Framing_AndPerCharacterStates()
         {
             StartApp();
             GeneratedBackground("夕焼け", new Color32(240, 140, 60, 255));
@@ -236,11 +236,11 @@ namespace Tests
             return mp4;
         }
 
-        // J4: the background's generated videos are listed with their state; Play loops one over the preview through the
+        // The background's generated videos are listed with their state; Play loops one over the preview through the
         // chroma-key overlay (Play again stops it at the loop's end); when nobody talks, the video the language model
         // classed as idle plays by itself.
         [Fact]
-        public void J4_GeneratedVideos_ListedPlayedThroughTheChromaOverlay_AndTheIdleOneAutoPlayed()
+        public void GeneratedVideos_ListedPlayedThroughTheChromaOverlay_AndTheIdleOneAutoPlayed()
         {
             LocalAi();
             StartApp();
@@ -294,10 +294,10 @@ namespace Tests
             Assert.Equal(new[] { "b" }, Enumerable.Range(0, 8).Select(_ => Pick()).Distinct());
         }
 
-        // J5: an expression the character has in its cloud catalog (a finished ExpressionImage setup job) is on the
+        // An expression the character has in its cloud catalog (a finished ExpressionImage setup job) is on the
         // status bar's palette; picked, it is imported from the cloud, cached, and applied.
         [Fact]
-        public void J5_ExpressionRequest_ImportsFromTheCloudCatalog_AndApplies()
+        public void ExpressionRequest_ImportsFromTheCloudCatalog_AndApplies()
         {
             StartApp();
             SignIn();
@@ -318,11 +318,11 @@ namespace Tests
             Assert.Equal("表情: smile", Text("expressionText"));
         }
 
-        // J6: a signed-in cloud character's identity shot is captured and uploaded when it loads; the green-screen
+        // A signed-in cloud character's identity shot is captured and uploaded when it loads; the green-screen
         // capture writes a PNG of the character frame; while the OBS output runs, the screen's composed frames (the
         // background preset behind the character) go out on its MJPEG stream.
         [Fact]
-        public void J6_IdentityShotUpload_GreenScreenPng_AndObsFrames()
+        public void IdentityShotUpload_GreenScreenPng_AndObsFrames()
         {
             var requests = new System.Collections.Concurrent.ConcurrentQueue<string>();
             backend.Logged += requests.Enqueue;
@@ -364,10 +364,10 @@ namespace Tests
             Assert.InRange(((Color32)frame.GetPixel(640, 360)).g, 120, 160);
         }
     
-        // J7: the status bar follows the microphone (ON, its level while the voice comes in; OFF, silent), shows the local
+        // The status bar follows the microphone (ON, its level while the voice comes in; OFF, silent), shows the local
         // engines' state and the model setup, lists the character's expressions and turns the automatic switch off.
         [Fact]
-        public void J7_StatusBar_MicrophoneLevel_EngineState_Palette_AndAutoSwitch()
+        public void StatusBar_MicrophoneLevel_EngineState_Palette_AndAutoSwitch()
         {
             Engine.MicrophoneWav = Path.Combine(DataFolder, "voice.wav");
             File.WriteAllBytes(Engine.MicrophoneWav, Servers.Artefacts.Wav(20, 220));
@@ -389,9 +389,9 @@ namespace Tests
             Assert.Equal("標準", GameObject.Find("ExpressionButton_natural").GetComponentInChildren<TMP_Text>().text);
         }
 
-        // J13: the loaded character keeps a small idle sway: its body and head turn a little from frame to frame, never far.
+        // The loaded character keeps a small idle sway: its body and head turn a little from frame to frame, never far.
         [Fact]
-        public void J13_BodyMotion_SwaysTheCharacterGently()
+        public void BodyMotion_SwaysTheCharacterGently()
         {
             StartApp();
             SavedCharacter("ミミ", c => (c.generationMode, c.appearanceRestoredVersion) = ("split", 1));
@@ -408,10 +408,10 @@ namespace Tests
             Assert.InRange(headTurn, 0.01f, 2f);
         }
 
-        // J14: a WAV (PCM 16-bit or float) becomes an AudioClip with its samples, other encodings are refused with a
+        // A WAV (PCM 16-bit or float) becomes an AudioClip with its samples, other encodings are refused with a
         // message; each generated video's saved state shows as its label in the list, older saved wordings included.
         [Fact]
-        public void J14_WavToAudioClip_AndVideoStatusLabels()
+        public void WavToAudioClip_AndVideoStatusLabels()
         {
             Assert.True(RM_WavUtility.TryCreateAudioClip(Servers.Artefacts.Wav(0.5, 440), "voice", out var clip, out _));
             var samples = new float[clip.samples];

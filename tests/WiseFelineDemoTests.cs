@@ -9,12 +9,12 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The WiseFeline demos (jobs B1 to B5), each through the scene the Player builds.</summary>
+    /// <summary>The WiseFeline demos, each through the scene the Player builds.</summary>
     public class WiseFelineDemoTests : PlayerTest
     {
         private static BlackBoard Board(string agent) => GameObject.Find(agent).GetComponent<BlackBoard>();
 
-        // B1: the cats keep company, hunt and eat the mice, the home breeds them back, the human drives the car
+        // The cats keep company, hunt and eat the mice, the home breeds them back, the human drives the car
         // from 08:00 until the car is parked after 18:00, and the clock turns the sun.
         [Fact]
         public void LifeSim_AgentsLiveByTheirNeeds_AndTheClockDrivesTheDay()
@@ -36,7 +36,7 @@ namespace Tests
             Assert.NotEqual(morningSun, sun.rotation);
         }
 
-        // B2: a click or Shift+Tab selects an agent and the menu shows its data; the speed buttons set the time
+        // A click or Shift+Tab selects an agent and the menu shows its data; the speed buttons set the time
         // scale; the camera mode button makes the camera follow the selected agent, and free again.
         [Fact]
         public void LifeSim_SelectsAgents_ChangesTheGameSpeed_AndTheCameraMode()
@@ -65,7 +65,7 @@ namespace Tests
             Assert.False(camera.GetComponent<CameraFollow>().enabled);
         }
 
-        // B3: an agent goes to the furniture of its lowest need and that need is met there; the oak tree sows oaks
+        // An agent goes to the furniture of its lowest need and that need is met there; the oak tree sows oaks
         // on the fertile cells (0.5, the northern half) of the "OakSpawner" map; the sun turns.
         [Fact]
         public void LifeSimLight_NeedsSendAgentsToTheirFurniture_AndOaksGrowOnTheMap()
@@ -88,7 +88,7 @@ namespace Tests
             Assert.NotEqual(sun, GameObject.Find("Sun").transform.rotation);
         }
 
-        // B4: the cube goes to the blackboard's position and takes its colour; Space sets the colour to red; the
+        // The cube goes to the blackboard's position and takes its colour; Space sets the colour to red; the
         // changer lifts the position every second; every 1.5 s new values are written.
         [Fact]
         public void BlackboardDemo_MovesAndColoursTheCube_AndSpaceAppliesTheChange()
@@ -108,7 +108,7 @@ namespace Tests
             Assert.NotEqual(new Vector3(1f, 0f, 0f), board.GetVector3("color"));
         }
 
-        // B5: the player NPC's keys make memories in NPC1 (and, for an attack, in every NPC); after the fifth attack
+        // The player NPC's keys make memories in NPC1 (and, for an attack, in every NPC); after the fifth attack
         // they go for the player and, entering its zone, act on what they remember of it; after 20 s they forget.
         [Fact]
         public void MemoriesDemo_NpcsActOnWhatTheyRemember_AndForgetIt()

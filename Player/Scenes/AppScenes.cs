@@ -11,7 +11,7 @@ using static Player.WiseFelineScene;
 
 namespace Player
 {
-    /// <summary>The app's scenes (area D): Boot holds the object tagged "SceneManager" (Co_SceneManager), which loads
+    /// <summary>The app's scenes: Boot holds the object tagged "SceneManager" (Co_SceneManager), which loads
     /// Share; Share holds what every screen shares (popups, the generation overlay, saved data, sounds, the event
     /// system); VTuberHome holds the home screen and its panels (and the point shop).</summary>
     internal static class AppScenes

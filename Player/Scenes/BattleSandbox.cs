@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace Player
 {
-    /// <summary>The battle sandbox (C3): the OnGUI driver, whose BTL_BattleController comes on its first use, and the
+    /// <summary>The battle sandbox: the OnGUI driver, whose BTL_BattleController comes on its first use, and the
     /// enemy roster that "Load Random" rebuilds.</summary>
     public static class BattleSandboxScene
     {

@@ -10,7 +10,7 @@ using static Player.WiseFelineScene;
 
 namespace Player
 {
-    /// <summary>The model creation screen (area I), `VTuberModelCreate`: the six-step wizard
+    /// <summary>The model creation screen, `VTuberModelCreate`: the six-step wizard
     /// (RM_VtuberModelCreateController) over its generation controller (RM_OneClickImageToHumanoidButton), with its
     /// scene links laid out in the cards and rows that the code finds by name (InputImageCard, ModelPreviewCard,
     /// ExpressionPreviewCard, GeneratedExpressionListCard, StreamingSettingsCard, VideoGenerationSettingsCard,

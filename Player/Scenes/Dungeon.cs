@@ -4,7 +4,7 @@ using ZALREREN;
 
 namespace Player
 {
-    /// <summary>The dungeon generators (C5): V1 and V2 make a map on start and on key G; the scene's listener prints
+    /// <summary>The dungeon generators: V1 and V2 make a map on start and on key G; the scene's listener prints
     /// each map they raise (# wall, . hall, D door, L locked door, T key chest, &lt; up stairs, &gt; down stairs).</summary>
     public static class DungeonScene
     {

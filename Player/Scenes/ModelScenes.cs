@@ -13,7 +13,7 @@ using static Player.WiseFelineScene;
 
 namespace Player
 {
-    /// <summary>The scenes of the model components that stand alone (areas E and F): the GLB viewer, the animation
+    /// <summary>The scenes of the model components that stand alone: the GLB viewer, the animation
     /// test, the Meshy samples and the home designer's runtime NavMesh.</summary>
     internal static class ModelScenes
     {

@@ -8,7 +8,7 @@ using static Player.WiseFelineScene;
 
 namespace Player
 {
-    /// <summary>The prototype screen `MeshyPrototype` (area I): the one-click generation button on its own (`pick` an
+    /// <summary>The prototype screen `MeshyPrototype`: the one-click generation button on its own (`pick` an
     /// image, `click runButton`; its expression buttons appear under `expressionUiRoot`) beside RM_MeshyPrototypeStaticUi,
     /// whose model list loads a saved character (`click Load`) and whose expression list shows its expressions and mouth
     /// frames. The rows are instances of the two list-item templates; Share is loaded with it for the popups and saves.</summary>

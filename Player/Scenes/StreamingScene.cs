@@ -6,7 +6,7 @@ using static Player.WiseFelineScene;
 
 namespace Player
 {
-    /// <summary>The streaming screen (area J), VTuberStreamingRuntime: the streaming UI with its drivers on one object
+    /// <summary>The streaming screen, VTuberStreamingRuntime: the streaming UI with its drivers on one object
     /// (microphone lip sync, context driver, local speech-to-text and language model, body motion, OBS frame composer),
     /// its preview camera, character root and key light; on the canvas the preview frame with the live preview, the
     /// header, the background preset and video generation sections, their confirm windows, the UI-hide hint and the
