@@ -46,6 +46,16 @@ namespace Tests
             if (agree) Type("click 同意してはじめる");
         }
 
+        /// <summary>Serves the local AI servers (llama-server, whisper-server) on free ports and points the shared
+        /// RM_LocalAiSettings at them.</summary>
+        protected void ServeLocalAi()
+        {
+            var settings = ScriptableObject.CreateInstance<RM_LocalAiSettings>();
+            (settings.llmPort, settings.sttPort) = (Servers.Program.FreePort(), Servers.Program.FreePort());
+            backend.ServeLocalAi(settings.serverHost, settings.llmPort, settings.sttPort);
+            RM_LocalAiSettings.OverrideShared(settings);
+        }
+
         /// <summary>Signs in through the stand-in Cognito, as the account button does.</summary>
         protected static void SignIn() => Assert.True(Await(RM_CognitoAuthSession.SignInAsync(Config(), default)));
 

@@ -196,10 +196,7 @@ namespace Tests
         public void SpeechToExpression_TranscribesAndAsksTheLanguageModel()
         {
             foreach (var file in LocalAiFiles) Placed(file);
-            var settings = ScriptableObject.CreateInstance<RM_LocalAiSettings>();
-            (settings.llmPort, settings.sttPort) = (Servers.Program.FreePort(), Servers.Program.FreePort());
-            backend.ServeLocalAi(settings.serverHost, settings.llmPort, settings.sttPort);
-            RM_LocalAiSettings.OverrideShared(settings);
+            ServeLocalAi();
             var requests = new List<string>();
             backend.Logged += line => { lock (requests) requests.Add(line); };
             Engine.MicrophoneWav = Wav(('-', 0.5f), ('a', 1.5f), ('-', 2));
@@ -222,10 +219,7 @@ namespace Tests
         [Fact]
         public void SpeechToExpression_PreparesAgainAfterAFailedPreparation()
         {
-            var settings = ScriptableObject.CreateInstance<RM_LocalAiSettings>();
-            (settings.llmPort, settings.sttPort) = (Servers.Program.FreePort(), Servers.Program.FreePort());
-            backend.ServeLocalAi(settings.serverHost, settings.llmPort, settings.sttPort);
-            RM_LocalAiSettings.OverrideShared(settings);
+            ServeLocalAi();
             Engine.MicrophoneWav = Wav(('-', 0.5f), ('a', 1.5f), ('-', 4), ('a', 1.5f), ('-', 2));
 
             Player.Program.Start("VTuberStreamingRuntime");

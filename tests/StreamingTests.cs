@@ -49,10 +49,7 @@ namespace Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 File.WriteAllText(path, file);
             }
-            var settings = ScriptableObject.CreateInstance<RM_LocalAiSettings>();
-            (settings.llmPort, settings.sttPort) = (Servers.Program.FreePort(), Servers.Program.FreePort());
-            backend.ServeLocalAi(settings.serverHost, settings.llmPort, settings.sttPort);
-            RM_LocalAiSettings.OverrideShared(settings);
+            ServeLocalAi();
         }
 
         /// <summary>A character saved on this machine (as model creation saves it), its rigged model beside it.</summary>
