@@ -20,11 +20,11 @@ namespace Tests
 
         /// <summary>Signs in with points and opens the trial character from the home screen's saved list; the stand-in
         /// camera drawing nothing, a fresh neutral capture is blank, so its face gets a neutral.png (as FaceTests).</summary>
-        private void OpenTrialCharacter()
+        private void OpenTrialCharacter(int points = 5000)
         {
             StartApp();
             SignIn();
-            backend.GrantPoints(RM_CognitoAuthSession.UserId, 5000);
+            backend.GrantPoints(RM_CognitoAuthSession.UserId, points);
             Open();
             Until(() => console.ToString().Contains("Neutral capture was blank"));
             File.WriteAllBytes(Path.Combine(Face, "neutral.png"), Picture(512, 512, new Color32(200, 120, 90, 255)));
@@ -105,6 +105,26 @@ namespace Tests
             Assert.Equal(new[] { "a", "i", "u", "e", "o" }, jobs["close"].request.expressionChainMouthShapes);
             Assert.Equal(File.ReadAllBytes(Path.Combine(Face, key + ".png")), Download(jobs["close"].sourceImage.url));
             Assert.Equal(2, jobs.Count);
+        }
+
+        // Regenerating the standard expression (Natural) while the backend refuses it for want of points keeps its
+        // cached mouth shapes; with points, its close shape is queued from the neutral face, carrying the rest, and
+        // only then is the old family dropped.
+        [Fact]
+        public void NaturalRegeneration_KeepsTheCacheUntilItIsQueued()
+        {
+            OpenTrialCharacter(points: 0);
+            var frames = new[] { "close", "a", "i", "u", "e", "o" }.Select(mouth => Path.Combine(Face, "natural__" + mouth + ".png")).ToArray();
+            foreach (var frame in frames) File.WriteAllBytes(frame, Picture(512, 512, new Color32(200, 120, 90, 255)));
+            Type("click expressionStepBackground", "click RegenerateButton", "click 再生成する");
+            Until(() => console.ToString().Contains("enqueue rejected (insufficient points)"));
+            Assert.All(frames, frame => Assert.True(File.Exists(frame)));
+
+            backend.GrantPoints(RM_CognitoAuthSession.UserId, 5000);
+            Type("click RegenerateButton", "click 再生成する");
+            Until(() => console.ToString().Contains("queued lip sync variant expression=natural__close"));
+            Assert.All(frames, frame => Assert.False(File.Exists(frame)));
+            Assert.Equal(new[] { "a", "i", "u", "e", "o" }, Jobs().Single().request.expressionChainMouthShapes);
         }
 
         // The jobs made for this character in an earlier session are fetched when it opens, counted in the bottom

@@ -514,13 +514,17 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
 
             if (isDefaultLipSyncBase)
             {
-                facePatch.ClearExpressionFamilyCache(normalizedBaseKey);
-                RefreshExpressionListState();
                 TrackExpressionVariantChain(facePatch, normalizedBaseKey, string.Empty);
                 enqueued = await TryEnqueueMissingCloudLipSyncVariantJobsAsync(
                     facePatch,
                     normalizedBaseKey,
-                    RM_Loc.T("Natural の閉じ/A/I/U/E/OをBackendキューへ再生成として追加しました。"));
+                    RM_Loc.T("Natural の閉じ/A/I/U/E/OをBackendキューへ再生成として追加しました。"),
+                    regenerateCached: true);
+                if (enqueued)
+                {
+                    facePatch.ClearExpressionFamilyCache(normalizedBaseKey);
+                    RefreshExpressionListState();
+                }
             }
             else
             {

@@ -113,7 +113,8 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
     async Cysharp.Threading.Tasks.UniTask<bool> TryEnqueueMissingCloudLipSyncVariantJobsAsync(
         RM_FacePatchController facePatch,
         string baseExpressionKey,
-        string queuedStatusMessage)
+        string queuedStatusMessage,
+        bool regenerateCached = false)
     {
         if (!useCloudSetupJobs ||
             facePatch == null ||
@@ -147,7 +148,7 @@ public sealed partial class RM_VtuberModelCreateController : MonoBehaviour
             }
 
             string mouthShapeKey = shape.key;
-            if (facePatch.HasLipSyncVariant(normalizedBaseKey, mouthShapeKey))
+            if (!regenerateCached && facePatch.HasLipSyncVariant(normalizedBaseKey, mouthShapeKey))
             {
                 continue;
             }
