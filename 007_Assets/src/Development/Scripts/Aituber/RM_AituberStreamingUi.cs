@@ -107,8 +107,9 @@ public sealed partial class RM_AituberStreamingUi : MonoBehaviour
         _videoOverlayPlayer.SetDirectAudioMute(0, true);
         try { _videoOverlayPlayer.frame = 0; } catch (Exception) { }
 
+        const float prepareTimeoutSeconds = 10f;
         _videoOverlayPlayer.Prepare();
-        float prepareDeadline = Time.realtimeSinceStartup + UpperBodyHorizontalBiasMax;
+        float prepareDeadline = Time.realtimeSinceStartup + prepareTimeoutSeconds;
         try
         {
             while (!prepared
